@@ -1,0 +1,30 @@
+using Beans;
+using DAO;
+using Millewin.Professionista;
+using Millewin.Vaccino;
+using Millewin.Vaccino.Beans;
+using MilleConstants;
+using DAO_BASE;
+using Eu.Teltaza.MilleCommons.Bridge;
+
+using NCPBridge;
+
+namespace MilleExtractor
+{
+    partial class TelbeliaImmunizations : IExtractor
+    {
+        private static bool SetAsDeleted(ImmunizationView v)
+        {
+            v.StatoVaccino = enStati.Eliminato;
+            // A deleted record is taken out of the send queue and its error flag and message are
+            // cleared.
+            v.DaInviare = false;
+            v.InErrore = false;
+            v.Errore = "";
+            // Stato holds the enum value's name as text, so it must be set after StatoVaccino to
+            // mirror the deleted state.
+            v.Stato = v.StatoVaccino.ToString();
+            return true;
+        }
+    }
+}
