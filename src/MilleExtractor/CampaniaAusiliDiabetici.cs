@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.IO;
 using MilleBridge;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Utility;
-using Eu.Teltaza.MilleCommons.Extractor;
 using System.Security;
 using DAO.Millewin;
 using Utility;

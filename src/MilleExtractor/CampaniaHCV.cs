@@ -11,32 +11,18 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using DAO.Millewin;
-using DAO.Millewin.DaoTools;
-using DAO.Millewin.Tools;
-using DAO.Pds;
+using static DAO.Millewin.DaoTools;
 using Eu.Teltaza.MilleCommons.Utility;
-using EXTRACTOR_MODEL;
 using log4net;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.G2G.PDQ;
-using MilleBridge.G2G.PIX;
 using MilleBridge.QueueAdapter;
 using Newtonsoft.Json;
-using OPTIONS;
-using PDS.Beans.PDS;
 using RestSharp;
 using Utility;
-using Utility.Pair;
-using Utility.Tools;
 using Beans;
 using Beans.Interface;
-using MilleBridge.CdPSanita;
-using Utility.Linq;
-using MilleBridge.Adapter.Interfaces;
-using MilleBridge.ClientSetting;
-using MilleBridge.ClientSetting.Interface;
 
 
 namespace MilleExtractor

@@ -100,17 +100,17 @@ namespace MilleExtractor
 
         private string GetToken()
         {
-            string baseUrl = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_urltest_token", "");
+            string baseUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_urltest_token", "");
             // The property overrides the token endpoint, and the built-in URL is used when it is
             // empty.
             if (string.IsNullOrEmpty(baseUrl)) { baseUrl = "https://auth-sanita.cdp-sanita.soresa.it/auth/realms/prod/protocol/openid-connect/token"; }
 
             var clientId = "<CLIENT_ID>";
-            string prop_clientid = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_client_id", "");
+            string prop_clientid = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_client_id", "");
             if (!string.IsNullOrEmpty(prop_clientid)) { clientId = prop_clientid; }
 
             var clientSecret = "<CLIENT_SECRET>";
-            string prop_secret = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_secret", "");
+            string prop_secret = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_secret", "");
             if (!string.IsNullOrEmpty(prop_secret)) { clientSecret = prop_secret; }
 
             RestClient client = new RestClient(baseUrl);
@@ -314,7 +314,7 @@ namespace MilleExtractor
                      | SecurityProtocolType.Tls11
                      | SecurityProtocolType.Tls12;
 
-            string baseUrl = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_url_elenco_ranolazina", "");
+            string baseUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_url_elenco_ranolazina", "");
             if (string.IsNullOrEmpty(baseUrl)) { baseUrl = "https://api-sanita.cdp-sanita.soresa.it/ranolazina/v1/elenco"; }
 
             RestClient client = new RestClient(baseUrl);
@@ -338,7 +338,7 @@ namespace MilleExtractor
 
             request.AddJsonBody(msg);
 
-            string certificateFile = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_certificate", "");
+            string certificateFile = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_certificate", "");
             if (string.IsNullOrEmpty(certificateFile))
             { certificateFile = "campania_prod.pfx"; }
 
@@ -439,7 +439,7 @@ namespace MilleExtractor
             var parsed = new JsonSerializerSettings
             { NullValueHandling = NullValueHandling.Ignore, MissingMemberHandling = MissingMemberHandling.Ignore };
 
-            string baseUrl = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_url_visualizza_ranolazina", "");
+            string baseUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_url_visualizza_ranolazina", "");
             if (string.IsNullOrEmpty(baseUrl)) { baseUrl = "https://api-sanita.cdp-sanita.soresa.it/ranolazina/v1/visualizzazione"; }
 
             RestClient client = new RestClient(baseUrl);
@@ -449,7 +449,7 @@ namespace MilleExtractor
             var msg = new { codiceFiscaleMedico, codiceFiscalePaziente, numeroProtocollo };
             request.AddJsonBody(msg);
 
-            string certificateFile = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_certificate", "");
+            string certificateFile = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SORESA_certificate", "");
             if (string.IsNullOrEmpty(certificateFile))
             { certificateFile = "campania_prod.pfx"; }
 

@@ -8,10 +8,7 @@ using MilleBridge.Adapter;
 using Beans;
 using Eu.Teltaza.MilleCommons.Beans;
 using Millennium.PDS.Contract;
-using Millennium.PDS.Extensions;
 using Utility;
-using MilleBridge.Persistence.Contract;
-using Millennium.PDS.Domain.Patient;
 
 namespace MilleExtractor
 {
@@ -92,8 +89,8 @@ namespace MilleExtractor
             // If the second lookup throws, the list from the first query is shown unfiltered.
             try
             {
-                // Exact type match, so subclasses of RenroviaDatiContattoSSR do not get this filter.
-                if (ExtractorConfig != null && ExtractorConfig.GetType() == typeof(RenroviaDatiContattoSSR))
+                // Exact type match, so subclasses of ZosterVaccinati do not get this filter.
+                if (ExtractorConfig != null && ExtractorConfig.GetType() == typeof(ZosterVaccinati))
                 {
                     using (PazienteAdapter portinaePazienti = new PazienteAdapter(GlobalsPds.BackEnd.CloneToDbConnectionParams()))
                     {

@@ -1,5 +1,4 @@
 using Beans;
-using Beans.Custom;
 namespace MilleExtractor
 {
     /// <summary>

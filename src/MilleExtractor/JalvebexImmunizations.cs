@@ -1,8 +1,8 @@
 using Beans;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
@@ -535,7 +535,7 @@ namespace MilleExtractor
                             // one wins. An id in either the attachment or the local record marks
                             // the vaccine as already sent.
                             var last = data?.Data?.LastOrDefault(d => d.MwId == vaccinoMillewin.Id);
-                            var stato = !string.IsNullOrEmpty(last?.ImmunizationId) || !string.IsNullOrEmpty(vaccinoMillewin.IdEsterno) ? enStati.Inviato : enStati.Nuovo;
+                            var stato = !string.IsNullOrEmpty(last?.ImmunizationId) || !string.IsNullOrEmpty(vaccinoMillewin.IdEsterno) ? enStati.Inviato : enStati.Da_inviare;
                             bool inviare;
                             if (!string.IsNullOrEmpty(last?.ImmunizationId) || !string.IsNullOrEmpty(vaccinoMillewin.IdEsterno))
                             {
@@ -568,7 +568,7 @@ namespace MilleExtractor
 
                             list.Add(new ImmunizationView()
                             {
-                                StatoImg = stato == enStati.Nuovo ? mainFrm.imageList1.Images[error] : mainFrm.imageList1.Images[1],
+                                StatoImg = stato == enStati.Da_inviare ? mainFrm.imageList1.Images[error] : mainFrm.imageList1.Images[1],
                                 DataVaccino = vaccinoMillewin.DataEsecuzione.Value.ToShortDateString(),
                                 Dettaglio = mainFrm.imageList1.Images[4],
                                 Nome = paziente.Cognome + " " + paziente.Nome,
@@ -737,7 +737,7 @@ namespace MilleExtractor
                     // Only rows in state Nuovo reach the registry. InviaVaccino returns true on
                     // success, so the variable named inerrore holds success, and false counts as
                     // an error.
-                    if (v.StatoVaccino == enStati.Nuovo)
+                    if (v.StatoVaccino == enStati.Da_inviare)
                     {
                         inerrore = InviaVaccino(v, vaccino, condizioneRischio, categoriaRischio, lotto, expDate, paziente, inviare, expDateVaccino);
                     }

@@ -1,18 +1,9 @@
 using System.Windows.Forms;
 using Beans;
-using Bridge;
 using Beans.Interface;
-using DataLayer;
 using MilleExtractor.Tornerix.StruttureDati;
-using static MilleExtractor.DatiInviatiExtractor;
-using StructureDatas.Common;
 using Utility;
 using System.Collections.Concurrent;
-using Bridge.Tornerix;
-using ExtractorModel.Beans;
-using ExtractorModel.BridgeDS;
-using static MilleExtractor.Tornerix.StruttureDati.CommonStruct;
-using CommonComponents;
 using IO.Swagger.Api;
 using IO.Swagger.Model;
 using IO.Swagger.Client;

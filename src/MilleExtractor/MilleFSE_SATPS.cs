@@ -1,9 +1,4 @@
 using DAO.Millewin;
-using Eu.Teltaza.MilleCommons.Utility.Api.Bridge.BridgeManager.Seamless.Interface;
-using MilleBridge.Library.RestSharp.Conf;
-using MilleBridge.Library.RestSharp.Enums;
-using MilleBridge.Library.RestSharp.Models.MilleSAT;
-using MilleBridge.Library.RestSharp.Models.QueueApi;
 using MilleExtractor.Utils;
 using Millennium.Millewin.Contract;
 using System;
@@ -331,6 +326,33 @@ namespace MilleExtractor
         }
 
         #endregion
+
+        /// <summary>
+        /// Lo stato degli invii si consulta soltanto: non c'è nulla da inviare né da stampare
+        /// (i pulsanti sono nascosti in SetGUI).
+        /// </summary>
+        public bool Send()
+        {
+            return false;
+        }
+
+        public void PostSend(bool errors)
+        {
+        }
+
+        public string Stampa(out string htmlPage)
+        {
+            htmlPage = string.Empty;
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Tutti i pazienti del medico, oppure un solo paziente scelto con la ricerca.
+        /// </summary>
+        public enRetrieveType GetRetrieveType()
+        {
+            return enRetrieveType.SingleAndAll;
+        }
 
         private IMillewin millewin = new Millewin();
         private List<PatientSummaryView> list = new List<PatientSummaryView>();

@@ -1,5 +1,4 @@
 using Beans;
-using Millewin.Contract;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using Millennium.PDS.Contract;

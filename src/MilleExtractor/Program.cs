@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 
 namespace MilleExtractor
@@ -7,13 +8,21 @@ namespace MilleExtractor
     {
         /// <summary>
         /// Punto di ingresso principale dell'applicazione.
+        /// Does the host's part: passes one host event, named in args[0], with the XML read from the
+        /// file named in args[1], to the plug-in's Notifications. START_MILLEEXTRACTOR opens the
+        /// main form on its own thread, which keeps the program running until it is closed.
         /// </summary>
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
-            // Only sets up visual styles; no form is run here.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("uso: MilleExtractor.exe EVENTO file_evento.xml");
+                return;
+            }
+            new Notifications().Notification(args[0], File.ReadAllText(args[1]), string.Empty);
         }
     }
 }

@@ -2,7 +2,6 @@ using Eu.Teltaza.MilleCommons.Beans;
 using Eu.Teltaza.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
-using MilleBridge.AdapterExtensions;
 using MilleExtractor.DataExtractors;
 using MilleExtractor.Plugin.Edotto;
 using RestSharp;
@@ -13,7 +12,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using static MilleExtractor.frmImmunization;
 using System.Net.Http;
 
 namespace MilleExtractor

@@ -6,7 +6,6 @@ namespace MilleExtractor {
     using System;
     using System.Data.OleDb;
     using System.Windows.Forms;
-    using MilleExtractor.Logger;
     /// <summary>
     /// Classe per l'estrazione delle vaccinazioni organizzata sulla base delle specifiche della Regione Telbelia
     /// </summary>

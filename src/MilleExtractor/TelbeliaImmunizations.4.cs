@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Utility;
 using Newtonsoft.Json;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using Beans;
-using PDS.Contract;
 
 namespace MilleExtractor
 {

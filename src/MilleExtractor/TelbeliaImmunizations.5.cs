@@ -23,7 +23,7 @@ namespace MilleExtractor
             // branches and the method returns false with only the exception message recorded.
             if (obj2?.successo != null && obj2.successo.esito == "OK")
             {
-                return this.SetAsDeleted(v);
+                return SetAsDeleted(v);
             }
             if (obj2?.errore != null && obj2.errore.Length > 0)
             {
@@ -35,7 +35,7 @@ namespace MilleExtractor
                     // so it is marked deleted, and error text gathered so far stays on the record.
                     if (current.codice == "L00008")
                     {
-                        return this.SetAsDeleted(v);
+                        return SetAsDeleted(v);
                     }
                 }
                 // Reached only when every listed error was something other than L00008.

@@ -1,13 +1,6 @@
 using Beans;
 using DAO;
-using Millewin.Professionista;
-using Millewin.Vaccino;
-using Millewin.Vaccino.Beans;
-using MilleConstants;
-using DAO_BASE;
-using Eu.Teltaza.MilleCommons.Bridge;
 
-using NCPBridge;
 
 namespace MilleExtractor
 {

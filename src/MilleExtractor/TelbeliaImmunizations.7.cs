@@ -1,10 +1,4 @@
 using Beans;
-using Millewin.Beans;
-using Millewin.Contract.Trackers;
-using Millewin.Data;
-using Millewin.Data.Interface;
-using Millewin.Interface;
-using Millewin.Query.Dictionary;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using MilleExtractor.Properties;

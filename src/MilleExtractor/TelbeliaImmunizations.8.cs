@@ -1,17 +1,15 @@
 using Beans;
-using Beans.Factory;
 
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Controller;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
 using static MilleBridge.Adapter.BaseAdapter;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Utility;
 
 namespace MilleExtractor
 {

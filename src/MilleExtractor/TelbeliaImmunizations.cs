@@ -21,7 +21,6 @@ namespace MilleExtractor
 
 		private Beans.IUser practitioner;
 
-		private List<ImmunizationView> list;
 
 		/// <summary>
 		/// Stores the practitioner and form before loading the service, so the grid can still be

@@ -5,7 +5,6 @@ using IO.Swagger.Client;
 using IO.Swagger.Model;
 using MilleBridge;
 using MilleBridge.Adapter;
-using MilleExtractor.Commons;
 using MilleExtractor.DataExtractors;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
@@ -182,7 +181,7 @@ namespace MilleExtractor
                 mainFrm.dgvExtractedData.DataSource = mainFrm.source;
                 // Lists the tests already on the national server for the range. The practitioner's
                 // tax code is passed twice.
-                foreach (Dictionary<string, string> res in (List<Dictionary<string, string>>)dynamicMillewinBridge.ElencoTestSierologici(servizi, dpDataDa.Value.ToString("yyy/MM/dd"), dpDataA.Value.ToString("yyy/MM/dd"), practitioner.CodiceFiscale, practitioner.CodiceFiscale))
+                foreach (Dictionary<string, string> res in (List<Dictionary<string, string>>)servizi.ElencoTestSierologici(dpDataDa.Value.ToString("yyy/MM/dd"), dpDataA.Value.ToString("yyy/MM/dd"), practitioner.CodiceFiscale, practitioner.CodiceFiscale))
                 {
                     try
                     {
@@ -332,7 +331,7 @@ namespace MilleExtractor
                                 // POSITIVO maps to 1. Anything else maps to 2.
                                 var risultato = (AntigeniciInput.RisultatoEnum)(gw.Risultato == "POSITIVO" ? 1 : 2);
                                 // invio il test rapido a sinfonia
-                                var dataInput = new AntigeniciInput(aslOperatore, codPaziente: gw.Paziente.CodiceFiscale, codUtente: practitioner.CodiceFiscale, dataEsecuzioneTest: gw.Data, dataOraVaccinazione: dataV?.Replace("-", "/"), medicoCodicFis: practitioner.CodiceFiscale, idRichiesta: gw.Id, oraEsecuzioneTest: oraV, oraInvio: cAccrt.DataRegistrazione.Value.ToShortTimeString(), protocollo: gw.Id, sottoCategoria: msg, telefono: gw.Telefono, tipoTest: risultato, soggettoOperatore: AntigeniciInput.SoggettoOperatoreEnum.Medicopressostudio, campagnaScreening: Convert.ToInt32(GetCampaniaCode(codcamp)));
+                                var dataInput = new AntigeniciInput(aslOperatore, cfAssistito: gw.Paziente.CodiceFiscale, idUtenteRichiedente: practitioner.CodiceFiscale, dataEsecuzioneTestSierologico: gw.Data, dataEsitazioneTest: dataV?.Replace("-", "/"), cfMedicoTitolare: practitioner.CodiceFiscale, nrfe: gw.Id, oraEsitazioneTest: oraV, orarioTest: cAccrt.DataRegistrazione.Value.ToShortTimeString(), protocolloTransazione: gw.Id, pdfReferto: msg, telefono: gw.Telefono, risultato: risultato, soggettoOperatore: AntigeniciInput.SoggettoOperatoreEnum.Medicopressostudio, tipologiaTest: Convert.ToInt32(GetCampaniaCode(codcamp)));
                                 var res = api.SendAntigeniciUsingPOST(dataInput);
                                 // The message in the response is stored as the secondary protocol.
                                 gw.IdSecondario = res.Message;

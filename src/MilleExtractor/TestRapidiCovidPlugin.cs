@@ -2,10 +2,8 @@ using Beans;
 using Beans.Interface;
 using DAO;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.Beans;
-using Millewin;
-using Millewin.Beans;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Beans.Beans;
 using MilleExtractor.DataExtractors;
 using Newtonsoft.Json;
 using System;
@@ -19,7 +17,7 @@ using System.Reflection;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
-using Eu.Dedalus.MilleCommons.Utility;
+using Eu.Teltaza.MilleCommons.Utility;
 using Utility;
 
 namespace MilleExtractor

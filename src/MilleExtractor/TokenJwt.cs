@@ -37,7 +37,7 @@ namespace MilleExtractor
             {
                 Token = CallJwtService(Username, Password);
             }
-            else if(!MilleExtractor.Utility.GenericUtils.IsValidJwt(Token))
+            else if(!Utility.GenericUtils.IsValidJwt(Token))
             {
                 Token = "";
                 return Get();

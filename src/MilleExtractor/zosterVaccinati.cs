@@ -6,33 +6,24 @@ using System.Diagnostics;
 
 namespace MilleExtractor
 {
-    using Objects;
     using System.Data.Common;
-    using BaseClass;
     using Beans;
     using System.Xml;
     using Millennium.Millewin.Contract;
-    using DAO.Millewin.Patient;
     using DAO.Millewin;
     using System.Threading;
     using static DAO.Millewin.DaoTools;
     using Utility;
-    using Utility.Tools;
     using MilleBridge.Adapter;
     using MilleBridge.Adapter.Interface;
     using System.Net;
     using Newtonsoft.Json;
-    using MilleExtractor.Objects.RReConsulti;
     using RestSharp;
     using MilleBridge;
-    using XXrPjQOhr8A39x8hbT1;
-    using Eu.Dedalus.MilleCommons.Utility;
-    using BLToken;
-    using DAO.SEPSISClinicoObjets;
+    using Eu.Teltaza.MilleCommons.Utility;
     using Newtonsoft.Json.Serialization;
     using System.Text.RegularExpressions;
     using System.Data;
-    using BaseClass.Payload;
 
     /// <summary>
     /// Lists the doctor's patients with their e-mail and mobile contacts and sends the chosen ones
@@ -45,7 +36,7 @@ namespace MilleExtractor
         Dictionary<string, Contact> contattiEmail = new Dictionary<string, Contact>();
         Dictionary<string, Contact> contattiCellulare = new Dictionary<string, Contact>();
         frmExtractor frm;
-        zCQCmxaBsHM6AJ1iZRm.MlV7taaKlOAZOgnBIt7 estrattore;
+        MilleExtractor.DataExtractors.IMillewinExtractor estrattore;
 
         IUser utente;
         private List<ContactsView> Lista = new List<ContactsView>();
@@ -83,7 +74,7 @@ namespace MilleExtractor
         {
             utente = user;
             frm = ex;
-            pazienteAdapter = new PazienteAdapter(frm.ghOwhOj42k);
+            pazienteAdapter = new PazienteAdapter(frm._connectionParams);
 
             try
             {
@@ -122,34 +113,34 @@ namespace MilleExtractor
             column.DataPropertyName = "Stato";
             column.Name = "";            
             column.Width = 50;            
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "Nome";
             column.Name = "Paziente";
             column.Width = 160;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "CodiceFiscale";
             column.Name = "Cod.Fiscale";
             column.Width = 120;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "CareGiver";
             column.Name = "CareGiver";
             column.Width = 200;
             column.ReadOnly = true;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "proprietario_caregiver";
             column.Name = "CareGiverEsaId";
             column.HeaderText = "Caregiver Id";
             column.Width = 100;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "Email";
@@ -157,33 +148,33 @@ namespace MilleExtractor
             column.Width = 200;
             column.ReadOnly = true;
             column.Visible = true;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "proprietario_email";
             column.Name = "EreferenteEsaId";
             column.HeaderText = "Ereferente Id";
             column.Width = 100;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "data_nascita";
             column.Name = "DataNascita";
             column.Width = 70;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "Cellulare";
             column.Name = "CellulareReferente";
             column.Width = 120;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewCheckBoxColumn();
             column.DataPropertyName = "DaInviare";
             column.Name = "Invia";
             column.HeaderText = "Invia";
             column.Width = 70;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
 
@@ -191,19 +182,19 @@ namespace MilleExtractor
             column.DataPropertyName = "Errore";
             column.Name = "Errore";
             column.Width = 450;
-            frm.ESQwl9DNtG.Columns.Add(column);
+            frm.dgvExtractedData.Columns.Add(column);
 
 
             // Double-click opens a single-patient run. Closing the form queues a sync and
             // disconnects.
-            frm.ESQwl9DNtG.CellDoubleClick += Cell_Double_Click;
+            frm.dgvExtractedData.CellDoubleClick += Cell_Double_Click;
             frm.FormClosed += FrmVaccinati_FormClosed;
 
-            frm.whfwYYVAp0.Visible = false;
-            frm.cpswxgadfG.Visible = false;
-            frm.lDataDa.Visible = false;
+            frm.dpDataDa.Visible = false;
+            frm.dpDataA.Visible = false;
+            frm.lblDataDa.Visible = false;
 
-            frm.lblAl.Visible = false;
+            frm.lblDataA.Visible = false;
 
             frm.lblVaccino.Visible = false;
 
@@ -217,12 +208,12 @@ namespace MilleExtractor
             frm.chkInfluenza.Visible = false;
             frm.chkPneumo.Visible = false;
 
-            frm.ESQwl9DNtG.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            frm.ESQwl9DNtG.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            frm.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            frm.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
 
             frm.msgError = "Errori";
 
-            frm.chkOnlyOnline.Visible = false;
+            frm.chkEstrai.Visible = false;
 
             frm.lblTotali.Text = "Pazienti da elaborare";
 
@@ -271,15 +262,15 @@ namespace MilleExtractor
         /// </summary>
         void Apri_scheda()
         {
-            int index = frm.ESQwl9DNtG.SelectedCells[0].RowIndex;
-            var obj = frm.ESQwl9DNtG.Rows[index].DataBoundItem as ContactsView;
+            int index = frm.dgvExtractedData.SelectedCells[0].RowIndex;
+            var obj = frm.dgvExtractedData.Rows[index].DataBoundItem as ContactsView;
             if (obj.Paziente == null)
-                obj.Paziente = ((IPatientAdapter<IPaziente>)new MilleBridge.Adapter.PazienteAdapter(frm.ghOwhOj42k)).GetPatientFromCF(utente.IdMw.IdStr, obj.CodiceFiscale);
+                obj.Paziente = ((IPatientAdapter<IPaziente>)new MilleBridge.Adapter.PazienteAdapter(frm._connectionParams)).GetPatientFromCF(utente.IdMw.IdStr, obj.CodiceFiscale);
             string id = obj.Paziente.IdMw.IdStr;
 
             if (String.IsNullOrWhiteSpace(id))
             {
-                Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un contatto" + System.Environment.NewLine + System.Environment.NewLine + "Contatto non trovato.", frm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un contatto" + System.Environment.NewLine + System.Environment.NewLine + "Contatto non trovato.", frm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -288,12 +279,12 @@ namespace MilleExtractor
 
             if (i == 0)
             {
-                Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un contatto" + System.Environment.NewLine + System.Environment.NewLine + "Scheda paziente già aperta.", frm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un contatto" + System.Environment.NewLine + System.Environment.NewLine + "Scheda paziente già aperta.", frm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             else if (i == -1)
             {
-                Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un contatto" + System.Environment.NewLine + System.Environment.NewLine + "Errore apertura cartella.", frm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un contatto" + System.Environment.NewLine + System.Environment.NewLine + "Errore apertura cartella.", frm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
         }
@@ -315,25 +306,25 @@ namespace MilleExtractor
             return false;
         }
         /// <summary>
-        /// When chkOnlyOnline is unchecked, dtDa and dtA must both have a value, because .Value
+        /// When chkEstrai is unchecked, dtDa and dtA must both have a value, because .Value
         /// throws on null. Only the date part is kept, so the range runs from midnight to midnight.
         /// </summary>
         public void ExtractAndShowData(DateTime? dtDa, DateTime? dtA, bool b = true)
         {
-            if (!frm.chkOnlyOnline.Checked)
+            if (!frm.chkEstrai.Checked)
             {
                 DateTime dt = new DateTime(dtDa.Value.Year, dtDa.Value.Month, dtDa.Value.Day);
                 DateTime dt2 = new DateTime(dtA.Value.Year, dtA.Value.Month, dtA.Value.Day);
 
-                estrattore = new E15yZAaZV538var0EoT.mTLX4jahNJAOUwBR1aG();
-                this.estrattore.YmgkexWI8J(frm.SE8wsN4Rvf, utente, dt, dt2);
+                estrattore = new MilleExtractor.DataExtractors.RenroviaContattiExtractor();
+                this.estrattore.LoadData(frm.idPatient, utente, dt, dt2);
                 CaricaPazienti(estrattore);
 
-                using (MilleDbStorage my = new MilleDbStorage(frm.ghOwhOj42k))
+                using (MilleDbStorage my = new MilleDbStorage(frm._connectionParams))
                 {
                     DbProviderFactory factory = my.ProviderFactory;
 
-                    using (DbConnection conn = frm.CreateConnection(factory, frm.ghOwhOj42k))
+                    using (DbConnection conn = frm.CreateConnection(factory, frm._connectionParams))
                     {
                         using (DbCommand cmd = conn.CreateCommand())
                         {
@@ -345,7 +336,7 @@ namespace MilleExtractor
                                 while (reader.Read())
                                 {
                                     JsonReference data = null;
-                                    var allegato = ((IAllegatiAdapter<Allegato>)new MilleBridge.Adapter.AllegatiAdapter(frm.ghOwhOj42k)).GetAllegatoByID(reader[0].ToString(), "A37rUbB7cT", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
+                                    var allegato = ((IAllegatiAdapter<Allegato>)new MilleBridge.Adapter.AllegatiAdapter(frm._connectionParams)).GetAllegatoByID(reader[0].ToString(), "A37rUbB7cT", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
                                     if (allegato != null)
                                     {
                                         // Every deserialization error is marked as handled. A
@@ -370,7 +361,7 @@ namespace MilleExtractor
                                     // ImmunizationId.
                                     foreach (var vac in data.Data.FindAll(d => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)))
                                     {
-                                        var paz = frm.csDwacfJEu().GetPatientFromId(reader[0].ToString());
+                                        var paz = frm.patientAdapter.GetPatientFromId(reader[0].ToString());
                                         Lista.Add(new ContactsView
                                         {
                                             StatoImg = frm.imageList1.Images[3],
@@ -393,13 +384,13 @@ namespace MilleExtractor
             }
             else
             {
-                frm.oIXwU09xjb.Clear();
-                frm.oIXwU09xjb.ResumeBinding();
+                frm.source.Clear();
+                frm.source.ResumeBinding();
                 Lista.Clear();
-                frm.ESQwl9DNtG.DataSource = frm.oIXwU09xjb;
+                frm.dgvExtractedData.DataSource = frm.source;
 
 
-                var paz = frm.csDwacfJEu().GetPatientFromId(frm.SE8wsN4Rvf.IdStr);
+                var paz = frm.patientAdapter.GetPatientFromId(frm.idPatient.IdStr);
 
                 var dati = "";
 
@@ -450,7 +441,7 @@ namespace MilleExtractor
                 ThenByDescending(x => x.DaInviare).
                 ThenBy(x => x.Nome).ToList();
 
-            frm.oIXwU09xjb.DataSource = Lista;
+            frm.source.DataSource = Lista;
 
             // Send and Print are enabled only when at least one row exists.
             frm.btnSend.Enabled = Lista.Count > 0;
@@ -463,23 +454,23 @@ namespace MilleExtractor
         }
 
         /// <summary>
-        /// Rebuilds the grid from the extraction results. Only List&lt;WY6gYQOddDwysNcAsPk&gt;
+        /// Rebuilds the grid from the extraction results. Only List&lt;MilleExtractor.app.Contatti&gt;
         /// results are used. An exception on one patient is swallowed, so that patient is dropped
         /// and the loop goes on.
         /// </summary>
-        private void CaricaPazienti(zCQCmxaBsHM6AJ1iZRm.MlV7taaKlOAZOgnBIt7 estrazione)
+        private void CaricaPazienti(MilleExtractor.DataExtractors.IMillewinExtractor estrazione)
         {
             int index = 0;
 
-            frm.oIXwU09xjb.Clear();
-            frm.oIXwU09xjb.ResumeBinding();
+            frm.source.Clear();
+            frm.source.ResumeBinding();
             Lista.Clear();
 
-            frm.ESQwl9DNtG.DataSource = frm.oIXwU09xjb;
+            frm.dgvExtractedData.DataSource = frm.source;
 
-            foreach (var risultato in estrazione.pxnk41Z4AD())
+            foreach (var risultato in estrazione.GetData())
             {
-                if (risultato is List<WY6gYQOddDwysNcAsPk> l)
+                if (risultato is List<MilleExtractor.app.Contatti> l)
                 {
                     foreach (var p in l)
                     {
@@ -498,7 +489,7 @@ namespace MilleExtractor
                             var err = false;
 
                             JsonGenericReference data = null;
-                            var allegato = ((IAllegatiAdapter<Allegato>)new MilleBridge.Adapter.AllegatiAdapter(frm.ghOwhOj42k)).GetAllegatoByID(p.lLwOZ6jHXj().IdStr, "f4QOgGedlU", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
+                            var allegato = ((IAllegatiAdapter<Allegato>)new MilleBridge.Adapter.AllegatiAdapter(frm._connectionParams)).GetAllegatoByID(p.IdMw.IdStr, "f4QOgGedlU", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
                             if (allegato != null)
                             {
                                 data = JsonConvert.DeserializeObject<JsonGenericReference>(allegato.Testo, new JsonSerializerSettings
@@ -589,12 +580,12 @@ namespace MilleExtractor
                                 Email = String.IsNullOrEmpty(cellulare) ? "[NON PRESENTE]" : cellulare,
                                 ProprietarioCellulare = cell,
                                 ProprietarioEmail = batt,
-                                Padre = p.RlNOE9Xl8s(),
-                                Madre = p.pKHOVAPiyp(),
-                                Tutore = p.v7mOg7nYkx(),
-                                Tutore2 = p.QtSODcdvy6(),
-                                CareGiver = p.u9ROieR77q(),
-                                PatientId = p.lLwOZ6jHXj().IdEsa,
+                                Padre = p.Padre,
+                                Madre = p.Madre,
+                                Tutore = p.Tutore,
+                                Tutore2 = p.Tutore2,
+                                CareGiver = p.CareGiver,
+                                PatientId = p.IdMw.IdEsa,
                                 DataNascita = p.DataNascita
                             };
 
@@ -603,7 +594,7 @@ namespace MilleExtractor
                             // mother" or "any age with a tutor or caregiver".
                             if (string.IsNullOrEmpty(d?.IdCustom))
                             {
-                                if (CalcolaEta(p.DataNascita) < 18 && (!string.IsNullOrEmpty(p.RlNOE9Xl8s()?.IdEsa) || !string.IsNullOrEmpty(p.pKHOVAPiyp()?.IdEsa)) || (!string.IsNullOrEmpty(p.v7mOg7nYkx()?.IdEsa) || !string.IsNullOrEmpty(p.QtSODcdvy6()?.IdEsa) || !string.IsNullOrEmpty(p.u9ROieR77q()?.IdEsa)))
+                                if (CalcolaEta(p.DataNascita) < 18 && (!string.IsNullOrEmpty(p.Padre?.IdEsa) || !string.IsNullOrEmpty(p.Madre?.IdEsa)) || (!string.IsNullOrEmpty(p.Tutore?.IdEsa) || !string.IsNullOrEmpty(p.Tutore2?.IdEsa) || !string.IsNullOrEmpty(p.CareGiver?.IdEsa)))
                                 {
                                     var cts = new Dictionary<ContactAddressType, string> {
                                                                   { ContactAddressType.EMAIL, p.Email }};
@@ -885,7 +876,7 @@ namespace MilleExtractor
         private void SalvaAllegato(ContactsView id, string idEsa, bool accorpato)
         {
             JsonGenericReference data = null;
-            MilleBridge.Adapter.Interface.IAllegatiAdapter<Allegato> iAdapterA = new MilleBridge.Adapter.AllegatiAdapter(frm.ghOwhOj42k);
+            MilleBridge.Adapter.Interface.IAllegatiAdapter<Allegato> iAdapterA = new MilleBridge.Adapter.AllegatiAdapter(frm._connectionParams);
             var allegato = iAdapterA.GetAllegatoByID(new IdMwPatient(id.PatientId).IdStr, "HCQfuX8F8C3Wg", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
             if (allegato != null)
             {
@@ -1036,10 +1027,10 @@ namespace MilleExtractor
         public void GridCellClick(int colIndex)
         {
             #region Stato
-            if (frm.ESQwl9DNtG.Columns[colIndex].Name.ToLower() == "ereferente")
+            if (frm.dgvExtractedData.Columns[colIndex].Name.ToLower() == "ereferente")
             {
-                int index = frm.ESQwl9DNtG.SelectedCells[0].RowIndex;
-                var selectedRow = frm.ESQwl9DNtG.Rows[index].DataBoundItem as ContactsView;
+                int index = frm.dgvExtractedData.SelectedCells[0].RowIndex;
+                var selectedRow = frm.dgvExtractedData.Rows[index].DataBoundItem as ContactsView;
                 var email = selectedRow.Email == "[NON PRESENTE]" ? "" : selectedRow.Email;
 
                 var cts = new Dictionary<ContactAddressType, string> {
@@ -1058,26 +1049,26 @@ namespace MilleExtractor
 
                 if (!String.IsNullOrEmpty(retval))
                 {
-                    frm.ESQwl9DNtG.SelectedCells[0].Value = retval;
+                    frm.dgvExtractedData.SelectedCells[0].Value = retval;
                     if (0 <= idSel && idSel <= max)
                     {
-                        frm.ESQwl9DNtG.Rows[index].Cells["EreferenteEsaId"].Value = c[idSel].role;
+                        frm.dgvExtractedData.Rows[index].Cells["EreferenteEsaId"].Value = c[idSel].role;
                     }
                     else
                     {
-                        frm.ESQwl9DNtG.Rows[index].Cells["EreferenteEsaId"].Value = string.Empty;
+                        frm.dgvExtractedData.Rows[index].Cells["EreferenteEsaId"].Value = string.Empty;
                     }
 
                     if (email != retval)
                     {
-                        frm.ESQwl9DNtG.Rows[index].Cells["Invia"].Value = true;
+                        frm.dgvExtractedData.Rows[index].Cells["Invia"].Value = true;
                     }
                 }
             }
-            if (frm.ESQwl9DNtG.Columns[colIndex].Name.ToLower() == "cellulare")
+            if (frm.dgvExtractedData.Columns[colIndex].Name.ToLower() == "cellulare")
             {
-                int index = frm.ESQwl9DNtG.SelectedCells[0].RowIndex;
-                var selectedRow = frm.ESQwl9DNtG.Rows[index].DataBoundItem as ContactsView;
+                int index = frm.dgvExtractedData.SelectedCells[0].RowIndex;
+                var selectedRow = frm.dgvExtractedData.Rows[index].DataBoundItem as ContactsView;
 
                 var cell = selectedRow.Cellulare == "[NON PRESENTE]" ? "" : selectedRow.Cellulare;
 
@@ -1094,19 +1085,19 @@ namespace MilleExtractor
 
                 if (!String.IsNullOrEmpty(cellRetval))
                 {
-                    frm.ESQwl9DNtG.SelectedCells[0].Value = cellRetval;
+                    frm.dgvExtractedData.SelectedCells[0].Value = cellRetval;
                     if (0 <= idSel && idSel <= max)
                     {
-                        frm.ESQwl9DNtG.Rows[index].Cells["CellulareReferente"].Value = cPhone[idSel].role;
+                        frm.dgvExtractedData.Rows[index].Cells["CellulareReferente"].Value = cPhone[idSel].role;
                     }
                     else
                     {
-                        frm.ESQwl9DNtG.Rows[index].Cells["CellulareReferente"].Value = "Non valorizzato";
+                        frm.dgvExtractedData.Rows[index].Cells["CellulareReferente"].Value = "Non valorizzato";
                     }
 
                     if (cell != cellRetval)
                     {
-                        frm.ESQwl9DNtG.Rows[index].Cells["Invia"].Value = true;
+                        frm.dgvExtractedData.Rows[index].Cells["Invia"].Value = true;
                     }
                 }
             }
@@ -1114,18 +1105,18 @@ namespace MilleExtractor
             #region Delete
             // Deletion is offered only in single-patient online mode, and rows with no id are
             // ignored.
-            if (frm.ESQwl9DNtG.Columns[colIndex].Name.ToLower() == "elimina" && frm.chkOnlyOnline.Checked)
+            if (frm.dgvExtractedData.Columns[colIndex].Name.ToLower() == "elimina" && frm.chkEstrai.Checked)
             {
-                int index = frm.ESQwl9DNtG.SelectedCells[0].RowIndex;
-                var iv = frm.ESQwl9DNtG.Rows[index].DataBoundItem as ImmunizationView;
+                int index = frm.dgvExtractedData.SelectedCells[0].RowIndex;
+                var iv = frm.dgvExtractedData.Rows[index].DataBoundItem as ImmunizationView;
                 if (String.IsNullOrEmpty(iv.Id))
                     return;
 
-                var res = Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Sicuro di voler cancellare la vaccinazione: " + iv.Id + "?", "Limite vaccinali", MessageBoxButtons.YesNo);
+                var res = Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Sicuro di voler cancellare la vaccinazione: " + iv.Id + "?", "Limite vaccinali", MessageBoxButtons.YesNo);
 
                 if (res == DialogResult.Yes)
                 {
-                    frm.ESQwl9DNtG.Refresh();
+                    frm.dgvExtractedData.Refresh();
                 }
             }
             #endregion
@@ -1361,12 +1352,12 @@ namespace MilleExtractor
         /// </summary>
         private void SelezionaPaziente()
         {
-            int index = frm.ESQwl9DNtG.SelectedCells[0].RowIndex;
-            var obj = frm.ESQwl9DNtG.Rows[index].DataBoundItem as ContactsView;
+            int index = frm.dgvExtractedData.SelectedCells[0].RowIndex;
+            var obj = frm.dgvExtractedData.Rows[index].DataBoundItem as ContactsView;
 
-            if (Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Elaborare solo il paziente " + obj.Nome + "?", "Selezione paziente", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            if (Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Elaborare solo il paziente " + obj.Nome + "?", "Selezione paziente", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
-                frm.SE8wsN4Rvf = new IdMwPatient(obj.PatientId);
+                frm.idPatient = new IdMwPatient(obj.PatientId);
                 frm.radioButton2.Checked = true;
                 frm.radioButton2.Text = obj.Nome ?? "";
                 frm.btnEstrai_Click(null, null);

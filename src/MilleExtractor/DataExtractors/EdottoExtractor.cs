@@ -4,24 +4,14 @@ using System.Linq;
 using System.Threading.Tasks;
 using Beans;
 using Beans.Interface;
-using PDS.Contract.Beans;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Beans;
 using MilleBridge;
 using MilleBridge.Adapter;
-using MilleExtractor.app;
-using MilleExtractor.app.Out;
-using Millewin.Contract.Bean;
-using Millewin.Contract.Commands;
-using MilleExtractor.Plugin.Edotto.Beans;
-using PDS.Contract.Manager;
-using PDS.Contract.Commands;
 using MilleExtractor.Plugin.Edotto;
 using Utility;
 using log4net;
 using System.Security.Permissions;
 using System.Windows.Forms;
-using MilleExtractor.Plugin.Edotto.Beans.Edotto_Contract;
 
 namespace MilleExtractor.DataExtractors
 {
@@ -68,21 +58,6 @@ namespace MilleExtractor.DataExtractors
             // Nothing is added to returnIdMws, so the returned list is always empty; patients are
             // reached through GetData.
             return returnIdMws; 
-        }
-
-
-        void GetPpip(IIdMw patientId, IUser Practitioner, DateTime dataInizio, DateTime dataFine, IPpipPrescrAdapter<PPIP> ppipAdapter)
-        {
-            var ppips = ppipAdapter.GetPPIPPrescr(patientId, Practitioner, dataInizio, dataFine)
-                .ToList().FindAll(ppip =>
-                {
-                    // Prescriptions whose regional id is null or empty are left out.
-                    return !string.IsNullOrEmpty(ppip.IdRegionale);
-                });
-
-            // The as cast adds null when IdMwPaziente is not an IdMwPatient.
-            foreach (var ppip in ppips)
-                Ppip.Add(ppip.IdMwPaziente as IdMwPatient);
         }
     }
 }

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.XPath;
 using Beans;
-using Beans.Schemes;
-using DataLayer;
-using ExtractorModel.Beans;
 using Utility;
 
 namespace MilleExtractor.DataExtractors

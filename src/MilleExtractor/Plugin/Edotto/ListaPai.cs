@@ -1,5 +1,4 @@
 using Eu.Teltaza.MilleCommons.Utility;
-using MilleExtractor.Plugin.Edotto.Beans;
 using System;
 using System.Collections.Generic;
 using System.Linq;

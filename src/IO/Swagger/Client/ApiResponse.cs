@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+
+namespace IO.Swagger.Client
+{
+    /// <summary>
+    /// API Response
+    /// </summary>
+    public class ApiResponse<T>
+    {
+        public int StatusCode { get; private set; }
+
+        public IDictionary<string, string> Headers { get; private set; }
+
+        public T Data { get; private set; }
+
+        public ApiResponse(int statusCode, IDictionary<string, string> headers, T data)
+        {
+            this.StatusCode = statusCode;
+            this.Headers = headers;
+            this.Data = data;
+        }
+    }
+}
