@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MilleExtractor.Tests
+{
+    /// <summary>
+    /// Builds the main form as ExtractorGUI does, and answers the message boxes it raises (they are
+    /// modal): each box's text is kept in Messages and answered by Answer.
+    /// </summary>
+    internal sealed class FormHarness : IDisposable
+    {
+        public readonly List<string> Messages = new List<string>();
+        public Func<string, DialogResult> Answer = text => DialogResult.OK;
+        private readonly Timer timer = new Timer { Interval = 50 };
+
+        public FormHarness()
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) ?? box.Text;
+                    Messages.Add(text);
+                    box.DialogResult = Answer(text);
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>The form of ExtractorGUI.OpenGUI, shown when it may be.</summary>
+        public frmExtractor Open(string userId, string project, string patientId = null)
+        {
+            frmExtractor form = null;
+            // The constructor may raise a message box: let the timer answer it.
+            form = new frmExtractor(userId, "", "", project, patientId, null);
+            if (form.isActivable)
+            {
+                form.Show();
+                Application.DoEvents();
+            }
+            return form;
+        }
+
+        public static List<DataGridViewRow> Rows(frmExtractor form) => form.dgvExtractedData.Rows.Cast<DataGridViewRow>().ToList();
+
+        public static string Cell(DataGridViewRow row, string column) => Convert.ToString(row.Cells[column].Value);
+
+        public void Dispose()
+        {
+            timer.Stop();
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                f.Dispose();
+        }
+    }
+}

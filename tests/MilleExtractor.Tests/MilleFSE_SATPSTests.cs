@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Beans;
+using Xunit;
+
+namespace MilleExtractor.Tests
+{
+    public class MilleFSE_SATPSTests
+    {
+        [Fact]
+        public void The_form_shows_the_doctors_patient_summaries_of_the_last_month()
+        {
+            using (var h = new FormHarness())
+            {
+                var form = h.Open("DR01", "MilleFSE_SATPS");
+                Assert.True(form.isActivable);
+                Assert.Equal("Stato Invii Patient Summary", form.Text);
+
+                form.btnEstrai_Click(null, null);
+
+                var rows = FormHarness.Rows(form);
+                Assert.Equal(new[] { "BIANCHI LUCA", "NERI GIULIA" }, rows.Select(r => FormHarness.Cell(r, "Cognome Nome")).OrderBy(n => n));
+                var neri = rows.Single(r => FormHarness.Cell(r, "Cognome Nome") == "NERI GIULIA");
+                Assert.Equal("INVIO FALLITO", FormHarness.Cell(neri, "Stato"));
+                Assert.Equal("Errore di validazione del documento", FormHarness.Cell(neri, "Errore"));
+                Assert.Equal("NREGLI85C45H501K", FormHarness.Cell(neri, "Codice Fiscale"));
+                Assert.Equal("Totale Patient Summary: 2", form.lblTotali.Text);
+            }
+        }
+
+        [Fact]
+        public void An_unknown_project_is_told_to_the_user_and_opens_no_window()
+        {
+            using (var h = new FormHarness())
+            {
+                var form = h.Open("DR01", "NonEsiste");
+                Assert.False(form.isActivable);
+                Assert.Contains(h.Messages, m => m.Contains("NonEsiste"));
+            }
+        }
+
+        [Fact]
+        public void The_query_takes_whole_days_from_the_first_to_the_last_date()
+        {
+            using (var h = new FormHarness())
+            {
+                var form = h.Open("DR01", "MilleFSE_SATPS");
+                var extractor = form.extractor;
+
+                extractor.ExtractAndShowData(DateTime.Today.AddDays(-40), DateTime.Today.AddDays(-1));
+                Assert.Equal(3, FormHarness.Rows(form).Count);
+
+                extractor.ExtractAndShowData(DateTime.Today.AddDays(-39), DateTime.Today.AddDays(-2));
+                Assert.Single(FormHarness.Rows(form));
+            }
+        }
+
+        [Fact]
+        public void The_chosen_patient_narrows_the_list_and_the_state_boxes_filter_it()
+        {
+            using (var h = new FormHarness())
+            {
+                var form = h.Open("DR01", "MilleFSE_SATPS");
+                form.idPatient = new IdMwPatient("P001");
+                form.btnEstrai_Click(null, null);
+                Assert.Equal(new[] { "BIANCHI LUCA" }, FormHarness.Rows(form).Select(r => FormHarness.Cell(r, "Cognome Nome")));
+
+                form.idPatient = null;
+                var fallito = form.groupBox2.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<CheckBox>().Single(c => c.Text == "INVIO FALLITO");
+                fallito.Checked = false;
+                Assert.Equal(new[] { "BIANCHI LUCA" }, FormHarness.Rows(form).Select(r => FormHarness.Cell(r, "Cognome Nome")));
+            }
+        }
+    }
+}
