@@ -142,10 +142,12 @@ namespace MilleBridge
         public void Dispose() { }
     }
 
-    public class MilleDbStorage : BaseDao
+    public partial class MilleDbStorage : BaseDao
     {
         public MilleDbStorage(global::Utility.DBConnectionParams p) : base(p) { }
-        public bool IsSyncEnabled(string idMedico, bool abilitatoDalPs) => throw new NotImplementedException();
+        /// <summary>Whether the host synchronises the doctor's data: the national setting, or the doctor's own (table sync_abilitati).</summary>
+        public bool IsSyncEnabled(string idMedico, bool abilitatoDalPs) =>
+            abilitatoDalPs || HostDb.Query(connectionParams, "SELECT 1 FROM sync_abilitati WHERE userid = @id", ("id", idMedico)).Count > 0;
         public List<string> GetAllegatiVaccinazioni(string idMedico, string idAllegato) => throw new NotImplementedException();
         public string GetRischioVaccino(string codiceVaccino, string categoriaRischio, string regione, string tipo) => throw new NotImplementedException();
     }
@@ -155,8 +157,12 @@ namespace MilleBridge.QueueAdapter
 {
     public class SyncQueueDao : IDisposable
     {
-        public SyncQueueDao(global::Utility.DBConnectionParams p) { }
-        public void AddRowForNewSync(IIdMw idMedico) => throw new NotImplementedException();
+        private readonly global::Utility.DBConnectionParams connectionParams;
+        public SyncQueueDao(global::Utility.DBConnectionParams p) { connectionParams = p; }
+
+        /// <summary>Asks the host to synchronise the doctor's data (table sync_queue).</summary>
+        public void AddRowForNewSync(IIdMw idMedico) =>
+            MilleBridge.HostDb.Execute(connectionParams, "INSERT INTO sync_queue (userid) VALUES (@id)", ("id", idMedico.IdStr));
         public void Dispose() { }
     }
 }

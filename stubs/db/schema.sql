@@ -72,7 +72,7 @@ CREATE TABLE cart_immagini (
     full_path         text,
     nome_directory    text,
     annotazione       text,
-    PRIMARY KEY (codice, rowid, pagina)
+    PRIMARY KEY (codice, rowid, pagina, tipo)
 );
 
 CREATE TABLE tbl_attributi (
@@ -114,4 +114,60 @@ CREATE TABLE app_queue_c (
     q_data_send       text,
     q_status          char(1),
     q_response        text
+);
+
+-- Vaccinations recorded by the doctors.
+CREATE TABLE vaccini (
+    id                        text PRIMARY KEY,
+    codice                    text NOT NULL REFERENCES pazienti(codice),
+    userid                    text REFERENCES utenti(id),
+    medico_responsabile       text,
+    id_esterno                text,
+    codice_invio              text,
+    codice_vaccino            text,
+    nome                      text,
+    descrizione               text,
+    data_esecuzione           timestamp,
+    lotto                     text,
+    lotto_scadenza            date,
+    luogo                     text,
+    codice_istat_luogo        text,
+    codice_distretto_luogo    text,
+    codice_pip                text,
+    codice_codifa             text,
+    codice_cat_rischio        text,
+    sito_inoculo              text,
+    via_somministrazione      text,
+    campagna_vaccinale        boolean,
+    percorso_vaccinale        boolean,
+    oscurato                  boolean,
+    fornito_da_asl            boolean,
+    gravidanza                text,
+    pregresso_covid           text,
+    tampone_covid             text,
+    motivo_vaccinazione       text
+);
+
+-- Services (PPIP) performed by the doctors; stato keeps the outcome of their reporting.
+CREATE TABLE ppip (
+    id               text PRIMARY KEY,
+    codice           text NOT NULL REFERENCES pazienti(codice),
+    esecutore        text REFERENCES utenti(id),
+    id_prestazione   text,
+    descrizione      text,
+    data_effettuazione timestamp,
+    nota             text,
+    stato            text,
+    tipo_contatto    text
+);
+
+-- Doctors whose data the host synchronises, and the synchronisation requests.
+CREATE TABLE sync_abilitati (
+    userid text PRIMARY KEY
+);
+
+CREATE TABLE sync_queue (
+    id       serial PRIMARY KEY,
+    userid   text NOT NULL,
+    data_ins timestamp NOT NULL DEFAULT now()
 );

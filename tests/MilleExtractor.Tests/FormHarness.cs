@@ -21,6 +21,8 @@ namespace MilleExtractor.Tests
 
         public FormHarness()
         {
+            // The plug-ins load the regional client libraries and data files from the current folder.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             timer.Tick += (s, e) =>
             {
                 foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
@@ -32,6 +34,9 @@ namespace MilleExtractor.Tests
             };
             timer.Start();
         }
+
+        /// <summary>Starts the regional services' stand-in in this process, on the settings' port.</summary>
+        public static void StartServices() => RegionalServices.Server.Start(RegionalServices.Server.ConfiguredPort);
 
         /// <summary>The form of ExtractorGUI.OpenGUI, shown when it may be.</summary>
         public frmExtractor Open(string userId, string project, string patientId = null)

@@ -1,0 +1,10 @@
+// Stand-in for the host's attachment viewer GestioneAllegati.exe: to be written.
+namespace GestioneAllegati
+{
+    static class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}

@@ -1,0 +1,1 @@
+// Stand-in: to be written (see the csproj's comment).

@@ -1,0 +1,131 @@
+// Stand-in for the regional REST services: an HttpListener on 127.0.0.1 that hands each request to
+// the handler (a class implementing IServiceHandler, one file a service) that takes it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+
+namespace RegionalServices
+{
+    /// <summary>One regional service: says which requests are its own and answers them.</summary>
+    public interface IServiceHandler
+    {
+        bool Handles(string method, string path);
+        void Handle(Exchange exchange);
+    }
+
+    /// <summary>A request with its whole body, and the ways to answer it.</summary>
+    public sealed class Exchange
+    {
+        public Exchange(HttpListenerContext context)
+        {
+            Context = context;
+            using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding ?? Encoding.UTF8))
+                Body = reader.ReadToEnd();
+        }
+
+        public HttpListenerContext Context { get; }
+        public string Method => Context.Request.HttpMethod;
+        public string Path => Context.Request.Url.AbsolutePath;
+        public string Body { get; }
+        public string Header(string name) => Context.Request.Headers[name];
+        public string Query(string name) => Context.Request.QueryString[name];
+
+        /// <summary>The body read as a form (application/x-www-form-urlencoded).</summary>
+        public Dictionary<string, string> Form()
+        {
+            var form = System.Web.HttpUtility.ParseQueryString(Body ?? "");
+            return form.AllKeys.Where(k => k != null).ToDictionary(k => k, k => form[k]);
+        }
+
+        /// <summary>The bearer token of the Authorization header, or null.</summary>
+        public string BearerToken()
+        {
+            var auth = Header("Authorization") ?? "";
+            return auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth.Substring(7).Trim() : null;
+        }
+
+        public void Json(int status, object value) => Text(status, value is string s ? s : JsonConvert.SerializeObject(value), "application/json");
+
+        public void Text(int status, string text, string contentType = "text/plain")
+        {
+            var bytes = Encoding.UTF8.GetBytes(text ?? "");
+            Context.Response.StatusCode = status;
+            Context.Response.ContentType = contentType + "; charset=utf-8";
+            Context.Response.ContentLength64 = bytes.Length;
+            Context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            Context.Response.OutputStream.Close();
+        }
+    }
+
+    public static class Server
+    {
+        private static HttpListener listener;
+        private static List<IServiceHandler> handlers;
+
+        /// <summary>The port of the settings file's "services_port" (8786 when it has none).</summary>
+        public static int ConfiguredPort => int.TryParse(Utility.HostSettings.Get("services_port"), out int port) ? port : 8786;
+
+        /// <summary>Starts listening on 127.0.0.1 (once); requests are served on a background thread.</summary>
+        public static void Start(int port)
+        {
+            lock (typeof(Server))
+            {
+                if (listener != null) return;
+                handlers = typeof(Server).Assembly.GetTypes()
+                    .Where(t => typeof(IServiceHandler).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface)
+                    .Select(t => (IServiceHandler)Activator.CreateInstance(t)).ToList();
+                listener = new HttpListener();
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Prefixes.Add($"http://localhost:{port}/");
+                listener.Start();
+                new Thread(Serve) { IsBackground = true, Name = "RegionalServices" }.Start();
+            }
+        }
+
+        private static void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (Exception) { return; }
+                ThreadPool.QueueUserWorkItem(_ => Dispatch(context));
+            }
+        }
+
+        private static void Dispatch(HttpListenerContext context)
+        {
+            Exchange exchange = null;
+            try
+            {
+                exchange = new Exchange(context);
+                var handler = handlers.FirstOrDefault(h => h.Handles(exchange.Method, exchange.Path));
+                if (handler == null)
+                    exchange.Json(404, new { error = "not found", path = exchange.Path });
+                else
+                    handler.Handle(exchange);
+            }
+            catch (Exception ex)
+            {
+                try { exchange?.Json(500, new { error = ex.Message }); } catch (Exception) { }
+            }
+        }
+    }
+
+    static class Program
+    {
+        /// <summary>Runs the stand-in services until the process is stopped: RegionalServices.exe [port].</summary>
+        static void Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : Server.ConfiguredPort;
+            Server.Start(port);
+            Console.WriteLine($"regional services stand-in on http://127.0.0.1:{port}/");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
