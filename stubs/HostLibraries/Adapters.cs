@@ -60,14 +60,14 @@ namespace MilleBridge.Adapter.Interface
 
 namespace MilleBridge.Adapter
 {
-    public class BaseAdapter : IDisposable
+    public partial class BaseAdapter : IDisposable
     {
         protected readonly DBConnectionParams connectionParams;
         public BaseAdapter(DBConnectionParams connectionParams) { this.connectionParams = connectionParams; }
         public void Dispose() { }
     }
 
-    public class PazienteAdapter : BaseAdapter, IPazienteAdapter
+    public partial class PazienteAdapter : BaseAdapter, IPazienteAdapter
     {
         public PazienteAdapter(DBConnectionParams p) : base(p) { }
 
@@ -100,7 +100,7 @@ namespace MilleBridge.Adapter
         };
     }
 
-    public class UserAdapter : BaseAdapter, IUserAdapter<IUser>
+    public partial class UserAdapter : BaseAdapter, IUserAdapter<IUser>
     {
         public UserAdapter(DBConnectionParams p) : base(p) { }
 
@@ -123,7 +123,7 @@ namespace MilleBridge.Adapter
             }).FirstOrDefault();
     }
 
-    public class AllegatiAdapter : BaseAdapter, IAllegatiAdapter<Allegato>
+    public partial class AllegatiAdapter : BaseAdapter, IAllegatiAdapter<Allegato>
     {
         public AllegatiAdapter(DBConnectionParams p) : base(p) { }
 
@@ -181,7 +181,7 @@ namespace MilleBridge.Adapter
         };
     }
 
-    public class VaccinoAdapter : BaseAdapter, IVaccinoAdapter<Vaccino>, IVaccinoAdapter
+    public partial class VaccinoAdapter : BaseAdapter, IVaccinoAdapter<Vaccino>, IVaccinoAdapter
     {
         public VaccinoAdapter(DBConnectionParams p) : base(p) { }
 
@@ -242,13 +242,13 @@ namespace MilleBridge.Adapter
         };
     }
 
-    public class VisitaAdapter : BaseAdapter, IVisitaAdapter<Visita>
+    public partial class VisitaAdapter : BaseAdapter, IVisitaAdapter<Visita>
     {
         public VisitaAdapter(DBConnectionParams p) : base(p) { }
         public List<Visita> GetVisiteByPatient(string idMedico, string idPaziente, List<string> codici, DateTime dataDa, DateTime dataA) => throw new NotImplementedException();
     }
 
-    public class PpipPrescrAdapter : BaseAdapter, IPpipPrescrAdapter<PPIP>
+    public partial class PpipPrescrAdapter : BaseAdapter, IPpipPrescrAdapter<PPIP>
     {
         public PpipPrescrAdapter(DBConnectionParams p) : base(p) { }
 
@@ -295,7 +295,7 @@ namespace MilleBridge.Adapter
         };
     }
 
-    public class AccertamentoPrescrAdapter : BaseAdapter, IAccertamentoPrescrAdapter<Accertamento>
+    public partial class AccertamentoPrescrAdapter : BaseAdapter, IAccertamentoPrescrAdapter<Accertamento>
     {
         public AccertamentoPrescrAdapter(DBConnectionParams p) : base(p) { }
         public List<Accertamento> GetAccertamenti(List<IIdMw> pazienti, string idMedico, DateTime dataDa, DateTime dataA, List<string> codici, string filtro, bool a, bool b, bool c, bool d) => throw new NotImplementedException();
@@ -303,13 +303,13 @@ namespace MilleBridge.Adapter
     }
 
     /// <summary>Values kept in the host's cart_virtual table.</summary>
-    public class CartVirtualAdapter : BaseAdapter
+    public partial class CartVirtualAdapter : BaseAdapter
     {
         public CartVirtualAdapter(DBConnectionParams p) : base(p) { }
         public List<ValoreVirtual> GetValoreFromId(MilleDbStorage storage, string virtualId, string virtualSubId, string rowId, string itemId, string filtro) => throw new NotImplementedException();
     }
 
-    public class ValoreVirtual
+    public partial class ValoreVirtual
     {
         public string valore { get; set; }
     }

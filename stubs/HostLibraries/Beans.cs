@@ -27,7 +27,7 @@ namespace Beans
     /// Id of a host record. The host keeps ids as text; IdEsa is the same key as handed between
     /// screens (FindPatient builds a new id from it).
     /// </summary>
-    public class IdMw : IIdMw
+    public partial class IdMw : IIdMw
     {
         public IdMw(string id) { IdStr = id; }
         public string IdStr { get; }
@@ -37,13 +37,13 @@ namespace Beans
         public override string ToString() => IdStr;
     }
 
-    public class IdMwPatient : IdMw
+    public partial class IdMwPatient : IdMw
     {
         public IdMwPatient(string id) : base(id) { }
         public static IdMwPatient GetIdMw(string id) => new IdMwPatient(id);
     }
 
-    public class IdMwUser : IdMw
+    public partial class IdMwUser : IdMw
     {
         public IdMwUser(string id) : base(id) { }
         public static IdMwUser GetIdMw(string id) => new IdMwUser(id);
@@ -78,7 +78,7 @@ namespace Beans
     }
 
     /// <summary>A doctor of the host database (table utenti).</summary>
-    public class PdsUser : IPdsUser
+    public partial class PdsUser : IPdsUser
     {
         public IIdMw IdMw { get; set; }
         public string Username { get; set; }
@@ -110,7 +110,7 @@ namespace Beans
     }
 
     /// <summary>A patient of the host database (table pazienti).</summary>
-    public class Paziente : IPaziente
+    public partial class Paziente : IPaziente
     {
         public IdMwPatient IdMw { get; set; }
         public string Nome { get; set; }

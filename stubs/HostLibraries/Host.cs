@@ -32,7 +32,7 @@ namespace DAO.Millewin
     /// the stand-in database, the patient whose chart it would open, and the projects active for a
     /// doctor (table progetti_attivi).
     /// </summary>
-    public class Millewin : Millennium.Millewin.Contract.IMillewin
+    public partial class Millewin : Millennium.Millewin.Contract.IMillewin
     {
         private readonly global::Utility.DBConnectionParams connectionParams = global::Utility.GenericUtils.GetParamsFromMillePs_dsn(global::Utility.GenericUtils.MilleDbCnnString());
 
@@ -69,7 +69,7 @@ namespace DAO.Millewin
                 .ConvertAll(r => MilleBridge.HostDb.Text(r, "progetto"));
     }
 
-    public class ManagerProxy
+    public partial class ManagerProxy
     {
         private static readonly ManagerProxy instance = new ManagerProxy();
         public static ManagerProxy getInstance() => instance;
@@ -77,27 +77,27 @@ namespace DAO.Millewin
         public DebugLogManager DebugLogManager { get; } = new DebugLogManager();
     }
 
-    public class PropertiesManager
+    public partial class PropertiesManager
     {
         /// <summary>A setting of the stand-in's settings file, or the default when it has none.</summary>
         public object getResourceForRegion(string section, string key, string defaultValue = "") => global::Utility.HostSettings.Get(key) ?? defaultValue;
         public object getResourceForNation(string section, string key, string defaultValue = "") => global::Utility.HostSettings.Get(key) ?? defaultValue;
     }
 
-    public class DebugLogManager
+    public partial class DebugLogManager
     {
         public void LogRequest(string text, string area, string operation, string extension = "", bool append = false) { }
         public void LogResponse(string text, string area, string operation, string extension = "", bool append = false) { }
     }
 
-    public static class DaoTools
+    public static partial class DaoTools
     {
         public enum ContactAddressType { EMAIL, MOBILE_PHONE, Email, Mobile }
 
         public enum Silent { Nothing }
 
         /// <summary>One person the contact picker offers, with his addresses.</summary>
-        public class Contact
+        public partial class Contact
         {
             public Dictionary<ContactAddressType, string> contactAddresses { get; set; }
             public string fullName { get; set; }
@@ -120,7 +120,7 @@ namespace DAO.Millewin
 namespace Eu.Teltaza.MilleCommons.Utility
 {
     /// <summary>Message boxes that stay above the host's windows.</summary>
-    public static class TopMostMessageBox
+    public static partial class TopMostMessageBox
     {
         public static DialogResult Show(string text) => MessageBox.Show(text);
         public static DialogResult Show(string text, string caption) => MessageBox.Show(text, caption);
@@ -134,7 +134,7 @@ namespace Eu.Teltaza.MilleCommons.Utility
 
 namespace MilleBridge
 {
-    public class BaseDao : IDisposable
+    public partial class BaseDao : IDisposable
     {
         protected readonly global::Utility.DBConnectionParams connectionParams;
         public BaseDao(global::Utility.DBConnectionParams p) { connectionParams = p; }
@@ -155,7 +155,7 @@ namespace MilleBridge
 
 namespace MilleBridge.QueueAdapter
 {
-    public class SyncQueueDao : IDisposable
+    public partial class SyncQueueDao : IDisposable
     {
         private readonly global::Utility.DBConnectionParams connectionParams;
         public SyncQueueDao(global::Utility.DBConnectionParams p) { connectionParams = p; }
@@ -169,7 +169,7 @@ namespace MilleBridge.QueueAdapter
 
 namespace MilleBridge.Queue
 {
-    public class AdoQueueDao : IDisposable
+    public partial class AdoQueueDao : IDisposable
     {
         private readonly global::Utility.DBConnectionParams connectionParams;
         public AdoQueueDao(global::Utility.DBConnectionParams p) { connectionParams = p; }
@@ -188,12 +188,12 @@ namespace MilleBridge.Queue
 namespace Millennium.PDS.Contract
 {
     /// <summary>The host's second back-end; here the same stand-in database.</summary>
-    public static class GlobalsPds
+    public static partial class GlobalsPds
     {
         public static BackEndSettings BackEnd { get; } = new BackEndSettings();
     }
 
-    public class BackEndSettings
+    public partial class BackEndSettings
     {
         public global::Utility.DBConnectionParams CloneToDbConnectionParams() =>
             global::Utility.GenericUtils.GetParamsFromMillePs_dsn(global::Utility.GenericUtils.MilleDbCnnString());
@@ -202,7 +202,7 @@ namespace Millennium.PDS.Contract
 
 namespace DAO
 {
-    public static class Tools
+    public static partial class Tools
     {
         /// <summary>The path itself when free, else the path with " (n)" before the extension.</summary>
         public static string GetUniqueFilename(string path)
@@ -215,7 +215,7 @@ namespace DAO
         }
     }
 
-    public class Credenziali
+    public partial class Credenziali
     {
         public string Username { get; set; }
         public string Password { get; set; }
@@ -223,14 +223,14 @@ namespace DAO
     }
 
     /// <summary>The doctor's credentials for the regional services, kept by the host.</summary>
-    public static class EncryptedCredentialsWrapper
+    public static partial class EncryptedCredentialsWrapper
     {
         public static Credenziali GetCredenziali(string servizio, bool isPds, string idMedico, out System.Security.Cryptography.X509Certificates.X509Certificate2 certificato, string suffisso) => throw new NotImplementedException();
         public static void DeletePin(string servizio, string codiceFiscale, Beans.IUser medico) => throw new NotImplementedException();
         public static void LockPassword(string servizio, string codiceFiscale, Beans.IUser medico) => throw new NotImplementedException();
     }
 
-    public static class MillepatPorting
+    public static partial class MillepatPorting
     {
         public static System.Net.IWebProxy GetProxy(global::Utility.DBConnectionParams p) => null;
     }
@@ -241,7 +241,7 @@ namespace Eu.Teltaza.MilleCommons.Beans.Beans
     public enum MefErrorType { BLOCCATO, PASSWORD_SCADUTA, PIN_SCADUTO, ALTRO }
 
     /// <summary>An error of the national (MEF) services' client libraries.</summary>
-    public class MefException : Exception
+    public partial class MefException : Exception
     {
         public MefException(string message, MefErrorType errorType) : base(message) { ErrorType = errorType; }
         public MefErrorType ErrorType { get; }

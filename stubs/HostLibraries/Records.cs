@@ -8,7 +8,7 @@ namespace Beans
 {
     public enum LuogoEsecuzioneVaccino { Territorio, AltraASL, ESTERO }
 
-    public class Vaccino
+    public partial class Vaccino
     {
         public string Id { get; set; }
         public IdMwPatient IdPazienteMw { get; set; }
@@ -40,14 +40,14 @@ namespace Beans
         public List<string> MotivoVaccinazione { get; set; }
     }
 
-    public class Visita
+    public partial class Visita
     {
         public string Id { get; set; }
         public IdMwPatient IdPaziente { get; set; }
         public string IdPrestazioneOvisita { get; set; }
     }
 
-    public class PPIP : Visita
+    public partial class PPIP : Visita
     {
         public string Descrizione { get; set; }
         public string Esecutore { get; set; }
@@ -57,7 +57,7 @@ namespace Beans
         public string TipoContatto { get; set; }
     }
 
-    public class Accertamento
+    public partial class Accertamento
     {
         public string Id { get; set; }
         public IdMwPatient IdPazienteMw { get; set; }
@@ -68,7 +68,7 @@ namespace Beans
     }
 
     /// <summary>A document kept for a patient (table cart_immagini).</summary>
-    public class Allegato
+    public partial class Allegato
     {
         public string Id { get; set; }
         public IIdMw IdPazienteMw { get; set; }
@@ -86,14 +86,14 @@ namespace Beans
     }
 
     /// <summary>A PPIP prescription of the host.</summary>
-    public class PpipPrescrizione
+    public partial class PpipPrescrizione
     {
         public string IdRegionale { get; set; }
         public IIdMw IdMwPaziente { get; set; }
     }
 
     /// <summary>A row of the host's outgoing queue (table app_queue_c).</summary>
-    public class QueueCRow
+    public partial class QueueCRow
     {
         public string Q_userid { get; set; }
         public DateTime Date_ins { get; set; }

@@ -6,7 +6,7 @@ using System.IO;
 namespace Utility
 {
     /// <summary>Where the host database is.</summary>
-    public class DBConnectionParams
+    public partial class DBConnectionParams
     {
         public string Host { get; set; }
         public int Port { get; set; }
@@ -72,7 +72,7 @@ namespace Utility
         }
     }
 
-    public static class StringUtils
+    public static partial class StringUtils
     {
         /// <summary>Each character as two hex digits: "AB" gives "4142".</summary>
         public static string StringToHex(this string text)
@@ -95,7 +95,7 @@ namespace Utility
     /// The stand-in's settings file: lines "key=value" (or "section:key=value"), '#' starts a
     /// comment. Its path is MILLE_SETTINGS, else host.settings beside the program.
     /// </summary>
-    public static class HostSettings
+    public static partial class HostSettings
     {
         public static string FilePath =>
             Environment.GetEnvironmentVariable("MILLE_SETTINGS")
