@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
-using Beans;
 using Xunit;
 
 namespace MilleExtractor.Tests
@@ -57,12 +56,30 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void The_chosen_patient_narrows_the_list_and_the_state_boxes_filter_it()
+        public void The_patient_picked_with_FindPatient_narrows_the_list_and_the_state_boxes_filter_it()
         {
             using (var h = new FormHarness())
             {
                 var form = h.Open("DR01", "MilleFSE_SATPS");
-                form.idPatient = new IdMwPatient("P001");
+                // The search dialog is modal: fill it, pick the first patient found, close it.
+                var timer = new Timer { Interval = 50 };
+                timer.Tick += (s, e) =>
+                {
+                    var find = Application.OpenForms.OfType<FindPatient>().FirstOrDefault();
+                    if (find == null) return;
+                    timer.Stop();
+                    find.Controls.Find("txt_cognome", true)[0].Text = "bianchi";
+                    ((Button)find.Controls.Find("btn_find", true)[0]).PerformClick();
+                    var list = (ListView)find.Controls.Find("lvwPazienti", true)[0];
+                    Assert.Single(list.Items);
+                    list.Items[0].Selected = true;
+                    find.Close();
+                };
+                timer.Start();
+                ((Button)form.Controls.Find("btnPaziente", true)[0]).PerformClick();
+
+                Assert.Equal("P001", form.idPatient.IdStr);
+                Assert.Equal("BIANCHI - LUCA", form.radioButton2.Text);
                 form.btnEstrai_Click(null, null);
                 Assert.Equal(new[] { "BIANCHI LUCA" }, FormHarness.Rows(form).Select(r => FormHarness.Cell(r, "Cognome Nome")));
 
