@@ -295,15 +295,15 @@ namespace MilleExtractor
             string resultJson = ElencoPianiTerapeuticiAusiliDiabetici(practitioner.CodiceFiscale, practitioner.CodiceAsl, patient.CodiceFiscale, type, type == enTipo.PERIODO ? dpDataDa : null, type == enTipo.PERIODO ? dpDataA : null);
 
 
-            // An empty response leaves the list empty, so the grid shows zero plans rather than an
-            // error.
+            // An empty response, or one without listaProtocolli (a refusal), leaves the list empty,
+            // so the grid shows zero plans rather than an error.
             if (!string.IsNullOrEmpty(resultJson))
-                list = JsonConvert.DeserializeObject<ElencoResponse>(resultJson, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }).listaProtocolli;
+                list = JsonConvert.DeserializeObject<ElencoResponse>(resultJson, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }).listaProtocolli ?? new List<ListaProtocolli>();
 
 
             // Plans are shown newest expiry first, so the top row is the one "Ultimo PT" refers
             // to.
-            list = list.OrderByDescending(ord => ord.dataFineValidita).ToList();
+            list = list.OrderByDescending(ord => DateTime.Parse(ord.dataFineValidita)).ToList();
             mainFrm.source.DataSource = list;
             mainFrm.lblTotali.Text = "Totale piani: " + (list).Count().ToString() + " ";
         }

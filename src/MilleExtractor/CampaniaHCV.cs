@@ -498,17 +498,20 @@ namespace MilleExtractor
                     // may still be open in the viewer.
                     var tempPath = Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
 
-                    // If the receipt call returned null this throws, and the empty catch below
-                    // swallows it, so the user sees no viewer and no message.
+                    // A null receipt (the service refused the request) is told to the user by the catch below.
+                    if (pdfRicevuta == null)
+                        throw new Exception("il servizio non ha restituito la ricevuta.");
                     File.WriteAllBytes(tempPath, pdfRicevuta);
 
-                    // Opens the file with whatever application the shell associates with .pdf.
-                    Process.Start(tempPath);
+                    // Opens the file with whatever application the shell associates with .pdf;
+                    // with none, the user is told where the file is.
+                    try { Process.Start(tempPath); }
+                    catch (Exception) { TopMostMessageBox.Show("Ricevuta salvata in " + tempPath, mainFrm.Text, MessageBoxButtons.OK, MessageBoxIcon.Information); }
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    TopMostMessageBox.Show("Ricevuta non disponibile: " + ex.Message, mainFrm.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
                 finally
                 {

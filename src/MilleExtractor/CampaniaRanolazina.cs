@@ -344,7 +344,7 @@ namespace MilleExtractor
 
             // The certificate is loaded from the cert folder relative to the current working
             // directory, not the executable, each time this method is called.
-            var certificate = new X509Certificate2(@"cert\" + certificateFile, "<CERTIFICATE_PASSWORD>");
+            var certificate = new X509Certificate2(@"cert\" + certificateFile, "YOUR_CERTIFICATE_PASSWORD");
             // The signature covers Json.NET's compact serialization of msg, which keeps the
             // declaration order of the anonymous type's properties. Renaming, reordering or adding
             // a field changes the signed text, so the body RestSharp sends and this string must
@@ -453,7 +453,7 @@ namespace MilleExtractor
             if (string.IsNullOrEmpty(certificateFile))
             { certificateFile = "campania_prod.pfx"; }
 
-            var certificate = new X509Certificate2(@"cert\" + certificateFile, "<CERTIFICATE_PASSWORD>");
+            var certificate = new X509Certificate2(@"cert\" + certificateFile, "YOUR_CERTIFICATE_PASSWORD");
             // This is the same signing step as in the list request, here over the three-field
             // body. The property names come from the parameter names, so renaming a parameter
             // changes both the JSON body and the signed text.

@@ -644,8 +644,8 @@ namespace MilleExtractor
             bool errorFound = false;
             isSending = true;
             // Extraction is repeated first so the send works from current data rather than from
-            // the grid.
-            foreach (ImmunizationView v in list.FindAll(l => l.DaInviare))
+            // the grid. Rows to delete (from ELIMINA_VACCINO) have no local vaccination: not sent here.
+            foreach (ImmunizationView v in list.FindAll(l => l.DaInviare && l.Vaccino != null))
             {
                 try
                 {
@@ -1356,8 +1356,8 @@ namespace MilleExtractor
                 {
                     // Only when no default site exists yet and some row failed on the site field
                     // is the user asked for one. A choice triggers a new send; cancelling leaves
-                    // things as they are.
-                    if (list.FindAll(v => v.Errore.Contains("CodiceSitoInoculazione")).Count > 0)
+                    // things as they are. Rows to delete carry no error text (null).
+                    if (list.FindAll(v => v.Errore?.Contains("CodiceSitoInoculazione") == true).Count > 0)
                     {
                         mainFrm.BringToFront();
                         mainFrm.Activate();

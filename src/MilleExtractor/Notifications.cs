@@ -40,7 +40,7 @@ namespace MilleExtractor
                 IAllegatiAdapter<Allegato> adapter = new AllegatiAdapter(_connectionParams);
                 // Each patient has one "covid19" attachment, page 0, that holds the JSON list of
                 // tests.
-                Allegato allegatoDb = adapter.GetAllegatoByID(idPatient, "covid19", 0, TipoAllegato.dato_aggiuntivo);
+                Allegato allegatoDb = adapter.GetAllegatoByID(idPatient, "covid19", 0, TipoAllegato.TESTO);
                 if (allegatoDb != null)
                 {
                     // JSON errors are marked handled, so unreadable text gives null or a partly
@@ -104,7 +104,7 @@ namespace MilleExtractor
                     {
                         // Writes the whole list back under the same patient, id "covid19" and page
                         // 0, with both timestamps set to now.
-                        List<Allegato> Allegati = new List<Allegato>() { new Allegato() { IdPazienteMw = Beans.IdMwPatient.GetIdMw(idPatient), IdMedico = Beans.IdMwUser.GetIdMw(doctorId), Id = "covid19", Testo = JsonConvert.SerializeObject(jsonGenericReference), DataInserimento = DateTime.Now, DataAggiornamento = DateTime.Now, Tipo = TipoAllegato.dato_aggiuntivo, Pagina = 0, Riferimento = "paziente" } };
+                        List<Allegato> Allegati = new List<Allegato>() { new Allegato() { IdPazienteMw = Beans.IdMwPatient.GetIdMw(idPatient), IdMedico = Beans.IdMwUser.GetIdMw(doctorId), Id = "covid19", Testo = JsonConvert.SerializeObject(jsonGenericReference), DataInserimento = DateTime.Now, DataAggiornamento = DateTime.Now, Tipo = TipoAllegato.TESTO, Pagina = 0, Riferimento = "paziente" } };
                         adapter.Store(Allegati);
                     }
 
@@ -145,8 +145,8 @@ namespace MilleExtractor
 				JsonReference jsonGenericReference = null;
 				IAllegatiAdapter<Allegato> adapter = new AllegatiAdapter(_connectionParams);
 				// Vaccination attachments are keyed by the row id from the event, not by a fixed
-				// id.
-				Allegato allegatoDb = adapter.GetAllegatoByID(idPatient, rowId, 0, TipoAllegato.dato_aggiuntivo);
+				// id, and have the kind (Input) that JalvebexImmunizations reads and writes.
+				Allegato allegatoDb = adapter.GetAllegatoByID(idPatient, rowId, 0, TipoAllegato.Input);
 
 				if (allegatoDb != null)
 
@@ -180,7 +180,7 @@ namespace MilleExtractor
                 }
 				// This store runs whether or not anything matched, so an absent or unreadable
 				// attachment is saved back with an empty list.
-				List<Allegato> ListaAllegati = new List<Allegato>() { new Allegato() { IdPazienteMw = Beans.IdMwPatient.GetIdMw(idPatient), IdMedico = Beans.IdMwUser.GetIdMw(doctorId), Id = rowId, Testo = JsonConvert.SerializeObject(jsonGenericReference), DataInserimento = DateTime.Now, DataAggiornamento = DateTime.Now, Tipo = TipoAllegato.dato_aggiuntivo, Pagina = 0, Riferimento = "paziente" } };
+				List<Allegato> ListaAllegati = new List<Allegato>() { new Allegato() { IdPazienteMw = Beans.IdMwPatient.GetIdMw(idPatient), IdMedico = Beans.IdMwUser.GetIdMw(doctorId), Id = rowId, Testo = JsonConvert.SerializeObject(jsonGenericReference), DataInserimento = DateTime.Now, DataAggiornamento = DateTime.Now, Tipo = TipoAllegato.Input, Pagina = 0, Riferimento = "paziente" } };
                 adapter.Store(ListaAllegati);
 			}
 

@@ -774,7 +774,7 @@ namespace MilleExtractor
                             dynamic t = Newtonsoft.Json.JsonConvert.SerializeObject(PAI);
                             InterventoPAI ob = Newtonsoft.Json.JsonConvert.DeserializeObject<InterventoPAI>(t);
 
-                            res = sist.Servizi.SetAccessoDomiciliare(Convert.ToDateTime(row.DataEffettuazione), row.Nota, ob.IdentificativoIntervento, ob.ElencoPrestazioni.ToArray(), row.Orario);
+                            res = sist.Servizi.SetAccessoDomiciliare(DateTime.ParseExact(row.DataEffettuazione, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), row.Nota, ob.IdentificativoIntervento, ob.ElencoPrestazioni.ToArray(), row.Orario);
                         }
                         else
                         {

@@ -619,8 +619,8 @@ namespace MilleExtractor
             }
 
             // Must stay identical in format to the string built in ShowData, or sent records will
-            // be flagged for update again.
-            string dataCheck = string.Format(
+            // be flagged for update again. A pending deletion has no vaccination and needs none.
+            string dataCheck = vaccino == null ? null : string.Format(
                 @"{0}-{1}|{2}|{3}|{4}|{5}|{6}",
                 vaccino.DataEsecuzione,
                 vaccino.CodiceCodifa,

@@ -42,7 +42,7 @@ namespace MilleExtractor
                                     GetTipoErogatore(),
                                     GetViaDiSomministrazione(vaccino).Item1,
                                     gravidanza,
-                                    (vaccino.Luogo == LuogoEsecuzioneVaccino.ESTERO) ? "1" : "0",
+                                    (vaccino.Luogo == LuogoEsecuzioneVaccino.Territorio) ? "1" : "0",
                                     vaccino.CodiceVaccino.StartsWith("CO0") ? paziente.Cellulare : string.Empty, 
                                     vaccino.CodiceVaccino.StartsWith("CO0") ? paziente.Email : string.Empty);
             }

@@ -137,9 +137,9 @@ namespace MilleExtractor
                 case "IM":
                     return new Tuple<string, string>("01", "Intramuscolare");
                 case "ID":
-                    return new Tuple<string, string>("03", "Sottocutanea");
+                    return new Tuple<string, string>("03", "Intradermica");
                 case "SQ":
-                    return new Tuple<string, string>("02", "Intradermica");
+                    return new Tuple<string, string>("02", "Sottocutanea");
                 case "PO":
                     return new Tuple<string, string>("04", "Orale");
                 case "NASINHL":

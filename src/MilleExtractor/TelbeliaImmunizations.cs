@@ -224,6 +224,12 @@ namespace MilleExtractor
 			}
 			else
 			{
+				// The registry is read one patient at a time: with none picked there is nothing to ask for.
+				if (mainFrm.idPatient == null)
+				{
+					Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Selezionare un assistito per leggere le sue vaccinazioni dal registro.", "Vaccinazioni");
+					return;
+				}
 				// Clears the bound source and the backing list before reloading, so rows from a
 				// previous patient or range are not kept.
 				mainFrm.source.Clear();

@@ -55,10 +55,10 @@ namespace MilleExtractor
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             try
             {
-                ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "RENROVIA_dati_contatto_url_token", "100");
+                var url = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "RENROVIA_dati_contatto_url_token", "100");
                 var handler = new HttpClientHandler();
                 var client = new HttpClient(handler);
-                var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, "https://api.region.example:443/token");
+                var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, url);
                 // Basic scheme: "username:password" as ASCII, then Base64. Non-ASCII characters in
                 // either value become '?' before encoding.
                 var authBytes = Encoding.ASCII.GetBytes(username + ":" + password);

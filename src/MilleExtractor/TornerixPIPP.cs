@@ -352,6 +352,7 @@ namespace MilleExtractor
                         }
                         // The file holds the exception message. The comment stored on the services
                         // then becomes a <KO> pointer to that file.
+                        Directory.CreateDirectory(Path.GetDirectoryName(logErrPath));
                         File.WriteAllText(logErrPath, comment);
                         comment = $"{DateTime.Now.ToString("dd-MM-yy HH:mm:ss")}<KO> LOG: {logErrPath}";
                         if (TopMostMessageBox.Show("Vuoi visualizzare un'anteprima degli errori ricevuti?", "Invio PPIP", MessageBoxButtons.YesNo) == DialogResult.Yes)
@@ -361,9 +362,10 @@ namespace MilleExtractor
                     }
 
                     // The same comment, <OK> or the <KO> pointer, is written on every service of
-                    // the request, because the receiver answers for the whole batch.
+                    // the request, and shown on its row, because the receiver answers for the whole batch.
                     foreach (var list_pipp in pippInRequest)
                     {
+                        list_pipp.Dettaglio = comment;
                         PpipPrescrAdapter adapter = new PpipPrescrAdapter(mainFrm._connectionParams);
                         adapter.UpdateCommentoPPIP(list_pipp.Paziente.IdMw, ((Beans.Visita)((Beans.PPIP)list_pipp.Object)).Id, comment);
                     }
@@ -524,11 +526,7 @@ namespace MilleExtractor
 
                         paz.prestazioni_paziente.Add(prestazione);
 
-                        pippInRequest.Add(new PPIPView()
-                        {
-                            Paziente = paziente,
-                            Object = pipp
-                        });
+                        pippInRequest.Add(list_pipp);
                     }
                 }
 

@@ -110,7 +110,7 @@ namespace MilleExtractor
         public void SetGUI()
         {
             DataGridViewColumn column = new DataGridViewImageColumn();
-            column.DataPropertyName = "Stato";
+            column.DataPropertyName = "StatoImg";
             column.Name = "";            
             column.Width = 50;            
             frm.dgvExtractedData.Columns.Add(column);
@@ -136,7 +136,7 @@ namespace MilleExtractor
             frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            column.DataPropertyName = "proprietario_caregiver";
+            column.DataPropertyName = "ProprietarioCellulare";
             column.Name = "CareGiverEsaId";
             column.HeaderText = "Caregiver Id";
             column.Width = 100;
@@ -151,14 +151,14 @@ namespace MilleExtractor
             frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            column.DataPropertyName = "proprietario_email";
+            column.DataPropertyName = "ProprietarioEmail";
             column.Name = "EreferenteEsaId";
             column.HeaderText = "Ereferente Id";
             column.Width = 100;
             frm.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            column.DataPropertyName = "data_nascita";
+            column.DataPropertyName = "DataNascita";
             column.Name = "DataNascita";
             column.Width = 70;
             frm.dgvExtractedData.Columns.Add(column);
@@ -552,14 +552,14 @@ namespace MilleExtractor
 
                             if (String.IsNullOrEmpty(cellulare) && !string.IsNullOrEmpty(email))
                             {
-                                err2 = "Non è stato trovato almeno un Cellulare nella scheda paziente";
+                                err2 = "Non è stato trovato alcun Email nella scheda paziente.";
                                 dv = false;
                                 err = true;
                             }
 
                             if (!String.IsNullOrEmpty(cellulare) && string.IsNullOrEmpty(email))
                             {
-                                err2 = "Non è stato trovato alcun Email nella scheda paziente.";
+                                err2 = "Non è stato trovato almeno un Cellulare nella scheda paziente";
                                 dv = false;
                                 err = true;
                             }
@@ -877,7 +877,7 @@ namespace MilleExtractor
         {
             JsonGenericReference data = null;
             MilleBridge.Adapter.Interface.IAllegatiAdapter<Allegato> iAdapterA = new MilleBridge.Adapter.AllegatiAdapter(frm._connectionParams);
-            var allegato = iAdapterA.GetAllegatoByID(new IdMwPatient(id.PatientId).IdStr, "HCQfuX8F8C3Wg", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
+            var allegato = iAdapterA.GetAllegatoByID(new IdMwPatient(id.PatientId).IdStr, "f4QOgGedlU", 0, TipoAllegato.SEGNALAZIONE_PAZIENTE);
             if (allegato != null)
             {
                 data = JsonConvert.DeserializeObject<JsonGenericReference>(allegato.Testo, new JsonSerializerSettings
@@ -1065,7 +1065,7 @@ namespace MilleExtractor
                     }
                 }
             }
-            if (frm.dgvExtractedData.Columns[colIndex].Name.ToLower() == "cellulare")
+            if (frm.dgvExtractedData.Columns[colIndex].Name.ToLower() == "cellularereferente")
             {
                 int index = frm.dgvExtractedData.SelectedCells[0].RowIndex;
                 var selectedRow = frm.dgvExtractedData.Rows[index].DataBoundItem as ContactsView;
@@ -1088,11 +1088,11 @@ namespace MilleExtractor
                     frm.dgvExtractedData.SelectedCells[0].Value = cellRetval;
                     if (0 <= idSel && idSel <= max)
                     {
-                        frm.dgvExtractedData.Rows[index].Cells["CellulareReferente"].Value = cPhone[idSel].role;
+                        frm.dgvExtractedData.Rows[index].Cells["CareGiverEsaId"].Value = cPhone[idSel].role;
                     }
                     else
                     {
-                        frm.dgvExtractedData.Rows[index].Cells["CellulareReferente"].Value = "Non valorizzato";
+                        frm.dgvExtractedData.Rows[index].Cells["CareGiverEsaId"].Value = "Non valorizzato";
                     }
 
                     if (cell != cellRetval)

@@ -191,8 +191,8 @@ namespace MilleBridge.Adapter
         /// </summary>
         public List<Vaccino> GetVaccini(List<IIdMw> pazienti, string idMedico, DateTime? dataDa, DateTime? dataRegistrazione, DateTime? dataA, TipoEstrazioneVaccino tipo, List<string> codici) =>
             HostDb.Query(connectionParams,
-                "SELECT * FROM vaccini WHERE (@pazienti IS NULL OR codice = ANY(@pazienti)) AND (@solo_medico = false OR userid = @medico) " +
-                "AND (@da IS NULL OR data_esecuzione >= @da) AND (@a IS NULL OR data_esecuzione <= @a) AND (@codici IS NULL OR codice_vaccino = ANY(@codici)) ORDER BY data_esecuzione, id",
+                "SELECT * FROM vaccini WHERE (@pazienti::text[] IS NULL OR codice = ANY(@pazienti)) AND (@solo_medico = false OR userid = @medico) " +
+                "AND (@da::timestamp IS NULL OR data_esecuzione >= @da) AND (@a::timestamp IS NULL OR data_esecuzione <= @a) AND (@codici::text[] IS NULL OR codice_vaccino = ANY(@codici)) ORDER BY data_esecuzione, id",
                 ("pazienti", pazienti?.Select(p => p.IdStr).ToArray()), ("solo_medico", tipo == TipoEstrazioneVaccino.soloMedico), ("medico", idMedico ?? ""),
                 ("da", (object)dataDa ?? DBNull.Value), ("a", (object)dataA ?? DBNull.Value), ("codici", codici?.ToArray())).Select(ToVaccino).ToList();
 
@@ -216,7 +216,7 @@ namespace MilleBridge.Adapter
             IdMedico = r.Text("userid") == null ? null : new IdMwUser(r.Text("userid")),
             IdMedicoResponsabile = r.Text("medico_responsabile") == null ? null : new IdMwUser(r.Text("medico_responsabile")),
             IdEsterno = r.Text("id_esterno"),
-            CodiceInvio = r.Text("codice_invio"),
+            CodiceInvio = r.Text("codice_invio") ?? r.Text("id_esterno"),
             CodiceVaccino = r.Text("codice_vaccino"),
             Nome = r.Text("nome"),
             Descrizione = r.Text("descrizione"),
@@ -255,8 +255,8 @@ namespace MilleBridge.Adapter
         /// <summary>Services of the patients given (all when null) done between the dates, of the codes given when given.</summary>
         public List<PPIP> GetPpip(List<string> pazienti, List<string> codici, string idMedico, DateTime dataDa, DateTime dataA, List<string> stati, string filtro) =>
             HostDb.Query(connectionParams,
-                "SELECT * FROM ppip WHERE (@pazienti IS NULL OR codice = ANY(@pazienti)) AND (@codici IS NULL OR id_prestazione = ANY(@codici)) " +
-                "AND (@medico IS NULL OR esecutore = @medico) AND data_effettuazione BETWEEN @da AND @a ORDER BY data_effettuazione, id",
+                "SELECT * FROM ppip WHERE (@pazienti::text[] IS NULL OR codice = ANY(@pazienti)) AND (@codici::text[] IS NULL OR id_prestazione = ANY(@codici)) " +
+                "AND (@medico::text IS NULL OR esecutore = @medico) AND data_effettuazione BETWEEN @da AND @a ORDER BY data_effettuazione, id",
                 ("pazienti", pazienti?.ToArray()), ("codici", codici?.ToArray()), ("medico", idMedico), ("da", dataDa), ("a", dataA)).Select(ToPpip).ToList();
 
         /// <summary>The PPIP prescriptions with a regional id: none are kept by the stand-in.</summary>
@@ -299,14 +299,12 @@ namespace MilleBridge.Adapter
     {
         public AccertamentoPrescrAdapter(DBConnectionParams p) : base(p) { }
         public List<Accertamento> GetAccertamenti(List<IIdMw> pazienti, string idMedico, DateTime dataDa, DateTime dataA, List<string> codici, string filtro, bool a, bool b, bool c, bool d) => throw new NotImplementedException();
-        public List<Accertamento> GetAccertamentiFromMedico(string idMedico, List<string> codici, DateTime dataDa, DateTime dataA) => throw new NotImplementedException();
     }
 
     /// <summary>Values kept in the host's cart_virtual table.</summary>
     public partial class CartVirtualAdapter : BaseAdapter
     {
         public CartVirtualAdapter(DBConnectionParams p) : base(p) { }
-        public List<ValoreVirtual> GetValoreFromId(MilleDbStorage storage, string virtualId, string virtualSubId, string rowId, string itemId, string filtro) => throw new NotImplementedException();
     }
 
     public partial class ValoreVirtual

@@ -105,15 +105,6 @@ namespace DAO.Millewin
             public bool isUnderage { get; set; }
             public string role { get; set; }
         }
-
-        /// <summary>
-        /// The host's contact picker: shows the contacts and gives back the index chosen (idSel),
-        /// or a negative index when the user closes it.
-        /// </summary>
-        public static void GetContactAddress(string titolo, string descrizione, string filtro, ContactAddressType tipo, List<Contact> contatti, Silent silent, bool modale, out int idSel, out string messaggioErrore, string a, string b, string c, int larghezza)
-        {
-            throw new NotImplementedException();
-        }
     }
 }
 
@@ -126,9 +117,6 @@ namespace Eu.Teltaza.MilleCommons.Utility
         public static DialogResult Show(string text, string caption) => MessageBox.Show(text, caption);
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(text, caption, buttons);
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => MessageBox.Show(text, caption, buttons, icon);
-
-        /// <summary>Asks for a value; null when the user cancels.</summary>
-        public static string ShowInputBox(string prompt, string caption, MessageBoxButtons buttons, string defaultValue, string descrizione) => throw new NotImplementedException();
     }
 }
 
@@ -148,8 +136,6 @@ namespace MilleBridge
         /// <summary>Whether the host synchronises the doctor's data: the national setting, or the doctor's own (table sync_abilitati).</summary>
         public bool IsSyncEnabled(string idMedico, bool abilitatoDalPs) =>
             abilitatoDalPs || HostDb.Query(connectionParams, "SELECT 1 FROM sync_abilitati WHERE userid = @id", ("id", idMedico)).Count > 0;
-        public List<string> GetAllegatiVaccinazioni(string idMedico, string idAllegato) => throw new NotImplementedException();
-        public string GetRischioVaccino(string codiceVaccino, string categoriaRischio, string regione, string tipo) => throw new NotImplementedException();
     }
 }
 
@@ -225,9 +211,6 @@ namespace DAO
     /// <summary>The doctor's credentials for the regional services, kept by the host.</summary>
     public static partial class EncryptedCredentialsWrapper
     {
-        public static Credenziali GetCredenziali(string servizio, bool isPds, string idMedico, out System.Security.Cryptography.X509Certificates.X509Certificate2 certificato, string suffisso) => throw new NotImplementedException();
-        public static void DeletePin(string servizio, string codiceFiscale, Beans.IUser medico) => throw new NotImplementedException();
-        public static void LockPassword(string servizio, string codiceFiscale, Beans.IUser medico) => throw new NotImplementedException();
     }
 
     public static partial class MillepatPorting

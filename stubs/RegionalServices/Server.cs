@@ -38,8 +38,11 @@ namespace RegionalServices
         /// <summary>The body read as a form (application/x-www-form-urlencoded).</summary>
         public Dictionary<string, string> Form()
         {
-            var form = System.Web.HttpUtility.ParseQueryString(Body ?? "");
-            return form.AllKeys.Where(k => k != null).ToDictionary(k => k, k => form[k]);
+            // Not System.Web's HttpUtility: on Mono, loading System.Web replaces the configuration system,
+            // and the App.config's DbProviderFactories (Npgsql) are lost for the rest of the process.
+            return (Body ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(new[] { '=' }, 2))
+                .GroupBy(p => Uri.UnescapeDataString(p[0].Replace('+', ' ')))
+                .ToDictionary(g => g.Key, g => g.First().Length > 1 ? Uri.UnescapeDataString(g.First()[1].Replace('+', ' ')) : "");
         }
 
         /// <summary>The bearer token of the Authorization header, or null.</summary>

@@ -64,7 +64,8 @@ namespace IO.Swagger.Api
                 request.AddHeader("Authorization", "Bearer " + Configuration.AccessToken);
             request.AddStringBody(JsonConvert.SerializeObject(input), "application/json");
 
-            RestResponse response = await client.ExecuteAsync(request);
+            // Not back on the caller's (UI) thread: the synchronous call waits on it.
+            RestResponse response = await client.ExecuteAsync(request).ConfigureAwait(false);
 
             Exception exception = ExceptionFactory?.Invoke("SendAntigeniciUsingPOST", response);
             if (exception != null) throw exception;

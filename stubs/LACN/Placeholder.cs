@@ -1,1 +1,0 @@
-// Stand-in: to be written (see the csproj's comment).

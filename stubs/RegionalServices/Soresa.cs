@@ -1,0 +1,206 @@
+// Stand-in for the SORESA regional services of Campania: the client-credentials token (also used by
+// the rapid-test service) and the therapy-plan services for ranolazine and diabetic supplies (list,
+// PDF view, renewal). Plans come from soresa_piani.json beside the program; renewals are kept in
+// memory and listed from then on. Every plan request needs a token given here and an
+// X-Signature-Payload that verifies over the exact body with the public half of
+// cert/<SORESA_certificate name>.cer (made by stubs/certs/soresa.sh).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace RegionalServices
+{
+    public sealed class Soresa : IServiceHandler
+    {
+        public sealed class Piano
+        {
+            public string servizio, codiceFiscaleMedico, codiceFiscaleAssistito, numProtocollo, dataInizioValidita, dataFineValidita, argomento, stato;
+        }
+
+        private static readonly Dictionary<string, DateTime> tokens = new Dictionary<string, DateTime>();
+        private static List<Piano> piani;
+
+        private static List<Piano> Piani
+        {
+            get
+            {
+                lock (tokens)
+                    return piani ?? (piani = JsonConvert.DeserializeObject<List<Piano>>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "soresa_piani.json"))));
+            }
+        }
+
+        /// <summary>True for a token given by this service and not yet expired.</summary>
+        public static bool IsValidToken(string token)
+        {
+            lock (tokens)
+                return token != null && tokens.TryGetValue(token, out DateTime scade) && scade > DateTime.UtcNow;
+        }
+
+        public bool Handles(string method, string path) => method == "POST" && path.StartsWith("/soresa/");
+
+        public void Handle(Exchange x)
+        {
+            if (x.Path == "/soresa/auth/token")
+            {
+                var form = x.Form();
+                form.TryGetValue("client_id", out string id);
+                form.TryGetValue("client_secret", out string secret);
+                form.TryGetValue("grant_type", out string grant);
+                if (grant != "client_credentials" || id != Utility.HostSettings.Get("SORESA_client_id") || secret != Utility.HostSettings.Get("SORESA_secret"))
+                {
+                    x.Json(401, new { error = "invalid_client" });
+                    return;
+                }
+                string token = Guid.NewGuid().ToString("N");
+                lock (tokens) tokens[token] = DateTime.UtcNow.AddMinutes(5);
+                x.Json(200, new { access_token = token, token_type = "Bearer", expires_in = 300 });
+                return;
+            }
+            if (!IsValidToken(x.BearerToken())) { Errore(x, 401, "Token assente o scaduto"); return; }
+            if (!Firmato(x)) { Errore(x, 401, "X-Signature-Payload non valida per il corpo ricevuto"); return; }
+            var b = JObject.Parse(x.Body);
+            switch (x.Path)
+            {
+                case "/soresa/ranolazina/v1/elenco":
+                    Elenco(x, "ranolazina", (string)b["codiceFiscaleMedico"], (string)b["codiceAsl"], (string)b["codiceFiscaleAssistito"], (string)b["tipoRicerca"], (string)b["dataInizio"], (string)b["dataFine"]);
+                    break;
+                case "/soresa/ausili-diabetici/v1/elenco":
+                    Elenco(x, "ausili-diabetici", (string)b["idMedico"], (string)b["codiceAsl"], (string)b["idAssistito"], (string)b["tipo"], (string)b["dataInizio"], (string)b["dataFine"]);
+                    break;
+                case "/soresa/ranolazina/v1/visualizzazione":
+                    Visualizza(x, Trova("ranolazina", (string)b["codiceFiscaleMedico"], (string)b["codiceFiscalePaziente"], (string)b["numeroProtocollo"]));
+                    break;
+                case "/soresa/ausili-diabetici/v1/visualizzazione":
+                    Visualizza(x, Trova("ausili-diabetici", (string)b["idMedico"], (string)b["idAssistito"], (string)b["numProtocollo"]));
+                    break;
+                case "/soresa/ausili-diabetici/v1/rinnovoPtDiabete":
+                    Rinnova(x, Trova("ausili-diabetici", (string)b["idMedico"], (string)b["idAssistito"], (string)b["numProtocollo"]), (string)b["giorni"]);
+                    break;
+                default:
+                    Errore(x, 404, "Servizio sconosciuto: " + x.Path);
+                    break;
+            }
+        }
+
+        /// <summary>The signature of the body with the caller's certificate (RSA, SHA-256).</summary>
+        private static bool Firmato(Exchange x)
+        {
+            string firma = x.Header("X-Signature-Payload");
+            if (string.IsNullOrEmpty(firma)) return false;
+            try
+            {
+                string pfx = Utility.HostSettings.Get("SORESA_certificate") ?? "campania_prod.pfx";
+                var cert = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert", Path.ChangeExtension(pfx, ".cer")));
+                byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(x.Body));
+                return cert.GetRSAPublicKey().VerifyHash(hash, Convert.FromBase64String(firma), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
+            catch (FormatException) { return false; }
+        }
+
+        private static void Elenco(Exchange x, string servizio, string medico, string asl, string assistito, string tipo, string dataInizio, string dataFine)
+        {
+            if (string.IsNullOrEmpty(medico) || string.IsNullOrEmpty(asl) || string.IsNullOrEmpty(assistito)) { Errore(x, 400, "Medico, ASL e assistito sono obbligatori"); return; }
+            List<Piano> lista;
+            lock (tokens)
+                lista = Piani.Where(p => p.servizio == servizio && p.codiceFiscaleMedico == medico && p.codiceFiscaleAssistito == assistito).OrderByDescending(p => p.dataFineValidita).ToList();
+            switch (tipo)
+            {
+                case "ULTIMO": lista = lista.Take(1).ToList(); break;
+                case "TUTTI": break;
+                case "PERIODO":
+                    if (!Giorno(dataInizio, out string da) || !Giorno(dataFine, out string a)) { Errore(x, 400, "dataInizio e dataFine sono obbligatorie per la ricerca nel periodo"); return; }
+                    lista = lista.Where(p => string.CompareOrdinal(p.dataInizioValidita, a) <= 0 && string.CompareOrdinal(p.dataFineValidita, da) >= 0).ToList();
+                    break;
+                default: Errore(x, 400, "Tipo di ricerca non valido: " + tipo); return;
+            }
+            x.Json(200, new
+            {
+                protocolloTransazione = Guid.NewGuid().ToString(),
+                timestamp = DateTime.Now.ToString("s"),
+                listaProtocolli = lista.Select(p => new { p.numProtocollo, p.dataInizioValidita, p.dataFineValidita, p.argomento, p.stato })
+            });
+        }
+
+        /// <summary>An ISO date-time sent by the client, as the local day yyyyMMdd.</summary>
+        private static bool Giorno(string iso, out string giorno)
+        {
+            bool ok = DateTime.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime d);
+            giorno = ok ? d.ToLocalTime().ToString("yyyyMMdd") : null;
+            return ok;
+        }
+
+        private static Piano Trova(string servizio, string medico, string assistito, string protocollo)
+        {
+            lock (tokens)
+                return Piani.FirstOrDefault(p => p.servizio == servizio && p.codiceFiscaleMedico == medico && p.codiceFiscaleAssistito == assistito && p.numProtocollo == protocollo);
+        }
+
+        private static void Visualizza(Exchange x, Piano p)
+        {
+            if (p == null) { Errore(x, 404, "Piano terapeutico non trovato"); return; }
+            x.Json(200, new
+            {
+                protocolloTransazione = Guid.NewGuid().ToString(),
+                pdf = Convert.ToBase64String(Pdf("Piano terapeutico n. " + p.numProtocollo, "Assistito: " + p.codiceFiscaleAssistito, "Medico: " + p.codiceFiscaleMedico, p.argomento,
+                    "Validita: dal " + p.dataInizioValidita + " al " + p.dataFineValidita, "Stato: " + p.stato))
+            });
+        }
+
+        /// <summary>A renewal is a new plan of the same subject that follows the old one (or starts today).</summary>
+        private static void Rinnova(Exchange x, Piano p, string giorni)
+        {
+            if (p == null) { Errore(x, 404, "Piano terapeutico non trovato: impossibile rinnovarlo"); return; }
+            if (!int.TryParse(giorni, out int g) || g <= 0 || g % 30 != 0) { Errore(x, 400, "La durata del rinnovo deve essere un multiplo di 30 giorni: " + giorni); return; }
+            DateTime inizio = DateTime.ParseExact(p.dataFineValidita, "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(1);
+            if (inizio < DateTime.Today) inizio = DateTime.Today;
+            Piano nuovo;
+            lock (tokens)
+            {
+                nuovo = new Piano
+                {
+                    servizio = p.servizio, codiceFiscaleMedico = p.codiceFiscaleMedico, codiceFiscaleAssistito = p.codiceFiscaleAssistito, argomento = p.argomento, stato = "VALIDO",
+                    numProtocollo = "150DIA" + DateTime.Today.Year + (Piani.Count + 1).ToString("D6"),
+                    dataInizioValidita = inizio.ToString("yyyyMMdd"), dataFineValidita = inizio.AddDays(g - 1).ToString("yyyyMMdd")
+                };
+                Piani.Add(nuovo);
+            }
+            x.Json(200, new { protocolloTransazione = Guid.NewGuid().ToString(), numProtocollo = nuovo.numProtocollo });
+        }
+
+        private static void Errore(Exchange x, int status, string messaggio) =>
+            x.Json(status, new { apierror = new { statusCode = status.ToString(), message = "Richiesta non valida", timestamp = DateTime.Now.ToString("s"), debugMessage = messaggio } });
+
+        /// <summary>A one-page PDF with the given lines.</summary>
+        private static byte[] Pdf(params string[] righe)
+        {
+            string testo = "BT /F1 12 Tf 16 TL 50 790 Td " + string.Join(" T* ", righe.Select(r => "(" + r.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") Tj")) + " ET";
+            var oggetti = new[]
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+                "<< /Length " + testo.Length + " >>\nstream\n" + testo + "\nendstream"
+            };
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var posizioni = new List<int>();
+            for (int i = 0; i < oggetti.Length; i++)
+            {
+                posizioni.Add(sb.Length);
+                sb.Append(i + 1).Append(" 0 obj\n").Append(oggetti[i]).Append("\nendobj\n");
+            }
+            int xref = sb.Length;
+            sb.Append("xref\n0 ").Append(oggetti.Length + 1).Append("\n0000000000 65535 f \n");
+            foreach (int p in posizioni) sb.Append(p.ToString("D10")).Append(" 00000 n \n");
+            sb.Append("trailer\n<< /Size ").Append(oggetti.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(sb.ToString());
+        }
+    }
+}
