@@ -148,7 +148,7 @@ namespace RegionalServices
             x.Json(200, new
             {
                 protocolloTransazione = Guid.NewGuid().ToString(),
-                pdf = Convert.ToBase64String(Pdf("Piano terapeutico n. " + p.numProtocollo, "Assistito: " + p.codiceFiscaleAssistito, "Medico: " + p.codiceFiscaleMedico, p.argomento,
+                pdf = Convert.ToBase64String(Exchange.Pdf("Piano terapeutico n. " + p.numProtocollo, "Assistito: " + p.codiceFiscaleAssistito, "Medico: " + p.codiceFiscaleMedico, p.argomento,
                     "Validita: dal " + p.dataInizioValidita + " al " + p.dataFineValidita, "Stato: " + p.stato))
             });
         }
@@ -176,31 +176,5 @@ namespace RegionalServices
 
         private static void Errore(Exchange x, int status, string messaggio) =>
             x.Json(status, new { apierror = new { statusCode = status.ToString(), message = "Richiesta non valida", timestamp = DateTime.Now.ToString("s"), debugMessage = messaggio } });
-
-        /// <summary>A one-page PDF with the given lines.</summary>
-        private static byte[] Pdf(params string[] righe)
-        {
-            string testo = "BT /F1 12 Tf 16 TL 50 790 Td " + string.Join(" T* ", righe.Select(r => "(" + r.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") Tj")) + " ET";
-            var oggetti = new[]
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-                "<< /Length " + testo.Length + " >>\nstream\n" + testo + "\nendstream"
-            };
-            var sb = new StringBuilder("%PDF-1.4\n");
-            var posizioni = new List<int>();
-            for (int i = 0; i < oggetti.Length; i++)
-            {
-                posizioni.Add(sb.Length);
-                sb.Append(i + 1).Append(" 0 obj\n").Append(oggetti[i]).Append("\nendobj\n");
-            }
-            int xref = sb.Length;
-            sb.Append("xref\n0 ").Append(oggetti.Length + 1).Append("\n0000000000 65535 f \n");
-            foreach (int p in posizioni) sb.Append(p.ToString("D10")).Append(" 00000 n \n");
-            sb.Append("trailer\n<< /Size ").Append(oggetti.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
-            return Encoding.ASCII.GetBytes(sb.ToString());
-        }
     }
 }
