@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -20,7 +18,7 @@ namespace RegionalServices
         private const string Arruolamento = Root + "/scrhcv/v1/cmd/stampa-ricevuta-arruolamento";
         private const string Rinuncia = Root + "/scrhcv/v1/query/stampa-ricevuta-rinuncia";
 
-        private static readonly HashSet<string> tokens = new HashSet<string>();
+        private static readonly TokenStore tokens = new TokenStore();
         private static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>The cards the gateway holds, each with its doctor's fiscal code (cfMedico).</summary>
@@ -32,23 +30,10 @@ namespace RegionalServices
         {
             if (x.Method == "POST" && x.Path == Root + "/auth/token")
             {
-                var form = x.Form();
-                form.TryGetValue("grant_type", out var grant);
-                form.TryGetValue("client_id", out var id);
-                form.TryGetValue("client_secret", out var secret);
-                if (grant != "client_credentials" || id == null || id != Utility.HostSettings.Get("OBDANIA_client_id") || secret != Utility.HostSettings.Get("OBDANIA_secret"))
-                {
-                    x.Json(401, new { error = "invalid_client" });
-                    return;
-                }
-                var token = Guid.NewGuid().ToString("N");
-                lock (tokens) tokens.Add(token);
-                x.Json(200, new { access_token = token, token_type = "Bearer", expires_in = 300 });
+                tokens.AnswerClientCredentials(x, "OBDANIA_client_id", "OBDANIA_secret");
                 return;
             }
-            bool valid;
-            lock (tokens) valid = x.BearerToken() != null && tokens.Contains(x.BearerToken());
-            if (!valid)
+            if (!tokens.IsValid(x.BearerToken()))
                 x.Json(401, new { error = "invalid_token" });
             else if (x.Method == "GET" && x.Path.StartsWith(Lista))
             {
@@ -64,16 +49,12 @@ namespace RegionalServices
         /// <summary>Checks the signature over the exact body, then the card, and answers the receipt PDF.</summary>
         private static void Ricevuta(Exchange x, bool rinuncia)
         {
-            byte[] firma;
-            try { firma = Convert.FromBase64String(x.Header("X-Signature-Payload") ?? ""); }
-            catch (FormatException) { firma = new byte[0]; }
             var cer = Utility.HostSettings.Get("OBDANIA_public_certificate") ?? Path.Combine(Dir, "campania_prod.cer");
-            using (var rsa = new X509Certificate2(cer).GetRSAPublicKey())
-                if (firma.Length == 0 || !rsa.VerifyData(Encoding.UTF8.GetBytes(x.Body), firma, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-                {
-                    x.Json(403, new { error = "firma non valida" });
-                    return;
-                }
+            if (!x.SignedWith(cer))
+            {
+                x.Json(403, new { error = "firma non valida" });
+                return;
+            }
             var req = JObject.Parse(x.Body);
             if ((string)req["ruolo"] != "mmg" || (string)req["idProgramma"] != "220")
             {

@@ -21,7 +21,7 @@ namespace RegionalServices
 
         /// <summary>The contacts received, by the patient's fiscal code.</summary>
         public static readonly ConcurrentDictionary<string, Contatto> Contatti = new ConcurrentDictionary<string, Contatto>(StringComparer.OrdinalIgnoreCase);
-        private static readonly ConcurrentDictionary<string, DateTime> tokens = new ConcurrentDictionary<string, DateTime>();
+        private static readonly TokenStore tokens = new TokenStore(TimeSpan.FromMinutes(5));
         private static readonly string[] proprietari = { "assistito", "generico", "regionale" };
 
         public bool Handles(string method, string path) => path == "/renrovia/token" || path == "/renrovia/api/importazioneDatiContatto";
@@ -33,8 +33,7 @@ namespace RegionalServices
                 Token(x);
                 return;
             }
-            string bearer = x.BearerToken();
-            if (bearer == null || !tokens.TryGetValue(bearer, out DateTime scadenza) || scadenza < DateTime.UtcNow)
+            if (!tokens.IsValid(x.BearerToken()))
             {
                 x.Json(401, Problema(401, "Unauthorized", "Token di accesso mancante o non valido"));
                 return;
@@ -97,16 +96,12 @@ namespace RegionalServices
                 x.Json(401, new { error = "invalid_client" });
                 return;
             }
-            // The form is read by hand: System.Web's HttpUtility (Exchange.Form) would switch Mono's
-            // configuration to the web one, and DbProviderFactories would no longer find Npgsql.
-            if (!(x.Body ?? "").Split('&').Contains("grant_type=client_credentials"))
+            if (!x.Form().TryGetValue("grant_type", out string grant) || grant != "client_credentials")
             {
                 x.Json(400, new { error = "unsupported_grant_type" });
                 return;
             }
-            string token = Guid.NewGuid().ToString("N");
-            tokens[token] = DateTime.UtcNow.AddMinutes(5);
-            x.Json(200, new { access_token = token, token_type = "Bearer", expires_in = 300 });
+            x.Json(200, new { access_token = tokens.Issue(), token_type = "Bearer", expires_in = 300 });
         }
 
         private static object Problema(int status, string title, string detail) =>

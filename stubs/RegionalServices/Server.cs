@@ -1,10 +1,13 @@
 // Stand-in for the regional REST services: an HttpListener on 127.0.0.1 that hands each request to
 // the handler (a class implementing IServiceHandler, one file a service) that takes it.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -16,6 +19,40 @@ namespace RegionalServices
     {
         bool Handles(string method, string path);
         void Handle(Exchange exchange);
+    }
+
+    /// <summary>The tokens a service gave out; each stays valid for its lifetime (none: for good).</summary>
+    public sealed class TokenStore
+    {
+        private readonly ConcurrentDictionary<string, DateTime> tokens = new ConcurrentDictionary<string, DateTime>();
+        private readonly TimeSpan? life;
+
+        public TokenStore(TimeSpan? life = null) { this.life = life; }
+
+        public string Issue()
+        {
+            string token = Guid.NewGuid().ToString("N");
+            tokens[token] = life == null ? DateTime.MaxValue : DateTime.UtcNow + life.Value;
+            return token;
+        }
+
+        public bool IsValid(string token) => token != null && tokens.TryGetValue(token, out DateTime until) && until > DateTime.UtcNow;
+
+        /// <summary>
+        /// The OAuth2 client-credentials grant of a form body: a token for the client id and secret of
+        /// the settings given, 401 invalid_client otherwise.
+        /// </summary>
+        public void AnswerClientCredentials(Exchange x, string clientIdSetting, string secretSetting)
+        {
+            var form = x.Form();
+            form.TryGetValue("grant_type", out string grant);
+            form.TryGetValue("client_id", out string id);
+            form.TryGetValue("client_secret", out string secret);
+            if (grant != "client_credentials" || id == null || id != Utility.HostSettings.Get(clientIdSetting) || secret != Utility.HostSettings.Get(secretSetting))
+                x.Json(401, new { error = "invalid_client" });
+            else
+                x.Json(200, new { access_token = Issue(), token_type = "Bearer", expires_in = 300 });
+        }
     }
 
     /// <summary>A request with its whole body, and the ways to answer it.</summary>
@@ -50,6 +87,17 @@ namespace RegionalServices
         {
             var auth = Header("Authorization") ?? "";
             return auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth.Substring(7).Trim() : null;
+        }
+
+        /// <summary>True when X-Signature-Payload is the RSA-SHA256 (PKCS#1) signature of the exact body with the certificate's key.</summary>
+        public bool SignedWith(string certificatePath)
+        {
+            byte[] firma;
+            try { firma = Convert.FromBase64String(Header("X-Signature-Payload") ?? ""); }
+            catch (FormatException) { return false; }
+            if (firma.Length == 0) return false;
+            using (var rsa = new X509Certificate2(certificatePath).GetRSAPublicKey())
+                return rsa.VerifyData(Encoding.UTF8.GetBytes(Body), firma, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
 
         /// <summary>A one-page PDF with the given lines of text (Helvetica).</summary>

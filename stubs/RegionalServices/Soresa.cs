@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -24,14 +22,15 @@ namespace RegionalServices
             public string servizio, codiceFiscaleMedico, codiceFiscaleAssistito, numProtocollo, dataInizioValidita, dataFineValidita, argomento, stato;
         }
 
-        private static readonly Dictionary<string, DateTime> tokens = new Dictionary<string, DateTime>();
+        private static readonly TokenStore tokens = new TokenStore(TimeSpan.FromMinutes(5));
+        private static readonly object pianiLock = new object();
         private static List<Piano> piani;
 
         private static List<Piano> Piani
         {
             get
             {
-                lock (tokens)
+                lock (pianiLock)
                     return piani ?? (piani = JsonConvert.DeserializeObject<List<Piano>>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "soresa_piani.json"))));
             }
         }
@@ -39,8 +38,7 @@ namespace RegionalServices
         /// <summary>True for a token given by this service and not yet expired.</summary>
         public static bool IsValidToken(string token)
         {
-            lock (tokens)
-                return token != null && tokens.TryGetValue(token, out DateTime scade) && scade > DateTime.UtcNow;
+            return tokens.IsValid(token);
         }
 
         public bool Handles(string method, string path) => method == "POST" && path.StartsWith("/soresa/");
@@ -49,18 +47,7 @@ namespace RegionalServices
         {
             if (x.Path == "/soresa/auth/token")
             {
-                var form = x.Form();
-                form.TryGetValue("client_id", out string id);
-                form.TryGetValue("client_secret", out string secret);
-                form.TryGetValue("grant_type", out string grant);
-                if (grant != "client_credentials" || id != Utility.HostSettings.Get("SORESA_client_id") || secret != Utility.HostSettings.Get("SORESA_secret"))
-                {
-                    x.Json(401, new { error = "invalid_client" });
-                    return;
-                }
-                string token = Guid.NewGuid().ToString("N");
-                lock (tokens) tokens[token] = DateTime.UtcNow.AddMinutes(5);
-                x.Json(200, new { access_token = token, token_type = "Bearer", expires_in = 300 });
+                tokens.AnswerClientCredentials(x, "SORESA_client_id", "SORESA_secret");
                 return;
             }
             if (!IsValidToken(x.BearerToken())) { Errore(x, 401, "Token assente o scaduto"); return; }
@@ -92,23 +79,15 @@ namespace RegionalServices
         /// <summary>The signature of the body with the caller's certificate (RSA, SHA-256).</summary>
         private static bool Firmato(Exchange x)
         {
-            string firma = x.Header("X-Signature-Payload");
-            if (string.IsNullOrEmpty(firma)) return false;
-            try
-            {
-                string pfx = Utility.HostSettings.Get("SORESA_certificate") ?? "campania_prod.pfx";
-                var cert = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert", Path.ChangeExtension(pfx, ".cer")));
-                byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(x.Body));
-                return cert.GetRSAPublicKey().VerifyHash(hash, Convert.FromBase64String(firma), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            }
-            catch (FormatException) { return false; }
+            string pfx = Utility.HostSettings.Get("SORESA_certificate") ?? "campania_prod.pfx";
+            return x.SignedWith(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cert", Path.ChangeExtension(pfx, ".cer")));
         }
 
         private static void Elenco(Exchange x, string servizio, string medico, string asl, string assistito, string tipo, string dataInizio, string dataFine)
         {
             if (string.IsNullOrEmpty(medico) || string.IsNullOrEmpty(asl) || string.IsNullOrEmpty(assistito)) { Errore(x, 400, "Medico, ASL e assistito sono obbligatori"); return; }
             List<Piano> lista;
-            lock (tokens)
+            lock (pianiLock)
                 lista = Piani.Where(p => p.servizio == servizio && p.codiceFiscaleMedico == medico && p.codiceFiscaleAssistito == assistito).OrderByDescending(p => p.dataFineValidita).ToList();
             switch (tipo)
             {
@@ -138,7 +117,7 @@ namespace RegionalServices
 
         private static Piano Trova(string servizio, string medico, string assistito, string protocollo)
         {
-            lock (tokens)
+            lock (pianiLock)
                 return Piani.FirstOrDefault(p => p.servizio == servizio && p.codiceFiscaleMedico == medico && p.codiceFiscaleAssistito == assistito && p.numProtocollo == protocollo);
         }
 
@@ -161,7 +140,7 @@ namespace RegionalServices
             DateTime inizio = DateTime.ParseExact(p.dataFineValidita, "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(1);
             if (inizio < DateTime.Today) inizio = DateTime.Today;
             Piano nuovo;
-            lock (tokens)
+            lock (pianiLock)
             {
                 nuovo = new Piano
                 {

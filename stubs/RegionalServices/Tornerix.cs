@@ -12,7 +12,7 @@ namespace RegionalServices
         private const string TokenPath = "/wsAsterReceiver/rest/auth/get_token";
         private const string SendPath = "/wsAsterReceiver/rest/prestazioniMillewin/create";
 
-        private static readonly HashSet<string> tokens = new HashSet<string>();
+        private static readonly TokenStore tokens = new TokenStore();
 
         /// <summary>The requests received and accepted, as sent (Publ_Prestazioni).</summary>
         public static readonly List<JObject> Received = new List<JObject>();
@@ -44,16 +44,12 @@ namespace RegionalServices
                 exchange.Json(401, new { status = false, err_status_message = "Credenziali non valide", data = (object)null });
                 return;
             }
-            string token = Guid.NewGuid().ToString("N");
-            lock (tokens) tokens.Add(token);
-            exchange.Json(200, new { status = true, err_status_message = (string)null, data = new { token } });
+            exchange.Json(200, new { status = true, err_status_message = (string)null, data = new { token = tokens.Issue() } });
         }
 
         private static void Send(Exchange exchange)
         {
-            bool known;
-            lock (tokens) known = exchange.BearerToken() != null && tokens.Contains(exchange.BearerToken());
-            if (!known)
+            if (!tokens.IsValid(exchange.BearerToken()))
             {
                 Refuse(exchange, 401, "AUTH", "Token assente o non valido");
                 return;
