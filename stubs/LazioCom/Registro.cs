@@ -137,30 +137,7 @@ namespace LazioCom
                 }).ToList();
 
         /// <summary>A one-page PDF that reports the test.</summary>
-        private static byte[] Referto(Test t)
-        {
-            string testo = $"Referto test rapido {t.Protocollo}: {t.CfAssistito} {t.DataTest} {t.OraTest} esito {(t.Risultato == "P" ? "POSITIVO" : "NEGATIVO")}";
-            string stream = "BT /F1 11 Tf 40 800 Td (" + testo + ") Tj ET";
-            var oggetti = new[]
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-                "<< /Length " + stream.Length + " >>\nstream\n" + stream + "\nendstream",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-            };
-            var pdf = new StringBuilder("%PDF-1.4\n");
-            var offset = new List<int>();
-            for (int i = 0; i < oggetti.Length; i++)
-            {
-                offset.Add(pdf.Length);
-                pdf.Append($"{i + 1} 0 obj\n{oggetti[i]}\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append($"xref\n0 {oggetti.Length + 1}\n0000000000 65535 f \n");
-            offset.ForEach(o => pdf.Append(o.ToString("D10") + " 00000 n \n"));
-            pdf.Append($"trailer\n<< /Size {oggetti.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-            return Encoding.ASCII.GetBytes(pdf.ToString());
-        }
+        private static byte[] Referto(Test t) =>
+            StandIns.Pdf.Make($"Referto test rapido {t.Protocollo}: {t.CfAssistito} {t.DataTest} {t.OraTest} esito {(t.Risultato == "P" ? "POSITIVO" : "NEGATIVO")}");
     }
 }

@@ -77,7 +77,7 @@ namespace RegionalServices
                 "Medico: " + req["cfUtente"],
                 "Rilasciata il " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
             };
-            x.Json(200, new { pdf = Convert.ToBase64String(Exchange.Pdf(righe)), idSchedaScreening = (string)scheda["idSchedaScreening"] });
+            x.Json(200, new { pdf = Convert.ToBase64String(StandIns.Pdf.Make(righe)), idSchedaScreening = (string)scheda["idSchedaScreening"] });
         }
     }
 }

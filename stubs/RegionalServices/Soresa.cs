@@ -127,7 +127,7 @@ namespace RegionalServices
             x.Json(200, new
             {
                 protocolloTransazione = Guid.NewGuid().ToString(),
-                pdf = Convert.ToBase64String(Exchange.Pdf("Piano terapeutico n. " + p.numProtocollo, "Assistito: " + p.codiceFiscaleAssistito, "Medico: " + p.codiceFiscaleMedico, p.argomento,
+                pdf = Convert.ToBase64String(StandIns.Pdf.Make("Piano terapeutico n. " + p.numProtocollo, "Assistito: " + p.codiceFiscaleAssistito, "Medico: " + p.codiceFiscaleMedico, p.argomento,
                     "Validita: dal " + p.dataInizioValidita + " al " + p.dataFineValidita, "Stato: " + p.stato))
             });
         }
