@@ -283,12 +283,7 @@ namespace MilleExtractor
         /// </summary>
         public void ApriPazienteInMillewinByCf(IMillewin millewin, string codiceFiscale, string mode)
         {
-            IPaziente p = null;
-            if (!string.IsNullOrEmpty(codiceFiscale))
-            {
-                using (PazienteAdapter adapter = new PazienteAdapter(_connectionParams))
-                    p = adapter.GetPatientFromCF(practitioner.IdMw.IdStr, codiceFiscale);
-            }
+            IPaziente p = string.IsNullOrEmpty(codiceFiscale) ? null : patientAdapter.GetPatientFromCF(practitioner.IdMw.IdStr, codiceFiscale);
             ApriPazienteInMillewin(millewin, p?.IdMw?.IdStr, mode);
         }
     }
