@@ -52,6 +52,19 @@ namespace MilleExtractor.Tests
             return form;
         }
 
+        /// <summary>Runs SQL on the stand-in database; the first column of the first row, if any.</summary>
+        public static object Sql(string sql, params (string name, object value)[] parameters)
+        {
+            using (var conn = new Npgsql.NpgsqlConnection(Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString()).ConnectionString()))
+            using (var cmd = new Npgsql.NpgsqlCommand(sql, conn))
+            {
+                conn.Open();
+                foreach (var (name, value) in parameters)
+                    cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+                return cmd.ExecuteScalar();
+            }
+        }
+
         public static List<DataGridViewRow> Rows(frmExtractor form) => form.dgvExtractedData.Rows.Cast<DataGridViewRow>().ToList();
 
         public static string Cell(DataGridViewRow row, string column) => Convert.ToString(row.Cells[column].Value);

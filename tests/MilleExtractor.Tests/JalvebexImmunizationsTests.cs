@@ -3,33 +3,20 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Beans;
-using Npgsql;
 using Xunit;
 
 namespace MilleExtractor.Tests
 {
     public class JalvebexImmunizationsTests
     {
-        private static readonly string Db = Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString()).ConnectionString();
-
         /// <summary>Each test starts from the demo data of the job (DR04's vaccinations) and an empty registry.</summary>
         public JalvebexImmunizationsTests()
         {
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Jalvebex.FSE.registro.json"));
             string demo = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/db/demo_jal.sql"));
-            Sql("DELETE FROM cart_immagini WHERE codice IN ('P401','P402'); DELETE FROM cart_virtual WHERE codice IN ('P401','P402'); " +
+            FormHarness.Sql("DELETE FROM cart_immagini WHERE codice IN ('P401','P402'); DELETE FROM cart_virtual WHERE codice IN ('P401','P402'); " +
                 "DELETE FROM vaccini WHERE codice IN ('P401','P402'); DELETE FROM nos_002 WHERE codice IN ('P401','P402'); DELETE FROM pazienti WHERE codice IN ('P401','P402'); " +
                 "DELETE FROM progetti_attivi WHERE userid IN ('DR04','DR05'); DELETE FROM utenti WHERE id IN ('DR04','DR05'); DELETE FROM vaccini_rischio; " + demo);
-        }
-
-        private static object Sql(string sql)
-        {
-            using (var conn = new NpgsqlConnection(Db))
-            {
-                conn.Open();
-                using (var cmd = new NpgsqlCommand(sql, conn))
-                    return cmd.ExecuteScalar();
-            }
         }
 
         /// <summary>Opens the window; the injection site asked in frmInoculo is answered with the given one (null: cancelled).</summary>
@@ -73,9 +60,9 @@ namespace MilleExtractor.Tests
                 var rows = FormHarness.Rows(form);
                 Assert.Equal(new[] { "Inviato", "Inviato" }, rows.Select(r => FormHarness.Cell(r, "Stato")));
                 Assert.All(rows, r => Assert.StartsWith("JLV", FormHarness.Cell(r, "Id")));
-                Assert.Equal(2L, Sql("SELECT count(*) FROM vaccini WHERE codice IN ('P401','P402') AND id_esterno LIKE 'JLV%'"));
-                Assert.Equal("RD", Sql("SELECT sito_inoculo FROM vaccini WHERE id = 'V402'"));
-                Assert.Contains("\"ImmunizationId\":\"JLV", (string)Sql("SELECT testo FROM cart_immagini WHERE codice = 'P402' AND rowid = 'vacsici'"));
+                Assert.Equal(2L, FormHarness.Sql("SELECT count(*) FROM vaccini WHERE codice IN ('P401','P402') AND id_esterno LIKE 'JLV%'"));
+                Assert.Equal("RD", FormHarness.Sql("SELECT sito_inoculo FROM vaccini WHERE id = 'V402'"));
+                Assert.Contains("\"ImmunizationId\":\"JLV", (string)FormHarness.Sql("SELECT testo FROM cart_immagini WHERE codice = 'P402' AND rowid = 'vacsici'"));
 
                 ListaRegistro(form, "P402");
                 var registro = FormHarness.Rows(form).Single();
@@ -94,7 +81,7 @@ namespace MilleExtractor.Tests
                 var melis = FormHarness.Rows(form).Single(r => FormHarness.Cell(r, "Cognome Nome") == "MELIS SARA");
                 Assert.Equal("Da_inviare", FormHarness.Cell(melis, "Stato"));
                 Assert.Contains("CodiceSitoInoculazione obbligatorio", FormHarness.Cell(melis, "Errore"));
-                Assert.Equal(true, Sql("SELECT id_esterno IS NULL FROM vaccini WHERE id = 'V402'"));
+                Assert.Equal(true, FormHarness.Sql("SELECT id_esterno IS NULL FROM vaccini WHERE id = 'V402'"));
                 Assert.Contains(h.Messages, m => m.StartsWith("ATTENZIONE: si sono verificati degli errori"));
             }
         }
@@ -127,7 +114,7 @@ namespace MilleExtractor.Tests
             using (var h = new FormHarness())
             {
                 Open(h, null).Close();
-                string id = (string)Sql("SELECT id_esterno FROM vaccini WHERE id = 'V401'");
+                string id = (string)FormHarness.Sql("SELECT id_esterno FROM vaccini WHERE id = 'V401'");
 
                 string evento = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/events/elimina_vaccino_jal.xml"));
                 new Notifications().Notification("ELIMINA_VACCINO", evento, string.Empty);
@@ -139,7 +126,7 @@ namespace MilleExtractor.Tests
                 Assert.Equal(id, FormHarness.Cell(elimina, "Id"));
                 Assert.Equal("PIRAS MARCO", FormHarness.Cell(elimina, "Cognome Nome"));
                 Assert.Equal(1, asked);
-                Assert.Equal("LT", Sql("SELECT sito_inoculo FROM vaccini WHERE id = 'V402'"));
+                Assert.Equal("LT", FormHarness.Sql("SELECT sito_inoculo FROM vaccini WHERE id = 'V402'"));
                 Assert.DoesNotContain(h.Messages, m => m.StartsWith("ATTENZIONE: si sono verificati degli errori"));
             }
         }

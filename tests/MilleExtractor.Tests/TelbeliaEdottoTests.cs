@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using MilleExtractor.Plugin.Edotto;
-using Npgsql;
 using SistTelbelia;
 using Utility;
 using Xunit;
@@ -12,7 +11,6 @@ namespace MilleExtractor.Tests
 {
     public class TelbeliaEdottoTests
     {
-        static readonly string Cnn = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()).ConnectionString();
         static readonly DateTime Mese = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
 
         // The demo doctor's services back to their demo state, and a new regional store.
@@ -22,18 +20,7 @@ namespace MilleExtractor.Tests
             File.Delete(PaiStore.Path);
         }
 
-        static string Sql(string sql, string id = null)
-        {
-            using (var conn = new NpgsqlConnection(Cnn))
-            {
-                conn.Open();
-                using (var cmd = new NpgsqlCommand(sql, conn))
-                {
-                    cmd.Parameters.AddWithValue("id", (object)id ?? DBNull.Value);
-                    return Convert.ToString(cmd.ExecuteScalar());
-                }
-            }
-        }
+        static string Sql(string sql, string id = null) => Convert.ToString(FormHarness.Sql(sql, ("id", id)));
 
         static string Stato(string id) => Sql("SELECT stato FROM ppip WHERE id = @id", id);
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using Npgsql;
 using Xunit;
 
 namespace MilleExtractor.Tests
@@ -21,22 +20,12 @@ namespace MilleExtractor.Tests
         public void Dispose()
         {
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Registry));
-            Sql("DELETE FROM cart_immagini WHERE rowid = 'vacpugl' AND codice IN ('P411', 'P412'); DELETE FROM vaccini WHERE id LIKE 'VT%'");
-        }
-
-        private static void Sql(string sql)
-        {
-            var p = Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString());
-            using (var cn = new NpgsqlConnection(p.ConnectionString()))
-            {
-                cn.Open();
-                new NpgsqlCommand(sql, cn).ExecuteNonQuery();
-            }
+            FormHarness.Sql("DELETE FROM cart_immagini WHERE rowid = 'vacpugl' AND codice IN ('P411', 'P412'); DELETE FROM vaccini WHERE id LIKE 'VT%'");
         }
 
         // A vaccination of ESPOSITO (P411) for the test, with the site given.
         private static void AddVaccination(string id, string sito) =>
-            Sql($"INSERT INTO vaccini (id, codice, userid, medico_responsabile, codice_vaccino, nome, data_esecuzione, lotto, luogo, codice_codifa, sito_inoculo, via_somministrazione, fornito_da_asl) " +
+            FormHarness.Sql($"INSERT INTO vaccini (id, codice, userid, medico_responsabile, codice_vaccino, nome, data_esecuzione, lotto, luogo, codice_codifa, sito_inoculo, via_somministrazione, fornito_da_asl) " +
                 $"VALUES ('{id}', 'P411', 'DR41', 'DR41', '0005', 'FLUAD', date_trunc('month', current_date), 'T{id}', 'Territorio', '045632011', '{sito}', 'IM', true)");
 
         private static List<ImmunizationView> Views(frmExtractor form) =>
@@ -103,7 +92,7 @@ namespace MilleExtractor.Tests
                 string id = Views(form).Single(v => v.Vaccino.Id == "VT01").Id;
 
                 // The host deletes the vaccination and flags its entry in the patient's attachment.
-                Sql("DELETE FROM vaccini WHERE id = 'VT01'");
+                FormHarness.Sql("DELETE FROM vaccini WHERE id = 'VT01'");
                 var allegati = new MilleBridge.Adapter.AllegatiAdapter(form._connectionParams);
                 var allegato = allegati.GetAllegatoByID("P411", "vacpugl");
                 var json = JsonConvert.DeserializeObject<JsonReference>(allegato.Testo);
@@ -167,7 +156,7 @@ namespace MilleExtractor.Tests
                 form.btnOk_Click(null, null);
                 string id = Views(form).Single(v => v.Vaccino.Id == "VT02").Id;
 
-                Sql("UPDATE vaccini SET sito_inoculo = 'LD' WHERE id = 'VT02'");
+                FormHarness.Sql("UPDATE vaccini SET sito_inoculo = 'LD' WHERE id = 'VT02'");
                 form.btnEstrai_Click(null, null);
                 Assert.Equal(new[] { ("VT02", "Da_aggiornare") }, Views(form).Where(v => v.DaInviare).Select(v => (v.Vaccino.Id, v.Stato)));
                 form.btnOk_Click(null, null);
@@ -196,7 +185,7 @@ namespace MilleExtractor.Tests
 
                 // The host's sent-state attachments are lost: a second send finds the records held.
                 var ids = Views(form).Where(v => !v.DaInviare).Select(v => v.Id).OrderBy(i => i).ToList();
-                Sql("DELETE FROM cart_immagini WHERE rowid = 'vacpugl' AND codice IN ('P411', 'P412')");
+                FormHarness.Sql("DELETE FROM cart_immagini WHERE rowid = 'vacpugl' AND codice IN ('P411', 'P412')");
                 form.btnEstrai_Click(null, null);
                 form.btnOk_Click(null, null);
                 Assert.Equal(ids, Views(form).Where(v => v.Stato == "Inviato").Select(v => v.Id).OrderBy(i => i));

@@ -6,7 +6,6 @@ using Beans;
 using MilleBridge.Adapter;
 using MilleExtractor.DataExtractors;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Utility;
 using Xunit;
 
@@ -19,21 +18,10 @@ namespace MilleExtractor.Tests
         /// <summary>The demo's rapid tests as before any send: no covid19 entries or reports, credentials free, registries empty.</summary>
         public TestRapidiCovidTests()
         {
-            Sql("DELETE FROM cart_immagini WHERE codice LIKE 'TRP%'; UPDATE credenziali_servizi SET bloccata = false WHERE userid LIKE 'TRD%'");
+            FormHarness.Sql("DELETE FROM cart_immagini WHERE codice LIKE 'TRP%'; UPDATE credenziali_servizi SET bloccata = false WHERE userid LIKE 'TRD%'");
             foreach (var f in new[] { "LazioCom.store.json", "LACN.store.json" })
                 File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f));
             lock (RegionalServices.Sinfonia.Ricevuti) RegionalServices.Sinfonia.Ricevuti.Clear();
-        }
-
-        private static object Sql(string sql, params (string, object)[] p)
-        {
-            using (var conn = new NpgsqlConnection(Db.ConnectionString()))
-            {
-                conn.Open();
-                var cmd = new NpgsqlCommand(sql, conn);
-                foreach (var (n, v) in p) cmd.Parameters.AddWithValue(n, v);
-                return cmd.ExecuteScalar();
-            }
         }
 
         private static JArray Registro(string libreria)
@@ -42,7 +30,7 @@ namespace MilleExtractor.Tests
             return File.Exists(f) ? (JArray)JObject.Parse(File.ReadAllText(f))["Tests"] : new JArray();
         }
 
-        private static JObject Covid19(string paziente) => JObject.Parse((string)Sql("SELECT testo FROM cart_immagini WHERE codice = @c AND rowid = 'covid19'", ("c", paziente)));
+        private static JObject Covid19(string paziente) => JObject.Parse((string)FormHarness.Sql("SELECT testo FROM cart_immagini WHERE codice = @c AND rowid = 'covid19'", ("c", paziente)));
 
         private static Dictionary<string, string> Riga(frmExtractor form, string nome, string colonna) =>
             FormHarness.Rows(form).Where(r => FormHarness.Cell(r, "Cognome Nome") == nome).ToDictionary(r => FormHarness.Cell(r, "Stato"), r => FormHarness.Cell(r, colonna));
@@ -121,7 +109,7 @@ namespace MilleExtractor.Tests
                 form.btnOk_Click(null, null);
 
                 Assert.Equal("Errore di connessione al server (Password scaduta il 30/06/2020)", Riga(form, "MARINO SALVO", "Errore")["Da_inviare"]);
-                Assert.Equal(true, Sql("SELECT bloccata FROM credenziali_servizi WHERE userid = 'TRD3' AND servizio = 'sogei'"));
+                Assert.Equal(true, FormHarness.Sql("SELECT bloccata FROM credenziali_servizi WHERE userid = 'TRD3' AND servizio = 'sogei'"));
                 Assert.Empty(Registro("LACN"));
                 // The library is told to stop: a second send does not reach the registry.
                 form.btnOk_Click(null, null);
@@ -147,7 +135,7 @@ namespace MilleExtractor.Tests
         public void Campania_posts_each_sent_test_to_Sinfonia_with_its_campaign_code_and_keeps_a_refusal()
         {
             FormHarness.StartServices();
-            long Tipologia(string codice) => Convert.ToInt64(Sql("SELECT oid FROM tbl_attributi WHERE tabella = 'tamponi_rapidi' AND valore = @v", ("v", codice)));
+            long Tipologia(string codice) => Convert.ToInt64(FormHarness.Sql("SELECT oid FROM tbl_attributi WHERE tabella = 'tamponi_rapidi' AND valore = @v", ("v", codice)));
             // Another program has already given Sinfonia Anna De Luca's test.
             RegionalServices.Sinfonia.Ricevuti.Add(JObject.FromObject(new { cfAssistito = "DLCNNA88D45F839W", dataEsecuzioneTestSierologico = DateTime.Today.ToString("yyyy/MM/dd"), tipologiaTest = Tipologia("0000151") }));
             using (var h = new FormHarness())

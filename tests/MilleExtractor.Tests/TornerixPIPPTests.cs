@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Beans;
 using Eu.Teltaza.MilleCommons.Beans;
 using MilleExtractor.DataExtractors;
-using Npgsql;
 using RegionalServices;
 using Utility;
 using Xunit;
@@ -18,16 +17,7 @@ namespace MilleExtractor.Tests
         // The reporting month: the current one from the 5th, the previous one before.
         private static readonly DateTime Mese = new DateTime(DateTime.Today.AddDays(-4).Year, DateTime.Today.AddDays(-4).Month, 1);
 
-        private static object Sql(string sql, string id)
-        {
-            using (var conn = new NpgsqlConnection(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()).ConnectionString()))
-            using (var cmd = new NpgsqlCommand(sql, conn))
-            {
-                conn.Open();
-                cmd.Parameters.AddWithValue("id", id);
-                return cmd.ExecuteScalar();
-            }
-        }
+        private static object Sql(string sql, string id) => FormHarness.Sql(sql, ("id", id));
 
         // Each test starts with the demo services not yet sent.
         public TornerixPIPPTests() => Sql("UPDATE ppip SET stato = NULL WHERE id LIKE @id", "TPP0%");
