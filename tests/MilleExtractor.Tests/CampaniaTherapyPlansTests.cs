@@ -24,19 +24,12 @@ namespace MilleExtractor.Tests
         }
 
         /// <summary>Answers the next input box with the value, as the user would.</summary>
-        private static void RispondiInputBox(string valore)
-        {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+        private static void RispondiInputBox(string valore) =>
+            FormHarness.WhenOpen(f => f.Controls.Find("txtValore", false).Length > 0, box =>
             {
-                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.Find("txtValore", false).Length > 0);
-                if (box == null) return;
-                timer.Stop();
                 box.Controls.Find("txtValore", false)[0].Text = valore;
                 ((Button)box.Controls.Find("btnOk", false)[0]).PerformClick();
-            };
-            timer.Start();
-        }
+            });
 
         private static void Rinnova(frmExtractor form, string giorni)
         {

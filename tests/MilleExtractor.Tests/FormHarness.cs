@@ -17,22 +17,18 @@ namespace MilleExtractor.Tests
     {
         public readonly List<string> Messages = new List<string>();
         public Func<string, DialogResult> Answer = text => DialogResult.OK;
-        private readonly Timer timer = new Timer { Interval = 50 };
+        private readonly Timer timer;
 
         public FormHarness()
         {
             // The plug-ins load the regional client libraries and data files from the current folder.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            timer.Tick += (s, e) =>
+            timer = WhenOpen(f => f.GetType().Name == "MessageBoxForm", box =>
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-                {
-                    string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) ?? box.Text;
-                    Messages.Add(text);
-                    box.DialogResult = Answer(text);
-                }
-            };
-            timer.Start();
+                string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) ?? box.Text;
+                Messages.Add(text);
+                box.DialogResult = Answer(text);
+            }, once: false);
         }
 
         /// <summary>Starts the regional services' stand-in in this process, on the settings' port.</summary>
@@ -50,6 +46,25 @@ namespace MilleExtractor.Tests
                 Application.DoEvents();
             }
             return form;
+        }
+
+        /// <summary>
+        /// Acts as the user on the modal dialogs that match while they are open (the first one only,
+        /// when once); stop the timer it returns when the dialogs are done.
+        /// </summary>
+        public static Timer WhenOpen(Func<Form, bool> isDialog, Action<Form> user, bool once = true)
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(isDialog).ToList())
+                {
+                    if (once) timer.Stop();
+                    user(dialog);
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         /// <summary>Runs SQL on the stand-in database; the first column of the first row, if any.</summary>

@@ -22,17 +22,12 @@ namespace MilleExtractor.Tests
         /// <summary>Opens the window; the injection site asked in frmInoculo is answered with the given one (null: cancelled).</summary>
         private static frmExtractor Open(FormHarness h, string sito, Action asked = null)
         {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            var timer = FormHarness.WhenOpen(f => f is frmInoculo, inoculo =>
             {
-                var inoculo = Application.OpenForms.OfType<frmInoculo>().FirstOrDefault();
-                if (inoculo == null) return;
-                timer.Stop();
                 asked?.Invoke();
                 ((ComboBox)inoculo.Controls.Find("cmbSito", true)[0]).SelectedValue = sito ?? "DELS";
                 ((Button)inoculo.Controls.Find(sito == null ? "btnAnnulla" : "btnOk", true)[0]).PerformClick();
-            };
-            timer.Start();
+            });
             var form = h.Open("DR04", "JalvebexImmunizations");
             timer.Stop();
             return form;

@@ -62,20 +62,15 @@ namespace MilleExtractor.Tests
             {
                 var form = h.Open("DR01", "MilleFSE_SATPS");
                 // The search dialog is modal: fill it, pick the first patient found, close it.
-                var timer = new Timer { Interval = 50 };
-                timer.Tick += (s, e) =>
+                FormHarness.WhenOpen(f => f is FindPatient, find =>
                 {
-                    var find = Application.OpenForms.OfType<FindPatient>().FirstOrDefault();
-                    if (find == null) return;
-                    timer.Stop();
                     find.Controls.Find("txt_cognome", true)[0].Text = "bianchi";
                     ((Button)find.Controls.Find("btn_find", true)[0]).PerformClick();
                     var list = (ListView)find.Controls.Find("lvwPazienti", true)[0];
                     Assert.Single(list.Items);
                     list.Items[0].Selected = true;
                     find.Close();
-                };
-                timer.Start();
+                });
                 ((Button)form.Controls.Find("btnPaziente", true)[0]).PerformClick();
 
                 Assert.Equal("P001", form.idPatient.IdStr);

@@ -129,15 +129,11 @@ namespace MilleExtractor.Tests
 
                 // "Elenco Pai": the district's PAIs, then the doctor's own.
                 string[] elenco = null;
-                var timer = new Timer { Interval = 50 };
-                timer.Tick += (s, e) =>
+                var timer = FormHarness.WhenOpen(f => f is ListaPai, lista =>
                 {
-                    var lista = Application.OpenForms.OfType<ListaPai>().FirstOrDefault();
-                    if (lista == null) return;
                     elenco = ((DataGridView)lista.Controls.Find("dataGridViewPAI", true)[0]).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[1].Value)).ToArray();
                     lista.Close();
-                };
-                timer.Start();
+                }, once: false);
                 form.Menu.MenuItems[0].MenuItems[0].PerformClick();
                 Assert.Equal(new[] { "7001", "7002", "7003" }, elenco);
                 form.Menu.MenuItems[0].MenuItems[1].PerformClick();

@@ -70,13 +70,7 @@ namespace MilleExtractor.Tests
                 Assert.Equal(new[] { "Elettrocardiogramma" }, Column(form, "Prestazione"));
 
                 // The folder dialog for the error file: cancelled, so the file goes to the default folder.
-                var timer = new Timer { Interval = 50 };
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "DialogForm").ToList())
-                        dialog.DialogResult = DialogResult.Cancel;
-                };
-                timer.Start();
+                var timer = FormHarness.WhenOpen(f => f.GetType().Name == "DialogForm", dialog => dialog.DialogResult = DialogResult.Cancel, once: false);
                 form.btnOk_Click(null, null);
                 timer.Stop();
 

@@ -93,17 +93,12 @@ namespace MilleExtractor.Tests
         /// <summary>Clicks the row's cell as the user would and picks, in the modal contact picker, the contact of that role.</summary>
         private static void Pick(frmExtractor form, string nome, string colonna, string ruolo)
         {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
+            FormHarness.WhenOpen(f => f.Name == "ContactPicker", picker =>
             {
-                var picker = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "ContactPicker");
-                if (picker == null) return;
-                timer.Stop();
                 var lista = (ListBox)picker.Controls["lstContatti"];
                 lista.SelectedIndex = lista.Items.Cast<string>().ToList().FindIndex(i => i.StartsWith(ruolo + " "));
                 picker.DialogResult = DialogResult.OK;
-            };
-            timer.Start();
+            });
             var cell = Row(form, nome).Cells[colonna];
             form.dgvExtractedData.CurrentCell = cell;
             typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)
