@@ -17,6 +17,14 @@ namespace MilleExtractor
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // As .NET does by default: an exception in a handler of the form is shown, and the window
+            // stays open unless the user quits (Mono would end the form's loop).
+            Application.ThreadException += (s, e) =>
+            {
+                using (var dialog = new ThreadExceptionDialog(e.Exception))
+                    if (dialog.ShowDialog() == DialogResult.Abort)
+                        Application.Exit();
+            };
             if (args.Length < 2)
             {
                 Console.Error.WriteLine("uso: MilleExtractor.exe EVENTO file_evento.xml");

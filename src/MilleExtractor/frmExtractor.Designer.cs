@@ -134,6 +134,7 @@ namespace MilleExtractor
             this.dgvExtractedData.Size = new System.Drawing.Size(1280, 550);
             this.dgvExtractedData.TabIndex = 0;
             this.dgvExtractedData.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.dgvExtractedData_CellClick);
+            this.dgvExtractedData.CellMouseClick += new System.Windows.Forms.DataGridViewCellMouseEventHandler(this.dgvExtractedData_CellMouseClick);
             // 
             // panelFiltri
             // 

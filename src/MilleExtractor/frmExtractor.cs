@@ -2,6 +2,7 @@ using System;
 using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Beans;
@@ -196,8 +197,24 @@ namespace MilleExtractor
 
         private void dgvExtractedData_CellClick(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex >= 0 && e.ColumnIndex >= 0)
+            // Mono solleva CellClick anche col tasto destro (che qui apre il menu della riga) e prima di
+            // selezionare la cella cliccata, che i plug-in leggono da SelectedCells[0].
+            if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && MouseButtons != MouseButtons.Right)
+            {
+                dgvExtractedData.CurrentCell = dgvExtractedData[e.ColumnIndex, e.RowIndex];
                 extractor.GridCellClick(e.ColumnIndex);
+            }
+        }
+
+        private void dgvExtractedData_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
+        {
+            // Mono non solleva RowContextMenuStripNeeded: il form lo chiede alla griglia e apre il menu della riga.
+            if (e.Button != MouseButtons.Right || e.RowIndex < 0)
+                return;
+            var menu = new DataGridViewRowContextMenuStripNeededEventArgs(e.RowIndex);
+            typeof(DataGridView).GetMethod("OnRowContextMenuStripNeeded", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dgvExtractedData, new object[] { menu });
+            if (menu.ContextMenuStrip != null && menu.ContextMenuStrip.Items.Count > 0)
+                menu.ContextMenuStrip.Show(Cursor.Position);
         }
 
         private void radioButton1_CheckedChanged(object sender, EventArgs e)

@@ -252,11 +252,11 @@ namespace MilleBridge.Adapter
     {
         public PpipPrescrAdapter(DBConnectionParams p) : base(p) { }
 
-        /// <summary>Services of the patients given (all when null) done between the dates, of the codes given when given.</summary>
+        /// <summary>Services of the patients given (all when null) done after dataDa's day and before dataA's (both bound days left out), of the codes given when given.</summary>
         public List<PPIP> GetPpip(List<string> pazienti, List<string> codici, string idMedico, DateTime dataDa, DateTime dataA, List<string> stati, string filtro) =>
             HostDb.Query(connectionParams,
                 "SELECT * FROM ppip WHERE (@pazienti::text[] IS NULL OR codice = ANY(@pazienti)) AND (@codici::text[] IS NULL OR id_prestazione = ANY(@codici)) " +
-                "AND (@medico::text IS NULL OR esecutore = @medico) AND data_effettuazione BETWEEN @da AND @a ORDER BY data_effettuazione, id",
+                "AND (@medico::text IS NULL OR esecutore = @medico) AND data_effettuazione::date > @da::date AND data_effettuazione::date < @a::date ORDER BY data_effettuazione, id",
                 ("pazienti", pazienti?.ToArray()), ("codici", codici?.ToArray()), ("medico", idMedico), ("da", dataDa), ("a", dataA)).Select(ToPpip).ToList();
 
         /// <summary>The PPIP prescriptions with a regional id: none are kept by the stand-in.</summary>

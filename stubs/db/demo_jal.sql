@@ -2,7 +2,7 @@
 -- Jalvebex.FSE.dll): doctor DR04 with the project integrazione_fse-ini, DR05 without it, two of
 -- DR04's patients vaccinated today, one of them without the injection site.
 INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, codice_asl, codice_regione, codice_regionale, contratto, email, codice_distretto) VALUES
- ('DR04', 'bruni', 'demo', 'ELENA', 'BRUNI', 'BRNLNE70D50B354K', '201', '190', '445566', 'MMG', 'elena.bruni@example.org', '04'),
+ ('DR04', 'bruni.jal', 'demo', 'ELENA', 'BRUNI', 'BRNLNE70D50B354K', '201', '190', '445566', 'MMG', 'elena.bruni@example.org', '04'),
  ('DR05', 'sanna', 'demo', 'PIETRO', 'SANNA', 'SNNPTR62E10B354Y', '201', '190', '778899', 'MMG', 'pietro.sanna@example.org', '05');
 
 INSERT INTO progetti_attivi (userid, progetto) VALUES ('DR04', 'integrazione_fse-ini');

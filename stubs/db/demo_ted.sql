@@ -14,7 +14,8 @@ INSERT INTO nos_002 (codice, pa_medi, pa_tel) VALUES
  ('PE02', 'DRED', '0807654321'),
  ('PE03', 'DRED', '0801112223');
 
--- Stato: empty = never reported, "<OK>" = reported, "<KO>" = the last send failed.
+-- Stato: empty = never reported, "<OK>" = reported, "<KO>" = the last send failed. TED09, done on the
+-- last day of the month before, is not in the previous month's list.
 INSERT INTO ppip (id, codice, esecutore, id_prestazione, descrizione, data_effettuazione, nota, stato) VALUES
  ('TED01', 'PE02', 'DRED', '0000001', 'PRIMA MEDICAZIONE',        date_trunc('month', current_date) - interval '1 month' + interval '2 days 10 hours', NULL, NULL),
  ('TED02', 'PE02', 'DRED', '0000001', 'PRIMA MEDICAZIONE',        date_trunc('month', current_date) - interval '1 month' + interval '2 days 10 hours 30 minutes', NULL, NULL),
@@ -23,4 +24,5 @@ INSERT INTO ppip (id, codice, esecutore, id_prestazione, descrizione, data_effet
  ('TED05', 'PE01', 'DRED', '0000024', 'ACCESSO DOMICILIARE ADI',  date_trunc('month', current_date) - interval '1 month' + interval '7 days 9 hours 30 minutes', 'Controllo parametri', NULL),
  ('TED06', 'PE03', 'DRED', '0000024', 'ACCESSO DOMICILIARE ADI',  date_trunc('month', current_date) - interval '1 month' + interval '8 days 16 hours', NULL, NULL),
  ('TED07', 'PE01', 'DRED', '0000003', 'SUCCESSIVE MEDICAZIONI',   date_trunc('month', current_date) - interval '1 month' + interval '9 days 10 hours', NULL, '10-01-25 10:00:00<KO>Servizio non disponibile'),
- ('TED08', 'PE02', 'DRED', '0000099', 'ECG IN STUDIO',            date_trunc('month', current_date) - interval '1 month' + interval '10 days 12 hours', NULL, NULL);
+ ('TED08', 'PE02', 'DRED', '0000099', 'ECG IN STUDIO',            date_trunc('month', current_date) - interval '1 month' + interval '10 days 12 hours', NULL, NULL),
+ ('TED09', 'PE03', 'DRED', '0000013', 'TAMPONE FARINGEO',         date_trunc('month', current_date) - interval '1 month' - interval '14 hours', NULL, NULL);

@@ -1,7 +1,7 @@
 -- Demo data of the TelbeliaImmunizations job (region 160): doctor DR41, two patients of his, their
 -- vaccinations of this month, the registry's risk categories and one patient's FSE obscuring.
 INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, codice_asl, codice_regione, codice_regionale, contratto, email, codice_distretto) VALUES
- ('DR41', 'bruni', 'demo', 'CARLO', 'BRUNI', 'BRNCRL62D14A662T', '113', '160', '411411', 'MMG', 'carlo.bruni@example.org', '04');
+ ('DR41', 'bruni.tim', 'demo', 'CARLO', 'BRUNI', 'BRNCRL62D14A662T', '113', '160', '411411', 'MMG', 'carlo.bruni@example.org', '04');
 
 INSERT INTO progetti_attivi (userid, progetto) VALUES ('DR41', 'TelbeliaImmunizations');
 

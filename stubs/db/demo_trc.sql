@@ -2,8 +2,8 @@
 -- LACN.2.0.dll then the regional service) and one of Sicily (190) whose national password has
 -- expired; their patients, rapid tests recorded today, credentials, and Campania's campaign codes.
 INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, codice_asl, codice_regione, codice_regionale, contratto, email, codice_distretto) VALUES
- ('TRD1', 'bruni',    'demo', 'LAURA', 'BRUNI',    'BRNLRA70A41H501W', '101', '120', '120101', 'MMG', 'laura.bruni@example.org', '01'),
- ('TRD2', 'esposito', 'demo', 'CIRO',  'ESPOSITO', 'SPSCRI68C10F839Y', '201', '150', '150201', 'MMG', 'ciro.esposito@example.org', '03'),
+ ('TRD1', 'bruni.trc', 'demo', 'LAURA', 'BRUNI',    'BRNLRA70A41H501W', '101', '120', '120101', 'MMG', 'laura.bruni@example.org', '01'),
+ ('TRD2', 'esposito.trc', 'demo', 'CIRO',  'ESPOSITO', 'SPSCRI68C10F839Y', '201', '150', '150201', 'MMG', 'ciro.esposito@example.org', '03'),
  ('TRD3', 'greco',    'demo', 'SARA',  'GRECO',    'GRCSRA75D50G273B', '205', '190', '190205', 'MMG', 'sara.greco@example.org', '02');
 
 INSERT INTO pazienti (codice, nome, cognome, codice_fiscale, nascita, sesso, comune_nascita, telefono) VALUES

@@ -2,7 +2,7 @@
 -- patients, a child with father and mother, an old man with a care giver (relations in
 -- cart_virtual), an e-mail override, a patient without e-mail, a deceased one.
 INSERT INTO utenti (id, username, password, nome, cognome, codice_fiscale, codice_asl, codice_regione, codice_regionale, contratto, email, codice_distretto) VALUES
- ('DZ01', 'bruni', 'demo', 'ELENA', 'BRUNI', 'BRNLNE70C41L219P', '301', '010', '778899', 'MMG', 'elena.bruni@example.org', '03');
+ ('DZ01', 'bruni.zos', 'demo', 'ELENA', 'BRUNI', 'BRNLNE70C41L219P', '301', '010', '778899', 'MMG', 'elena.bruni@example.org', '03');
 
 INSERT INTO pazienti (codice, nome, cognome, codice_fiscale, nascita, sesso, comune_nascita, telefono, decesso) VALUES
  ('Z001', 'MARCO',    'FERRARI', 'FRRMRC75B12L219X', '1975-02-12', 'M', 'TORINO', NULL, NULL),

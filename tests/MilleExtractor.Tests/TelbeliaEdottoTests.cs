@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using MilleExtractor.Plugin.Edotto;
 using SistTelbelia;
@@ -40,6 +41,7 @@ namespace MilleExtractor.Tests
                 Assert.Equal("Estrazioni EDOTTO", form.Text);
 
                 form.btnEstrai_Click(null, null);
+                // COLOMBO's service of the day before the month (TED09) is not listed.
                 Assert.Equal(new[] { "RUSSO MARCO ECG IN STUDIO x1", "RUSSO MARCO VACCINAZIONE ANTIPNEUMOCOCCICA x1", "RUSSO MARCO PRIMA MEDICAZIONE x2",
                     "ESPOSITO ANNA SUCCESSIVE MEDICAZIONI x1", "ESPOSITO ANNA TAMPONE FARINGEO x1" }, Righe(form));
 
@@ -64,6 +66,11 @@ namespace MilleExtractor.Tests
                 form.btnEstrai_Click(null, null);
                 Seleziona(form, "PRIMA MEDICAZIONE");
 
+                // A right-click on the row opens the plug-in's menu.
+                int riga = form.dgvExtractedData.CurrentCell.RowIndex;
+                typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.dgvExtractedData,
+                    new object[] { new DataGridViewCellMouseEventArgs(0, riga, 0, 0, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)) });
+                Assert.True(form.mnuGridRow.Visible);
                 form.mnuGridRow.Items[1].PerformClick();
                 Assert.Equal(1, new[] { "TED01", "TED02" }.Count(id => Stato(id).EndsWith("<OK>")));
 

@@ -100,7 +100,8 @@ namespace MilleExtractor.Tests
                 picker.DialogResult = DialogResult.OK;
             });
             var cell = Row(form, nome).Cells[colonna];
-            form.dgvExtractedData.CurrentCell = cell;
+            // Under Mono the click comes while the cell selected before (here the name) is still selected.
+            form.dgvExtractedData.CurrentCell = Row(form, nome).Cells["Paziente"];
             typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(form.dgvExtractedData, new object[] { new DataGridViewCellEventArgs(cell.ColumnIndex, cell.RowIndex) });
         }
