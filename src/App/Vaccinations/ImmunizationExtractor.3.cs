@@ -462,6 +462,7 @@ internal partial class ImmunizationExtractor : IExtractor
 			}
 			catch (Exception)
 			{
+				result = true;
 			}
 		}
 		return result;
