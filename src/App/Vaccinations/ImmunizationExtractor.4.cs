@@ -30,7 +30,7 @@ namespace App.Vaccinations
                 jRef = JsonConvert.DeserializeObject<JsonReference>(allegato.Testo, new JsonSerializerSettings {
                     Error = delegate(Object sender, ErrorEventArgs args)
                     {
-
+                        args.ErrorContext.Handled = true;
                     }
                 });
             }
