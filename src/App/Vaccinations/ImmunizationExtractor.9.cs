@@ -23,7 +23,7 @@ namespace App.Vaccinations
       dynamic result = null;
       try
       {
-        result = extractorInstance.tVFhtjREfxirQeE5If.DeterminaEsitoVaccinata(
+        result = ((dynamic)extractorInstance).tVFhtjREfxirQeE5If.DeterminaEsitoVaccinata(
           view.Id,
           flag,
           secondValue,
