@@ -108,9 +108,9 @@ namespace Clinical.Collection
             {
                 pazienti.AddRange(List_Vaccino.Select(r => r.IdPazienteMw).Distinct());
             }
-            if (List_Accertamento != null)
+            if (_techMeddbAccs != null)
             {
-                pazienti.AddRange(List_Accertamento.Select(r => r.IdPazienteMw).Distinct());
+                pazienti.AddRange(_techMeddbAccs.Select(r => r.IdPazienteMw).Distinct());
             }
             if (GetPpipResults() != null)
             {
@@ -162,9 +162,8 @@ namespace Clinical.Collection
             // The range is widened by one day on each side, e.g. 1 to 31 March becomes 28 Feb to 1
             // April.
             SetPpipResults(ppipPrescrAdapter.GetPpip(paziente_ids, null, null, d.AddDays(-1), a.AddDays(1), null, ""));
-            // Keeps only prescriptions whose executor is this doctor; a null executor would throw
-            // here.
-            SetPpipResults(GetPpipResults().Where(p => p.Esecutore.Equals(medico.IdMw.IdStr)).ToList());
+            // Keeps only prescriptions whose executor is this doctor; a null executor is skipped.
+            SetPpipResults(GetPpipResults().Where(p => p.Esecutore != null && p.Esecutore.Equals(medico.IdMw.IdStr)).ToList());
         }
 
         public virtual void LoadVaccines(IIdMw paziente, IUser medico, DateTime d, DateTime a,
