@@ -277,12 +277,12 @@ namespace Immunization.Extraction
                     bool sendFlag = false;
                     bool siteDefaulted = false;
                     bool routeDefaulted = false;
-                    if (string.IsNullOrEmpty(vaccino.SitoInoculo))
+                    if (vaccino != null && string.IsNullOrEmpty(vaccino.SitoInoculo))
                     {
                         siteDefaulted = true;
                         vaccino.SitoInoculo = currentCode;
                     }
-                    if (string.IsNullOrEmpty(vaccino.ViaDiSomministrazione))
+                    if (vaccino != null && string.IsNullOrEmpty(vaccino.ViaDiSomministrazione))
                     {
                         routeDefaulted = true;
                         vaccino.ViaDiSomministrazione = defaultAdministrationRoute;
