@@ -94,7 +94,8 @@ namespace Immunization.Extraction
             {
                 // An empty remainder leaves Errore blank instead of a bare "Errore:" prefix.
                 var errore = ((string)qw)?.Replace("ERROR", "");
-                immunizationView.Errore = "";
+                if (qw != null)
+                    immunizationView.Errore = "";
                 if (!String.IsNullOrEmpty(errore))
                     immunizationView.Errore = "Errore:" + errore;
                 immunizationView.InErrore = true;
