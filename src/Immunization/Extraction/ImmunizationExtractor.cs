@@ -213,7 +213,7 @@ namespace Immunization.Extraction
             {
                 TopMostMessageBox.Show("Operazione interrotta dall'utente", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            else if (immunizations.FindAll(x => !string.IsNullOrEmpty(x.Errore)).Count > 0)
+            else if (immunizations?.FindAll(x => !string.IsNullOrEmpty(x.Errore)).Count > 0)
             {
                 // sono presenti errori
                 TopMostMessageBox.Show("Operazione terminata con errori" + Environment.NewLine + Environment.NewLine + "Premere il pulsante Dettaglio per la segnalazione", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Information);
