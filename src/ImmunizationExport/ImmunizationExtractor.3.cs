@@ -158,6 +158,17 @@ namespace ImmunizationExport
                             }
                             catch (Exception ex3)
                             {
+                                this.immunizations.Add(new ImmunizationView
+                                {
+                                    NomeVaccino = matcher.vaccine.Nome,
+                                    Stato = enStati.Da_inviare.ToString(),
+                                    DaInviare = false,
+                                    InErrore = true,
+                                    Errore = ex3.Message,
+                                    StatoVaccino = enStati.Da_inviare,
+                                    Vaccino = matcher.vaccine,
+                                    Paziente = paziente
+                                });
                             }
                         }
                     }
@@ -431,6 +442,9 @@ namespace ImmunizationExport
                 }
                 catch (Exception ex3)
                 {
+                    i.InErrore = true;
+                    i.Errore = ex3.Message;
+                    flag = true;
                 }
             }
             return flag;
