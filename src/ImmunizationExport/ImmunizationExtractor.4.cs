@@ -38,6 +38,10 @@ namespace ImmunizationExport
 				jsonReference = new MilleExtractor.JsonReference();
 				jsonReference.Data = new List<MilleExtractor.JsonImmunization>();
 			}
+			else if (jsonReference.Data == null)
+			{
+				jsonReference.Data = new List<MilleExtractor.JsonImmunization>();
+			}
 			// A new entry is added only when no entry carries this ImmunizationId. Otherwise every
 			// matching entry, duplicates included, is updated.
 			if (jsonReference.Data.FindAll((MilleExtractor.JsonImmunization i) => i.ImmunizationId == view.Id).Count == 0)
