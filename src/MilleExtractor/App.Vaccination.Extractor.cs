@@ -149,7 +149,7 @@ namespace App.Vaccination.Extractor
             request.AddParameter("password", password);
             // The grant type goes in the form-encoded body, next to the username and password
             // parameters.
-            request.AddParameter("application/x-www-form-urlencoded", "grant_type=password");
+            request.AddParameter("grant_type", "password");
             var response = client.Execute(request);
 
             var jsonResponse = response.Content;
@@ -529,7 +529,8 @@ namespace App.Vaccination.Extractor
                     bool rinuncia = fe.dgv_res.CurrentRow.Cells["stato"].Value.ToString().Contains("RINUNCIA");
                     string idsched = fe.dgv_res.CurrentRow.Cells["idSchedaScreening"].Value.ToString();
                     string idprogramma = fe.dgv_res.CurrentRow.Cells["idProgramma"].Value.ToString();
-                    byte[] pdfData = RicevutaArruolamento(((IPdsUser)fe.user).CodiceFiscale, idsched, "M", idprogramma, rinuncia);
+                    string idassistito = fe.dgv_res.CurrentRow.Cells["idAssistito"].Value.ToString();
+                    byte[] pdfData = RicevutaArruolamento(((IPdsUser)fe.user).CodiceFiscale, idassistito, idprogramma, idsched, rinuncia);
                     // A new GUID name per download, so repeated clicks never overwrite an open
                     // file. The files are left in the temp folder.
                     string pathOfPdf = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
