@@ -581,7 +581,8 @@ namespace MilleExtractor
             // The PFX is loaded from a path relative to the process working directory, so the
             // "cert" folder must sit beside wherever the tool is started from; an empty setting
             // falls back to the fixed file name.
-            var cert = new X509Certificate2("cert\\" + nomeCert, "CERT_PASSWORD");
+            var certPassword = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "OBDANIA_certificate_password", "CERT_PASSWORD");
+            var cert = new X509Certificate2("cert\\" + nomeCert, certPassword);
             // The signature covers a fresh Newtonsoft serialization of the request object, while
             // RestSharp serializes the body on its own; the gateway can only verify it if both
             // produce the same bytes, so changing either serializer or its settings can break
