@@ -226,10 +226,12 @@ namespace MilleExtractor.DataExtractors
             // as an AggregateException.
             Task.WaitAll(new Task[] { TaskAcc, TaskVisite, taskAccessi, TaskAdiAdp, TaskVisDom, TaskPpip, TaskVaccino });
 
+            if (Accertamenti != null)
+            {
+                listIdPaziente.AddRange(Accertamenti.Select(r => r.IdPazienteMw).Distinct());
+            }
             if (Vaccini != null)
             {
-                // Accertamenti is not added to the patient list, so patients who only have lab
-                // tests are not returned.
                 listIdPaziente.AddRange(Vaccini.Select(r => r.IdPazienteMw).Distinct());
             }
             if (BilanciSalute != null)
@@ -432,7 +434,7 @@ namespace MilleExtractor.DataExtractors
             var accertamenti = accAdapter.GetAccertamentiFromMedico(Practitioner.IdMw.IdStr, prescrizioniDaRicercare, dataInizio, dataFine);
             // Unlike the base class, this takes the practitioner-wide query and then filters by
             // patient.
-            if (patientId != null)
+            if (!String.IsNullOrEmpty(patientId?.IdStr))
             {
                 accertamenti = accertamenti.FindAll(a => a.IdPazienteMw.IdStr == patientId.IdStr);
             }
