@@ -86,7 +86,7 @@ namespace MilleExtractor
                 
             }
 
-            // If the second lookup throws, the list from the first query is shown unfiltered.
+            // If the second lookup throws, no patients are shown.
             try
             {
                 // Exact type match, so subclasses of ZosterVaccinati do not get this filter.
@@ -105,6 +105,7 @@ namespace MilleExtractor
             catch (Exception)
             {
                 //No patients in portignae
+                pazienti = new List<Paziente>();
             }
             
             //Fill treeview
