@@ -560,7 +560,7 @@ namespace MilleExtractor
                                 // When a row needs no sending, its stored error is cleared unless
                                 // the external id is the duplicate marker set by InviaVaccino.
                                 // That way the duplicate explanation stays visible.
-                                if (!vaccinoMillewin.IdEsterno.Equals("id_vaccino_registrato"))
+                                if (vaccinoMillewin.IdEsterno != "id_vaccino_registrato")
                                 {
                                     err = string.Empty;
                                 }
@@ -1205,7 +1205,7 @@ namespace MilleExtractor
 
                 // The detail popup reads the local vaccine only in local mode; registry rows have
                 // no Vaccino.
-                if (!mainFrm.chkEstrai.Checked)
+                if (!mainFrm.chkEstrai.Checked && v.Vaccino != null)
                     TopMostMessageBox.Show("Vaccino: " + v.Vaccino.Nome
                         + "\r\n" + "AIC: " + v.Vaccino.CodiceCodifa
                         + "\r\n" + "Categoria/Condizione di rischio: " + v.Dato.ToUpper()
@@ -1214,7 +1214,7 @@ namespace MilleExtractor
                         + "\r\n", "INFO");
                 else
                     TopMostMessageBox.Show("Vaccino: " + v.NomeVaccino
-                        + "\r\n" + v.Dato.ToUpper()
+                        + "\r\n" + v.Dato?.ToUpper()
                         + "\r\n", "INFO");
             }
             // Deletion from the grid is offered only for registry rows.
@@ -1277,6 +1277,7 @@ namespace MilleExtractor
         {
             int rigaSelezionata = mainFrm.dgvExtractedData.SelectedCells[0].RowIndex;
             ImmunizationView v = (ImmunizationView)mainFrm.dgvExtractedData.Rows[rigaSelezionata].DataBoundItem;
+            GetIdPazientePerMillewin();
             if (TopMostMessageBox.Show("Filtrare la lista sull'assistito " + v.Paziente.Cognome + " " + v.Paziente.Nome + "?", "Filtro", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 mainFrm.idPatient = v.Paziente.IdMw;
@@ -1294,9 +1295,9 @@ namespace MilleExtractor
                 case "IM":
                     return new Tuple<string, string>("01", "Intramuscolare");
                 case "ID":
-                    return new Tuple<string, string>("03", "Sottocutanea");
+                    return new Tuple<string, string>("03", "Intradermica");
                 case "SQ":
-                    return new Tuple<string, string>("02", "Intradermica");
+                    return new Tuple<string, string>("02", "Sottocutanea");
                 case "PO":
                     return new Tuple<string, string>("04", "Orale");
                 case "NASINHL":
