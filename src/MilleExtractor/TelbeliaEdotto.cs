@@ -35,6 +35,7 @@ namespace MilleExtractor
         private frmExtractor mainFrm;
         private MilleExtractor.DataExtractors.IMillewinExtractor dataExtractor;
         Beans.IUser practitioner;
+        private int contextRowIndex = -1;
 
         public void Init(Beans.IUser practitionerUser, frmExtractor mainForm)
         {           
@@ -58,8 +59,8 @@ namespace MilleExtractor
         private void RecuperaListaPAIMedico()
         {
             // The cache check is on the district list, but both lists are filled in the same loop,
-            // so either count works. The cache is never cleared, so changing the dates later does
-            // not reload the PAI list.
+            // so either count works. ShowData clears the cache before each home-care extraction,
+            // so the PAI list follows the current dates.
             if(listPaiDistretto.Count > 0)
             {
                 return;
@@ -303,9 +304,8 @@ namespace MilleExtractor
 
         private void ToolStripTutteRendicontate_Click(object sender, EventArgs e)
         {
-            // The row comes from the first selected cell, not the right-clicked row, and throws if
-            // nothing is selected.
-            int rowIndex = mainFrm.dgvExtractedData.SelectedCells[0].RowIndex;
+            // The row is the one that was right-clicked to open the menu.
+            int rowIndex = contextRowIndex;
 
             var v = (PPIPView)mainFrm.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 
@@ -342,7 +342,7 @@ namespace MilleExtractor
 
         private void ToolStripRendicontata_Click(object sender, EventArgs e)
         {            
-            int rowIndex = mainFrm.dgvExtractedData.SelectedCells[0].RowIndex;
+            int rowIndex = contextRowIndex;
             var v = (PPIPView)mainFrm.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 
             var commento = DateTime.Now.ToString("dd-MM-yy HH:mm:ss") + "<OK>";
@@ -386,6 +386,7 @@ namespace MilleExtractor
 
         private void DgvExtractedData_RowContextMenuStripNeeded(object sender, DataGridViewRowContextMenuStripNeededEventArgs e)
         {
+            contextRowIndex = e.RowIndex;
             e.ContextMenuStrip = mainFrm.mnuGridRow;
         }
 
@@ -441,6 +442,8 @@ namespace MilleExtractor
             {
                 try
                 {
+                    listPaiMedico.Clear();
+                    listPaiDistretto.Clear();
                     RecuperaListaPAIMedico();                    
                 }
                 catch (Exception ex)

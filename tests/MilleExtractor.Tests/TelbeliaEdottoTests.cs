@@ -64,10 +64,10 @@ namespace MilleExtractor.Tests
             {
                 var form = h.Open("DRED", "TelbeliaEdotto");
                 form.btnEstrai_Click(null, null);
-                Seleziona(form, "PRIMA MEDICAZIONE");
+                Seleziona(form, "VACCINAZIONE ANTIPNEUMOCOCCICA");
 
-                // A right-click on the row opens the plug-in's menu.
-                int riga = form.dgvExtractedData.CurrentCell.RowIndex;
+                // A right-click on another row opens the plug-in's menu for the clicked row.
+                int riga = FormHarness.Rows(form).FindIndex(r => FormHarness.Cell(r, "Prestazione") == "PRIMA MEDICAZIONE");
                 typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form.dgvExtractedData,
                     new object[] { new DataGridViewCellMouseEventArgs(0, riga, 0, 0, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)) });
                 Assert.True(form.mnuGridRow.Visible);
