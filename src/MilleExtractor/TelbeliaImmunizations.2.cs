@@ -582,8 +582,11 @@ namespace MilleExtractor
                     // error and check data are stored for the next listing.
                     AggiornaListaVacciniPaziente(l, ataService_vaccino, categoria);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    l.InErrore = true;
+                    l.Errore = ex.Message;
+                    globalResult = true;
                 }
             }
             return globalResult;

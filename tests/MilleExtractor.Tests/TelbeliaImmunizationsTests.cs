@@ -192,5 +192,22 @@ namespace MilleExtractor.Tests
                 Assert.Equal(4, Held().Count);
             }
         }
+
+        [Fact]
+        public void A_row_that_fails_before_the_registry_call_is_shown_in_error()
+        {
+            // The lot's tail after 14 characters is not a yyMMdd expiry.
+            AddVaccination("VT04", "RD");
+            FormHarness.Sql("UPDATE vaccini SET lotto = 'LOTTO123456789XXXXXX' WHERE id = 'VT04'");
+            using (var h = new FormHarness())
+            {
+                var form = h.Open("DR41", "TelbeliaImmunizations");
+                form.btnEstrai_Click(null, null);
+                form.btnOk_Click(null, null);
+                var failed = Views(form).Single(v => v.Vaccino.Id == "VT04");
+                Assert.True(failed.InErrore);
+                Assert.NotEmpty(failed.Errore);
+            }
+        }
     }
 }
