@@ -140,7 +140,7 @@ namespace MilleExtractor
                                     // Each row holds the saved JSON for one patient. Only entries
                                     // flagged ToBeDeleted are listed, so tests removed locally
                                     // still appear and can be deleted on the server.
-                                    foreach (var to_be_deleted in GetJsonReference(reader[0].ToString()).Data.FindAll((d) => { return d.ToBeDeleted; }))
+                                    foreach (var to_be_deleted in GetJsonReference(reader[0].ToString())?.Data?.FindAll((d) => { return d.ToBeDeleted; }) ?? new List<JsonGeneric>())
                                     {
                                         // Entries carrying this marker are skipped, so they are
                                         // shown on one load only.
@@ -293,8 +293,12 @@ namespace MilleExtractor
                             // "2021-03-05 10:30" gives dataV "2021-03-05" and oraV "10:30". The
                             // date is later sent as "2021/03/05".
                             var l2 = GetLine(codiceMef, 2);
-                            dataV = l2?.Substring(0, l2.IndexOf(" "));
-                            oraV = l2?.Substring(l2.IndexOf(" ") + 1);
+                            var sp = l2?.IndexOf(" ") ?? -1;
+                            if (sp >= 0)
+                            {
+                                dataV = l2.Substring(0, sp);
+                                oraV = l2.Substring(sp + 1);
+                            }
                         }
                         // Missing parts fall back to these values: campaign "0", the row date, and
                         // the registration time.
