@@ -72,7 +72,7 @@ namespace MilleExtractor
                                     // Only entries flagged ToBeDeleted are read from each
                                     // patient's covid19 attachment, so each row here is a test
                                     // still waiting to be cancelled on the service.
-                                    var privateList = GetJsonReference(reader[0].ToString()).Data.FindAll(d => d.ToBeDeleted);
+                                    var privateList = GetJsonReference(reader[0].ToString())?.Data?.FindAll(d => d.ToBeDeleted) ?? new List<JsonGeneric>();
                                     foreach (var priv in privateList)
                                     {
                                         // Entries already tagged with the marker were shown once
@@ -441,10 +441,10 @@ namespace MilleExtractor
                                     // gives tempMin and the rest gives h; e.g. line 2 "2021-03-05
                                     // 10:30" gives tempMin "2021-03-05" and h "10:30".
                                     var line1 = GetLine(txt, 1);
-                                    tempHour = line1?.Substring(0, line1.IndexOf("-"));
+                                    tempHour = line1.IndexOf("-") >= 0 ? line1.Substring(0, line1.IndexOf("-")) : "";
 
                                     var line2 = GetLine(txt, 2);
-                                    tempMin = line2?.Substring(0, line2.IndexOf(" "));
+                                    tempMin = line2.IndexOf(" ") >= 0 ? line2.Substring(0, line2.IndexOf(" ")) : "";
                                     h = line2?.Substring((line2.IndexOf(" ") + 1));
                                 }
 

@@ -24,7 +24,7 @@ INSERT INTO nos_002 (codice, pa_medi, pa_tel, email, tel_cell) VALUES
 -- line 2: the date and time of the result.
 INSERT INTO cart_accert (id, codice, userid, codice_accertamento, data_registrazione, valore_normale, risultato_fuori_norma) VALUES
  ('TRA1', 'TRP1', 'TRD1', '7135', current_date + time '09:30', '0000101-ASL ROMA 1' || E'\n' || to_char(current_date, 'YYYY-MM-DD') || ' 09:45', '1'),
- ('TRA2', 'TRP2', 'TRD1', '7135', current_date + time '10:00', NULL, '2'),
+ ('TRA2', 'TRP2', 'TRD1', '7135', current_date + time '10:00', 'ASL ROMA 2', '2'),
  ('TRA3', 'TRP2', 'TRD1', '7143', current_date + time '10:05', NULL, '2'),
  ('TRA4', 'TRP1', 'TRD1', '7135', current_date + time '11:00', '9999999-NON INVIARE', '2'),
  ('TRA5', 'TRP2', 'TRD1', '7135', current_date + time '12:00', NULL, NULL),
