@@ -261,7 +261,7 @@ namespace PatientExtraction
             string json = ElencoPianiTerapeuticiAusiliDiabetici(doctorTaxCode, aslCode, patientTaxCode, filter, startDate, endDate);
             if (!string.IsNullOrEmpty(json))
             {
-                protocols = JsonConvert.DeserializeObject<ElencoResponse>(json, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }).listaProtocolli;
+                protocols = JsonConvert.DeserializeObject<ElencoResponse>(json, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore })?.listaProtocolli ?? new List<ListaProtocolli>();
             }
 
             protocols = protocols.OrderByDescending(protocol => protocol.dataFineValidita).ToList();
