@@ -46,11 +46,9 @@ namespace R5rgRVGmqVW3O3SN0J2
             if (vaccino.PregressoCovid == "SI")
             {
                 DateTime ddate;
-                // If TamponeCovid is not a yyyyMMdd date, TryParseExact leaves ddate at
-                // DateTime.MinValue, so dataTampone becomes "01/01/0001" rather than staying
-                // empty.
-                DateTime.TryParseExact(vaccino.TamponeCovid, "yyyyMMdd", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out ddate);
-                dataTampone = ddate.ToString("dd/MM/yyyy");
+                // If TamponeCovid is not a yyyyMMdd date, dataTampone stays empty.
+                if (DateTime.TryParseExact(vaccino.TamponeCovid, "yyyyMMdd", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out ddate))
+                    dataTampone = ddate.ToString("dd/MM/yyyy");
 
             }
             // Falls back to the current user's fiscal code, then to an empty string, when no
