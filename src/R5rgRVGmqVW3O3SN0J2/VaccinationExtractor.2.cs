@@ -203,7 +203,7 @@ namespace R5rgRVGmqVW3O3SN0J2
                     {
                         using (DbCommand command = connection.CreateCommand())
                         {
-                            command.CommandText = "select distinct descrizione from aics_tb03_gruppi_rischio where " + column + " = '" + EscapeSql(codice) + "'";
+                            command.CommandText = "select distinct descrizione from aics_tb03_gruppi_rischio where " + column + " = '" + EscapeSql(column == " lower(flag)" ? codice.ToLowerInvariant() : codice) + "'";
                             using (DbDataReader reader = command.ExecuteReader())
                             {
                                 while (reader.Read())
