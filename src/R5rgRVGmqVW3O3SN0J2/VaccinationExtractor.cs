@@ -203,7 +203,7 @@ namespace R5rgRVGmqVW3O3SN0J2
                                     {
                                         continue;
                                     }
-                                    foreach (var item in result.Data.FindAll(a0 => a0.DateAdministration >= DateTime.Now.AddDays(-Convert.ToInt32(0)) && a0.DateAdministration <= DateTime.Now))
+                                    foreach (var item in result.Data.FindAll(a0 => a0.ToBeDeleted && !string.IsNullOrEmpty(a0.ImmunizationId)))
                                     {
                                         // Each matching entry becomes a "Da cancellare" row dated
                                         // today and flagged for sending.
