@@ -218,13 +218,13 @@ namespace R5rgRVGmqVW3O3SN0J2
 			int rowIndex = extractorForm.iFE3Z2kfPa.SelectedCells[0].RowIndex;
 			MilleExtractor.ImmunizationView immunizationView = (MilleExtractor.ImmunizationView)extractorForm.iFE3Z2kfPa.Rows[rowIndex].DataBoundItem;
 			// The patient is looked up by fiscal code at most once per row and then cached on the
-			// view. A failed lookup leaves it null, and the cast on the next line would then fail.
+			// view. A failed lookup leaves it null, and the id read below is then null as well.
 			if (immunizationView.Paziente == null)
 			{
 				Beans.IPaziente iPaziente = new MilleBridge.Adapter.PazienteAdapter(extractorForm.ym53XN081Y).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
 				immunizationView.Paziente = iPaziente;
 			}
-			string idStr = ((Beans.Interface.IPazienteBase)immunizationView.Paziente).IdMw.IdStr;
+			string idStr = ((Beans.Interface.IPazienteBase)immunizationView.Paziente)?.IdMw.IdStr;
 			// A patient without an id cannot be opened in the practice program, so the user is
 			// told and the window is not minimized.
 			if (string.IsNullOrWhiteSpace(idStr))
