@@ -104,11 +104,11 @@ namespace ReaYC6cjXiXo3Clt5Wg
                                     patient.Email = reader["Email"].ToString();
                                     patient.Cellulare = reader["Cellulare"].ToString();
                                     patient.DataNascita = (DateTime)reader["DataNascita"];
-                                    patient.LWMdOBywtb(reader["MedicoCurante"] == null ? null : new Beans.IdMwPatient(reader["MedicoCurante"].ToString()));
-                                    patient.kfxdeQ21Rx(reader["MedicoCuranteISS"] == null ? null : new Beans.IdMwPatient(reader["MedicoCuranteISS"].ToString()));
-                                    patient.LWAdiAxfg2(reader["MedicoDiMonitoraggio"] == null ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggio"].ToString()));
-                                    patient.d3ld0gvBEe(reader["MedicoDiMonitoraggioISS"] == null ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggioISS"].ToString()));
-                                    patient.VCcdHR8Fak(reader["PedRisultati"] == null ? null : new Beans.IdMwPatient(reader["PedRisultati"].ToString()));
+                                    patient.LWMdOBywtb(reader["MedicoCurante"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoCurante"].ToString()));
+                                    patient.kfxdeQ21Rx(reader["MedicoCuranteISS"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoCuranteISS"].ToString()));
+                                    patient.LWAdiAxfg2(reader["MedicoDiMonitoraggio"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggio"].ToString()));
+                                    patient.d3ld0gvBEe(reader["MedicoDiMonitoraggioISS"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggioISS"].ToString()));
+                                    patient.VCcdHR8Fak(reader["PedRisultati"] is DBNull ? null : new Beans.IdMwPatient(reader["PedRisultati"].ToString()));
                                     // Rows are appended to the instance field, so calling this
                                     // method again on the same object adds to the earlier results.
                                     patients.Add(patient);
