@@ -450,10 +450,10 @@ namespace ScreeningExtractor
                     // That text is the nome value that ExtractAndShowData overwrote with "Offerta
                     // a ..." or "-".
                     bool isrinuncia = frmExtractor.dataGridView1.CurrentRow.Cells["Nominativo offerta"].Value.ToString().Contains("Rinuncia");
-                    // The patient identifier is read from the column captioned "Ced", which is
-                    // bound to idProg. Cells are looked up by the Name given in SetGUI, so
+                    // The patient identifier is read from the column captioned "CF Paziente", which is
+                    // bound to idAssistito. Cells are looked up by the Name given in SetGUI, so
                     // renaming a column there breaks these lookups.
-                    string cfPaziente = frmExtractor.dataGridView1.CurrentRow.Cells["Ced"].Value.ToString();
+                    string cfPaziente = frmExtractor.dataGridView1.CurrentRow.Cells["CF Paziente"].Value.ToString();
                     // The scheda identifier is read from the column captioned "Data", which is
                     // bound to the data property.
                     string idscheda = frmExtractor.dataGridView1.CurrentRow.Cells["Data"].Value.ToString();
