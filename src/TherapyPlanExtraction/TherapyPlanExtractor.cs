@@ -340,11 +340,19 @@ namespace TherapyPlanExtraction
                 (codFisMedico, codAsl, codFisAssistito, typeSearch, tipo == ExtractionEnums.ProtocolFilter.Completo ? dataInizio : null, tipo == ExtractionEnums.ProtocolFilter.Completo ? dataFine : null);
             if (!string.IsNullOrEmpty(jsonString))
             {
-                protocols =
-                            JsonConvert.DeserializeObject<MilleExtractor.ElencoResponse>(jsonString, new Newtonsoft.Json.JsonSerializerSettings()
-                            {
-                                NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
-                            }).listaProtocolli;
+                try
+                {
+                    var elenco =
+                                JsonConvert.DeserializeObject<MilleExtractor.ElencoResponse>(jsonString, new Newtonsoft.Json.JsonSerializerSettings()
+                                {
+                                    NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
+                                });
+                    if (elenco != null && elenco.listaProtocolli != null)
+                    {
+                        protocols = elenco.listaProtocolli;
+                    }
+                }
+                catch (JsonException) { }
             }
             // When the response is empty, protocols is still the list cleared above, so the grid
             // shows zero rows. Otherwise plans are sorted newest end of validity first.
