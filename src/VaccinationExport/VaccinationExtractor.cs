@@ -1022,6 +1022,10 @@ namespace VaccinationExport
                             break;
                         case MilleExtractor.enStati.Da_eliminare:
                             flag2 = DeleteVaccine(item);
+                            if (flag2 && Vaccino == null)
+                            {
+                                MarkReferenceDeleted(item);
+                            }
                             break;
                         case MilleExtractor.enStati.Inviato:
                             break;
@@ -1279,6 +1283,51 @@ namespace VaccinationExport
             };
             // The whole list replaces the attachment in one store.
             allegatoAdapter.Store(list_, false);
+        }
+        private void MarkReferenceDeleted(MilleExtractor.ImmunizationView view)
+        {
+            MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato> allegatoAdapter =
+                new MilleBridge.Adapter.AllegatiAdapter(form.r0yczGjEq3);
+            Beans.Allegato allegatoByID = allegatoAdapter.GetAllegatoByID(view.Paziente.IdMw.IdStr, StringDecoder.SYvikylVfA(161292008 ^ 161293958), 0, (Beans.TipoAllegato)2);
+            if (allegatoByID == null)
+            {
+                return;
+            }
+            JsonReference jsonReference = JsonConvert.DeserializeObject<JsonReference>(
+                allegatoByID.Testo,
+                new JsonSerializerSettings
+                {
+                    Error = delegate (object se, Newtonsoft.Json.Serialization.ErrorEventArgs ev)
+                    {
+                        ev.ErrorContext.Handled = true;
+                    }
+                });
+            if (jsonReference?.Data == null)
+            {
+                return;
+            }
+            foreach (JsonImmunization entry in jsonReference.Data.FindAll((JsonImmunization j) => j.ToBeDeleted && j.ImmunizationId == view.Id))
+            {
+                entry.ToBeDeleted = false;
+                entry.Deleted = true;
+                entry.ImmunizationId = "";
+                entry.MwId = entry.MwId + StringDecoder.SYvikylVfA(-1239167628 << 1 ^ 1816634644);
+            }
+            allegatoAdapter.Store(new List<Beans.Allegato>
+            {
+                new Beans.Allegato
+                {
+                    IdPazienteMw = view.Paziente.IdMw,
+                    IdMedico = user.IdMw,
+                    Id = StringDecoder.SYvikylVfA(747018305 ^ 747020335),
+                    Testo = JsonConvert.SerializeObject(jsonReference),
+                    DataInserimento = DateTime.Now,
+                    DataAggiornamento = DateTime.Now,
+                    Tipo = (Beans.TipoAllegato)2,
+                    Pagina = 0,
+                    Riferimento = StringDecoder.SYvikylVfA(-521417394 ^ 1507552355 ^ -1187999867)
+                }
+            }, false);
         }
         /// <summary>
         /// Sends a new vaccination. A non-empty reply without the error marker is the new registry
@@ -1562,9 +1611,9 @@ namespace VaccinationExport
             {
                 int rowIndex = form.NhRZduXdP5.SelectedCells[0].RowIndex;
                 ImmunizationView d = (ImmunizationView)form.NhRZduXdP5.Rows[rowIndex].DataBoundItem;
-                // In local mode the row's vaccine is read directly, so a row built without a local
-                // vaccine throws here.
-                if (!form.chkOnlyOnline.Checked)
+                // In local mode the row's vaccine is read directly; a row built without a local
+                // vaccine gets the shorter summary below.
+                if (!form.chkOnlyOnline.Checked && d.Vaccino != null)
                 {
                     TopMostMessageBox.Show(
                         StringDecoder.SYvikylVfA(unchecked(2120763266 - -84966586) ^ -2089252634) + d.Vaccino.Nome
@@ -1575,7 +1624,7 @@ namespace VaccinationExport
                 else
                 {
                     TopMostMessageBox.Show(
-                        StringDecoder.SYvikylVfA(unchecked(15705899 + 2062066289) ^ 2077754694) + d.NomeVaccino + StringDecoder.SYvikylVfA(-1282279646 ^ -1282278768) + d.Dato.ToUpper() + StringDecoder.SYvikylVfA(1138408965 ^ 1138406327),
+                        StringDecoder.SYvikylVfA(unchecked(15705899 + 2062066289) ^ 2077754694) + d.NomeVaccino + StringDecoder.SYvikylVfA(-1282279646 ^ -1282278768) + d.Dato?.ToUpper() + StringDecoder.SYvikylVfA(1138408965 ^ 1138406327),
                         StringDecoder.SYvikylVfA(-721716787 ^ -721734531));
                 }
             }
@@ -1646,6 +1695,14 @@ namespace VaccinationExport
         {
             int rowIndex = form.NhRZduXdP5.SelectedCells[0].RowIndex;
             ImmunizationView d = (ImmunizationView)form.NhRZduXdP5.Rows[rowIndex].DataBoundItem;
+            if (d.Paziente == null)
+            {
+                d.Paziente = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form.r0yczGjEq3)).GetPatientFromCF(user.IdMw.IdStr, d.CodiceFiscale);
+                if (d.Paziente == null)
+                {
+                    return;
+                }
+            }
             if (TopMostMessageBox.Show(
                 StringDecoder.SYvikylVfA(1918818007 ^ 1918826949) + d.Paziente.Cognome + StringDecoder.SYvikylVfA(1191601100 ^ 1191604860) + d.Paziente.Nome + StringDecoder.SYvikylVfA(-967576966 ^ -967582430),
                 StringDecoder.SYvikylVfA(~-1062878497 ^ 1062867582), MessageBoxButtons.YesNo)
