@@ -65,9 +65,8 @@ namespace VaccinationExtraction
                         using (DbCommand command = connection.CreateCommand())
                         {
                             // One row per patient with a log for this doctor. A patient with
-                            // several stored attachments gets the same pending deletions added
-                            // more than once.
-                            command.CommandText = "SELECT ID_PAZIENTE_MW FROM TELEMEDICINA_XCHANGE_ALLEGATI WHERE ID_MEDICO_MW = @idMedico";
+                            // several stored attachments is read only once.
+                            command.CommandText = "SELECT DISTINCT ID_PAZIENTE_MW FROM TELEMEDICINA_XCHANGE_ALLEGATI WHERE ID_MEDICO_MW = @idMedico";
                             DbParameter parameter = command.CreateParameter();
                             parameter.ParameterName = "@idMedico";
                             parameter.Value = User.IdMw.IdStr;
@@ -78,9 +77,8 @@ namespace VaccinationExtraction
                                 while (reader.Read())
                                 {
                                     // GetJsonReference returns null when there is no attachment or
-                                    // the text cannot be read, and .Data then throws, ending the
-                                    // whole extraction.
-                                    foreach (MilleExtractor.JsonGeneric pat in GetJsonReference(reader[0].ToString()).Data.FindAll(d => d.ToBeDeleted))
+                                    // the text cannot be read, and the patient is then skipped.
+                                    foreach (MilleExtractor.JsonGeneric pat in GetJsonReference(reader[0].ToString())?.Data?.FindAll(d => d.ToBeDeleted) ?? new List<MilleExtractor.JsonGeneric>())
                                     {
                                         if (pat?.Error?.Contains("Impossibile") == true)
                                             continue;
@@ -600,7 +598,7 @@ namespace VaccinationExtraction
                     using (DbDataReader reader = command.ExecuteReader())
                     {
                         while (reader.Read())
-                            return (string)reader["VALUE"];
+                            return (string)reader[column];
                     }
                 }
 
@@ -882,6 +880,7 @@ namespace VaccinationExtraction
                         // Only rows already sent show their Id, plus IdSecondario when it is
                         // longer than one character.
                         rows.Add("<tr>" + "<td>" + (toSend ? "" : row.Id + (row?.IdSecondario?.Length > 1 ? " - " + row?.IdSecondario + " - " : "")) + "</td>" +
+                        "<td>" + row.Data + "</td>" +
                         "<td>" + row.Nome + "</td>" +
                         "<td>" + row.CodiceFiscale + "</td>" +
                         "<td>" + row.Telefono + "</td>" +
