@@ -502,7 +502,7 @@ namespace VaccinationExtractor
                             // For rows already sent, the stored error is cleared unless the
                             // external id equals one particular value, so old error text does not
                             // stay on a sent row.
-                            if (!temp.IdEsterno.Equals(StringTable.StringDecoder.sSH5BmdGME(-634432085 ^ -634437791)))
+                            if (!StringTable.StringDecoder.sSH5BmdGME(-634432085 ^ -634437791).Equals(temp.IdEsterno))
                             {
                                 text2 = string.Empty;
                             }
@@ -1088,15 +1088,15 @@ namespace VaccinationExtractor
             {
                 int rowIndex = form.d89QZ1hgC9.SelectedCells[0].RowIndex;
                 ImmunizationView immunizationView = (ImmunizationView)form.d89QZ1hgC9.Rows[rowIndex].DataBoundItem;
-                // Outside single-patient mode the detail comes from the local record, and site and
-                // route are shown through the mapping helpers.
-                if (!form.chkEstrai.Checked)
+                // Outside single-patient mode, rows with a local record take the detail from it, and
+                // site and route are shown through the mapping helpers.
+                if (!form.chkEstrai.Checked && immunizationView.Vaccino != null)
                 {
                     TopMostMessageBox.Show(StringTable.StringDecoder.sSH5BmdGME(1096039166 ^ 1096054560) + immunizationView.Vaccino.Nome + StringTable.StringDecoder.sSH5BmdGME(-2141184157 ^ 213804502 ^ -1931593919) + immunizationView.Vaccino.CodiceCodifa + StringTable.StringDecoder.sSH5BmdGME(unchecked(-1102362926 + 374596532) ^ -727751552) + immunizationView.Dato.ToUpper() + StringTable.StringDecoder.sSH5BmdGME(1244546803 ^ 1244530851) + GetInjectionSite(immunizationView.Vaccino).Item2.ToUpper() + StringTable.StringDecoder.sSH5BmdGME(-1204979161 ^ -1204997027) + GetAdministrationRoute(immunizationView.Vaccino).Item2.ToUpper() + StringTable.StringDecoder.sSH5BmdGME(~-1073011920 ^ 1073009273), StringTable.StringDecoder.sSH5BmdGME(-962358807 << 6 ^ -1461439244));
                 }
                 else
                 {
-                    TopMostMessageBox.Show(StringTable.StringDecoder.sSH5BmdGME(-2042873746 ^ -2042858064) + immunizationView.NomeVaccino + StringTable.StringDecoder.sSH5BmdGME(-166624653 ^ -166622011) + immunizationView.Dato.ToUpper() + StringTable.StringDecoder.sSH5BmdGME(-1816930743 << 5 ^ 1987757974), StringTable.StringDecoder.sSH5BmdGME(-1802346730 ^ -1802366558));
+                    TopMostMessageBox.Show(StringTable.StringDecoder.sSH5BmdGME(-2042873746 ^ -2042858064) + immunizationView.NomeVaccino + StringTable.StringDecoder.sSH5BmdGME(-166624653 ^ -166622011) + (immunizationView.Dato ?? "").ToUpper() + StringTable.StringDecoder.sSH5BmdGME(-1816930743 << 5 ^ 1987757974), StringTable.StringDecoder.sSH5BmdGME(-1802346730 ^ -1802366558));
                 }
             }
             // Deletion is offered only in single-patient mode and only for rows that already have
@@ -1161,6 +1161,10 @@ namespace VaccinationExtractor
         {
             int rowIndex = form.d89QZ1hgC9.SelectedCells[0].RowIndex;
             ImmunizationView immunizationView = (ImmunizationView)form.d89QZ1hgC9.Rows[rowIndex].DataBoundItem;
+            if (immunizationView.Paziente == null)
+            {
+                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form.EBdQ1ujq3U)).GetPatientFromCF(user.IdMw.IdStr, immunizationView.CodiceFiscale);
+            }
             if (unchecked(TopMostMessageBox.Show(StringTable.StringDecoder.sSH5BmdGME(-1653987059 ^ -1653991141) + immunizationView.Paziente.Cognome + StringTable.StringDecoder.sSH5BmdGME(615722173 + -361584909 ^ 254132484) + immunizationView.Paziente.Nome + StringTable.StringDecoder.sSH5BmdGME(771822605 >> 4 ^ 48242972), StringTable.StringDecoder.sSH5BmdGME(1260715047 + -1881866393 ^ -621163540), MessageBoxButtons.YesNo)) == DialogResult.Yes)
             {
                 // Choosing a patient switches to single-patient mode and runs the extraction again
@@ -1263,8 +1267,8 @@ namespace VaccinationExtractor
             try
             {
                 // The user is asked for a site only when there is no default yet and some row's
-                // error contains the marker text. A null Errore throws, and the catch absorbs it.
-                if (immunizations != null && immunizations.Count > 0 && string.IsNullOrEmpty(defaultInjectionSite) && immunizations.FindAll((ImmunizationView v) => v.Errore.Contains(StringTable.StringDecoder.sSH5BmdGME(unchecked(1260715047 + -1881866393) ^ -621201404))).Count > 0)
+                // error contains the marker text. A null Errore counts as no match.
+                if (immunizations != null && immunizations.Count > 0 && string.IsNullOrEmpty(defaultInjectionSite) && immunizations.FindAll((ImmunizationView v) => (v.Errore ?? "").Contains(StringTable.StringDecoder.sSH5BmdGME(unchecked(1260715047 + -1881866393) ^ -621201404))).Count > 0)
                 {
                     form.BringToFront();
                     form.Activate();
