@@ -331,6 +331,7 @@ namespace VaccinationReports
                                 }
                                 catch (Exception ex)
                                 {
+                                    MessageBox.Show("Accertamento " + acc.Id + " (paziente " + acc.IdPazienteMw?.IdStr + "): " + ex.Message);
                                 }
                             }
                         }
