@@ -560,6 +560,15 @@ namespace Vaccinations
                     Application.DoEvents();
                     var idMw = c.Id;
 
+                    // A row still showing the missing-value text for either contact is not sent.
+                    if (c.Cellulare == global::MilleExtractor.Properties.Resources.jt01tXMwxMDasPeVudL || c.Email == global::MilleExtractor.Properties.Resources.jt01tXMwxMDasPeVudL)
+                    {
+                        c.InErrore = true;
+                        c.Errore = c.Cellulare == global::MilleExtractor.Properties.Resources.jt01tXMwxMDasPeVudL ? global::MilleExtractor.Properties.Resources.tIiUPxL2QA : global::MilleExtractor.Properties.Resources.TyH1uciNA5TzkD34XdR;
+                        result = true;
+                        continue;
+                    }
+
                     // The grid's owner labels ("padre", "tutore 2", ...) become the three values
                     // the registry accepts. Any label not listed, including "assistito" and empty,
                     // maps to ASSISTITO. The labels must match the role strings in
