@@ -599,16 +599,15 @@ namespace aAttvoeFEindE7py1wn
                             // Da_aggiornare.
                             enStati stato = ((string.IsNullOrEmpty(jsonImmunization?.ImmunizationId)) && (string.IsNullOrEmpty(vaccino.IdEsterno))) ? enStati.Inviato : enStati.Da_aggiornare;
                             bool flag12 = (!string.IsNullOrEmpty(jsonImmunization?.ImmunizationId)) || (!string.IsNullOrEmpty(vaccino.IdEsterno));
-                            bool flag13 = !(flag12 && stato != enStati.Da_aggiornare);
+                            bool flag13 = !(flag12 && stato == enStati.Da_aggiornare);
                             string text10 = jsonImmunization?.Error;
                             string text11 = stato.ToString();
                             bool flag14 = !flag13;
                             if (flag14)
                             {
                                 flag8 = false;
-                                // vaccino.IdEsterno is dereferenced here without a null check, and
-                                // any exception drops the row through the outer catch.
-                                bool flag15 = !vaccino.IdEsterno.Equals(((ServiceCodes.UtDosxFQ0N(-1006585096 ^ -1006579004))));
+                                // A null vaccino.IdEsterno counts as different from the marker.
+                                bool flag15 = !string.Equals(vaccino.IdEsterno, ((ServiceCodes.UtDosxFQ0N(-1006585096 ^ -1006579004))));
                                 if (flag15)
                                 {
                                     text10 = string.Empty;
@@ -724,8 +723,8 @@ namespace aAttvoeFEindE7py1wn
             bool result = false;
             this.isSending = true;
             // FindAll takes a snapshot, so status changes made while sending do not add or remove
-            // rows from this loop.
-            foreach (ImmunizationView immunizationView in this.immunizations.FindAll((ImmunizationView l) => l.DaInviare))
+            // rows from this loop. Rows to delete have no local vaccination: not sent here.
+            foreach (ImmunizationView immunizationView in this.immunizations.FindAll((ImmunizationView l) => l.DaInviare && l.Vaccino != null))
             {
                 try
                 {
@@ -805,8 +804,8 @@ namespace aAttvoeFEindE7py1wn
                     bool flag13 = false;
                     bool flag14 = false;
                     bool flag15 = false;
-                    // vaccino is null when the row has no local vaccination, such as a deletion
-                    // row. This line then throws, and the row counts as failed.
+                    // vaccino is null when the row has no local vaccination. This line then
+                    // throws, and the row counts as failed.
                     bool flag16 = string.IsNullOrEmpty(vaccino.SitoInoculo);
                     if (flag16)
                     {
@@ -819,9 +818,8 @@ namespace aAttvoeFEindE7py1wn
                         flag15 = true;
                         vaccino.ViaDiSomministrazione = this.defaultRoute;
                     }
-                    // Only rows still in Inviato state are sent. Rows that are Da_aggiornare or
-                    // Da_eliminare skip the call, but they still count as failed because flag12
-                    // stays false.
+                    // Only rows still in Inviato state are sent. Rows that are Da_aggiornare skip
+                    // the call, but they still count as failed because flag12 stays false.
                     bool flag18 = immunizationView.StatoVaccino == enStati.Inviato;
                     if (flag18)
                     {
@@ -978,7 +976,7 @@ namespace aAttvoeFEindE7py1wn
             {
                 jsonReference.Data.Add(new JsonImmunization
                 {
-                    Deleted = false,
+                    Deleted = toDelete,
                     ImmuCheckData = string.Format(((ServiceCodes.UtDosxFQ0N(unchecked(-302298982 - 1044973545) ^ -1347289067))), new object[]
                     {
                         vaccino.Gravidanza,
@@ -993,10 +991,10 @@ namespace aAttvoeFEindE7py1wn
                         vaccino.PregressoCovid,
                         vaccino.TamponeCovid
                     }),
-                    ImmunizationId = v.Id,
+                    ImmunizationId = toDelete ? "" : v.Id,
                     ImmuDescription = vaccino.Nome + ((ServiceCodes.UtDosxFQ0N(1674962546 >> 5 ^ 52335905))) + vaccino.Descrizione,
                     PatientId = vaccino.IdPazienteMw.IdStr,
-                    MwId = vaccino.Id,
+                    MwId = toDelete ? vaccino.Id + ((ServiceCodes.UtDosxFQ0N(unchecked(-(-540862023)) ^ 540845895))) : vaccino.Id,
                     ToBeDeleted = false,
                     Error = v.Errore
                 });
@@ -1345,9 +1343,13 @@ namespace aAttvoeFEindE7py1wn
                 bool flag2 = !this.form.chkEstrai.Checked;
                 if (flag2)
                 {
-                    // In date-range mode the row must have a local vaccination. A deletion row has
-                    // Vaccino null, and this line throws.
-                    TopMostMessageBox.Show(((ServiceCodes.UtDosxFQ0N(2028582026 >> 4 ^ 126801558))) + immunizationView.Vaccino.Nome + ((ServiceCodes.UtDosxFQ0N(183849832 ^ 183836316))) + immunizationView.Vaccino.CodiceCodifa + ((ServiceCodes.UtDosxFQ0N(-144123952 ^ -144139818))) + immunizationView.Dato.ToUpper() + ((ServiceCodes.UtDosxFQ0N(unchecked(857035440 - -1174509889) ^ 2031527329))) + VaccinationRegistryExtractor.GetSiteDescription(immunizationView.Vaccino).Item2.ToUpper() + ((ServiceCodes.UtDosxFQ0N(unchecked(-(975231797)) ^ -975213903))) + VaccinationRegistryExtractor.GetRouteDescription(immunizationView.Vaccino).Item2.ToUpper() + ((ServiceCodes.UtDosxFQ0N(unchecked(-302298982 - 1044973545) ^ -1347269113))), ((ServiceCodes.UtDosxFQ0N(unchecked(1880467785 - 1961910835) ^ -81458782))));
+                    // In date-range mode only a row with a local vaccination has details. A
+                    // deletion row has Vaccino null and shows nothing.
+                    bool hasVaccino = immunizationView.Vaccino != null;
+                    if (hasVaccino)
+                    {
+                        TopMostMessageBox.Show(((ServiceCodes.UtDosxFQ0N(2028582026 >> 4 ^ 126801558))) + immunizationView.Vaccino.Nome + ((ServiceCodes.UtDosxFQ0N(183849832 ^ 183836316))) + immunizationView.Vaccino.CodiceCodifa + ((ServiceCodes.UtDosxFQ0N(-144123952 ^ -144139818))) + immunizationView.Dato.ToUpper() + ((ServiceCodes.UtDosxFQ0N(unchecked(857035440 - -1174509889) ^ 2031527329))) + VaccinationRegistryExtractor.GetSiteDescription(immunizationView.Vaccino).Item2.ToUpper() + ((ServiceCodes.UtDosxFQ0N(unchecked(-(975231797)) ^ -975213903))) + VaccinationRegistryExtractor.GetRouteDescription(immunizationView.Vaccino).Item2.ToUpper() + ((ServiceCodes.UtDosxFQ0N(unchecked(-302298982 - 1044973545) ^ -1347269113))), ((ServiceCodes.UtDosxFQ0N(unchecked(1880467785 - 1961910835) ^ -81458782))));
+                    }
                 }
                 else
                 {
@@ -1425,12 +1427,18 @@ namespace aAttvoeFEindE7py1wn
 
         /// <summary>
         /// Asks for confirmation, then switches to single-patient mode for the row's patient and
-        /// re-extracts. Paziente must already be loaded on the row.
+        /// re-extracts. A row without a loaded patient is looked up by fiscal code under the
+        /// current doctor.
         /// </summary>
         private void ConfirmPatientSelection()
         {
             int rowIndex = this.form.CcCjc9csX6.SelectedCells[0].RowIndex;
             ImmunizationView immunizationView = (ImmunizationView)this.form.CcCjc9csX6.Rows[rowIndex].DataBoundItem;
+            bool flagNoPatient = immunizationView.Paziente == null;
+            if (flagNoPatient)
+            {
+                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form.i27jiJYaf0)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView.CodiceFiscale);
+            }
             bool flag = TopMostMessageBox.Show(((ServiceCodes.UtDosxFQ0N(1130737533 ^ 1130733419))) + immunizationView.Paziente.Cognome + ((ServiceCodes.UtDosxFQ0N(-881183566 ^ -881187322))) + immunizationView.Paziente.Nome + ((ServiceCodes.UtDosxFQ0N(unchecked(878758615 + 470766753) ^ 1349529380))), ((ServiceCodes.UtDosxFQ0N(-881183566 ^ -881195824))), MessageBoxButtons.YesNo) == DialogResult.Yes;
             if (flag)
             {
