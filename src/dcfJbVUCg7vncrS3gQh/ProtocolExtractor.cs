@@ -326,8 +326,8 @@ namespace dcfJbVUCg7vncrS3gQh
             if (!string.IsNullOrEmpty(listaProtocolloJson))
             {
                 // Null values in the response are ignored while binding; if the body has no
-                // listaProtocolli, protocols becomes null and the ordering below throws.
-                protocols = JsonConvert.DeserializeObject<ElencoResponse>(listaProtocolloJson, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }).listaProtocolli;
+                // listaProtocolli, protocols becomes an empty list.
+                protocols = JsonConvert.DeserializeObject<ElencoResponse>(listaProtocolloJson, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore })?.listaProtocolli ?? new List<ListaProtocolli>();
             }
             // Ordering is by end of validity, most recent first, and runs also when the response
             // was empty, leaving the list cleared above.
@@ -452,7 +452,7 @@ namespace dcfJbVUCg7vncrS3gQh
                     string fileName = mainForm.d89QZ1hgC9.CurrentRow.Cells["FileName"].FormattedValue.ToString();
 
                     // ..and call the service to show document 
-                    byte[] filedata = DownloadDocument(((IPdsUser)mainForm.PjTQoykavW).CodiceFiscale, dataDocumento, fileName);
+                    byte[] filedata = DownloadDocument(patient.CodiceFiscale, dataDocumento, fileName);
                     // Each opened document gets a new temporary file with a random name; files are
                     // never removed here.
                     string path = Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
@@ -484,7 +484,7 @@ namespace dcfJbVUCg7vncrS3gQh
                     {
                         try
                         {
-                            if (SetDocumentVisibility(((IPdsUser)mainForm.PjTQoykavW).CodiceFiscale, dataDocumento, fileName, nota))
+                            if (SetDocumentVisibility(patient.CodiceFiscale, dataDocumento, fileName, nota))
                             {
                                 TopMostMessageBox.Show("Documento reso non visibile");
                                 // After hiding, the list is reloaded without dates; with the
