@@ -378,7 +378,7 @@ namespace MilleExtractor
                         // Entries flagged ToBeDeleted that still carry a registry id become "Da
                         // Eliminare" rows dated today. The attachment id doubles as the patient
                         // id.
-                        foreach (var dat in data.Data.FindAll(d => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)))
+                        foreach (var dat in data?.Data?.FindAll(d => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)) ?? new List<JsonImmunization>())
                         {
                             var paz = mainFrm.patientAdapter.GetPatientFromId(id);
                             list.Add(new ImmunizationView()
@@ -824,7 +824,7 @@ namespace MilleExtractor
             } });                
             }
 
-            if (data == null)
+            if (data?.Data == null)
             {
                 data = new JsonReference();
                 data.Data = new List<JsonImmunization>();

@@ -59,7 +59,7 @@ namespace MilleExtractor
 
                 // An absent or unreadable attachment becomes an empty list. Nothing then matches,
                 // and nothing is stored.
-                if (jsonGenericReference == null)
+                if (jsonGenericReference?.Data == null)
                 {
                     jsonGenericReference = new JsonGenericReference();
                     jsonGenericReference.Data = new List<JsonGeneric>();
@@ -163,7 +163,7 @@ namespace MilleExtractor
 
                 }
 
-                if (jsonGenericReference == null)
+                if (jsonGenericReference?.Data == null)
                 {
                     jsonGenericReference = new JsonReference();
                     jsonGenericReference.Data = new List<JsonImmunization>();

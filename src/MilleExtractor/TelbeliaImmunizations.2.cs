@@ -615,7 +615,7 @@ namespace MilleExtractor
             }
 
             //Se none del paziente inizializzo un nuovo json
-            if (immuReference == null)
+            if (immuReference?.Data == null)
             {
                 immuReference = new JsonReference();
                 immuReference.Data = new List<JsonImmunization>();

@@ -687,7 +687,7 @@ namespace MilleExtractor
                      });
             }
 
-            if (jsonRef == null)
+            if (jsonRef?.Data == null)
             {
                 jsonRef = new JsonGenericReference();
                 jsonRef.Data = new List<JsonGeneric>();

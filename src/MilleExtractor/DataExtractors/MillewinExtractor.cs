@@ -277,7 +277,7 @@ namespace MilleExtractor.DataExtractors
                                         null,
                                         "");
             // Keeps only the services this practitioner performed.
-            this.Ppip = this.Ppip.Where(p => p.Esecutore.Equals(Practitioner.IdMw.IdStr)).ToList();
+            this.Ppip = this.Ppip.Where(p => p.Esecutore != null && p.Esecutore.Equals(Practitioner.IdMw.IdStr)).ToList();
         }
 
         public virtual void GetVaccini(IIdMw patientId, IUser Practitioner,  DateTime dataInizio, DateTime dataFine, IVaccinoAdapter<Vaccino> vaccinoAdapter)
