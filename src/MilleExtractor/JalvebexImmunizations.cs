@@ -853,18 +853,18 @@ namespace MilleExtractor
             }
             catch (Exception) { }
 
-            // The first save for a vaccine appends a new entry. Later saves update every entry
-            // with the same MwId in place.
+            // The first save for a vaccine appends a new entry, marked deleted when forced. Later
+            // saves update every entry with the same MwId in place.
             if (data.Data.FindAll(d => d.MwId == vaccino.Id).Count == 0)
             {
                 data.Data.Add(new JsonImmunization
                 {
-                    Deleted = false,                    
+                    Deleted = forceAsDeleted,                    
                     ImmuCheckData = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}|{10}", vaccino.Gravidanza, gravidanza, vaccino.ViaDiSomministrazione, vaccino.SitoInoculo, condizioneRischio, categoriaRischio, lotto, vaccino.LottoScadenza, vaccino.CodiceCodifa, vaccino.PregressoCovid, vaccino.TamponeCovid),
-                    ImmunizationId = v.Id,
+                    ImmunizationId = forceAsDeleted ? "" : v.Id,
                     ImmuDescription = vaccino.Nome + " - " + vaccino.Descrizione,
                     PatientId = vaccino.IdPazienteMw.IdStr,
-                    MwId = vaccino.Id,
+                    MwId = forceAsDeleted ? vaccino.Id + "_del" : vaccino.Id,
                     ToBeDeleted = false,
                     Error = v.Errore
                 });

@@ -26,9 +26,10 @@ namespace MilleExtractor
                 // relies on the click having already selected that row.
                 var selected = mainFrm.dgvExtractedData.SelectedCells[0].RowIndex;
                 var im = (ImmunizationView)mainFrm.dgvExtractedData.Rows[selected].DataBoundItem;
-                // When chkEstrai is unchecked, the view wraps a full Vaccino and the site and
-                // route can be decoded; otherwise only the name and Dato are shown.
-                if (!mainFrm.chkEstrai.Checked)
+                // When chkEstrai is unchecked, the view wraps a full Vaccino (but for a pending
+                // deletion) and the site and route can be decoded; otherwise only the name and
+                // Dato are shown.
+                if (!mainFrm.chkEstrai.Checked && im.Vaccino != null)
                     TopMostMessageBox.Show("Vaccino: " + im.Vaccino.Nome + "\r\n" +
                     "AIC: " + im.Vaccino.CodiceCodifa + "\r\n" +
                     "Categoria/Condizione di rischio: " + im.Dato.ToUpper() + "\r\n" +
@@ -36,7 +37,7 @@ namespace MilleExtractor
                     "Via di somministrazione: " + GetViaDiSomministrazione(im.Vaccino).Item2.ToUpper() + "\r\n", "INFO");
                 else
                     TopMostMessageBox.Show("Vaccino: " + im.NomeVaccino + "\r\n" +
-                    im.Dato.ToUpper() + "\r\n", "INFO");
+                    im.Dato?.ToUpper() + "\r\n", "INFO");
             }
 
             // Deletion is offered only when chkEstrai is checked, and only for rows that carry an

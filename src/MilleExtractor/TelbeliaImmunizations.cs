@@ -262,7 +262,8 @@ namespace MilleExtractor
 							Stato = "Inviato",
 							DaInviare = false,
 							Elimina = mainFrm.imageList1.Images[14],
-							InErrore = inErrore
+							InErrore = inErrore,
+							Paziente = paz
 						});
 					}
 					catch (Exception)

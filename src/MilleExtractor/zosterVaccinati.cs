@@ -666,6 +666,16 @@ namespace MilleExtractor
                     Application.DoEvents();
                     var idEsa = item.Id;
 
+                    // A row still showing a missing or unpicked contact is not sent.
+                    var mancanti = new[] { "[NON PRESENTE]", "Selezionare manualmente" };
+                    if (mancanti.Contains(item.Cellulare) || mancanti.Contains(item.Email))
+                    {
+                        item.InErrore = true;
+                        item.Errore = mancanti.Contains(item.Cellulare) ? "Non è stato trovato almeno un Cellulare nella scheda paziente" : "Non è stato trovato alcun Email nella scheda paziente.";
+                        accorpato = true;
+                        continue;
+                    }
+
                     // Owner mapping. "padre" and "madre" become "generico". Tutors, caregiver and
                     // the patient become "assistito". Anything else, including "Non previsto" and
                     // empty, becomes "regionale". A null owner makes ToLower throw, and the
