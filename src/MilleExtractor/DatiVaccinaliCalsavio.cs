@@ -1,31 +1,24 @@
-using Newtonsoft.Json;
-using System;
 using System.Collections.Generic;
 
 namespace MilleExtractor
 {
     /// <summary>
-    /// One vaccine given to a patient, with where, when, how and by whom it was given. It can cover
-    /// several vaccinations, such as a combined vaccine.
+    /// Every code or date is a string, so values such as dose numbers keep their original text,
+    /// leading zeros included.
     /// </summary>
-    public class DatiVaccinali
+    public class DatiVaccinaliCalsavio
     {
-        // campi per l’associazione vaccino-paziente
         public string CodiceAssociazione { get; set; }
         public string DescrizioneAssociazione { get; set; }
         public string CodiceAVNAssociazione { get; set; }
-        /// <summary>
-        /// Nullable, so a missing dose number stays distinct from zero; each item in Vaccinazioni
-        /// has its own required dose number.
-        /// </summary>
-        public int? NumeroDoseAssociazione { get; set; }
-        public DateTime DataEffettuazione { get; set; }
+        public string NumeroDoseAssociazione { get; set; }
+        public string DataEffettuazione { get; set; }
         public string CodiceUsl { get; set; }
         public string CodiceCentroVaccinale { get; set; }
         public string DescrizioneCentroVaccinale { get; set; }
         public string MnemonicoUnitaErogatrice { get; set; }
         public string DescrizioneUnitaErogatrice { get; set; }
-        public DateTime DataOraRegistrazione { get; set; }
+        public string DataOraRegistrazione { get; set; }
         public string CodiceLotto { get; set; }
         public string CodiceNomeCommerciale { get; set; }
         public string DescrizioneNomeCommerciale { get; set; }
@@ -43,38 +36,51 @@ namespace MilleExtractor
         public string NominativoVaccinatore { get; set; }
         public string CodiceStruttura { get; set; }
         public string LuogoSomministrazione { get; set; }
-        public bool ADomicilio { get; set; }
-        public bool Gravidanza { get; set; }
+        public string ADomicilio { get; set; }
+        public string Gravidanza { get; set; }
         public string InfezionePregressaCovid { get; set; }
+        public string DataPrimoTamponePositivoCovid { get; set; }
         /// <summary>
-        /// Null when no positive test date is recorded. Both DateTime fields above are non-nullable
-        /// and default to DateTime.MinValue when absent.
+        /// Bools default to false when the key is absent, so a missing flag cannot be told apart
+        /// from an explicit false.
         /// </summary>
-        public DateTime? DataPrimoTamponePositivoCovid { get; set; }
-
-        public bool Scaduta { get; set; }
-        public bool Presunta { get; set; }
-
+        public bool  Scaduta { get; set; }
+        public bool  Presunta { get; set; }
         public string IdAssociazione { get; set; }
-        public bool Visibilita { get; set; }
-
         /// <summary>
-        /// Null if the source sends no list; callers must check before iterating.
+        /// Null when the key is absent, so callers should check it before enumerating.
         /// </summary>
-        public List<Vaccinazioni> Vaccinazioni { get; set; }
-
-
+        public List<VaccinazioniCalsavio> Vaccinazioni {get;set;}
+    }
+    public class DatiVaccinaliExportCalsavio
+    {
+        /// <summary>
+        /// When Success is false, Message presumably explains why, and DatiVaccinali may be null.
+        /// </summary>
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public List<DatiVaccinaliCalsavio> DatiVaccinali { get; set; }
     }
 
-    // Vaccinazioni
-    public class Vaccinazioni
+    public class VaccinazioniCalsavio
     {
         public string CodiceVaccinazione { get; set; }
         public string DescrizioneVaccinazione { get; set; }
         public string CodiceAVNVaccinazione { get; set; }
         /// <summary>
-        /// Non-nullable: a missing value becomes 0.
+        /// An int here, unlike NumeroDoseAssociazione. A missing value becomes 0, and non-numeric
+        /// text makes deserialization fail.
         /// </summary>
         public int NumeroDoseVaccinazione { get; set; }
+        /// <summary>
+        /// Typed as object, these accept any JSON token or null, so callers must inspect the
+        /// runtime type.
+        /// </summary>
+        public object CodiceCondizioneSanitaria { get; set; }
+        public object DescrizioneCondizioneSanitaria { get; set; }
+        public object CodiceAVNCondizioneSanitaria { get; set; }
+        public object CodiceCondizioneRischio { get; set; }
+        public object DescrizioneCondizioneRischio { get; set; }
+        public object CodiceAVNCondizioneRischio { get; set; }
     }
 }
