@@ -10,7 +10,7 @@ using ilssBBwqnsyBcPtRLwI;
 using MilleBridge;
 using MilleExtractor;
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 {
     internal partial class VaccinationExtractor : IExtractor
     {

@@ -9,13 +9,13 @@ using System.Text;
 using Beans;
 using Beans.Interface;
 
-namespace ReaYC6cjXiXo3Clt5Wg
+namespace PatientContacts
 {
 	/// <summary>
 	/// Collects the patients assigned to a user into a list held across calls; the results are
 	/// exposed through COZCsdGAUW rather than through E4mCveSwtt's return value.
 	/// </summary>
-	class YRVFFVc5GPL9CECP7bn : GZvNfacWFAuuIO5TZJP
+	class PatientContactsExtractor : GZvNfacWFAuuIO5TZJP
 	{
 		DBConnectionParams connectionParams;
 		List<qsfJSkdpZTJ5TrXINqd> patients;
@@ -127,7 +127,7 @@ namespace ReaYC6cjXiXo3Clt5Wg
                 }
             }
         }
-		public YRVFFVc5GPL9CECP7bn()
+		public PatientContactsExtractor()
 		{
             xx4KAiYH10DQE12eqhS.EwEprFYI3cHvhieIPyY.YCHCPo7VZX();
 			// The connection parameters are read once here and reused for every extraction made by

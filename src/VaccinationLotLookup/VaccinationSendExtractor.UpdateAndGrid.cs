@@ -33,9 +33,9 @@ using System.Globalization;
 using PDS.Contract;
 
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 { 
-    internal partial class RosTTSGdsor0cONlnFw : IExtractor
+    internal partial class VaccinationSendExtractor : IExtractor
     {
 
         private bool SubmitVaccination(ImmunizationView immunization, Vaccino vaccino, string codiceuserinvio, string codicestrutturainvio, string dosenumero, string dosestato

@@ -7,11 +7,11 @@ using Newtonsoft.Json;
 using Eu.Dedalus.MilleCommons.Beans;
 using MilleExtractor;
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 {
-    partial class RosTTSGdsor0cONlnFw : IExtractor
+    partial class VaccinationSendExtractor : IExtractor
     {
-        public RosTTSGdsor0cONlnFw()
+        public VaccinationSendExtractor()
         {
             immunizationViews = new List<ImmunizationView>();
             millewinClient = new DAO.Millewin.Millewin();

@@ -22,7 +22,7 @@ using Newtonsoft.Json.Serialization;
 using RestSharp;
 using Utility;
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 {
     internal partial class VaccinationExtractor : MilleExtractor.IExtractor
     {

@@ -26,7 +26,7 @@ using Newtonsoft.Json.Linq;
 using Utility;
 using Formatting = Newtonsoft.Json.Formatting;
 
-namespace dcfJbVUCg7vncrS3gQh
+namespace TherapyPlanDocuments
 {
     internal class ProtocolExtractor : IExtractor
     {

@@ -7,9 +7,9 @@ using DAO_BASE;
 using Eu.Teltaza.MilleCommons.Beans;
 using Millewin.Contract;
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 {
-    internal partial class RosTTSGdsor0cONlnFw : MilleExtractor.IExtractor
+    internal partial class VaccinationSendExtractor : MilleExtractor.IExtractor
     {
 
         /// <summary>

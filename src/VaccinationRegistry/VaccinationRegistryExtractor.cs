@@ -21,7 +21,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 
-namespace aAttvoeFEindE7py1wn
+namespace VaccinationRegistry
 {
     /// <summary>
     /// Plug-in extractor that lists a doctor's vaccinations, sends pending ones to the registry

@@ -8,7 +8,7 @@ using PDS.Contract;
 using RestSharp;
 using MilleExtractor;
 
-namespace R5rgRVGmqVW3O3SN0J2 {
+namespace VaccinationLotLookup {
     internal partial class ImmunizationExtractor : IExtractor {
         /// <summary>
         /// Maps injection-site names from the records system to the codes the immunization service

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 {
 	internal partial class VaccineExtractor : MilleExtractor.IExtractor
 	{

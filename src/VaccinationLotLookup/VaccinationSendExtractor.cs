@@ -7,9 +7,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace R5rgRVGmqVW3O3SN0J2
+namespace VaccinationLotLookup
 {
-	internal partial class RosTTSGdsor0cONlnFw : IExtractor
+	internal partial class VaccinationSendExtractor : IExtractor
 	{
 		/// <summary>
 		/// Sends one vaccination to the registry and updates the row in place. Returns true only
