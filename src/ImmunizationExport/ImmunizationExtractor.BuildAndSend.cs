@@ -31,10 +31,10 @@ namespace ImmunizationExport
     {
         private void BuildImmunizationViews(ContactBatch batch)
         {
-            this.extractorForm.js0aAyrg7C.Clear();
-            this.extractorForm.js0aAyrg7C.ResumeBinding();
+            this.extractorForm.source.Clear();
+            this.extractorForm.source.ResumeBinding();
             this.immunizations.Clear();
-            this.extractorForm.diTahe4ka6.DataSource = this.extractorForm.js0aAyrg7C;
+            this.extractorForm.dgvExtractedData.DataSource = this.extractorForm.source;
             var list = new List<string>();
             if (this.extractorForm.chkInfluenza.Checked)
             {
@@ -64,7 +64,7 @@ namespace ImmunizationExport
             {
                 list.Add(StringResolver.sRMGQ1pKmy(240238457 ^ 240246707));
             }
-            foreach (var q in batch.qIAkT6OPX0())
+            foreach (var q in batch.GetItems())
             {
                 if (q is List<Beans.Vaccino>)
                 {
@@ -83,7 +83,7 @@ namespace ImmunizationExport
                                 var text = string.Empty;
                                 var text2 = string.Empty;
                                 var text3 = new Tuple<string, string>("", StringResolver.sRMGQ1pKmy(-887219973 ^ -887217827));
-                                paziente = this.extractorForm.rxjRpxYKp1().GetPatientFromId(matcher.vaccine.IdPazienteMw.IdStr);
+                                paziente = this.extractorForm.GetPatientAdapter().GetPatientFromId(matcher.vaccine.IdPazienteMw.IdStr);
                                 var recordCode = this.GetVaccineRecordCode(matcher.vaccine);
                                 try
                                 {
@@ -111,7 +111,7 @@ namespace ImmunizationExport
                                 {
                                 }
                                 JsonReference jsonReference = null;
-                                var allegato = ((MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato>)new AllegatiAdapter(this.extractorForm.YksRz7MeG7)).GetAllegatoByID(paziente.IdMw.IdStr, StringResolver.sRMGQ1pKmy(~-197174105 ^ 197183126), 0, Beans.TipoAllegato.ImmMillewin);
+                                var allegato = ((MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato>)new AllegatiAdapter(this.extractorForm._connectionParams)).GetAllegatoByID(paziente.IdMw.IdStr, StringResolver.sRMGQ1pKmy(~-197174105 ^ 197183126), 0, Beans.TipoAllegato.ImmMillewin);
                                 if (allegato != null)
                                 {
                                     jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegato.Testo, new JsonSerializerSettings
@@ -187,10 +187,10 @@ namespace ImmunizationExport
         
         private Tuple<string, string> LoadRiskDescription(Beans.Vaccino vaccino, Tuple<string, string> result)
         {
-            using (var milleDbStorage = new MilleDbStorage(this.extractorForm.YksRz7MeG7))
+            using (var milleDbStorage = new MilleDbStorage(this.extractorForm._connectionParams))
             {
                 var providerFactory = milleDbStorage.ProviderFactory;
-                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.YksRz7MeG7))
+                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm._connectionParams))
                 {
                     using (var dbCommand = dbConnection.CreateCommand())
                     {
@@ -212,10 +212,10 @@ namespace ImmunizationExport
         private string LookupVaccineCode(string vaccineCode, string code)
         {
             var text = string.Empty;
-            using (var milleDbStorage = new MilleDbStorage(this.extractorForm.YksRz7MeG7))
+            using (var milleDbStorage = new MilleDbStorage(this.extractorForm._connectionParams))
             {
                 var providerFactory = milleDbStorage.ProviderFactory;
-                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.YksRz7MeG7))
+                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm._connectionParams))
                 {
                     if (dbConnection.State != ConnectionState.Open)
                     {
@@ -251,10 +251,10 @@ namespace ImmunizationExport
         private string LookupDatabaseValue(string vaccineCode, string code)
         {
             var text = string.Empty;
-            using (var milleDbStorage = new MilleDbStorage(this.extractorForm.YksRz7MeG7))
+            using (var milleDbStorage = new MilleDbStorage(this.extractorForm._connectionParams))
             {
                 var providerFactory = milleDbStorage.ProviderFactory;
-                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.YksRz7MeG7))
+                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm._connectionParams))
                 {
                     if (dbConnection.State != ConnectionState.Open)
                     {
@@ -289,10 +289,10 @@ namespace ImmunizationExport
         
         public string GetVaccineRecordCode(Beans.Vaccino vaccino)
         {
-            using (var milleDbStorage = new MilleDbStorage(this.extractorForm.YksRz7MeG7))
+            using (var milleDbStorage = new MilleDbStorage(this.extractorForm._connectionParams))
             {
                 var providerFactory = milleDbStorage.ProviderFactory;
-                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.YksRz7MeG7))
+                using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm._connectionParams))
                 {
                     using (var dbCommand = dbConnection.CreateCommand())
                     {
@@ -317,10 +317,10 @@ namespace ImmunizationExport
                 var text = (codice.StartsWith(StringResolver.sRMGQ1pKmy(~977695626 ^ -977686131)) || codice.StartsWith(StringResolver.sRMGQ1pKmy(-1668498821 ^ -1668512645)))
                     ? StringResolver.sRMGQ1pKmy(-269553829 ^ -269561533)
                     : StringResolver.sRMGQ1pKmy(-482898957 ^ -482888197);
-                using (var milleDbStorage = new MilleDbStorage(this.extractorForm.YksRz7MeG7))
+                using (var milleDbStorage = new MilleDbStorage(this.extractorForm._connectionParams))
                 {
                     var providerFactory = milleDbStorage.ProviderFactory;
-                    using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.YksRz7MeG7))
+                    using (var dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm._connectionParams))
                     {
                         using (var dbCommand = dbConnection.CreateCommand())
                         {
@@ -406,7 +406,7 @@ namespace ImmunizationExport
                         {
                             text5 = DateTime.ParseExact(text5, StringResolver.sRMGQ1pKmy(-382918965 ^ -382918149), CultureInfo.InvariantCulture).ToString(StringResolver.sRMGQ1pKmy(-1520118454 ^ 1025101006 ^ -1736635672));
                         }
-                        paziente = this.extractorForm.rxjRpxYKp1().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                        paziente = this.extractorForm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                         if (paziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.M)
                         {
                             text3 = text6;
@@ -422,14 +422,14 @@ namespace ImmunizationExport
                     {
                         case enStati.Da_inviare:
                             flag3 = (this.IsAlreadySent(i, flag3) || vaccino.Oscurato.GetValueOrDefault());
-                            flag2 = this.wfPRh2tB7o(i, vaccino, text, text2, text4, text5, paziente, flag3, text3);
+                            flag2 = this.ExportVaccination(i, vaccino, text, text2, text4, text5, paziente, flag3, text3);
                             break;
                         case enStati.Da_aggiornare:
                             flag3 = this.IsAlreadySent(i, flag3);
                             flag2 = this.SendImmunization(i, vaccino, text, text2, text4, text5, paziente, flag3, text3);
                             break;
                         case enStati.Da_eliminare:
-                            flag2 = this.rIvR4M37VK(i);
+                            flag2 = this.CheckImmunizationStatus(i);
                             break;
                         case enStati.Inviato:
                             break;
@@ -438,7 +438,7 @@ namespace ImmunizationExport
                     {
                         flag = true;
                     }
-                    this.vWyRcUnTwM(i, vaccino, text7);
+                    this.SaveImmunization(i, vaccino, text7);
                 }
                 catch (Exception ex3)
                 {

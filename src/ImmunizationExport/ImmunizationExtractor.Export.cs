@@ -47,7 +47,7 @@ namespace ImmunizationExport
 
 	try
 	{
-		addVaccinationReportEntryResponse = extractorInstance.px5Ozp5HWgx006Tuqdh.zj22m0UKvlmFAQFndhpr(
+		addVaccinationReportEntryResponse = extractorInstance.Service.SetVaccinazione(
 			somministrazioneAutonoma,
 			codAssociazione,
 			vac.CodiceCodifa,

@@ -17,12 +17,12 @@ namespace ImmunizationExport
     {
         public void GridCellClick(int a)
         {
-            if (extractorForm.diTahe4ka6.Columns[a].Name.ToLower() == "dedalus")
+            if (extractorForm.dgvExtractedData.Columns[a].Name.ToLower() == "dedalus")
             {
-                int rowIndex = extractorForm.diTahe4ka6.SelectedCells[0].RowIndex;
-                var immunization = (ImmunizationView)extractorForm.diTahe4ka6.Rows[rowIndex].DataBoundItem;
+                int rowIndex = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+                var immunization = (ImmunizationView)extractorForm.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 if(!extractorForm.chkOnlyOnline.Checked)
-                    TopMostMessageBox.Show("Questa vaccinazione di " + immunization.Vaccino.Nome + " codice: " + immunization.Vaccino.CodiceCodifa + " in data " + immunization.Dato.ToUpper() + " eseguita con " + GetSiteCodes(immunization.Vaccino).Item2.ToUpper() + " per " + k6xRLmin0k(immunization.Vaccino).Item2.ToUpper() + " deve essere gestita all'interno di Dedalus", "MilleGateway");
+                    TopMostMessageBox.Show("Questa vaccinazione di " + immunization.Vaccino.Nome + " codice: " + immunization.Vaccino.CodiceCodifa + " in data " + immunization.Dato.ToUpper() + " eseguita con " + GetSiteCodes(immunization.Vaccino).Item2.ToUpper() + " per " + GetRouteCodes(immunization.Vaccino).Item2.ToUpper() + " deve essere gestita all'interno di Dedalus", "MilleGateway");
                 else
                 {
                     TopMostMessageBox.Show("Vaccinazione di " + immunization.NomeVaccino + " in data " + immunization.Dato.ToUpper() + " non più presente", "MilleGateway");
@@ -31,10 +31,10 @@ namespace ImmunizationExport
             }
             // Deletion is offered only while "only online" is checked. Clicks on this column
             // otherwise do nothing.
-            if (extractorForm.diTahe4ka6.Columns[a].Name.ToLower() == "elimina" && extractorForm.chkOnlyOnline.Checked)// elimina vaccinazione
+            if (extractorForm.dgvExtractedData.Columns[a].Name.ToLower() == "elimina" && extractorForm.chkOnlyOnline.Checked)// elimina vaccinazione
             {
-                int rowIndex = extractorForm.diTahe4ka6.SelectedCells[0].RowIndex;
-                var immunization = (ImmunizationView)extractorForm.diTahe4ka6.Rows[rowIndex].DataBoundItem;
+                int rowIndex = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+                var immunization = (ImmunizationView)extractorForm.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 
                 // Rows without an Id cannot be deleted, so the click is ignored before any prompt
                 // is shown.
@@ -49,7 +49,7 @@ namespace ImmunizationExport
                     // here is swallowed, so the grid refresh below still happens.
                     try
                     {
-                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.YksRz7MeG7);
+                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm._connectionParams);
                         // The reason is the text before the first '|' of the first
                         // MotivoVaccinazione entry, e.g. "A|B" gives "A"; an empty list gives "".
                         // The empty string passed just before it is a fixed argument.
@@ -70,20 +70,20 @@ namespace ImmunizationExport
                     }
 
                     // Refresh only repaints the grid; it does not reload the bound list.
-                    extractorForm.diTahe4ka6.Refresh();
+                    extractorForm.dgvExtractedData.Refresh();
                 }
             }
 
-            if (extractorForm.diTahe4ka6.Columns[a].Name.ToLower() == "visualizza pz")
+            if (extractorForm.dgvExtractedData.Columns[a].Name.ToLower() == "visualizza pz")
             {
-                int rowIndex = extractorForm.diTahe4ka6.SelectedCells[0].RowIndex;
-                var immunization = (ImmunizationView)extractorForm.diTahe4ka6.Rows[rowIndex].DataBoundItem;
+                int rowIndex = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+                var immunization = (ImmunizationView)extractorForm.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 
                 // Answering Yes selects the patient in the form and reruns extraction for that
                 // patient alone, by calling the button handler with null sender and args.
                 if (TopMostMessageBox.Show("Visualizzare il paziente " + immunization.Paziente.Cognome + " " + immunization.Paziente.Nome + "?", "Attenzione", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    extractorForm.hGxa8Gc7C9 = immunization.Paziente.IdMw;
+                    extractorForm.idPatient = immunization.Paziente.IdMw;
                     extractorForm.radioButton2.Checked = true;
                     // The label uses two spaces between surname and name.
                     extractorForm.radioButton2.Text = immunization.Paziente.Cognome + "  " + immunization.Paziente.Nome;
@@ -101,12 +101,12 @@ namespace ImmunizationExport
         /// </summary>
         bool IsAlreadySent(ImmunizationView ord, bool alreadySent)
         {
-            using (var storage = new MilleDbStorage(extractorForm.YksRz7MeG7))
+            using (var storage = new MilleDbStorage(extractorForm._connectionParams))
             {
                 DbConnection connection;
                 DbProviderFactory factory = storage.ProviderFactory;
 
-                using (connection = extractorForm.CreateConnection(factory, extractorForm.YksRz7MeG7))
+                using (connection = extractorForm.CreateConnection(factory, extractorForm._connectionParams))
                 {
                     using (var command = connection.CreateCommand())
                     {
@@ -142,7 +142,7 @@ namespace ImmunizationExport
         /// Maps ViaDiSomministrazione to a label and a body-part word; SC and SQ share an entry.
         /// The second item is used in the grid message.
         /// </summary>
-        static Tuple<string, string> k6xRLmin0k(Vaccino vac)
+        static Tuple<string, string> GetRouteCodes(Vaccino vac)
         {
             switch (vac.ViaDiSomministrazione)
             {

@@ -15,7 +15,7 @@ namespace ImmunizationExport
 		private void SaveImmunization(MilleExtractor.ImmunizationView view, Vaccino v, Tuple<string, string> name)
 		{
 			MilleExtractor.JsonReference jsonReference = null;
-			IAllegatiAdapter<Allegato> val = new AllegatiAdapter(extractorForm.YksRz7MeG7);
+			IAllegatiAdapter<Allegato> val = new AllegatiAdapter(extractorForm._connectionParams);
 			// Reading the existing attachment first keeps earlier entries. When none exists, the
 			// list starts empty.
 			Allegato val2 = val.GetAllegatoByID(view.Paziente.IdMw.IdStr, StringResolver.StringResolver.sRMGQ1pKmy(-2139225223 >> 5 ^ -66873899), 0, TipoAllegato.CareAlert);

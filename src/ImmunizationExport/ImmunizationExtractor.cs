@@ -74,66 +74,66 @@ namespace ImmunizationExport
 			// up by name.
 			dataGridViewColumn.Name = "";
 			dataGridViewColumn.Width = 50;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(-287180144 ^ -287192860);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(-1509325709 ^ -1509312771);
 			dataGridViewColumn.Width = 70;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(~-1600918091 ^ 1600921808);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(1935524608 >> 5 ^ 60487616);
 			dataGridViewColumn.Width = 160;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(unchecked(-251283146 + 986206517) ^ 734935245);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(~-1600918091 ^ 1600915524);
 			dataGridViewColumn.Width = 120;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(1687047049 ^ 1687058765);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(~-1615220505 ^ 1615232454);
 			dataGridViewColumn.Width = 430;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(858627333 ^ 858632181);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(1543361504 ^ 1543364892);
 			dataGridViewColumn.Width = 200;
 			dataGridViewColumn.Visible = true;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewImageColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(1677462100 ^ 1677474138);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(-1972729283 ^ -1972717261);
 			dataGridViewColumn.Width = 50;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(1497177278 >> 1 ^ 748595585);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(~395933013 ^ -395924108);
 			dataGridViewColumn.Width = 70;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(unchecked(979136954 + 1621460100) ^ -1694376180);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(-(-1241631171) ^ 1241637105);
 			dataGridViewColumn.Width = 70;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewCheckBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(1951649075 << 4 ^ 1161617428);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(682134250 ^ 682146256);
 			dataGridViewColumn.Width = 70;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			// Every cell in this last column is drawn in red.
 			dataGridViewColumn.DefaultCellStyle.ForeColor = Color.Red;
 			dataGridViewColumn.DataPropertyName = StringResolver.StringResolver.sRMGQ1pKmy(-1755321350 >> 3 ^ -219427283);
 			dataGridViewColumn.Name = StringResolver.StringResolver.sRMGQ1pKmy(-1856255447 ^ -1856243333);
 			dataGridViewColumn.Width = 300;
-			this.extractorForm.diTahe4ka6.Columns.Add(dataGridViewColumn);
+			this.extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			// The range starts at midnight on the first of the current month; on the 1st, start
 			// and end fall on the same day.
-			this.extractorForm.EqgaNU2enD.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+			this.extractorForm.dpDataDa.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
 			// Unlike the start date, the end keeps the current time of day instead of being cut to
 			// midnight.
-			this.extractorForm.qsGarWwYZU.Value = DateTime.Now;
+			this.extractorForm.dpDataA.Value = DateTime.Now;
 		}
 
 		private static System.Runtime.CompilerServices.CallSite<Action<System.Runtime.CompilerServices.CallSite, object, string, string, string>> initCallSite;

@@ -166,68 +166,68 @@ namespace ImmunizationExtractor
 
         public void SetGUI()
         {
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewImageColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewImageColumn
             {
                 DataPropertyName = "StatoImg",
                 Name = "",
                 Width = 50
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewTextBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewTextBoxColumn
             {
                 DataPropertyName = "DataVaccino",
                 Name = "Data",
                 Width = 70
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewLinkColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewLinkColumn
             {
                 DataPropertyName = "Dettaglio",
                 Name = "Dettaglio",
                 Width = 160
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewTextBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewTextBoxColumn
             {
                 DataPropertyName = "Nome",
                 Name = "Nome",
                 Width = 120
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewTextBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewTextBoxColumn
             {
                 DataPropertyName = "NomeVaccino",
                 Name = "Vaccino",
                 Width = 430
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewTextBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewTextBoxColumn
             {
                 DataPropertyName = "StatoVaccino",
                 Name = "Stato",
                 Width = 200,
                 Visible = false
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewImageColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewImageColumn
             {
                 DataPropertyName = "Elimina",
                 Name = "Button2",
                 Width = 50
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewTextBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewTextBoxColumn
             {
                 DataPropertyName = "InvioDesc",
                 Name = "Invio",
                 Width = 70
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewLinkColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewLinkColumn
             {
                 DataPropertyName = "CodiceFiscale",
                 Name = "Codice Fiscale",
                 Width = 120
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewCheckBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewCheckBoxColumn
             {
                 DataPropertyName = "InErrore",
                 Name = "Errore",
                 Width = 70
             });
-            this.form.h1yliQlVgd.Columns.Add(new DataGridViewTextBoxColumn
+            this.form.dgvExtractedData.Columns.Add(new DataGridViewTextBoxColumn
             {
                 DefaultCellStyle = 
                 {
@@ -237,10 +237,10 @@ namespace ImmunizationExtractor
                 Name = "Desc Errore",
                 Width = 450
             });
-            this.form.h1yliQlVgd.CellDoubleClick += this.OnGridCellDoubleClick;
+            this.form.dgvExtractedData.CellDoubleClick += this.OnGridCellDoubleClick;
             this.form.FormClosed += this.OnFormClosed;
-            this.form.GSylpbdxXO.Value = this.GetSeasonStart();
-            this.form.a4kl55C1OR.Value = DateTime.Now;
+            this.form.dpDataDa.Value = this.GetSeasonStart();
+            this.form.dpDataA.Value = DateTime.Now;
             this.form.Text = "Antipneumococco - Antinfluenzale - Anticovid";
             this.form.chkZoster.Checked = false;
             this.form.chkCovid.Checked = false;
@@ -249,8 +249,8 @@ namespace ImmunizationExtractor
             this.form.chkInfluenza.Visible = false;
             this.form.chkPneumo.Visible = false;
             this.form.lblVaccino.Visible = false;
-            this.form.h1yliQlVgd.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            this.form.h1yliQlVgd.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            this.form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            this.form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             this.form.msgError = "C'è stato un errore durante l'estrazione dei dati";
             this.form.Shown += this.OnFormShown;
         }
@@ -320,11 +320,11 @@ namespace ImmunizationExtractor
         private void OpenPatientInMillewin()
         {
             // Uses the first selected cell. With no selection this throws.
-            int rowIndex = this.form.h1yliQlVgd.SelectedCells[0].RowIndex;
-            ImmunizationView immunizationView = (ImmunizationView)this.form.h1yliQlVgd.Rows[rowIndex].DataBoundItem;
+            int rowIndex = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView immunizationView = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             if(immunizationView.Paziente == null)
             {
-                IPatientAdapter<IPaziente> patientAdapter = new PazienteAdapter(this.form.GhCldx76Zj);
+                IPatientAdapter<IPaziente> patientAdapter = new PazienteAdapter(this.form._connectionParams);
                 // The patient is resolved lazily by fiscal code and cached on the row.
                 immunizationView.Paziente = patientAdapter.GetPatientFromCF(this.user.IdMw.IdStr, immunizationView.CodiceFiscale);
             }
@@ -375,13 +375,13 @@ namespace ImmunizationExtractor
                 // .Value throws.
                 DateTime from = new DateTime(From.Value.Year, From.Value.Month, From.Value.Day);
                 DateTime to = new DateTime(To.Value.Year, To.Value.Month, To.Value.Day);
-                this.vaccinationBatch = new OFtGgfBpUAmycgG6l1A.HQuBo1B5SSg1GurVhbG();
-                this.vaccinationBatch.VnoajPMCHy(this.form.iOfl3cxhln, this.user, from, to);
+                this.vaccinationBatch = new OFtGgfBpUAmycgG6l1A.VacciniExtractor();
+                this.vaccinationBatch.LoadData(this.form.idPatient, this.user, from, to);
                 this.LoadVaccinations(this.vaccinationBatch);
-                using(MilleDbStorage storage = new MilleDbStorage(this.form.GhCldx76Zj))
+                using(MilleDbStorage storage = new MilleDbStorage(this.form._connectionParams))
                 {
                     DbProviderFactory providerFactory = ((BaseDao)storage).ProviderFactory;
-                    using(DbConnection connection = this.form.CreateConnection(providerFactory, this.form.GhCldx76Zj))
+                    using(DbConnection connection = this.form.CreateConnection(providerFactory, this.form._connectionParams))
                     {
                         using(DbCommand dbCommand = connection.CreateCommand())
                         {
@@ -394,7 +394,7 @@ namespace ImmunizationExtractor
                                 while(dbDataReader.Read())
                                 {
                                     JsonReference reference = null;
-                                    IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form.GhCldx76Zj);
+                                    IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form._connectionParams);
                                     Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(dbDataReader[0].ToString(), "NETVAXALLERGY", 0, TipoAllegato.JsonData);
                                     if(allegatoByID != null)
                                     {
@@ -418,7 +418,7 @@ namespace ImmunizationExtractor
                                         // The patient is looked up again for every entry, even
                                         // though the id only changes from one reader row to the
                                         // next.
-                                        IPaziente patientFromId = this.form.sd2lkD2vB5().GetPatientFromId(dbDataReader[0].ToString());
+                                        IPaziente patientFromId = this.form.GetPatientAdapter().GetPatientFromId(dbDataReader[0].ToString());
                                         this.immunizations.Add(new ImmunizationView
                                         {
                                             StatoImg = this.form.imageList1.Images[3],
@@ -444,11 +444,11 @@ namespace ImmunizationExtractor
             }
             else
             {
-                this.form.FFyl24ferS.Clear();
-                this.form.FFyl24ferS.ResumeBinding();
+                this.form.source.Clear();
+                this.form.source.ResumeBinding();
                 this.immunizations.Clear();
-                this.form.h1yliQlVgd.DataSource = this.form.FFyl24ferS;
-                IPaziente patient = this.form.sd2lkD2vB5().GetPatientFromId(this.form.iOfl3cxhln.IdStr);
+                this.form.dgvExtractedData.DataSource = this.form.source;
+                IPaziente patient = this.form.GetPatientAdapter().GetPatientFromId(this.form.idPatient.IdStr);
                 // dataConverter is dynamic and may still be null if Init could not create it. In
                 // that case this call throws a runtime binder exception, which goes up to the
                 // caller.
@@ -495,7 +495,7 @@ namespace ImmunizationExtractor
             this.immunizations = (from ord in this.immunizations
                                   orderby ord.InErrore descending, ord.StatoVaccino == enStati.Da_aggiornare descending, ord.DaInviare descending, ord.CodiceFiscale, ord.DataVaccino
                                   select ord).ToList<ImmunizationView>();
-            this.form.FFyl24ferS.DataSource = this.immunizations;
+            this.form.source.DataSource = this.immunizations;
             this.form.btnSend.Enabled = (this.immunizations.Count > 0);
             // The "Da inviare" figure counts rows whose DaInviare is false, and the "Inviati"
             // figure counts rows where it is true, so the two labels and the counts are crossed.
@@ -511,11 +511,11 @@ namespace ImmunizationExtractor
 
         private void LoadVaccinations(VaccinationBatch batch)
         {
-            this.form.FFyl24ferS.Clear();
-            this.form.FFyl24ferS.ResumeBinding();
+            this.form.source.Clear();
+            this.form.source.ResumeBinding();
             this.immunizations.Clear();
-            this.form.h1yliQlVgd.DataSource = this.form.FFyl24ferS;
-            foreach(object current in batch.mjXabFqeIA())
+            this.form.dgvExtractedData.DataSource = this.form.source;
+            foreach(object current in batch.GetData())
             {
                 if(current is List<Vaccino>)
                 {
@@ -528,7 +528,7 @@ namespace ImmunizationExtractor
                             bool inError = false;
                             string firstCode = string.Empty;
                             string secondCode = string.Empty;
-                            paziente = this.form.sd2lkD2vB5().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                            paziente = this.form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                             string flowCode = this.QueryVaccinationCode(vaccino);
                             try
                             {
@@ -554,7 +554,7 @@ namespace ImmunizationExtractor
                             {
                             }
                             JsonReference jsonReference = null;
-                            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form.GhCldx76Zj);
+                            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form._connectionParams);
                             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(paziente.IdMw.IdStr, "NETVAXALLERGY", 0, TipoAllegato.JsonData);
                             if(allegatoByID != null)
                             {
@@ -635,10 +635,10 @@ namespace ImmunizationExtractor
 
         private Tuple<string, string> GetRiskCategory(Vaccino vaccino, Tuple<string, string> riskCategory)
         {
-            using(MilleDbStorage storage = new MilleDbStorage(this.form.GhCldx76Zj))
+            using(MilleDbStorage storage = new MilleDbStorage(this.form._connectionParams))
             {
                 DbProviderFactory providerFactory = ((BaseDao)storage).ProviderFactory;
-                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form.GhCldx76Zj))
+                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form._connectionParams))
                 {
                     using(DbCommand dbCommand = dbConnection.CreateCommand())
                     {
@@ -659,10 +659,10 @@ namespace ImmunizationExtractor
         private string GetAttachmentCode(string internalCode, string externalCode)
         {
             string result = string.Empty;
-            using(MilleDbStorage storage = new MilleDbStorage(this.form.GhCldx76Zj))
+            using(MilleDbStorage storage = new MilleDbStorage(this.form._connectionParams))
             {
                 DbProviderFactory providerFactory = ((BaseDao)storage).ProviderFactory;
-                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form.GhCldx76Zj))
+                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form._connectionParams))
                 {
                     if(dbConnection.State != ConnectionState.Open)
                     {
@@ -702,10 +702,10 @@ namespace ImmunizationExtractor
         private string GetCodeDefinition(string outputCode, string codeSetId)
         {
             string result = string.Empty;
-            using(MilleDbStorage storage = new MilleDbStorage(this.form.GhCldx76Zj))
+            using(MilleDbStorage storage = new MilleDbStorage(this.form._connectionParams))
             {
                 DbProviderFactory providerFactory = ((BaseDao)storage).ProviderFactory;
-                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form.GhCldx76Zj))
+                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form._connectionParams))
                 {
                     if(dbConnection.State != ConnectionState.Open)
                     {
@@ -742,10 +742,10 @@ namespace ImmunizationExtractor
 
         public string QueryVaccinationCode(Vaccino vaccino)
         {
-            using(MilleDbStorage storage = new MilleDbStorage(this.form.GhCldx76Zj))
+            using(MilleDbStorage storage = new MilleDbStorage(this.form._connectionParams))
             {
                 DbProviderFactory providerFactory = ((BaseDao)storage).ProviderFactory;
-                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form.GhCldx76Zj))
+                using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form._connectionParams))
                 {
                     using(DbCommand dbCommand = dbConnection.CreateCommand())
                     {
@@ -773,10 +773,10 @@ namespace ImmunizationExtractor
                 // Codes starting with "00" or "91" look up input code 000167, and all others
                 // 000166. When nothing matches, the result is 000168.
                 string text = ((codice.StartsWith("00") || codice.StartsWith("91")) ? "000167" : "000166");
-                using(MilleDbStorage storage = new MilleDbStorage(this.form.GhCldx76Zj))
+                using(MilleDbStorage storage = new MilleDbStorage(this.form._connectionParams))
                 {
                     DbProviderFactory providerFactory = ((BaseDao)storage).ProviderFactory;
-                    using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form.GhCldx76Zj))
+                    using(DbConnection dbConnection = this.form.CreateConnection(providerFactory, this.form._connectionParams))
                     {
                         using(DbCommand dbCommand = dbConnection.CreateCommand())
                         {
@@ -825,7 +825,7 @@ namespace ImmunizationExtractor
                 // The list is rebuilt from the current date range before sending, so the rows sent
                 // are the freshly loaded ones, not what was on screen. Failures while loading are
                 // ignored.
-                this.ExtractAndShowData(new DateTime?(this.form.GSylpbdxXO.Value), new DateTime?(this.form.a4kl55C1OR.Value), true);
+                this.ExtractAndShowData(new DateTime?(this.form.dpDataDa.Value), new DateTime?(this.form.dpDataA.Value), true);
             } catch (Exception){ }
 
             bool result = false;
@@ -892,7 +892,7 @@ namespace ImmunizationExtractor
                                 lotCode = vaccino.Lotto;
                             }
                         }
-                        paziente = this.form.sd2lkD2vB5().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                        paziente = this.form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                         // The first character of the flow code is passed as sexCode only for male
                         // patients. For anyone else it stays empty.
                         if(paziente.Sesso == Sesso.Maschile)
@@ -1045,7 +1045,7 @@ namespace ImmunizationExtractor
         private void UpdateSentReference(ImmunizationView immunizationView, Vaccino vaccino, Tuple<string, string> riskCategory, bool deleted, string lotCode)
         {
             JsonReference jsonReference = null;
-            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form.GhCldx76Zj);
+            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form._connectionParams);
             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(immunizationView.Paziente.IdMw.IdStr, "NETVAXALLERGY", 0, TipoAllegato.JsonData);
             if(allegatoByID != null)
             {
@@ -1192,7 +1192,7 @@ namespace ImmunizationExtractor
                 {
                     doctorId = vaccino.IdMedico;
                 }
-                IUserAdapter<IUser> userAdapter = new UserAdapter(this.form.GhCldx76Zj);
+                IUserAdapter<IUser> userAdapter = new UserAdapter(this.form._connectionParams);
                 doctor = userAdapter.GetUserFromId(doctorId.IdStr);
             }
             catch(Exception)
@@ -1203,7 +1203,7 @@ namespace ImmunizationExtractor
             // swallowed, so the expiry stays empty.
             if(!vaccino.LottoScadenza.HasValue)
             {
-                RestResponse restResponse = this.dataConverter.G8XyvYgH3d(StringDecoder.sHsvP2KDFm(unchecked(652229558 + -196510894) ^ 455734878) + this.user.CodiceAsl, vaccino.CodiceCodifa, this.form.username, this.form.password, string.Empty);
+                RestResponse restResponse = this.dataConverter.SearchLotti(StringDecoder.sHsvP2KDFm(unchecked(652229558 + -196510894) ^ 455734878) + this.user.CodiceAsl, vaccino.CodiceCodifa, this.form.username, this.form.password, string.Empty);
                 if(restResponse.Content.Contains("SUCCESS"))
                 {
                     try
@@ -1224,7 +1224,7 @@ namespace ImmunizationExtractor
             {
                 // If doctor could not be resolved, doctor.IdMw throws a NullReferenceException.
                 // That is caught below and marks the row in error.
-                result = this.dataConverter.LFXVPfVHMy(firstCode, secondCode, vaccino.Id, vaccino.IdPazienteMw.IdStr, doctor.IdMw.IdStr,
+                result = this.dataConverter.InsertVaccinazione(firstCode, secondCode, vaccino.Id, vaccino.IdPazienteMw.IdStr, doctor.IdMw.IdStr,
                     (vaccino.PregressoCovid == "") ? "0" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode,
                     StringDecoder.sHsvP2KDFm(588088629 ^ 588105131), vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo,
                     vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, sexCode,
@@ -1259,7 +1259,7 @@ namespace ImmunizationExtractor
 
         private bool SetInformazioniVaccino(ImmunizationView v, Vaccino vaccino, string idVaccino)
         {
-            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form.GhCldx76Zj);
+            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form._connectionParams);
             // Only the part of the first reason before a '|' is stored.
             string text = (vaccino.MotivoVaccinazione.Count > 0) ? vaccino.MotivoVaccinazione[0].Split(new char[]
             {
@@ -1321,8 +1321,8 @@ namespace ImmunizationExtractor
                     string chiusura = "</body></html>";
 
                     string header = html + "<div class=\"header\">" + this.user.Cognome
-                               + " " + this.user.Nome + "<br> Periodo : " + this.form.GSylpbdxXO.Value.ToShortDateString() + " - "
-                               + this.form.a4kl55C1OR.Value.ToShortDateString() + "<br> Stampato il :" + DateTime.Now.ToShortDateString() + "</div>";
+                               + " " + this.user.Nome + "<br> Periodo : " + this.form.dpDataDa.Value.ToShortDateString() + " - "
+                               + this.form.dpDataA.Value.ToShortDateString() + "<br> Stampato il :" + DateTime.Now.ToShortDateString() + "</div>";
 
                     sb.Append(header);
 
@@ -1381,7 +1381,7 @@ namespace ImmunizationExtractor
             dynamic result = null;
             try
             {
-                result = this.dataConverter.n1mx4f9lvw("", "", immunizationView.Id, immunizationView.CodiceFiscale, this.user.CodiceFiscale);
+                result = this.dataConverter.CancellaVaccinazioneCore("", "", immunizationView.Id, immunizationView.CodiceFiscale, this.user.CodiceFiscale);
             } catch(Exception ex)
             {
                 immunizationView.StatoImg = this.form.imageList1.Images[2];
@@ -1425,7 +1425,7 @@ namespace ImmunizationExtractor
             {
                 // The site and route must be keys in the static code tables. An unknown value
                 // throws KeyNotFoundException, which is caught and marks the row in error.
-                result = this.dataConverter.pj8UhDeFILBxQYOYkIK(immunizationView.Id, firstCode?.Replace("-", ""), secondCode?.Replace("-", ""), vaccino.PregressoCovid == "" ? "0" : vaccino.PregressoCovid, lotCode, (vaccino.Luogo == LuogoEsecuzioneVaccino.ADomicilio) ? "S" : "", injectionSiteCodes[vaccino.SitoInoculo], administrationRouteCodes[vaccino.ViaDiSomministrazione], sexCode, swabDate, paziente.CodiceFiscale, vaccino.LottoScadenza.GetValueOrDefault(), operatorCode, vaccino.CodiceCodifa, this.form.username, this.form.password);
+                result = this.dataConverter.ModificaVaccinazioneCore(immunizationView.Id, firstCode?.Replace("-", ""), secondCode?.Replace("-", ""), vaccino.PregressoCovid == "" ? "0" : vaccino.PregressoCovid, lotCode, (vaccino.Luogo == LuogoEsecuzioneVaccino.ADomicilio) ? "S" : "", injectionSiteCodes[vaccino.SitoInoculo], administrationRouteCodes[vaccino.ViaDiSomministrazione], sexCode, swabDate, paziente.CodiceFiscale, vaccino.LottoScadenza.GetValueOrDefault(), operatorCode, vaccino.CodiceCodifa, this.form.username, this.form.password);
             }
             catch(Exception ex)
             {
@@ -1452,10 +1452,10 @@ namespace ImmunizationExtractor
 
         public void GridCellClick(int columnIndex)
         {
-            if(this.form.h1yliQlVgd.Columns[columnIndex].Name.ToLower() == "dettaglio")
+            if(this.form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == "dettaglio")
             {
-                int rowIndex = this.form.h1yliQlVgd.SelectedCells[0].RowIndex;
-                ImmunizationView immunizationView = (ImmunizationView)this.form.h1yliQlVgd.Rows[rowIndex].DataBoundItem;
+                int rowIndex = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunizationView = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 if(!this.form.chkEstrai.Checked)
                 {
                     TopMostMessageBox.Show(string.Concat(new string[]
@@ -1478,10 +1478,10 @@ namespace ImmunizationExtractor
                     TopMostMessageBox.Show("Stato : " + immunizationView.NomeVaccino + " Id : " + immunizationView.Dato.ToUpper() + StringDecoder.sHsvP2KDFm(~-918264273 ^ 918263654), "Informazioni");
                 }
             }
-            if(this.form.h1yliQlVgd.Columns[columnIndex].Name.ToLower() == "button2" && this.form.chkEstrai.Checked)
+            if(this.form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == "button2" && this.form.chkEstrai.Checked)
             {
-                int rowIndex2 = this.form.h1yliQlVgd.SelectedCells[0].RowIndex;
-                ImmunizationView immunization = (ImmunizationView)this.form.h1yliQlVgd.Rows[rowIndex2].DataBoundItem;
+                int rowIndex2 = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunization = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex2].DataBoundItem;
                 // Only rows with a registry id can be deleted from the registry.
                 if(string.IsNullOrEmpty(immunization.Id))
                 {
@@ -1491,10 +1491,10 @@ namespace ImmunizationExtractor
                 {
                     if(this.DeleteImmunization(immunization))
                     {
-                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form.GhCldx76Zj);
+                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form._connectionParams);
                         if(immunization.Paziente == null)
                         {
-                            IPatientAdapter<IPaziente> patientAdapter = new PazienteAdapter(this.form.GhCldx76Zj);
+                            IPatientAdapter<IPaziente> patientAdapter = new PazienteAdapter(this.form._connectionParams);
                             IPaziente paziente = patientAdapter.GetPatientFromCF(this.user.IdMw.IdStr, immunization.CodiceFiscale);
                             immunization.Paziente = paziente;
                         }
@@ -1526,10 +1526,10 @@ namespace ImmunizationExtractor
                         {
                         }
                     }
-                    this.form.h1yliQlVgd.Refresh();
+                    this.form.dgvExtractedData.Refresh();
                 }
             }
-            if(this.form.h1yliQlVgd.Columns[columnIndex].Name.ToLower() == "link")
+            if(this.form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == "link")
             {
                 this.OpenPatientInMillewin();
             }
@@ -1537,11 +1537,11 @@ namespace ImmunizationExtractor
 
         private void ConfirmOpenPatient()
         {
-            int rowIndex = this.form.h1yliQlVgd.SelectedCells[0].RowIndex;
-            ImmunizationView immunizationView = (ImmunizationView)this.form.h1yliQlVgd.Rows[rowIndex].DataBoundItem;
+            int rowIndex = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView immunizationView = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             if(TopMostMessageBox.Show("Chiama il Title Interpret per " + immunizationView.Paziente.Cognome + " " + immunizationView.Paziente.Nome + "?", "Richiesta conferma", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
-                this.form.iOfl3cxhln = immunizationView.Paziente.IdMw;
+                this.form.idPatient = immunizationView.Paziente.IdMw;
                 this.form.radioButton2.Checked = true;
                 this.form.radioButton2.Text = immunizationView.Paziente.Cognome + " " + immunizationView.Paziente.Nome;
                 this.form.btnEstrai_Click(null, null);

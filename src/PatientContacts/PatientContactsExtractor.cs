@@ -13,17 +13,17 @@ namespace PatientContacts
 {
 	/// <summary>
 	/// Collects the patients assigned to a user into a list held across calls; the results are
-	/// exposed through COZCsdGAUW rather than through E4mCveSwtt's return value.
+	/// exposed through GetData rather than through LoadData's return value.
 	/// </summary>
-	class PatientContactsExtractor : GZvNfacWFAuuIO5TZJP
+	class PatientContactsExtractor : IMillewinExtractor
 	{
 		DBConnectionParams connectionParams;
-		List<qsfJSkdpZTJ5TrXINqd> patients;
+		List<PatientContact> patients;
         /// <summary>
         /// Returns a one-element list whose only item is the patients list itself, not a copy, so
         /// later extractions still show up in it.
         /// </summary>
-        public List<object> COZCsdGAUW()
+        public List<object> GetData()
         {
             return new List<object> { patients };
         }
@@ -35,7 +35,7 @@ namespace PatientContacts
 			connection.ConnectionString = connectionString;
 			return connection;
 		}
-		public List<Beans.Interface.IIdMw> E4mCveSwtt(Beans.Interface.IIdMw patientId, Beans.IUser user, DateTime from, DateTime to)
+		public List<Beans.Interface.IIdMw> LoadData(Beans.Interface.IIdMw patientId, Beans.IUser user, DateTime from, DateTime to)
 		{
             var adapter = new MilleBridge.Adapter.PazienteAdapter(Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString()));
             using (var storage = new MilleBridge.MilleDbStorage(connectionParams))
@@ -96,19 +96,19 @@ namespace PatientContacts
                                 // is skipped and the remaining rows are still read.
                                 try
                                 {
-                                    var patient = new qsfJSkdpZTJ5TrXINqd();
-                                    patient.tSjdos2USn(new IdMwPatient(reader[$"IdPaziente"].ToString()));
+                                    var patient = new PatientContact();
+                                    patient.SetIdMw(new IdMwPatient(reader[$"IdPaziente"].ToString()));
                                     patient.Nome = reader["Nome"].ToString();
                                     patient.Cognome = reader["Cognome"].ToString();
                                     patient.CodiceFiscale = reader["CodiceFiscale"].ToString();
                                     patient.Email = reader["Email"].ToString();
                                     patient.Cellulare = reader["Cellulare"].ToString();
                                     patient.DataNascita = (DateTime)reader["DataNascita"];
-                                    patient.LWMdOBywtb(reader["MedicoCurante"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoCurante"].ToString()));
-                                    patient.kfxdeQ21Rx(reader["MedicoCuranteISS"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoCuranteISS"].ToString()));
-                                    patient.LWAdiAxfg2(reader["MedicoDiMonitoraggio"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggio"].ToString()));
-                                    patient.d3ld0gvBEe(reader["MedicoDiMonitoraggioISS"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggioISS"].ToString()));
-                                    patient.VCcdHR8Fak(reader["PedRisultati"] is DBNull ? null : new Beans.IdMwPatient(reader["PedRisultati"].ToString()));
+                                    patient.SetMedicoCurante(reader["MedicoCurante"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoCurante"].ToString()));
+                                    patient.SetMedicoCuranteIss(reader["MedicoCuranteISS"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoCuranteISS"].ToString()));
+                                    patient.SetMedicoDiMonitoraggio(reader["MedicoDiMonitoraggio"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggio"].ToString()));
+                                    patient.SetMedicoDiMonitoraggioIss(reader["MedicoDiMonitoraggioISS"] is DBNull ? null : new Beans.IdMwPatient(reader["MedicoDiMonitoraggioISS"].ToString()));
+                                    patient.SetPedRisultati(reader["PedRisultati"] is DBNull ? null : new Beans.IdMwPatient(reader["PedRisultati"].ToString()));
                                     // Rows are appended to the instance field, so calling this
                                     // method again on the same object adds to the earlier results.
                                     patients.Add(patient);
@@ -120,7 +120,7 @@ namespace PatientContacts
                                 }
                             }
                             // The method always returns null; callers get the patients through
-                            // COZCsdGAUW.
+                            // GetData.
                             return null;
                         }
                     }
@@ -133,7 +133,7 @@ namespace PatientContacts
 			// The connection parameters are read once here and reused for every extraction made by
 			// this instance.
 			connectionParams = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());
-			patients = new List<qsfJSkdpZTJ5TrXINqd>();
+			patients = new List<PatientContact>();
 		}
 	}
 }

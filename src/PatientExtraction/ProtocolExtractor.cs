@@ -41,9 +41,9 @@ namespace PatientExtraction
         public void Init(IUser currentUser, frmExtractor extractorForm)
         {
             form = extractorForm;
-            patientAdapter = new PazienteAdapter(form.i27jiJYaf0);
+            patientAdapter = new PazienteAdapter(form._connectionParams);
             user = currentUser;
-            patient = patientAdapter.GetPatientFromId(form.BrHjgGCiWO.IdStr);
+            patient = patientAdapter.GetPatientFromId(form.idPatient.IdStr);
             try
             {
                 accessToken = GetAccessToken();
@@ -113,48 +113,48 @@ namespace PatientExtraction
             column.DataPropertyName = "denominazione";
             column.Name = "col.Piano Terapeutico";
             column.Width = 240;
-            form.CcCjc9csX6.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "dataInizioValidita";
             column.Name = "col.Data inizio";
             column.Width = 120;
-            form.CcCjc9csX6.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "dataFineValidita";
             column.Name = "col.Data fine";
             column.Width = 120;
-            form.CcCjc9csX6.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "dataRedazione";
             column.Name = "col.Data redazione";
             column.Width = 120;
-            form.CcCjc9csX6.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "redattore";
             column.Name = "col.Redattore";
             column.Width = 250;
-            form.CcCjc9csX6.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewImageColumn();
             column.DataPropertyName = "piano";
             column.Name = "col.link";
             column.Width = 50;
-            form.CcCjc9csX6.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "idAziendaErogante";
             column.Name = "col.Azienda erogante";
             column.Width = 150;
-            form.CcCjc9csX6.Columns.Add(column);
-            form.CcCjc9csX6.CellDoubleClick += new DataGridViewCellEventHandler(OnGridCellDoubleClick);
-            form.CcCjc9csX6.CellFormatting += new DataGridViewCellFormattingEventHandler(OnGridCellFormatting);
+            form.dgvExtractedData.Columns.Add(column);
+            form.dgvExtractedData.CellDoubleClick += new DataGridViewCellEventHandler(OnGridCellDoubleClick);
+            form.dgvExtractedData.CellFormatting += new DataGridViewCellFormattingEventHandler(OnGridCellFormatting);
             form.FormClosed += new FormClosedEventHandler(OnFormClosed);
-            form.Fn4j8wIUSK.Visible = false;
-            form.V9jjflgYj6.Visible = false;
+            form.dpDataDa.Visible = false;
+            form.dpDataA.Visible = false;
             form.lDataDa.Visible = false;
             form.lblAl.Visible = false;
             form.lblVaccino.Visible = false;
@@ -172,8 +172,8 @@ namespace PatientExtraction
             form.radioButton3.CheckedChanged += new EventHandler(OnExpiredCheckedChanged);
             form.radioButton1.CheckedChanged += new EventHandler(OnActiveCheckedChanged);
             form.lblPaz.Text = patient.Cognome + "," + patient.Nome;
-            form.CcCjc9csX6.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            form.CcCjc9csX6.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             form.msgError = "Si è verificato un errore nel reperimento dei dati";
             form.chkEstrai.Visible = false;
             form.lblTotali.Text = "Totale Piani Terapeutici Ausili e Diabetici ";
@@ -184,35 +184,35 @@ namespace PatientExtraction
 
         void OnActiveCheckedChanged(object sender, EventArgs e)
         {
-            form.CcCjc9csX6.Columns["col.Azienda erogante"].Visible = form.radioButton1.Checked;
+            form.dgvExtractedData.Columns["col.Azienda erogante"].Visible = form.radioButton1.Checked;
         }
 
         void OnExpiredCheckedChanged(object sender, EventArgs e)
         {
-            form.Fn4j8wIUSK.Visible = form.radioButton3.Checked;
-            form.V9jjflgYj6.Visible = form.radioButton3.Checked;
+            form.dpDataDa.Visible = form.radioButton3.Checked;
+            form.dpDataA.Visible = form.radioButton3.Checked;
             form.lDataDa.Visible = form.radioButton3.Checked;
             form.lblAl.Visible = form.radioButton3.Checked;
         }
 
         void OnGridCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            if (form.CcCjc9csX6.Columns[e.ColumnIndex].Name == "col.link")
+            if (form.dgvExtractedData.Columns[e.ColumnIndex].Name == "col.link")
             {
                 e.Value = form.imageList1.Images[12];
             }
 
-            if (form.CcCjc9csX6.Columns[e.ColumnIndex].Name == "col.Piano Terapeutico")
+            if (form.dgvExtractedData.Columns[e.ColumnIndex].Name == "col.Piano Terapeutico")
             {
                 e.Value = patient.Cognome + "," + patient.Nome;
             }
 
-            if (form.CcCjc9csX6.Columns[e.ColumnIndex].Name == "col.codiceFiscalePaziente")
+            if (form.dgvExtractedData.Columns[e.ColumnIndex].Name == "col.codiceFiscalePaziente")
             {
                 e.Value = patient.CodiceFiscale;
             }
 
-            if (form.CcCjc9csX6.Columns[e.ColumnIndex].Name == "col.Azienda erogante")
+            if (form.dgvExtractedData.Columns[e.ColumnIndex].Name == "col.Azienda erogante")
             {
                 e.Value = "";
             }
@@ -240,10 +240,10 @@ namespace PatientExtraction
 
         public void ExtractAndShowData(DateTime? dateFrom, DateTime? dateTo, bool reload = true)
         {
-            form.gPIj2bHRUf.Clear();
-            form.gPIj2bHRUf.ResumeBinding();
+            form.source.Clear();
+            form.source.ResumeBinding();
             protocols.Clear();
-            form.CcCjc9csX6.DataSource = form.gPIj2bHRUf;
+            form.dgvExtractedData.DataSource = form.source;
             ProtocolFilter filter = ProtocolFilter.Autorizzati;
             if (form.radioButton2.Checked)
             {
@@ -265,7 +265,7 @@ namespace PatientExtraction
             }
 
             protocols = protocols.OrderByDescending(protocol => protocol.dataFineValidita).ToList();
-            form.gPIj2bHRUf.DataSource = protocols;
+            form.source.DataSource = protocols;
             form.lblTotali.Text = "Totale Piani Terapeutici Ausili e Diabetici " + protocols.Count().ToString() + " di ";
         }
 
@@ -361,14 +361,14 @@ namespace PatientExtraction
 
         public void GridCellClick(int columnIndex)
         {
-            if (form.CcCjc9csX6.Columns[columnIndex].Name.ToLower() == "col.link" && form.CcCjc9csX6.CurrentRow != null)
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == "col.link" && form.dgvExtractedData.CurrentRow != null)
             {
                 try
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    string registryCode = form.CcCjc9csX6.CurrentRow.Cells["col.Data inizio"].FormattedValue.ToString();
-                    string planId = form.CcCjc9csX6.CurrentRow.Cells["col.Redattore"].FormattedValue.ToString();
-                    byte[] pdf = DownloadPlanPdf(form.jB8j3gmGnM.CodiceFiscale, registryCode, planId);
+                    string registryCode = form.dgvExtractedData.CurrentRow.Cells["col.Data inizio"].FormattedValue.ToString();
+                    string planId = form.dgvExtractedData.CurrentRow.Cells["col.Redattore"].FormattedValue.ToString();
+                    byte[] pdf = DownloadPlanPdf(form.practitioner.CodiceFiscale, registryCode, planId);
                     string fileName = Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
                     File.WriteAllBytes(fileName, pdf);
                     Process.Start(fileName);
@@ -382,18 +382,18 @@ namespace PatientExtraction
                 }
             }
 
-            if (form.CcCjc9csX6.Columns[columnIndex].Name.ToLower() == "col.azienda erogante" && form.CcCjc9csX6.CurrentRow != null)
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == "col.azienda erogante" && form.dgvExtractedData.CurrentRow != null)
             {
                 string supplierCode = global::Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.ShowInputBox("Inserisci Codice ASL", "Codice ASL:", MessageBoxButtons.OKCancel, "", "", -1, true, "", false);
                 if (!string.IsNullOrEmpty(supplierCode))
                 {
-                    string registryCode = form.CcCjc9csX6.CurrentRow.Cells["col.Data inizio"].FormattedValue.ToString();
-                    string planId = form.CcCjc9csX6.CurrentRow.Cells["col.Redattore"].FormattedValue.ToString();
+                    string registryCode = form.dgvExtractedData.CurrentRow.Cells["col.Data inizio"].FormattedValue.ToString();
+                    string planId = form.dgvExtractedData.CurrentRow.Cells["col.Redattore"].FormattedValue.ToString();
                     if (global::Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Sei sicuro di cedere il piano \n" + registryCode + " \n di anagrafe " + planId + " alla ASL  \n" + supplierCode + " ?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                     {
                         try
                         {
-                            if (TransferPlan(form.jB8j3gmGnM.CodiceFiscale, registryCode, planId, supplierCode))
+                            if (TransferPlan(form.practitioner.CodiceFiscale, registryCode, planId, supplierCode))
                             {
                                 global::Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("La generazione del piano ceduto è stata presa in carico. Riceverai  con un messaggio entro qualche minuto ");
                                 ExtractAndShowData(null, null);

@@ -43,11 +43,11 @@ namespace TherapyPlanDocuments
         {
             mainForm = form;
             // Inizialization of database adapter with the correct parameters needed to connect to MilleDB.
-            patientAdapter = new PazienteAdapter(mainForm.EBdQ1ujq3U);
+            patientAdapter = new PazienteAdapter(mainForm._connectionParams);
             // Variable containing user (operator) information as set in MilleWin.
             currentUser = user;
             // Variable containing patient information as set in MilleWin.
-            patient = patientAdapter.GetPatientFromId(mainForm.sWyQ2Y7mcr.IdStr);
+            patient = patientAdapter.GetPatientFromId(mainForm.idPatient.IdStr);
             try
             {
                 // The token fetched here is stored but each service call fetches its own; a
@@ -121,57 +121,57 @@ namespace TherapyPlanDocuments
             col.DataPropertyName = "FileName";
             col.Name = "Pat";
             col.Width = 240;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewTextBoxColumn();
             col.DataPropertyName = "Date";
             col.Name = "Date";
             col.Width = 120;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewTextBoxColumn();
             col.DataPropertyName = "tipi";
             col.Name = "Tipi";
             col.Width = 120;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewTextBoxColumn();
             col.DataPropertyName = "dataInizioValidita";
             col.Name = "Data";
             col.Width = 120;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewTextBoxColumn();
             col.DataPropertyName = "classeDispositivo";
             col.Name = "FileName";
             col.Width = 250;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewImageColumn();
             col.DataPropertyName = "dataAbilitato";
             col.Name = "Img";
             col.Width = 50;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewLinkColumn();
             col.DataPropertyName = "Date";
             col.Name = "See Doc";
             col.Width = 150;
-            mainForm.d89QZ1hgC9.Columns.Add(col);
+            mainForm.dgvExtractedData.Columns.Add(col);
 
             #region ColumnsDefiniton
             // Double click event handling
-            mainForm.d89QZ1hgC9.CellDoubleClick += new DataGridViewCellEventHandler(OnGridCellDoubleClick);
+            mainForm.dgvExtractedData.CellDoubleClick += new DataGridViewCellEventHandler(OnGridCellDoubleClick);
             // Columns formatting event handling
-            mainForm.d89QZ1hgC9.CellFormatting += new DataGridViewCellFormattingEventHandler(OnGridCellFormatting);
+            mainForm.dgvExtractedData.CellFormatting += new DataGridViewCellFormattingEventHandler(OnGridCellFormatting);
             // Closing form events handling
             mainForm.FormClosed += new FormClosedEventHandler(OnFormClosed);
             #endregion
 
             #region AddedControls
             // Defining controls for ther research period
-            mainForm.jKFQOidQr1.Visible = false;
-            mainForm.kkEQemRDRe.Visible = false;
+            mainForm.dpDataDa.Visible = false;
+            mainForm.dpDataA.Visible = false;
             mainForm.lDataDa.Visible = false;
             mainForm.lblAl.Visible = false;
             mainForm.lblVaccino.Visible = false;
@@ -200,8 +200,8 @@ namespace TherapyPlanDocuments
             mainForm.radioButton1.CheckedChanged += new EventHandler(OnAllCheckedChanged);
 
             mainForm.lblPaz.Text = patient.Cognome + ' ' + patient.Nome;
-            mainForm.d89QZ1hgC9.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            mainForm.d89QZ1hgC9.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            mainForm.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            mainForm.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             mainForm.msgError = "Nessuna documentazione disponibile";
 
             // Extraction is performed automatically: Icon, checkbox and send but are hidden.
@@ -218,14 +218,14 @@ namespace TherapyPlanDocuments
         private void OnAllCheckedChanged(object sender, EventArgs e)
         {
             // The column used to hide a document is shown only with the all filter selected.
-            mainForm.d89QZ1hgC9.Columns["Img"].Visible = mainForm.radioButton1.Checked;
+            mainForm.dgvExtractedData.Columns["Img"].Visible = mainForm.radioButton1.Checked;
         }
 
 
         private void OnExpiredCheckedChanged(object sender, EventArgs e)
         {
-            mainForm.jKFQOidQr1.Visible = mainForm.radioButton3.Checked;
-            mainForm.kkEQemRDRe.Visible = mainForm.radioButton3.Checked;
+            mainForm.dpDataDa.Visible = mainForm.radioButton3.Checked;
+            mainForm.dpDataA.Visible = mainForm.radioButton3.Checked;
             mainForm.lDataDa.Visible = mainForm.radioButton3.Checked;
             mainForm.lblAl.Visible = mainForm.radioButton3.Checked;
         }
@@ -234,23 +234,23 @@ namespace TherapyPlanDocuments
         {
             // Columns are matched by Name, not by bound property; the FileName column name is
             // bound to classeDispositivo, and cells read as "FileName" elsewhere take that value.
-            if (mainForm.d89QZ1hgC9.Columns[e.ColumnIndex].Name == "Img")
+            if (mainForm.dgvExtractedData.Columns[e.ColumnIndex].Name == "Img")
             {
                 // Every cell of the Img column shows the same image from index 12 of the form's
                 // image list, regardless of row data.
                 e.Value = mainForm.imageList1.Images[12];
             }
-            if (mainForm.d89QZ1hgC9.Columns[e.ColumnIndex].Name == "Pat")
+            if (mainForm.dgvExtractedData.Columns[e.ColumnIndex].Name == "Pat")
             {
                 // Every row shows the current patient's name in the Pat column, replacing the
                 // bound FileName value.
                 e.Value = patient.Cognome + " " + patient.Nome;
             }
-            if (mainForm.d89QZ1hgC9.Columns[e.ColumnIndex].Name == "CF")
+            if (mainForm.dgvExtractedData.Columns[e.ColumnIndex].Name == "CF")
             {
                 e.Value = patient.CodiceFiscale;
             }
-            if (mainForm.d89QZ1hgC9.Columns[e.ColumnIndex].Name == "See Doc")
+            if (mainForm.dgvExtractedData.Columns[e.ColumnIndex].Name == "See Doc")
             {
                 e.Value = "Visualizza documento";
             }
@@ -294,13 +294,13 @@ namespace TherapyPlanDocuments
         public void ExtractAndShowData(DateTime? dateFrom, DateTime? dateTo, bool forSempreChecked = true)
         {
             // Preparation for recall
-            mainForm.p1cQiOyI4G.Clear();
-            mainForm.p1cQiOyI4G.ResumeBinding();
+            mainForm.source.Clear();
+            mainForm.source.ResumeBinding();
 
             // The previous result is cleared and the grid rebound to the binding source before the
             // call, so a failed or empty request shows an empty grid and a total of 0.
             protocols.Clear();
-            mainForm.d89QZ1hgC9.DataSource = mainForm.p1cQiOyI4G;
+            mainForm.dgvExtractedData.DataSource = mainForm.source;
             // Setting the search period.
 
             ProtocolFilter filter = ProtocolFilter.Tutto;
@@ -332,7 +332,7 @@ namespace TherapyPlanDocuments
             // Ordering is by end of validity, most recent first, and runs also when the response
             // was empty, leaving the list cleared above.
             protocols = protocols.OrderByDescending(ord => ord.dataFineValidita).ToList();
-            mainForm.p1cQiOyI4G.DataSource = protocols;
+            mainForm.source.DataSource = protocols;
             mainForm.lblTotali.Text = "Totali: " + protocols.Count().ToString() + " records";
         }
 
@@ -440,7 +440,7 @@ namespace TherapyPlanDocuments
         public void GridCellClick(int column)
         {
             // The document link is clicked...
-            if (mainForm.d89QZ1hgC9.Columns[column].Name.ToLower() == "see doc" && mainForm.d89QZ1hgC9.CurrentRow != null)
+            if (mainForm.dgvExtractedData.Columns[column].Name.ToLower() == "see doc" && mainForm.dgvExtractedData.CurrentRow != null)
             {
                 try
                 {
@@ -448,8 +448,8 @@ namespace TherapyPlanDocuments
                     // The row is identified by the formatted text of the Date and FileName
                     // columns; these strings go to the service as they appear in the grid, so
                     // changing their display format changes what is requested.
-                    string dataDocumento = mainForm.d89QZ1hgC9.CurrentRow.Cells["Date"].FormattedValue.ToString();
-                    string fileName = mainForm.d89QZ1hgC9.CurrentRow.Cells["FileName"].FormattedValue.ToString();
+                    string dataDocumento = mainForm.dgvExtractedData.CurrentRow.Cells["Date"].FormattedValue.ToString();
+                    string fileName = mainForm.dgvExtractedData.CurrentRow.Cells["FileName"].FormattedValue.ToString();
 
                     // ..and call the service to show document 
                     byte[] filedata = DownloadDocument(patient.CodiceFiscale, dataDocumento, fileName);
@@ -471,15 +471,15 @@ namespace TherapyPlanDocuments
                 }
 
             }
-            if (mainForm.d89QZ1hgC9.Columns[column].Name.ToLower() == "img" && mainForm.d89QZ1hgC9.CurrentRow != null)
+            if (mainForm.dgvExtractedData.Columns[column].Name.ToLower() == "img" && mainForm.dgvExtractedData.CurrentRow != null)
             {
                 // An empty or cancelled note stops the flow before any confirmation or request.
                 string nota = TopMostMessageBox.ShowInputBox("Inserire la nota di disabilitazione del documento", "Conferma",
             MessageBoxButtons.OKCancel, "Question", "", -1, true, "", false);
                 if (!string.IsNullOrEmpty(nota))
                 {
-                    string dataDocumento = mainForm.d89QZ1hgC9.CurrentRow.Cells["Date"].FormattedValue.ToString();
-                    string fileName = mainForm.d89QZ1hgC9.CurrentRow.Cells["FileName"].FormattedValue.ToString();
+                    string dataDocumento = mainForm.dgvExtractedData.CurrentRow.Cells["Date"].FormattedValue.ToString();
+                    string fileName = mainForm.dgvExtractedData.CurrentRow.Cells["FileName"].FormattedValue.ToString();
                     if (TopMostMessageBox.Show("Si sta rendendo invisibile il seguente documento:\n\nDel: " + dataDocumento + "\nFile: " + fileName + "\n\nNota: " + nota + "\n\nConfermare?", "Rendi invisibile", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                     {
                         try

@@ -200,68 +200,68 @@ namespace VaccinationExport
             col1.Name = "";
             col1.Width = 50;
             // The first column has an empty Name, so GridCellClick can never match it.
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewTextBoxColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(unchecked(1414641343 + -976052419) ^ 438593416);
             col1.Name = StringDecoder.SYvikylVfA(unchecked(1474389690 + -332744913) ^ 1141649255);
             col1.Width = 70;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewLinkColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(unchecked(1474389690 + -332744913) ^ 1141649267);
             col1.Name = StringDecoder.SYvikylVfA(-721716787 ^ -721723371);
             col1.Width = 160;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewTextBoxColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(1138408965 ^ 1138396323);
             col1.Name = StringDecoder.SYvikylVfA(593049172 ^ 593046618);
             col1.Width = 120;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewTextBoxColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(1025462058 ^ 1388757031 ^ 1876540873);
             col1.Name = StringDecoder.SYvikylVfA(-521417394 ^ 1507552355 ^ -1187998733);
             col1.Width = 430;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewTextBoxColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(1191601100 ^ 1191596348);
             col1.Name = StringDecoder.SYvikylVfA(339621826 ^ 339608894);
             col1.Width = 200;
             // Hidden, but still bound, so its value remains on the row.
             col1.Visible = false;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewImageColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(-1281770591 ^ -1281783633);
             col1.Name = StringDecoder.SYvikylVfA(~1131730247 ^ -1131734602);
             col1.Width = 50;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewTextBoxColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(-1922812857 >> 5 ^ -60094852);
             col1.Name = StringDecoder.SYvikylVfA(~-1517464494 ^ 1517456499);
             col1.Width = 70;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewLinkColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(291222572 ^ 291216670);
             col1.Name = StringDecoder.SYvikylVfA(-363059476 ^ -363065378);
             col1.Width = 120;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             col1 = new DataGridViewCheckBoxColumn();
             col1.DataPropertyName = StringDecoder.SYvikylVfA(623389991 ^ 623386115);
             col1.Name = StringDecoder.SYvikylVfA(unchecked(-1408597862 + -1058669933) ^ 1827686423);
             col1.Width = 70;
-            form.NhRZduXdP5.Columns.Add(col1);
+            form.dgvExtractedData.Columns.Add(col1);
             // The last column shows the row error text in red.
             DataGridViewColumn dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DefaultCellStyle.ForeColor = Color.Red;
             dataGridViewColumn.DataPropertyName = StringDecoder.SYvikylVfA(1350004268 ^ 1349999998);
             dataGridViewColumn.Name = StringDecoder.SYvikylVfA(1837869252 ^ 1837865878);
             dataGridViewColumn.Width = 450;
-            form.NhRZduXdP5.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             // Double-click only selects a patient. Single clicks are routed to GridCellClick by
             // the form.
-            form.NhRZduXdP5.CellDoubleClick += OnGridCellDoubleClick;
+            form.dgvExtractedData.CellDoubleClick += OnGridCellDoubleClick;
             form.FormClosed += OnFormClosed;
             // The date range defaults to the current campaign start through today.
-            form.YcQZPQjyLZ.Value = GetCampaignStartDate();
-            form.bqKZGnVppu.Value = DateTime.Now;
+            form.dpDataDa.Value = GetCampaignStartDate();
+            form.dpDataA.Value = DateTime.Now;
             form.Text = StringDecoder.SYvikylVfA(~-95944670 ^ 95931583);
             form.chkZoster.Checked = false;
             form.chkCovid.Checked = false;
@@ -272,8 +272,8 @@ namespace VaccinationExport
             form.lblVaccino.Visible = false;
             // Wrapping plus row auto-size lets the long vaccine text and error text span several
             // lines.
-            form.NhRZduXdP5.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            form.NhRZduXdP5.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             form.msgError = StringDecoder.SYvikylVfA(121130950 ^ 121132032);
             // The first extraction, and a possible automatic send, waits for the Shown event so
             // the grid is visible first.
@@ -360,14 +360,14 @@ namespace VaccinationExport
         /// </summary>
         private void OpenPatientInMillewin()
         {
-            int rowIndex = form.NhRZduXdP5.SelectedCells[0].RowIndex;
-            ImmunizationView ord = (ImmunizationView)form.NhRZduXdP5.Rows[rowIndex].DataBoundItem;
+            int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView ord = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 
             // Rows built from the online registry may lack a patient. The patient is then looked
             // up by tax code and cached on the row.
             if(ord.Paziente==null)
             {
-                Beans.IPaziente p = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form.r0yczGjEq3)).GetPatientFromCF(user.IdMw.IdStr, ord.CodiceFiscale);
+                Beans.IPaziente p = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form._connectionParams)).GetPatientFromCF(user.IdMw.IdStr, ord.CodiceFiscale);
                 ord.Paziente = p;
             }
 
@@ -442,16 +442,16 @@ namespace VaccinationExport
                 datetime_0 = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
                 datetime_1 = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
                 repository = new BatchLoader();
-                repository.rUaLo9g2YB(form.KSVZUV0lwG, user, datetime_0, datetime_1);
+                repository.SearchPatients(form.idPatient, user, datetime_0, datetime_1);
 
                 // LoadLocalVaccinations clears the list first, so the deletion rows added below
                 // are appended after the local rows.
                 LoadLocalVaccinations(repository);
 
-                using (MilleDbStorage storage = new MilleDbStorage(form.r0yczGjEq3))
+                using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
                 {
                     DbProviderFactory providerFactory = storage.ProviderFactory;
-                    using (DbConnection dbConnection = form.CreateConnection(providerFactory, form.r0yczGjEq3))
+                    using (DbConnection dbConnection = form.CreateConnection(providerFactory, form._connectionParams))
                     {
                         using (DbCommand dbCommand = dbConnection.CreateCommand())
                         {
@@ -466,7 +466,7 @@ namespace VaccinationExport
                                     // One JSON attachment per patient. Its parse errors are marked
                                     // handled, so malformed content yields a partial or null
                                     // object instead of an exception.
-                                    Beans.Allegato allegatoByID = ((MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato>)new MilleBridge.Adapter.AllegatiAdapter(form.r0yczGjEq3)).GetAllegatoByID(dbDataReader[0].ToString(),
+                                    Beans.Allegato allegatoByID = ((MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato>)new MilleBridge.Adapter.AllegatiAdapter(form._connectionParams)).GetAllegatoByID(dbDataReader[0].ToString(),
                                         StringDecoder.SYvikylVfA(-1138625794 ^ -1138636144),
                                         0,
                                         (Beans.TipoAllegato)2);
@@ -487,7 +487,7 @@ namespace VaccinationExport
                                     // Da_eliminare state so Send deletes them.
                                     foreach (JsonImmunization entry in jsonReference.Data.FindAll((JsonImmunization j) => j.ToBeDeleted && !string.IsNullOrEmpty(j.ImmunizationId)))
                                     {
-                                        Beans.IPaziente patient = form.pQhcsPB4AN().GetPatientFromId(
+                                        Beans.IPaziente patient = form.GetPatientAdapter().GetPatientFromId(
                                             dbDataReader[0].ToString()
                                             );
                                         immunizations.Add(new ImmunizationView
@@ -517,11 +517,11 @@ namespace VaccinationExport
             {
                 // Clearing, resuming binding and reattaching the source resets the grid before the
                 // list is rebuilt.
-                form.mZYZo8NPgY.Clear();
-                form.mZYZo8NPgY.ResumeBinding();
+                form.source.Clear();
+                form.source.ResumeBinding();
                 immunizations.Clear();
-                form.NhRZduXdP5.DataSource = form.mZYZo8NPgY;
-                Beans.IPaziente Paziente = form.pQhcsPB4AN().GetPatientFromId(form.KSVZUV0lwG.IdStr);
+                form.dgvExtractedData.DataSource = form.source;
+                Beans.IPaziente Paziente = form.GetPatientAdapter().GetPatientFromId(form.idPatient.IdStr);
                 dynamic objectExp = ((dynamic)vaccinationClient).GetVaccinations(Paziente.CodiceFiscale, ((Beans.IPdsUser)user).CodiceFiscale,
                     ((Beans.IPdsUser)user).CodiceFiscale, "");
                 // The client returns JSON text. An empty result leaves the list empty.
@@ -567,7 +567,7 @@ namespace VaccinationExport
             // code, then by date. The date is a string, so it orders as text rather than
             // chronologically.
             immunizations = immunizations.OrderByDescending((ImmunizationView o) => o.InErrore).ThenByDescending((ImmunizationView o) => o.StatoVaccino == MilleExtractor.enStati.Da_aggiornare).ThenByDescending((ImmunizationView o) => o.DaInviare).ThenBy((ImmunizationView o) => o.CodiceFiscale).ThenBy((ImmunizationView o) => o.DataVaccino).ToList();
-            form.mZYZo8NPgY.DataSource = immunizations;
+            form.source.DataSource = immunizations;
             form.btnSend.Enabled = immunizations.Count > 0;
             // The placeholders are filled with the total, the count already sent and the count
             // pending, in that order.
@@ -583,11 +583,11 @@ namespace VaccinationExport
         /// </summary>
         private void LoadLocalVaccinations(RepositoryBase loader)
         {
-            form.mZYZo8NPgY.Clear();
-            form.mZYZo8NPgY.ResumeBinding();
+            form.source.Clear();
+            form.source.ResumeBinding();
             immunizations.Clear();
-            form.NhRZduXdP5.DataSource = form.mZYZo8NPgY;
-            foreach (object item in loader.Ux0L4JltXm())
+            form.dgvExtractedData.DataSource = form.source;
+            foreach (object item in loader.GetRecords())
             {
                 if (item is List<Beans.Vaccino>)
                 {
@@ -599,7 +599,7 @@ namespace VaccinationExport
                             bool flag = false;
                             string text = string.Empty;
                             string text2 = string.Empty;
-                            var Paziente = form.pQhcsPB4AN().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                            var Paziente = form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                             string ss_ = GetVaccineCategoryCode(vaccino);
                             // The code is split into two sub-codes. For a code "A12B34":
                             // Substring(1) is "12B34", padded and cut to 3 gives "12B";
@@ -622,7 +622,7 @@ namespace VaccinationExport
                             {
                             }
                             MilleExtractor.JsonImmunization jsonImmunization = null;
-                            Beans.Allegato allegatoByID = ((MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato>)new MilleBridge.Adapter.AllegatiAdapter(form.r0yczGjEq3)).GetAllegatoByID(Paziente.IdMw.IdStr, StringDecoder.SYvikylVfA(-126837130 ^ -126835176), 0, (Beans.TipoAllegato)2);
+                            Beans.Allegato allegatoByID = ((MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato>)new MilleBridge.Adapter.AllegatiAdapter(form._connectionParams)).GetAllegatoByID(Paziente.IdMw.IdStr, StringDecoder.SYvikylVfA(-126837130 ^ -126835176), 0, (Beans.TipoAllegato)2);
                             if (allegatoByID != null)
                             {
                                 MilleExtractor.JsonReference jsonReference =
@@ -709,11 +709,11 @@ namespace VaccinationExport
         /// </summary>
         private Tuple<string, string> GetRiskCategory(Beans.Vaccino vaccino, Tuple<string, string> fallback)
         {
-            using (MilleDbStorage storage = new MilleDbStorage(form.r0yczGjEq3))
+            using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
             {
                 DbProviderFactory providerFactory = storage.ProviderFactory;
                 using (DbConnection dbConnection =
-                    form.CreateConnection(providerFactory, form.r0yczGjEq3))
+                    form.CreateConnection(providerFactory, form._connectionParams))
                 {
                     using (DbCommand dbCommand = dbConnection.CreateCommand())
                     {
@@ -740,11 +740,11 @@ namespace VaccinationExport
         private string GetCodeDescription(string vaccineCode, string code)
         {
             string result = string.Empty;
-            using (MilleDbStorage storage = new MilleDbStorage(form.r0yczGjEq3))
+            using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
             {
                 DbProviderFactory providerFactory = storage.ProviderFactory;
                 using (DbConnection dbConnection =
-                    form.CreateConnection(providerFactory, form.r0yczGjEq3))
+                    form.CreateConnection(providerFactory, form._connectionParams))
                 {
                     // Opened explicitly because the connection may come back closed, which
                     // ExecuteReader would reject.
@@ -786,11 +786,11 @@ namespace VaccinationExport
         private string GetCodeValue(string vaccineCode, string code)
         {
             string result = string.Empty;
-            using (MilleDbStorage storage = new MilleDbStorage(form.r0yczGjEq3))
+            using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
             {
                 DbProviderFactory providerFactory = storage.ProviderFactory;
                 using (DbConnection dbConnection =
-                    form.CreateConnection(providerFactory, form.r0yczGjEq3))
+                    form.CreateConnection(providerFactory, form._connectionParams))
                 {
                     if (dbConnection.State != ConnectionState.Open)
                     {
@@ -831,11 +831,11 @@ namespace VaccinationExport
         /// </summary>
         public string GetVaccineCategoryCode(Beans.Vaccino vaccino)
         {
-            using (MilleDbStorage storage = new MilleDbStorage(form.r0yczGjEq3))
+            using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
             {
                 DbProviderFactory providerFactory = storage.ProviderFactory;
                 using (DbConnection dbConnection =
-                    form.CreateConnection(providerFactory, form.r0yczGjEq3))
+                    form.CreateConnection(providerFactory, form._connectionParams))
                 {
                     using (DbCommand dbCommand = dbConnection.CreateCommand())
                     {
@@ -862,11 +862,11 @@ namespace VaccinationExport
             try
             {
                 var tabella = codice.StartsWith(StringDecoder.SYvikylVfA(-1925407810 ^ -1925405114)) || codice.StartsWith(StringDecoder.SYvikylVfA(unchecked(84133649 - 1524311882) ^ -1440177721)) ? StringDecoder.SYvikylVfA(~-1062878497 ^ 1062863672) : StringDecoder.SYvikylVfA(1191601100 ^ 1191599556);
-                using (MilleDbStorage storage = new MilleDbStorage(form.r0yczGjEq3))
+                using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
                 {
                     DbProviderFactory providerFactory = storage.ProviderFactory;
                     using (DbConnection dbConnection =
-                        form.CreateConnection(providerFactory, form.r0yczGjEq3))
+                        form.CreateConnection(providerFactory, form._connectionParams))
                     {
                         using (DbCommand dbCommand = dbConnection.CreateCommand())
                         {
@@ -916,8 +916,8 @@ namespace VaccinationExport
                 // An extraction failure is ignored and the send works on whatever list is already
                 // loaded.
                 ExtractAndShowData(
-                    new DateTime?(form.YcQZPQjyLZ.Value),
-                    new DateTime?(form.bqKZGnVppu.Value));
+                    new DateTime?(form.dpDataDa.Value),
+                    new DateTime?(form.dpDataA.Value));
             }
             catch (Exception) { }
             bool flag = false;
@@ -985,7 +985,7 @@ namespace VaccinationExport
                                 text4 = Vaccino.Lotto;
                             }
                         }
-                        patient = form.pQhcsPB4AN().GetPatientFromId(Vaccino.IdPazienteMw.IdStr);
+                        patient = form.GetPatientAdapter().GetPatientFromId(Vaccino.IdPazienteMw.IdStr);
                         // The category prefix is sent only for sex value 1; otherwise it stays
                         // empty.
                         if (patient.Sesso == (Eu.Dedalus.MilleCommons.Beans.Sesso)1)
@@ -1146,7 +1146,7 @@ namespace VaccinationExport
             Beans.Vaccino Vaccino = vaccino;
             JsonReference jsonReference = null;
             MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato> allegatoAdapter =
-                new MilleBridge.Adapter.AllegatiAdapter(form.r0yczGjEq3);
+                new MilleBridge.Adapter.AllegatiAdapter(form._connectionParams);
             Beans.Allegato allegatoByID =
                 allegatoAdapter.GetAllegatoByID(
                     view.Paziente.IdMw.IdStr,
@@ -1287,7 +1287,7 @@ namespace VaccinationExport
         private void MarkReferenceDeleted(MilleExtractor.ImmunizationView view)
         {
             MilleBridge.Adapter.Interface.IAllegatiAdapter<Beans.Allegato> allegatoAdapter =
-                new MilleBridge.Adapter.AllegatiAdapter(form.r0yczGjEq3);
+                new MilleBridge.Adapter.AllegatiAdapter(form._connectionParams);
             Beans.Allegato allegatoByID = allegatoAdapter.GetAllegatoByID(view.Paziente.IdMw.IdStr, StringDecoder.SYvikylVfA(161292008 ^ 161293958), 0, (Beans.TipoAllegato)2);
             if (allegatoByID == null)
             {
@@ -1351,7 +1351,7 @@ namespace VaccinationExport
                 // stays null and dereferencing it below throws into the catch, which reports the
                 // row as an error.
                 var doctorId = vaccino.IdMedicoResponsabile ?? vaccino.IdMedico;
-                doctor = ((MilleBridge.Adapter.Interface.IUserAdapter<Beans.IUser>)new MilleBridge.Adapter.UserAdapter(form.r0yczGjEq3)).GetUserFromId(doctorId.IdStr);
+                doctor = ((MilleBridge.Adapter.Interface.IUserAdapter<Beans.IUser>)new MilleBridge.Adapter.UserAdapter(form._connectionParams)).GetUserFromId(doctorId.IdStr);
             }
             catch (Exception) { }
             // The expiry is looked up only when the vaccine has none, and only accepted when the
@@ -1433,7 +1433,7 @@ namespace VaccinationExport
         private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView v, Beans.Vaccino vaccino, string idVaccino)
         {
             MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vaccinoAdapter
-                = new MilleBridge.Adapter.VaccinoAdapter(form.r0yczGjEq3);
+                = new MilleBridge.Adapter.VaccinoAdapter(form._connectionParams);
             string swiss2_ = "";
             if (vaccino.MotivoVaccinazione.Count > 0)
             {
@@ -1473,7 +1473,7 @@ namespace VaccinationExport
                     string swiss_ = StringDecoder.SYvikylVfA(1918818007 ^ 1918801757);
                     List<string> list_ = new List<string>();
                     string text2 = string.Empty;
-                    string text3 = StringDecoder.SYvikylVfA(-1981028184 ^ -1981043086) + ((Beans.IPdsUser)user).Cognome + StringDecoder.SYvikylVfA(~1097878513 ^ -1097882178) + ((Beans.IPdsUser)user).Nome + StringDecoder.SYvikylVfA(-2119232110 ^ -2119216400) + form.YcQZPQjyLZ.Value.ToShortDateString() + StringDecoder.SYvikylVfA(1433933718 ^ 1433948214) + form.bqKZGnVppu.Value.ToShortDateString() + StringDecoder.SYvikylVfA(-746864076 ^ -746879592) + DateTime.Now.ToShortDateString() + StringDecoder.SYvikylVfA(-837798968 ^ -837782500);
+                    string text3 = StringDecoder.SYvikylVfA(-1981028184 ^ -1981043086) + ((Beans.IPdsUser)user).Cognome + StringDecoder.SYvikylVfA(~1097878513 ^ -1097882178) + ((Beans.IPdsUser)user).Nome + StringDecoder.SYvikylVfA(-2119232110 ^ -2119216400) + form.dpDataDa.Value.ToShortDateString() + StringDecoder.SYvikylVfA(1433933718 ^ 1433948214) + form.dpDataA.Value.ToShortDateString() + StringDecoder.SYvikylVfA(-746864076 ^ -746879592) + DateTime.Now.ToShortDateString() + StringDecoder.SYvikylVfA(-837798968 ^ -837782500);
                     foreach (ImmunizationView l in immunizations)
                     {
                         bool daInviare = l.DaInviare;
@@ -1607,10 +1607,10 @@ namespace VaccinationExport
         /// </summary>
         public void GridCellClick(int columnIndex)
         {
-            if (form.NhRZduXdP5.Columns[columnIndex].Name.ToLower() == StringDecoder.SYvikylVfA(-1922812857 >> 5 ^ -60068506))
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == StringDecoder.SYvikylVfA(-1922812857 >> 5 ^ -60068506))
             {
-                int rowIndex = form.NhRZduXdP5.SelectedCells[0].RowIndex;
-                ImmunizationView d = (ImmunizationView)form.NhRZduXdP5.Rows[rowIndex].DataBoundItem;
+                int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView d = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 // In local mode the row's vaccine is read directly; a row built without a local
                 // vaccine gets the shorter summary below.
                 if (!form.chkOnlyOnline.Checked && d.Vaccino != null)
@@ -1628,11 +1628,11 @@ namespace VaccinationExport
                         StringDecoder.SYvikylVfA(-721716787 ^ -721734531));
                 }
             }
-            if (form.NhRZduXdP5.Columns[columnIndex].Name.ToLower() == StringDecoder.SYvikylVfA(unchecked(1414641343 + -976052419) ^ 438573120)
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == StringDecoder.SYvikylVfA(unchecked(1414641343 + -976052419) ^ 438573120)
                 && form.chkOnlyOnline.Checked)
             {
-                int rowIndex = form.NhRZduXdP5.SelectedCells[0].RowIndex;
-                ImmunizationView d = (ImmunizationView)form.NhRZduXdP5.Rows[rowIndex].DataBoundItem;
+                int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView d = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 // Rows with no registry id have nothing to delete online.
                 if (string.IsNullOrEmpty(d.Id))
                 {
@@ -1646,11 +1646,11 @@ namespace VaccinationExport
                     if (DeleteVaccine(d))
                     {
                         MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vaccinoAdapter =
-                            new MilleBridge.Adapter.VaccinoAdapter(form.r0yczGjEq3);
+                            new MilleBridge.Adapter.VaccinoAdapter(form._connectionParams);
                         if (d.Paziente == null)
                         {
                             Beans.IPaziente patient =
-                                ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form.r0yczGjEq3))
+                                ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form._connectionParams))
                                 .GetPatientFromCF(user.IdMw.IdStr,d.CodiceFiscale);
                             d.Paziente = patient;
                         }
@@ -1679,10 +1679,10 @@ namespace VaccinationExport
                         catch { }
                     }
 
-                    form.NhRZduXdP5.Refresh();
+                    form.dgvExtractedData.Refresh();
                 }
             }
-            if (form.NhRZduXdP5.Columns[columnIndex].Name.ToLower() == StringDecoder.SYvikylVfA(unchecked(81919584 - -1574299822) ^ 1656203576))
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == StringDecoder.SYvikylVfA(unchecked(81919584 - -1574299822) ^ 1656203576))
             {
                 OpenPatientInMillewin();
             }
@@ -1693,11 +1693,11 @@ namespace VaccinationExport
         /// </summary>
         private void SelectPatientFromRow()
         {
-            int rowIndex = form.NhRZduXdP5.SelectedCells[0].RowIndex;
-            ImmunizationView d = (ImmunizationView)form.NhRZduXdP5.Rows[rowIndex].DataBoundItem;
+            int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView d = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             if (d.Paziente == null)
             {
-                d.Paziente = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form.r0yczGjEq3)).GetPatientFromCF(user.IdMw.IdStr, d.CodiceFiscale);
+                d.Paziente = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(form._connectionParams)).GetPatientFromCF(user.IdMw.IdStr, d.CodiceFiscale);
                 if (d.Paziente == null)
                 {
                     return;
@@ -1708,7 +1708,7 @@ namespace VaccinationExport
                 StringDecoder.SYvikylVfA(~-1062878497 ^ 1062867582), MessageBoxButtons.YesNo)
                 == DialogResult.Yes)
             {
-                form.KSVZUV0lwG = d.Paziente.IdMw;
+                form.idPatient = d.Paziente.IdMw;
                 form.radioButton2.Checked = true;
                 form.radioButton2.Text = d.Paziente.Cognome + StringDecoder.SYvikylVfA(256615728 ^ 256619648) + d.Paziente.Nome;
                 form.btnEstrai_Click(null, null);

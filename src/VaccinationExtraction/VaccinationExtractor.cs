@@ -51,15 +51,15 @@ namespace VaccinationExtraction
                 // .Value throws.
                 DateTime d = new (a.Value.Year, a.Value.Month, a.Value.Day), e = new (b.Value.Year, b.Value.Month, b.Value.Day);
                 this.Loader = new ResultLoader();
-                this.Loader.EdukALhScW(this.Form.hGxa8Gc7C9, this.User, d, e);
+                this.Loader.Load(this.Form.idPatient, this.User, d, e);
                 this.BuildItems(this.Loader);
 
-                using (MilleBridge.MilleDbStorage storage = new MilleBridge.MilleDbStorage(Form.YksRz7MeG7))
+                using (MilleBridge.MilleDbStorage storage = new MilleBridge.MilleDbStorage(Form._connectionParams))
                 {
 
                     DbProviderFactory factory = ((MilleBridge.BaseDao)storage).ProviderFactory;
 
-                    using (DbConnection connection = Form.CreateConnection(factory, Form.YksRz7MeG7))
+                    using (DbConnection connection = Form.CreateConnection(factory, Form._connectionParams))
                     {
 
                         using (DbCommand command = connection.CreateCommand())
@@ -84,7 +84,7 @@ namespace VaccinationExtraction
                                             continue;
                                         IPaziente patient;
 
-                                        patient = this.Form.rxjRpxYKp1().GetPatientFromId(reader[0].ToString());
+                                        patient = this.Form.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
                                         ExtractionRow ord = new ()
                                         {
                                             StatoImg = this.Form.imageList1.Images[3],
@@ -101,8 +101,8 @@ namespace VaccinationExtraction
                                         };
 
 
-                                        ord.SYXjjwweU5(this.Form.imageList1.Images[14]);
-                                        ord.W04jKgfHKs(false);
+                                        ord.SetElimina(this.Form.imageList1.Images[14]);
+                                        ord.SetInErrore(false);
                                         ord.Stato = enStati.Da_eliminare;
                                         ord.Paziente = patient;
 
@@ -126,10 +126,10 @@ namespace VaccinationExtraction
             }
             else
             {
-                this.Form.js0aAyrg7C.Clear();
-                this.Form.js0aAyrg7C.ResumeBinding();
+                this.Form.source.Clear();
+                this.Form.source.ResumeBinding();
                 Items.Clear();
-                this.Form.diTahe4ka6.DataSource = this.Form.js0aAyrg7C;
+                this.Form.dgvExtractedData.DataSource = this.Form.source;
                 try
                 {
                     // The doctor's fiscal code is passed for both the requesting and the
@@ -162,11 +162,11 @@ namespace VaccinationExtraction
                                 };
 
 
-                                ord.SYXjjwweU5(this.Form.imageList1.Images[14]);
-                                ord.W04jKgfHKs(chk);
+                                ord.SetElimina(this.Form.imageList1.Images[14]);
+                                ord.SetInErrore(chk);
                                 ord.Errore = "";
                                 ord.Stato = enStati.Inviato;
-                                ord.P2qjX3nb0u(null);
+                                ord.SetObject(null);
                                 ord.Paziente = null;
 
                                 items.Add(ord);
@@ -202,11 +202,11 @@ namespace VaccinationExtraction
                     throw ex;
                 }
             }
-            // Sort order: first by the flag read through S0NjFlD90j, then rows to send before
+            // Sort order: first by the flag read through GetInErrore, then rows to send before
             // others, then by name.
-            this.Items = this.Items.OrderByDescending(ord => ord.S0NjFlD90j()).
+            this.Items = this.Items.OrderByDescending(ord => ord.GetInErrore()).
                 ThenByDescending(ord => ord.DaInviare).ThenBy(ord => ord.Nome).ToList();
-            this.Form.js0aAyrg7C.DataSource = this.Items;
+            this.Form.source.DataSource = this.Items;
             this.Form.btnSend.Enabled = this.Items.Count > 0;
             this.Form.lblTotali.Text = "Totali: " + this.Items.Count().ToString();
             this.Form.btnStampa.Enabled= this.Items.Count > 0;
@@ -216,7 +216,7 @@ namespace VaccinationExtraction
         internal MilleExtractor.JsonGenericReference GetJsonReference(string a)
         {
             MilleExtractor.JsonGenericReference l = null;
-            IAllegatiAdapter<Allegato> adapter = new MilleBridge.Adapter.AllegatiAdapter(Form.YksRz7MeG7);
+            IAllegatiAdapter<Allegato> adapter = new MilleBridge.Adapter.AllegatiAdapter(Form._connectionParams);
             Allegato allegato = adapter.GetAllegatoByID(a, mode, 0, TipoAllegato.Testo);
             // Deserialization errors are marked handled, so bad JSON gives a partial object or
             // null rather than an exception.
@@ -228,14 +228,14 @@ namespace VaccinationExtraction
         internal virtual void BuildItems(ContactBatch batch)
         {
             int b = 0;
-            this.Form.js0aAyrg7C.Clear();
-            this.Form.js0aAyrg7C.ResumeBinding();
+            this.Form.source.Clear();
+            this.Form.source.ResumeBinding();
             Items.Clear();
-            this.Form.diTahe4ka6.DataSource = this.Form.js0aAyrg7C;
+            this.Form.dgvExtractedData.DataSource = this.Form.source;
             List<Accertamento> accertamenti;
             // The batch yields mixed items. Only the result lists are used and everything else is
             // ignored.
-            foreach (var item in batch.qIAkT6OPX0())
+            foreach (var item in batch.GetItems())
             {
                 if (item is List<Accertamento>)
                 {
@@ -254,7 +254,7 @@ namespace VaccinationExtraction
                                     bool chk = false;
                                     int ret = 0;
 
-                                    p = this.Form.rxjRpxYKp1().GetPatientFromId( i.IdPazienteMw.IdStr);
+                                    p = this.Form.GetPatientAdapter().GetPatientFromId( i.IdPazienteMw.IdStr);
                                     // The last log entry for this result decides the state. A
                                     // non-empty remote Id means already sent. Entries are matched
                                     // by MwId, so one result sent twice shows only its latest
@@ -283,11 +283,11 @@ namespace VaccinationExtraction
                                     };
 
 
-                                    ord.SYXjjwweU5(this.Form.imageList1.Images[14]);
-                                    ord.W04jKgfHKs(chk);
+                                    ord.SetElimina(this.Form.imageList1.Images[14]);
+                                    ord.SetInErrore(chk);
                                     ord.Errore = res?.Error;
                                     ord.Stato = stato;
-                                    ord.P2qjX3nb0u(i);
+                                    ord.SetObject(i);
                                     ord.Paziente = p;
 
                                     Items.Add(ord);
@@ -315,18 +315,18 @@ namespace VaccinationExtraction
 
         public void GridCellClick(int a)
         {
-            if (this.Form.diTahe4ka6.Columns[a].Name.ToLower() == "nome")
+            if (this.Form.dgvExtractedData.Columns[a].Name.ToLower() == "nome")
             {
                 // The row comes from the selected cell, not from the clicked column index a.
-                int idx = this.Form.diTahe4ka6.SelectedCells[0].RowIndex;
-                ExtractionRow ring = (ExtractionRow)this.Form.diTahe4ka6.Rows[idx].DataBoundItem;
+                int idx = this.Form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ExtractionRow ring = (ExtractionRow)this.Form.dgvExtractedData.Rows[idx].DataBoundItem;
                 if (ring.Paziente == null)
                     return;
                 if (Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Vuoi attivare " + ring.Nome + " ?", "Attivazione rapida?", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
                     // Quick activation: switches the form to this single patient and runs the
                     // extraction again.
-                    this.Form.hGxa8Gc7C9 = ring.Paziente.IdMw;
+                    this.Form.idPatient = ring.Paziente.IdMw;
                     Form.radioButton2.Checked = true;
 
                     this.Form.radioButton2.Text = ring.Nome?? "";
@@ -334,13 +334,13 @@ namespace VaccinationExtraction
                     this.Form.btnEstrai_Click(null, null);
                 }
             }
-            if (this.Form.diTahe4ka6.Columns[a].Name.ToLower() == "info")
+            if (this.Form.dgvExtractedData.Columns[a].Name.ToLower() == "info")
             {
-                int idx = this.Form.diTahe4ka6.SelectedCells[0].RowIndex;
-                ExtractionRow ord = (ExtractionRow)this.Form.diTahe4ka6.Rows[idx].DataBoundItem;
+                int idx = this.Form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ExtractionRow ord = (ExtractionRow)this.Form.dgvExtractedData.Rows[idx].DataBoundItem;
                 if (!string.IsNullOrEmpty(ord.Id))
                 {
-                    Beans.Accertamento acc =  (Beans.Accertamento)ord.d97jPZSjFr();
+                    Beans.Accertamento acc =  (Beans.Accertamento)ord.GetObject();
                     if (acc == null)
                         return;
                     System.Diagnostics.ProcessStartInfo proc;
@@ -387,7 +387,7 @@ namespace VaccinationExtraction
                     Credenziali cred = EncryptedCredentialsWrapper.GetCredenziali("MILLEWIN",false, this.User.IdMw.IdStr,out X509Certificate2 certificate, null);
                     var password = cred.Password;
                     var username = cred.Username;
-                    this.Plugin.UofVdkfC(username, password);
+                    this.Plugin.SetCredentials(username, password);
                 }
                 else
                 {
@@ -397,8 +397,8 @@ namespace VaccinationExtraction
                     var password = cred.Password;
                     var username = cred.Username;
                     var pin = cred.Pincode;
-                    var proxy = DAO.MillepatPorting.GetProxy(this.Form.YksRz7MeG7);
-                    this.Plugin.UofVdkfC( username, password, pin, proxy);
+                    var proxy = DAO.MillepatPorting.GetProxy(this.Form._connectionParams);
+                    this.Plugin.SetCredentials( username, password, pin, proxy);
                 }
             }
             catch (Exception)
@@ -429,7 +429,7 @@ namespace VaccinationExtraction
                 try
                 {
                     System.Windows.Forms.Application.DoEvents();
-                    acc = (Beans.Accertamento)ord.d97jPZSjFr();
+                    acc = (Beans.Accertamento)ord.GetObject();
                     switch (ord.Stato)
                     {
                         case enStati.Da_inviare:
@@ -477,7 +477,7 @@ namespace VaccinationExtraction
                                         ord.Stato = enStati.Inviato;
                                         ord.StatoDescrizione = ord.Stato.ToString();
                                         ord.pdf = this.Form.imageList1.Images[12];
-                                        ord.W04jKgfHKs(false);
+                                        ord.SetInErrore(false);
                                         ord.Errore = "";
                                         LinkRefertoToAccertamento(acc, result.report, this.User.IdMw, ((IPazienteBase)ord.Paziente).IdMw, result.id);
                                     }
@@ -486,7 +486,7 @@ namespace VaccinationExtraction
                                         ord.pdf = this.Form.imageList1.Images[16];
                                         ord.StatoImg = this.Form.imageList1.Images[2];
                                         ord.Errore = result.result + " " + result.message;
-                                        ord.W04jKgfHKs(true);
+                                        ord.SetInErrore(true);
                                         ret = true;
                                     }
                                 }
@@ -501,20 +501,20 @@ namespace VaccinationExtraction
                                     ord.StatoImg = this.Form.imageList1.Images[1];
                                     ord.Stato = enStati.Eliminato;
                                     ord.StatoDescrizione = ord.Stato.ToString();
-                                    ord.W04jKgfHKs(false);
+                                    ord.SetInErrore(false);
                                     ord.Errore = "";
                                 }
                                 else
                                 {
                                     ord.StatoImg = this.Form.imageList1.Images[2];
                                     ord.Errore = result.result + " " + result.message;
-                                    ord.W04jKgfHKs(true);
+                                    ord.SetInErrore(true);
                                     // "102" is treated as already gone: the row is marked
                                     // Eliminato and no longer selected, but it still counts as a
                                     // failure in ret.
                                     if (result.result == "102")
                                     {
-                                        ord.W04jKgfHKs(false);
+                                        ord.SetInErrore(false);
                                         ord.Stato = enStati.Eliminato;
                                         ord.DaInviare = false;
                                     }
@@ -550,7 +550,7 @@ namespace VaccinationExtraction
                     // The "Id:" prefix is how BuildItems and ExtractAndShowData recognise failed
                     // sends on the next load.
                     ord.Errore = "Id: " + ex.Message + " - " ;
-                    ord.W04jKgfHKs(true);
+                    ord.SetInErrore(true);
                     ret = true;
                     SaveReportState(ord, acc);
                 }
@@ -563,7 +563,7 @@ namespace VaccinationExtraction
                         message = "Scaduto";
                     ord.StatoImg = this.Form.imageList1.Images[2];
                     ord.Errore = "Id: " + message + " - " ;
-                    ord.W04jKgfHKs(true);
+                    ord.SetInErrore(true);
                     ret = true;
                     SaveReportState(ord, acc);
                 }
@@ -641,7 +641,7 @@ namespace VaccinationExtraction
         internal void SaveReportState(ExtractionRow ord, Beans.Accertamento accertamento)
         {
             JsonGenericReference res = null;
-            IAllegatiAdapter<Allegato> adapter = new MilleBridge.Adapter.AllegatiAdapter(Form.YksRz7MeG7);
+            IAllegatiAdapter<Allegato> adapter = new MilleBridge.Adapter.AllegatiAdapter(Form._connectionParams);
             Allegato allegato = adapter.GetAllegatoByID(ord.Paziente.IdMw.IdStr, mode, 0, TipoAllegato.Testo);
             if (allegato is not null)
                 res = JsonConvert.DeserializeObject<MilleExtractor.JsonGenericReference>(allegato.Testo, new JsonSerializerSettings { Error = delegate (object se, Newtonsoft.Json.Serialization.ErrorEventArgs ev) { ev.ErrorContext.Handled = true; } });
@@ -754,7 +754,7 @@ namespace VaccinationExtraction
 
                 var allegati = new List<Beans.Allegato>() { allegatoNew };
 
-                var adapter= new MilleBridge.Adapter.AllegatiAdapter(Form.YksRz7MeG7);
+                var adapter= new MilleBridge.Adapter.AllegatiAdapter(Form._connectionParams);
                 // The attachment's Id is the result's Id and Riferimento is the remote id, which
                 // ties the PDF to the result.
                 adapter.Store(allegati, true);
@@ -775,72 +775,72 @@ namespace VaccinationExtraction
             column.DataPropertyName = "pdf";
             column.Name = "";
             column.Width = 50;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "Errore";
             column.Name = "Errore";
             column.Width = 70;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "Nome";
             column.Name = "Nome";
             column.Width = 160;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "CodiceFiscale";
             column.Name = "CF";
             column.Width = 120;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "Data";
             column.Name = "Data";
             column.Width = 120;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "IdSecondario";
             column.Name = "NRE";
             column.Width = 120;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "Telefono";
             column.Name = "Telefono";
             column.Width = 70;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "Info";
             column.Name = "Info";
             column.Width = 130;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewImageColumn();
             column.DataPropertyName = "StatoImg";
             column.Name = "Img";
             column.Width = 50;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewCheckBoxColumn();
             column.DataPropertyName = "DaInviare";
             column.Name = "DaInviare";
             column.Width = 70;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DefaultCellStyle.ForeColor = System.Drawing.Color.Red;
             column.DataPropertyName = "StatoDescrizione";
             column.Name = "Dettagli";
             column.Width = 300;
-            this.Form.diTahe4ka6.Columns.Add(column);
+            this.Form.dgvExtractedData.Columns.Add(column);
 
             // The default range runs from the first of the current month to now.
-            this.Form.EqgaNU2enD.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            this.Form.qsGarWwYZU.Value = DateTime.Now;
+            this.Form.dpDataDa.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            this.Form.dpDataA.Value = DateTime.Now;
             this.Form.Text = "Invio risultati di laboratorio";
             this.Form.chkInfluenza.Visible = false;
             this.Form.chkPneumo.Visible = false;
@@ -869,7 +869,7 @@ namespace VaccinationExtraction
                     string style = "width: 100%;border: 1px solid #1267c4;background-color:white;";
                     List<string> rows = new();
                     string title = "<span style='color: #1267c4;' id =\"to-pp\">" + ((IPdsUser)User).Cognome + " " + ((IPdsUser)User).Nome + " - " +
-                        "Intervallo dal <b>" + Form.EqgaNU2enD.Value.ToShortDateString() + "</b> al <b>" + Form.qsGarWwYZU.Value.ToShortDateString() + "</b> " +
+                        "Intervallo dal <b>" + Form.dpDataDa.Value.ToShortDateString() + "</b> al <b>" + Form.dpDataA.Value.ToShortDateString() + "</b> " +
                         "- Stampato il <b>" + DateTime.Now.ToShortDateString() + "</b></span><br /><br />";
                     string tableHeader;
                     string body;

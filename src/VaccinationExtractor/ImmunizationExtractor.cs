@@ -120,35 +120,35 @@ namespace VaccinationExtractor
                 Name = "",
                 Width = 50
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(-860472782 << 5 ^ -1765313224),
                 Name = StringTable.StringDecoder.sSH5BmdGME(-1532300214 ^ -1532311592),
                 Width = 70
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewLinkColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(unchecked(-1014579212 + -1692229225) ^ 1588154901),
                 Name = StringTable.StringDecoder.sSH5BmdGME(-1280683036 ^ -1280685768),
                 Width = 160
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(1749130929 ^ 1749134619),
                 Name = StringTable.StringDecoder.sSH5BmdGME(-864258460 ^ -864260746),
                 Width = 120
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(unchecked(1260715047 + -1881866393) ^ -621164474),
                 Name = StringTable.StringDecoder.sSH5BmdGME(unchecked(1215191230 + -1184792210) ^ 30403022),
                 Width = 430
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(840567472 ^ 840579396),
@@ -156,28 +156,28 @@ namespace VaccinationExtractor
                 Width = 200,
                 Visible = false
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewImageColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(1837546323 >> 4 ^ 114843559),
                 Name = StringTable.StringDecoder.sSH5BmdGME(-1505157378 ^ -1505154324),
                 Width = 50
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(242701505 ^ 242711587),
                 Name = StringTable.StringDecoder.sSH5BmdGME(unchecked(-961691069 + -1784935224) ^ 1548347369),
                 Width = 70
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewLinkColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(unchecked(-1014579212 + -1692229225) ^ 1588153277),
                 Name = StringTable.StringDecoder.sSH5BmdGME(1262389225 ^ 1262398943),
                 Width = 120
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewCheckBoxColumn
             {
                 DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(-1986797557 ^ -1986800605),
@@ -185,19 +185,19 @@ namespace VaccinationExtractor
                 Width = 70,
                 ReadOnly = true
             };
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             // This column shows its text in red; it is the last column in the grid.
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DefaultCellStyle.ForeColor = Color.Red;
             dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.sSH5BmdGME(619226315 >> 2 ^ 154803556);
             dataGridViewColumn.Name = StringTable.StringDecoder.sSH5BmdGME(-1824531837 >> 3 ^ -228077818);
             dataGridViewColumn.Width = 450;
-            form.d89QZ1hgC9.Columns.Add(dataGridViewColumn);
-            form.d89QZ1hgC9.CellDoubleClick += OnGridCellDoubleClick;
+            form.dgvExtractedData.Columns.Add(dataGridViewColumn);
+            form.dgvExtractedData.CellDoubleClick += OnGridCellDoubleClick;
             form.FormClosed += OnFormClosed;
             // The default range runs from the campaign start to now.
-            form.jKFQOidQr1.Value = GetCampaignStartDate();
-            form.kkEQemRDRe.Value = DateTime.Now;
+            form.dpDataDa.Value = GetCampaignStartDate();
+            form.dpDataA.Value = DateTime.Now;
             form.Text = StringTable.StringDecoder.sSH5BmdGME(-347106751 ^ -347080015);
             form.chkZoster.Checked = false;
             form.chkCovid.Checked = false;
@@ -206,8 +206,8 @@ namespace VaccinationExtractor
             form.chkInfluenza.Visible = false;
             form.chkPneumo.Visible = false;
             form.lblVaccino.Visible = false;
-            form.d89QZ1hgC9.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            form.d89QZ1hgC9.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             form.msgError = StringTable.StringDecoder.sSH5BmdGME(-1398151926 << 4 ^ -895595414);
             form.Shown += OnFormShown;
         }
@@ -265,12 +265,12 @@ namespace VaccinationExtractor
         {
             // The row is taken from the first selected cell, so at least one cell must be
             // selected.
-            int rowIndex = form.d89QZ1hgC9.SelectedCells[0].RowIndex;
-            ImmunizationView immunizationView = (ImmunizationView)form.d89QZ1hgC9.Rows[rowIndex].DataBoundItem;
+            int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView immunizationView = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             if (immunizationView.Paziente == null)
             {
                 // The patient is looked up by fiscal code only once and then kept on the row.
-                IPaziente paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form.EBdQ1ujq3U)).GetPatientFromCF(user.IdMw.IdStr, immunizationView.CodiceFiscale);
+                IPaziente paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form._connectionParams)).GetPatientFromCF(user.IdMw.IdStr, immunizationView.CodiceFiscale);
                 immunizationView.Paziente = paziente;
             }
             string text = immunizationView.Paziente.IdMw.IdStr;
@@ -320,15 +320,15 @@ namespace VaccinationExtractor
                 DateTime toDate = new DateTime(to.Value.Year, to.Value.Month, to.Value.Day);
                 // A new search object is created on every extraction, replacing the earlier one.
                 patientSearch = new VaccinationExtraction.VaccinationExtractor2();
-                patientSearch.SearchPatients(form.sWyQ2Y7mcr, user, fromDate, toDate);
+                patientSearch.SearchPatients(form.idPatient, user, fromDate, toDate);
                 LoadVaccinations(patientSearch);
-                using (MilleDbStorage milleDbStorage = new MilleDbStorage(form.EBdQ1ujq3U))
+                using (MilleDbStorage milleDbStorage = new MilleDbStorage(form._connectionParams))
                 {
                     List<string> allegatiVaccinazioni = milleDbStorage.GetAllegatiVaccinazioni(user.IdMw.IdStr, StringTable.StringDecoder.sSH5BmdGME(~1248035517 ^ -1248061446));
                     foreach (string item in allegatiVaccinazioni)
                     {
                         JsonReference jsonReference = null;
-                        Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(form.EBdQ1ujq3U)).GetAllegatoByID(item, StringTable.StringDecoder.sSH5BmdGME(-1874732297 << 3 ^ -2112963328), 0, TipoAllegato.cartacea);
+                        Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(form._connectionParams)).GetAllegatoByID(item, StringTable.StringDecoder.sSH5BmdGME(-1874732297 << 3 ^ -2112963328), 0, TipoAllegato.cartacea);
                         if (allegatoByID != null)
                         {
                             // Malformed attachment text is tolerated in the same way. A null
@@ -344,7 +344,7 @@ namespace VaccinationExtractor
                         // Da_eliminare.
                         foreach (JsonImmunization item2 in jsonReference.Data.FindAll((JsonImmunization d) => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)))
                         {
-                            IPaziente patientFromId = form.GTVQDIBkWA().GetPatientFromId(item);
+                            IPaziente patientFromId = form.GetPatientAdapter().GetPatientFromId(item);
                             immunizations.Add(new ImmunizationView
                             {
                                 StatoImg = form.imageList1.Images[3],
@@ -369,11 +369,11 @@ namespace VaccinationExtractor
             {
                 // In single-patient mode the list is refilled from the registry through the
                 // service instead of the local records.
-                form.p1cQiOyI4G.Clear();
-                form.p1cQiOyI4G.ResumeBinding();
+                form.source.Clear();
+                form.source.ResumeBinding();
                 immunizations.Clear();
-                form.d89QZ1hgC9.DataSource = form.p1cQiOyI4G;
-                IPaziente patientFromId2 = form.GTVQDIBkWA().GetPatientFromId(form.sWyQ2Y7mcr.IdStr);
+                form.dgvExtractedData.DataSource = form.source;
+                IPaziente patientFromId2 = form.GetPatientAdapter().GetPatientFromId(form.idPatient.IdStr);
                 object product = InvokeMethod(service, StringTable.StringDecoder.sSH5BmdGME(505384959 ^ 1366390611 ^ 1332658444), patientFromId2.CodiceFiscale, user.CodiceFiscale, user.CodiceFiscale, "");
                 // A static string method called by name checks the service reply before it is
                 // parsed.
@@ -418,7 +418,7 @@ namespace VaccinationExtractor
             // rows come last within their patient.
             immunizations = immunizations.OrderByDescending((ImmunizationView v) => v.InErrore).ThenByDescending((ImmunizationView v) => v.StatoVaccino == enStati.Da_aggiornare).ThenByDescending((ImmunizationView v) => v.DaInviare).ThenBy((ImmunizationView x) => x.CodiceFiscale).ThenBy((ImmunizationView x) => (!DateTime.TryParse(x.DataVaccino, out var result)) ? DateTime.MaxValue : result)
                 .ToList();
-            form.p1cQiOyI4G.DataSource = immunizations;
+            form.source.DataSource = immunizations;
             form.btnSend.Enabled = immunizations.Count > 0;
             // The label shows the total, then the sent rows (those not pending), then the pending
             // rows.
@@ -430,10 +430,10 @@ namespace VaccinationExtractor
         {
             // The binding source is cleared and the grid rebound before refilling, so the grid
             // shows no old rows during the reload.
-            form.p1cQiOyI4G.Clear();
-            form.p1cQiOyI4G.ResumeBinding();
+            form.source.Clear();
+            form.source.ResumeBinding();
             immunizations.Clear();
-            form.d89QZ1hgC9.DataSource = form.p1cQiOyI4G;
+            form.dgvExtractedData.DataSource = form.source;
             foreach (object item in search.GetPatientsAsObjects())
             {
                 // Only result items that are lists of vaccines are used. Anything else the search
@@ -448,7 +448,7 @@ namespace VaccinationExtractor
                     {
                         string empty = string.Empty;
                         string empty2 = string.Empty;
-                        IPaziente paziente = form.GTVQDIBkWA().GetPatientFromId(temp.IdPazienteMw.IdStr);
+                        IPaziente paziente = form.GetPatientAdapter().GetPatientFromId(temp.IdPazienteMw.IdStr);
                         string text = GetVaccineValue(temp);
                         try
                         {
@@ -474,7 +474,7 @@ namespace VaccinationExtractor
                         }
                         JsonReference jsonReference = null;
                         // The patient's reference attachment is read again for every vaccine.
-                        Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(form.EBdQ1ujq3U)).GetAllegatoByID(paziente.IdMw.IdStr, StringTable.StringDecoder.sSH5BmdGME(unchecked(-(-166958380)) ^ 166985620), 0, TipoAllegato.cartacea);
+                        Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(form._connectionParams)).GetAllegatoByID(paziente.IdMw.IdStr, StringTable.StringDecoder.sSH5BmdGME(unchecked(-(-166958380)) ^ 166985620), 0, TipoAllegato.cartacea);
                         if (allegatoByID != null)
                         {
                             jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -543,7 +543,7 @@ namespace VaccinationExtractor
 
         private string GetRiskCategory(string codiceVaccino, string info)
         {
-            using (MilleDbStorage milleDbStorage = new MilleDbStorage(form.EBdQ1ujq3U))
+            using (MilleDbStorage milleDbStorage = new MilleDbStorage(form._connectionParams))
             {
                 return milleDbStorage.GetCategoriaRischioVaccino(codiceVaccino, info, StringTable.StringDecoder.sSH5BmdGME(~-732874631 ^ 732867966));
             }
@@ -556,8 +556,8 @@ namespace VaccinationExtractor
         public string GetVaccineValue(Vaccino vaccino)
         {
             // This storage object is not disposed here, unlike the using block in GetRiskCategory.
-            MilleDbStorage milleDbStorage = new MilleDbStorage(form.EBdQ1ujq3U);
-            List<cart_virtual> valoreFromId = new CartVirtualAdapter(form.EBdQ1ujq3U).GetValoreFromId(milleDbStorage, StringTable.StringDecoder.sSH5BmdGME(~-732874631 ^ 732867716), StringTable.StringDecoder.sSH5BmdGME(unchecked(1441962354 - -751065430) ^ -2101962276), "", vaccino.Id, "");
+            MilleDbStorage milleDbStorage = new MilleDbStorage(form._connectionParams);
+            List<cart_virtual> valoreFromId = new CartVirtualAdapter(form._connectionParams).GetValoreFromId(milleDbStorage, StringTable.StringDecoder.sSH5BmdGME(~-732874631 ^ 732867716), StringTable.StringDecoder.sSH5BmdGME(unchecked(1441962354 - -751065430) ^ -2101962276), "", vaccino.Id, "");
             if (valoreFromId.Count > 0)
             {
                 return valoreFromId[0].valore;
@@ -587,7 +587,7 @@ namespace VaccinationExtractor
             // reload is ignored and the send goes on with the list that was already loaded.
             try
             {
-                ExtractAndShowData(form.jKFQOidQr1.Value, form.kkEQemRDRe.Value);
+                ExtractAndShowData(form.dpDataDa.Value, form.dpDataA.Value);
             }
             catch (Exception)
             {
@@ -659,7 +659,7 @@ namespace VaccinationExtractor
                                 text2 = vaccino.Lotto;
                             }
                         }
-                        iPaziente = form.GTVQDIBkWA().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                        iPaziente = form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                         // Only for male patients is the dose field filled, with the first
                         // character of the vaccine value trimmed. For everyone else it stays
                         // empty.
@@ -770,7 +770,7 @@ namespace VaccinationExtractor
         private void StoreImmunizationReference(ImmunizationView view, Vaccino vaccino, Tuple<string, string> dosi, bool generateNewID, string lotNumber)
         {
             JsonReference jsonReference = null;
-            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(form.EBdQ1ujq3U);
+            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(form._connectionParams);
             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(view.Paziente.IdMw.IdStr, StringTable.StringDecoder.sSH5BmdGME(unchecked(1157305729 - 1025439778) ^ 131889127), 0, TipoAllegato.cartacea);
             if (allegatoByID != null)
             {
@@ -884,7 +884,7 @@ namespace VaccinationExtractor
             IUser medico = null;
             try
             {
-                medico = ((IUserAdapter<IUser>)new UserAdapter(form.EBdQ1ujq3U)).GetUserFromId((vaccino.IdMedicoResponsabile ?? vaccino.IdMedico).IdStr);
+                medico = ((IUserAdapter<IUser>)new UserAdapter(form._connectionParams)).GetUserFromId((vaccino.IdMedicoResponsabile ?? vaccino.IdMedico).IdStr);
             }
             catch (Exception)
             {
@@ -933,7 +933,7 @@ namespace VaccinationExtractor
 
         private bool SetInformazioniVaccino(ImmunizationView v, Vaccino vaccino, string idVaccino, string info = "")
         {
-            IVaccinoAdapter<Vaccino> iVaccinoAdapter = new VaccinoAdapter(form.EBdQ1ujq3U);
+            IVaccinoAdapter<Vaccino> iVaccinoAdapter = new VaccinoAdapter(form._connectionParams);
             // The intent is the part before '|' in the first reason. With no reasons it is empty.
             string intentOfVaccination = ((vaccino.MotivoVaccinazione.Count > 0) ? vaccino.MotivoVaccinazione[0].Split('|')[0] : "");
             iVaccinoAdapter.SetInformazioniAggiuntiveVaccino(vaccino.IdPazienteMw.IdStr, vaccino.Id, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CampagnaVaccinale.GetValueOrDefault() ? StringTable.StringDecoder.sSH5BmdGME(-1368542156 ^ -1368525654) : StringTable.StringDecoder.sSH5BmdGME(-166624653 ^ -166607993), vaccino.PercorsoVaccinale.GetValueOrDefault() ? StringTable.StringDecoder.sSH5BmdGME(1749130929 ^ 1749147183) : StringTable.StringDecoder.sSH5BmdGME(-25150798 << 5 ^ -804841548), idVaccino, intentOfVaccination, vaccino.CodicePip, vaccino.CodiceIstatLuogoVaccinazione, vaccino.CodiceDistrettoLuogoVaccinazione, vaccino.Oscurato.GetValueOrDefault());
@@ -969,7 +969,7 @@ namespace VaccinationExtractor
                 {
                     string text = StringTable.StringDecoder.sSH5BmdGME(-626001613 ^ -626017347);
                     List<string> list = new List<string>();
-                    string text2 = StringTable.StringDecoder.sSH5BmdGME(-1360666824 ^ -1360684826) + user.Cognome + StringTable.StringDecoder.sSH5BmdGME(unchecked(-1102362926 + 374596532) ^ -727762894) + user.Nome + StringTable.StringDecoder.sSH5BmdGME(-870248848 ^ -870234602) + form.jKFQOidQr1.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(-626001613 ^ -626019945) + form.kkEQemRDRe.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(unchecked(-(-166958380)) ^ 166976924) + DateTime.Now.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(972996206 << 3 ^ -805979224);
+                    string text2 = StringTable.StringDecoder.sSH5BmdGME(-1360666824 ^ -1360684826) + user.Cognome + StringTable.StringDecoder.sSH5BmdGME(unchecked(-1102362926 + 374596532) ^ -727762894) + user.Nome + StringTable.StringDecoder.sSH5BmdGME(-870248848 ^ -870234602) + form.dpDataDa.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(-626001613 ^ -626019945) + form.dpDataA.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(unchecked(-(-166958380)) ^ 166976924) + DateTime.Now.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(972996206 << 3 ^ -805979224);
                     foreach (ImmunizationView immunization in immunizations)
                     {
                         // Pending rows show a fixed label where the id would be, because they have
@@ -1084,10 +1084,10 @@ namespace VaccinationExtractor
         {
             // Name comparisons use ToLower, so the compared names must be lower case to ever
             // match.
-            if (form.d89QZ1hgC9.Columns[columnIndex].Name.ToLower() == StringTable.StringDecoder.sSH5BmdGME(unchecked(-1014579212 + -1692229225) ^ 1588145219))
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == StringTable.StringDecoder.sSH5BmdGME(unchecked(-1014579212 + -1692229225) ^ 1588145219))
             {
-                int rowIndex = form.d89QZ1hgC9.SelectedCells[0].RowIndex;
-                ImmunizationView immunizationView = (ImmunizationView)form.d89QZ1hgC9.Rows[rowIndex].DataBoundItem;
+                int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunizationView = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 // Outside single-patient mode, rows with a local record take the detail from it, and
                 // site and route are shown through the mapping helpers.
                 if (!form.chkEstrai.Checked && immunizationView.Vaccino != null)
@@ -1101,10 +1101,10 @@ namespace VaccinationExtractor
             }
             // Deletion is offered only in single-patient mode and only for rows that already have
             // a registry id.
-            if (form.d89QZ1hgC9.Columns[columnIndex].Name.ToLower() == StringTable.StringDecoder.sSH5BmdGME(-166624653 ^ -166605645) && form.chkEstrai.Checked)
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == StringTable.StringDecoder.sSH5BmdGME(-166624653 ^ -166605645) && form.chkEstrai.Checked)
             {
-                int rowIndex2 = form.d89QZ1hgC9.SelectedCells[0].RowIndex;
-                ImmunizationView selected = (ImmunizationView)form.d89QZ1hgC9.Rows[rowIndex2].DataBoundItem;
+                int rowIndex2 = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView selected = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex2].DataBoundItem;
                 if (string.IsNullOrEmpty(selected.Id))
                 {
                     return;
@@ -1113,10 +1113,10 @@ namespace VaccinationExtractor
                 {
                     if (DeleteVaccination(selected))
                     {
-                        IVaccinoAdapter<Vaccino> iVaccinoAdapter = new VaccinoAdapter(form.EBdQ1ujq3U);
+                        IVaccinoAdapter<Vaccino> iVaccinoAdapter = new VaccinoAdapter(form._connectionParams);
                         if (selected.Paziente == null)
                         {
-                            IPaziente paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form.EBdQ1ujq3U)).GetPatientFromCF(user.IdMw.IdStr, selected.CodiceFiscale);
+                            IPaziente paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form._connectionParams)).GetPatientFromCF(user.IdMw.IdStr, selected.CodiceFiscale);
                             selected.Paziente = paziente;
                         }
                         if (selected.Vaccino == null)
@@ -1148,10 +1148,10 @@ namespace VaccinationExtractor
                         }
                     }
                     // Refresh only repaints the grid; the rows were changed in place.
-                    form.d89QZ1hgC9.Refresh();
+                    form.dgvExtractedData.Refresh();
                 }
             }
-            if (form.d89QZ1hgC9.Columns[columnIndex].Name.ToLower() == StringTable.StringDecoder.sSH5BmdGME(-170894351 << 4 ^ 1560670250))
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == StringTable.StringDecoder.sSH5BmdGME(-170894351 << 4 ^ 1560670250))
             {
                 OpenPatientInMillewin();
             }
@@ -1159,17 +1159,17 @@ namespace VaccinationExtractor
 
         private void SelectPatient()
         {
-            int rowIndex = form.d89QZ1hgC9.SelectedCells[0].RowIndex;
-            ImmunizationView immunizationView = (ImmunizationView)form.d89QZ1hgC9.Rows[rowIndex].DataBoundItem;
+            int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView immunizationView = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             if (immunizationView.Paziente == null)
             {
-                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form.EBdQ1ujq3U)).GetPatientFromCF(user.IdMw.IdStr, immunizationView.CodiceFiscale);
+                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(form._connectionParams)).GetPatientFromCF(user.IdMw.IdStr, immunizationView.CodiceFiscale);
             }
             if (unchecked(TopMostMessageBox.Show(StringTable.StringDecoder.sSH5BmdGME(-1653987059 ^ -1653991141) + immunizationView.Paziente.Cognome + StringTable.StringDecoder.sSH5BmdGME(615722173 + -361584909 ^ 254132484) + immunizationView.Paziente.Nome + StringTable.StringDecoder.sSH5BmdGME(771822605 >> 4 ^ 48242972), StringTable.StringDecoder.sSH5BmdGME(1260715047 + -1881866393 ^ -621163540), MessageBoxButtons.YesNo)) == DialogResult.Yes)
             {
                 // Choosing a patient switches to single-patient mode and runs the extraction again
                 // for that patient.
-                form.sWyQ2Y7mcr = immunizationView.Paziente.IdMw;
+                form.idPatient = immunizationView.Paziente.IdMw;
                 form.radioButton2.Checked = true;
                 form.radioButton2.Text = immunizationView.Paziente.Cognome + StringTable.StringDecoder.sSH5BmdGME(-1940078821 ^ -1940083281) + immunizationView.Paziente.Nome;
                 form.btnEstrai_Click(null, null);

@@ -22,11 +22,11 @@ namespace VaccinationLotLookup
         {
             // The binding source is emptied and re-bound before the list is refilled, so rows from
             // an earlier extraction never mix with the new ones.
-            extractorForm.Wwa3JTauJH.Clear();
-            extractorForm.Wwa3JTauJH.ResumeBinding();
+            extractorForm.source.Clear();
+            extractorForm.source.ResumeBinding();
             immunizationViews.Clear();
-            extractorForm.iFE3Z2kfPa.DataSource = extractorForm.Wwa3JTauJH;
-            foreach (var b in a.LWQpmJmjxj())
+            extractorForm.dgvExtractedData.DataSource = extractorForm.source;
+            foreach (var b in a.GetData())
             {
 
                 if (b is List<Beans.Vaccino>)
@@ -38,7 +38,7 @@ namespace VaccinationLotLookup
                             var o = 0;
                             var p = false;
                             Beans.IPaziente l = null;
-                            l = extractorForm.f7s3BNt17c().GetPatientFromId(v.IdPazienteMw.IdStr);
+                            l = extractorForm.GetPatientAdapter().GetPatientFromId(v.IdPazienteMw.IdStr);
                             var bl = string.Empty;
                             var dato1 = string.Empty;
                             var dato2 = string.Empty;
@@ -56,12 +56,12 @@ namespace VaccinationLotLookup
                                 if (bl.Length >= 2)
                                 {
                                     var text = bl.Substring(1).PadRight(3, ' ').Substring(0, 3).TrimEnd(null);
-                                    dato1 = DTIGngoVqf(v.CodiceVaccino, text);
+                                    dato1 = GetCodeDescription(v.CodiceVaccino, text);
                                 }
                                 if (bl.Length >= 5)
                                 {
                                     var text2 = bl.Substring(4).PadRight(3, ' ').Substring(0, 3).TrimEnd(null);
-                                    dato2 = DTIGngoVqf(v.CodiceVaccino, text2);
+                                    dato2 = GetCodeDescription(v.CodiceVaccino, text2);
                                 }
                             }
                             catch (Exception)
@@ -71,7 +71,7 @@ namespace VaccinationLotLookup
                             // Previously sent data is read from the patient's IMMUNIZATIONLIST
                             // JSON attachment. A missing attachment leaves r4 null, and the record
                             // then counts as new unless it already has an external id.
-                            var allegato = new MilleBridge.Adapter.AllegatiAdapter(extractorForm.ym53XN081Y).GetAllegatoByID(l.IdMw.IdStr, "IMMUNIZATIONLIST", 0, TipoAllegato.JSON);
+                            var allegato = new MilleBridge.Adapter.AllegatiAdapter(extractorForm._connectionParams).GetAllegatoByID(l.IdMw.IdStr, "IMMUNIZATIONLIST", 0, TipoAllegato.JSON);
                             if (allegato != null)
                             {
                                 // The error handler here does not set Handled, so malformed JSON
@@ -160,12 +160,12 @@ namespace VaccinationLotLookup
                 this.dataSession = new NullPrescriptionExtractor();
                 // Only the date part of each bound is kept, so the range runs from midnight to
                 // midnight. Both bounds must have values, or .Value throws.
-                this.dataSession.yRRpPhH76h(extractorForm.NUj3gbXLd0, this.currentUser, new DateTime(a.Value.Year, a.Value.Month, a.Value.Day), new DateTime(b.Value.Year, b.Value.Month, b.Value.Day));
+                this.dataSession.LoadData(extractorForm.idPatient, this.currentUser, new DateTime(a.Value.Year, a.Value.Month, a.Value.Day), new DateTime(b.Value.Year, b.Value.Month, b.Value.Day));
                 this.LoadVaccinations(this.dataSession);
-                using (MilleDbStorage milleDbStorage = new MilleDbStorage(extractorForm.ym53XN081Y))
+                using (MilleDbStorage milleDbStorage = new MilleDbStorage(extractorForm._connectionParams))
                 {
                     var providerFactory = ((BaseDao)milleDbStorage).ProviderFactory;
-                    using (var dbConnection = extractorForm.CreateConnection(providerFactory, extractorForm.ym53XN081Y))
+                    using (var dbConnection = extractorForm.CreateConnection(providerFactory, extractorForm._connectionParams))
                     {
                         using (var dbCommand = dbConnection.CreateCommand())
                         {
@@ -183,7 +183,7 @@ namespace VaccinationLotLookup
                                 while (dbDataReader.Read())
                                 {
                                     JsonReference result = null;
-                                    var allegato = new MilleBridge.Adapter.AllegatiAdapter(extractorForm.ym53XN081Y).GetAllegatoByID(dbDataReader[0].ToString(), "IMMUNIZATIONLIST", 0, TipoAllegato.JSON);
+                                    var allegato = new MilleBridge.Adapter.AllegatiAdapter(extractorForm._connectionParams).GetAllegatoByID(dbDataReader[0].ToString(), "IMMUNIZATIONLIST", 0, TipoAllegato.JSON);
                                     if (allegato != null)
                                     {
                                         result = JsonConvert.DeserializeObject<JsonReference>(allegato.Testo, new JsonSerializerSettings
@@ -207,7 +207,7 @@ namespace VaccinationLotLookup
                                     {
                                         // Each matching entry becomes a "Da cancellare" row dated
                                         // today and flagged for sending.
-                                        var paziente = extractorForm.f7s3BNt17c().GetPatientFromId(dbDataReader[0].ToString());
+                                        var paziente = extractorForm.GetPatientAdapter().GetPatientFromId(dbDataReader[0].ToString());
                                         immunizationViews.Add(new ImmunizationView
                                         {
                                             StatoImg = extractorForm.imageList1.Images[3],
@@ -233,11 +233,11 @@ namespace VaccinationLotLookup
             }
             else
             {
-                extractorForm.Wwa3JTauJH.Clear();
-                extractorForm.Wwa3JTauJH.ResumeBinding();
+                extractorForm.source.Clear();
+                extractorForm.source.ResumeBinding();
                 immunizationViews.Clear();
-                extractorForm.iFE3Z2kfPa.DataSource = extractorForm.Wwa3JTauJH;
-                var paziente1 = extractorForm.f7s3BNt17c().GetPatientFromId(extractorForm.NUj3gbXLd0.IdStr);
+                extractorForm.dgvExtractedData.DataSource = extractorForm.source;
+                var paziente1 = extractorForm.GetPatientAdapter().GetPatientFromId(extractorForm.idPatient.IdStr);
                 // The call is resolved at run time through dynamic binding, so a wrong signature
                 // fails only when this runs. An empty or null reply shows no rows.
                 var user = ((dynamic)callerContext).Pair4IdMedicoUser(paziente1.CodiceFiscale, currentUser.CodiceFiscale, currentUser.CodiceFiscale, "");
@@ -288,7 +288,7 @@ namespace VaccinationLotLookup
             // date. DataVaccino is a short-date string, so dates sort as text, not
             // chronologically.
             immunizationViews = immunizationViews.OrderByDescending(s => s.InErrore).ThenByDescending(s => s.StatoVaccino == enStati.Da_aggiornare).ThenByDescending(s => s.DaInviare).ThenBy(s => s.CodiceFiscale).ThenBy(s => s.DataVaccino).ToList();
-            extractorForm.Wwa3JTauJH.DataSource = immunizationViews;
+            extractorForm.source.DataSource = immunizationViews;
             // Sending and printing are enabled only when at least one row exists.
             extractorForm.btnSend.Enabled = immunizationViews.Count > 0;
             // The first total counts every row, including rows that are present or marked for

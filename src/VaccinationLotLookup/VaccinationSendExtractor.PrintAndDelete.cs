@@ -37,7 +37,7 @@ namespace VaccinationLotLookup
                         var htmlEs = string.Empty;
                         // Casts currentUser to IPdsUser; a user of another type throws here and
                         // the outer catch turns it into an empty result.
-                        var intestazioneDati = "Operatore: " + ((Beans.IPdsUser)currentUser).Cognome + " " + ((Beans.IPdsUser)currentUser).Nome + " - Dal " + extractorForm.rUL3qyYH1L.Value.ToShortDateString() + " al " + extractorForm.Ikh3uKiV5H.Value.ToShortDateString() + " - Data esecuzione: " + System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToShortTimeString();
+                        var intestazioneDati = "Operatore: " + ((Beans.IPdsUser)currentUser).Cognome + " " + ((Beans.IPdsUser)currentUser).Nome + " - Dal " + extractorForm.dpDataDa.Value.ToShortDateString() + " al " + extractorForm.dpDataA.Value.ToShortDateString() + " - Data esecuzione: " + System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToShortTimeString();
                         foreach (var v in immunizationViews)
                         {
                             _ = v.Paziente;
@@ -89,7 +89,7 @@ namespace VaccinationLotLookup
             {
                 // The host call returns a dynamic value; anything other than true counts as a
                 // failure.
-                result = ((dynamic)callerContext).K44hCOGc0H("", "", a.Id, a.CodiceFiscale, ((Beans.IPdsUser)currentUser).CodiceFiscale);
+                result = ((dynamic)callerContext).DeleteVaccinations("", "", a.Id, a.CodiceFiscale, ((Beans.IPdsUser)currentUser).CodiceFiscale);
             }
             catch (System.Exception k)
             {

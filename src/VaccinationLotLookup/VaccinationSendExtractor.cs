@@ -32,7 +32,7 @@ namespace VaccinationLotLookup
 				// The responsible doctor is preferred, with the recording doctor as fallback. Any
 				// failure here is swallowed and leaves iuser null, so the later iuser.IdMw access
 				// throws inside the send try block and the row is marked failed.
-				iuser = ((MilleBridge.Adapter.Interface.IUserAdapter<IUser>)new MilleBridge.Adapter.UserAdapter(this.extractorForm.ym53XN081Y)).GetUserFromId(idMw.IdStr);
+				iuser = ((MilleBridge.Adapter.Interface.IUserAdapter<IUser>)new MilleBridge.Adapter.UserAdapter(this.extractorForm._connectionParams)).GetUserFromId(idMw.IdStr);
 				string codiceFiscale2 = ((IPdsUser)iuser).CodiceFiscale;
 			}
 			catch (Exception)
@@ -59,7 +59,7 @@ namespace VaccinationLotLookup
 						DateTime dataScadenza = JsonConvert.DeserializeObject<List<LottiResponse>>(rest.Content, new JsonSerializerSettings
 						{
 							NullValueHandling = NullValueHandling.Ignore
-						}).Find(filtroLotto.Del2Bbbb7k).DataScadenza;
+						}).Find(filtroLotto.MatchesLotCode).DataScadenza;
 						// The expiry is written back onto vaccino, so later steps and callers see
 						// the looked-up value.
 						vaccino.LottoScadenza = new DateTime?(dataScadenza);
@@ -110,7 +110,7 @@ namespace VaccinationLotLookup
 
 		private bool SetInformazioniVaccino(ImmunizationView v, Vaccino vaccino, string idVaccino)
 		{
-			IVaccinoAdapter<Vaccino> ivaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(this.extractorForm.ym53XN081Y);
+			IVaccinoAdapter<Vaccino> ivaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(this.extractorForm._connectionParams);
 			// Only the text before the first '|' of the first reason is stored; an empty list
 			// gives "".
 			string motivo = (vaccino.MotivoVaccinazione.Count > 0) ? vaccino.MotivoVaccinazione[0].Split(new char[]

@@ -80,53 +80,53 @@ namespace VaccinationLotLookup
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(unchecked(-(1227524455)) ^ -1227536899);
 			dataGridViewColumn.Name = "";
 			dataGridViewColumn.Width = 50;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(529959839 ^ 529971431);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(595938989 ^ 595950911);
 			dataGridViewColumn.Width = 70;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(-381691138 ^ -1853110879 ^ 2025073857);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(unchecked(-881478939 - 1607549428) ^ 1805937197);
 			dataGridViewColumn.Width = 160;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(1538545386 ^ 1538549056);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(-1635031976 ^ -1635025078);
 			dataGridViewColumn.Width = 120;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(unchecked(90730769 - -1004570456) ^ 1095289761);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(1936924145 ^ 1936928275);
 			dataGridViewColumn.Width = 430;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(2019667012 ^ 2019663792);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(-381691138 ^ -1853110879 ^ 2025073503);
 			dataGridViewColumn.Width = 200;
 			dataGridViewColumn.Visible = false;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewImageColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(unchecked(1646806474 - -2020247579) ^ -627901961);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(-1680474105 ^ -1680460779);
 			dataGridViewColumn.Width = 50;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(-1013895045 ^ -1013901159);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(unchecked(91447784 - 534483657) ^ -443029507);
 			dataGridViewColumn.Width = 70;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(~-104199568 ^ 104193977);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(1683180065 ^ 1683185687);
 			dataGridViewColumn.Width = 120;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewCheckBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(-467511849 ^ -467508737);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(5608043 << 1 ^ 11210984);
 			dataGridViewColumn.Width = 70;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			// Only this column is drawn in red, and its data property is the same one used as the
 			// message text in SetGUI's error binding source.
@@ -134,11 +134,11 @@ namespace VaccinationLotLookup
 			dataGridViewColumn.DataPropertyName = StringTable.StringDecoder.Resolve(2019667012 ^ 2019661842);
 			dataGridViewColumn.Name = StringTable.StringDecoder.Resolve(-682850004 ^ -682836614);
 			dataGridViewColumn.Width = 450;
-			extractorForm.iFE3Z2kfPa.Columns.Add(dataGridViewColumn);
-			extractorForm.iFE3Z2kfPa.CellDoubleClick += OnCellDoubleClick;
+			extractorForm.dgvExtractedData.Columns.Add(dataGridViewColumn);
+			extractorForm.dgvExtractedData.CellDoubleClick += OnCellDoubleClick;
 			extractorForm.FormClosed += OnFormClosed;
-			extractorForm.rUL3qyYH1L.Value = DefaultExtractionDate();
-			extractorForm.Ikh3uKiV5H.Value = DateTime.Now;
+			extractorForm.dpDataDa.Value = DefaultExtractionDate();
+			extractorForm.dpDataA.Value = DateTime.Now;
 			extractorForm.Text = StringTable.StringDecoder.Resolve(unchecked(-(-1589040316)) ^ 1589043418);
 			extractorForm.chkZoster.Checked = false;
 			extractorForm.chkCovid.Checked = false;
@@ -149,8 +149,8 @@ namespace VaccinationLotLookup
 			extractorForm.lblVaccino.Visible = false;
 			// Wrapping together with auto-sized rows lets long text in the wide columns grow the
 			// row height instead of being cut off.
-			extractorForm.iFE3Z2kfPa.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-			extractorForm.iFE3Z2kfPa.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+			extractorForm.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+			extractorForm.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
 			extractorForm.msgError = StringTable.StringDecoder.Resolve(-1434597672 ^ -1434592750);
 		}
 
@@ -215,13 +215,13 @@ namespace VaccinationLotLookup
 		/// </summary>
 		private void SelectCurrentPatient()
 		{
-			int rowIndex = extractorForm.iFE3Z2kfPa.SelectedCells[0].RowIndex;
-			MilleExtractor.ImmunizationView immunizationView = (MilleExtractor.ImmunizationView)extractorForm.iFE3Z2kfPa.Rows[rowIndex].DataBoundItem;
+			int rowIndex = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+			MilleExtractor.ImmunizationView immunizationView = (MilleExtractor.ImmunizationView)extractorForm.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 			// The patient is looked up by fiscal code at most once per row and then cached on the
 			// view. A failed lookup leaves it null, and the id read below is then null as well.
 			if (immunizationView.Paziente == null)
 			{
-				Beans.IPaziente iPaziente = new MilleBridge.Adapter.PazienteAdapter(extractorForm.ym53XN081Y).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
+				Beans.IPaziente iPaziente = new MilleBridge.Adapter.PazienteAdapter(extractorForm._connectionParams).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
 				immunizationView.Paziente = iPaziente;
 			}
 			string idStr = ((Beans.Interface.IPazienteBase)immunizationView.Paziente)?.IdMw.IdStr;

@@ -167,64 +167,64 @@ namespace VaccinationRegistry
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(527565363 ^ 527577431)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(-1006585096 ^ -1006597876)));
             dataGridViewColumn.Width = 50;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(2028582026 >> 4 ^ 126789680)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(665105018 ^ 665092584)));
             dataGridViewColumn.Width = 70;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewLinkColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(unchecked(-(490031733)) ^ -490043883)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(1952752404 << 1 ^ -389456652)));
             dataGridViewColumn.Width = 160;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(-1424923011 << 3 ^ 1485504578)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(1027512613 ^ 1027506743)));
             dataGridViewColumn.Width = 120;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(unchecked(-(-1584489500)) ^ 1584486356)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(unchecked(-(1848234475)) ^ -1848238601)));
             dataGridViewColumn.Width = 430;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(-1006585096 ^ -1006597876)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(850210760 << 5 ^ 1436929280)));
             dataGridViewColumn.Width = 200;
             dataGridViewColumn.Visible = false;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewImageColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(1533962760 ^ 1533959706)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(-691620838 << 2 ^ 1528489082)));
             dataGridViewColumn.Width = 50;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(-8919738 ^ -8925788)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(-149249194 << 3 ^ -1193987502)));
             dataGridViewColumn.Width = 70;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewLinkColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(-1193233412 ^ -1193240118)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(unchecked(-(490031733)) ^ -490037315)));
             dataGridViewColumn.Width = 120;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewCheckBoxColumn();
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(-171415538 << 2 ^ -685665264)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(-1424923011 << 3 ^ 1485506518)));
             dataGridViewColumn.Width = 70;
             dataGridViewColumn.ReadOnly = true;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DefaultCellStyle.ForeColor = System.Drawing.Color.Red;
             dataGridViewColumn.DataPropertyName = ((ServiceCodes.UtDosxFQ0N(-1193233412 ^ -1193244758)));
             dataGridViewColumn.Name = ((ServiceCodes.UtDosxFQ0N(2142512426 << 4 ^ -79534346)));
             dataGridViewColumn.Width = 450;
-            this.form.CcCjc9csX6.Columns.Add(dataGridViewColumn);
-            this.form.CcCjc9csX6.CellDoubleClick += this.OnGridCellDoubleClick;
+            this.form.dgvExtractedData.Columns.Add(dataGridViewColumn);
+            this.form.dgvExtractedData.CellDoubleClick += this.OnGridCellDoubleClick;
             this.form.FormClosed += this.OnFormClosed;
-            this.form.Fn4j8wIUSK.Value = this.GetSeasonStart();
-            this.form.V9jjflgYj6.Value = DateTime.Now;
+            this.form.dpDataDa.Value = this.GetSeasonStart();
+            this.form.dpDataA.Value = DateTime.Now;
             this.form.Text = ((ServiceCodes.UtDosxFQ0N(-8919738 ^ -8944886)));
             this.form.chkZoster.Checked = false;
             this.form.chkCovid.Checked = false;
@@ -233,8 +233,8 @@ namespace VaccinationRegistry
             this.form.chkInfluenza.Visible = false;
             this.form.chkPneumo.Visible = false;
             this.form.lblVaccino.Visible = false;
-            this.form.CcCjc9csX6.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            this.form.CcCjc9csX6.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            this.form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            this.form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             this.form.msgError = ((ServiceCodes.UtDosxFQ0N(319087903 >> 4 ^ 19944091)));
             this.form.Shown += this.OnFormShown;
         }
@@ -308,12 +308,12 @@ namespace VaccinationRegistry
         /// </summary>
         private void OpenPatientInMillewin()
         {
-            int rowIndex = this.form.CcCjc9csX6.SelectedCells[0].RowIndex;
-            ImmunizationView immunizationView = (ImmunizationView)this.form.CcCjc9csX6.Rows[rowIndex].DataBoundItem;
+            int rowIndex = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView immunizationView = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             bool flag = immunizationView.Paziente == null;
             if (flag)
             {
-                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form.i27jiJYaf0)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView.CodiceFiscale);
+                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form._connectionParams)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView.CodiceFiscale);
             }
             string idStr = immunizationView.Paziente.IdMw.IdStr;
             bool flag2 = string.IsNullOrWhiteSpace(idStr);
@@ -387,18 +387,18 @@ namespace VaccinationRegistry
                 int month2 = value.Month;
                 value = dateTo.Value;
                 DateTime dateTime2 = new DateTime(year2, month2, value.Day);
-                this.collector = new JNvLAemf3vmfY80FvME();
-                this.collector.AAMNG8gote(this.form.BrHjgGCiWO, this.user, dateTime, dateTime2);
+                this.collector = new VaccinationCollector();
+                this.collector.LoadData(this.form.idPatient, this.user, dateTime, dateTime2);
                 this.LoadVaccinations(this.collector);
                 // Adds rows for records flagged for deletion in the doctor's attachments. These
                 // rows have no local vaccination and are shown as pending with today's date.
-                using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.form.i27jiJYaf0))
+                using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.form._connectionParams))
                 {
                     List<string> allegatiVaccinazioni = milleDbStorage.GetAllegatiVaccinazioni(this.user.IdMw.IdStr, ((ServiceCodes.UtDosxFQ0N(540274411 ^ 1864887646 ^ 1326738337))));
                     foreach (string text in allegatiVaccinazioni)
                     {
                         JsonReference jsonReference = null;
-                        IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form.i27jiJYaf0);
+                        IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form._connectionParams);
                         Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(text, ((ServiceCodes.UtDosxFQ0N(-1906193525 ^ -1906203745))), 0, TipoAllegato.VaccinazioneEseguita);
                         bool flag2 = allegatoByID != null;
                         if (flag2)
@@ -424,7 +424,7 @@ namespace VaccinationRegistry
                         IEnumerable<JsonImmunization> enumerable = jsonReference.Data.FindAll((JsonImmunization d) => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId));
                         foreach (JsonImmunization jsonImmunization in enumerable)
                         {
-                            IPaziente patientFromId = this.form.oyUjhBrd8C().GetPatientFromId(text);
+                            IPaziente patientFromId = this.form.GetPatientAdapter().GetPatientFromId(text);
                             this.immunizations.Add(new ImmunizationView
                             {
                                 StatoImg = this.form.imageList1.Images[3],
@@ -449,11 +449,11 @@ namespace VaccinationRegistry
             {
                 // The binding source is cleared before the list is, so the grid never shows rows
                 // from the list being emptied.
-                this.form.gPIj2bHRUf.Clear();
-                this.form.gPIj2bHRUf.ResumeBinding();
+                this.form.source.Clear();
+                this.form.source.ResumeBinding();
                 this.immunizations.Clear();
-                this.form.CcCjc9csX6.DataSource = this.form.gPIj2bHRUf;
-                IPaziente patientFromId2 = this.form.oyUjhBrd8C().GetPatientFromId(this.form.BrHjgGCiWO.IdStr);
+                this.form.dgvExtractedData.DataSource = this.form.source;
+                IPaziente patientFromId2 = this.form.GetPatientAdapter().GetPatientFromId(this.form.idPatient.IdStr);
                 object variable = this.CallService(ServiceCodes.UtDosxFQ0N(-64955294 ^ -64952894), patientFromId2.CodiceFiscale, this.user.CodiceFiscale, this.user.CodiceFiscale, "");
                 // The response is a JSON string. A null or empty reply means no data, and no rows
                 // are added.
@@ -503,7 +503,7 @@ namespace VaccinationRegistry
             this.immunizations = (from ord in this.immunizations
                                   orderby ord.InErrore descending, ord.StatoVaccino == enStati.Da_aggiornare descending, ord.DaInviare descending, ord.CodiceFiscale, VaccinationRegistryExtractor.ParseVaccineDate(ord)
                                   select ord).ToList<ImmunizationView>();
-            this.form.gPIj2bHRUf.DataSource = this.immunizations;
+            this.form.source.DataSource = this.immunizations;
             this.form.btnSend.Enabled = (this.immunizations.Count > 0);
             // The three placeholders are the total, the rows already sent, and the rows still to
             // send.
@@ -531,11 +531,11 @@ namespace VaccinationRegistry
         /// </summary>
         private void LoadVaccinations(RecordCollectorBase c)
         {
-            this.form.gPIj2bHRUf.Clear();
-            this.form.gPIj2bHRUf.ResumeBinding();
+            this.form.source.Clear();
+            this.form.source.ResumeBinding();
             this.immunizations.Clear();
-            this.form.CcCjc9csX6.DataSource = this.form.gPIj2bHRUf;
-            foreach (object obj in c.G5ZNRFuar6())
+            this.form.dgvExtractedData.DataSource = this.form.source;
+            foreach (object obj in c.GetData())
             {
                 bool flag = !(obj is List<Vaccino>);
                 if (!flag)
@@ -546,7 +546,7 @@ namespace VaccinationRegistry
                         {
                             int num = 0;
                             string idStr = vaccino.IdPazienteMw.IdStr;
-                            IPaziente paziente = this.form.oyUjhBrd8C().GetPatientFromId(idStr);
+                            IPaziente paziente = this.form.GetPatientAdapter().GetPatientFromId(idStr);
                             // The cart value is a fixed-position string. Character 0 holds the
                             // pregnancy month, characters 1-3 hold one risk code, and characters
                             // 4-6 hold another, each right-trimmed. For example, "FABCDEF" gives
@@ -577,7 +577,7 @@ namespace VaccinationRegistry
                             }
                             bool flag8 = false;
                             JsonReference jsonReference = null;
-                            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form.i27jiJYaf0);
+                            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form._connectionParams);
                             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(paziente.IdMw.IdStr, ((ServiceCodes.UtDosxFQ0N(~1071291410 ^ -1071313927))), 0, TipoAllegato.VaccinazioneEseguita);
                             bool flag11 = allegatoByID != null;
                             if (flag11)
@@ -663,7 +663,7 @@ namespace VaccinationRegistry
         private string GetRiskDescription(string vaccineCode, string riskCode, string riskType)
         {
             string rischioVaccino;
-            using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.form.i27jiJYaf0))
+            using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.form._connectionParams))
             {
                 rischioVaccino = milleDbStorage.GetRischioVaccino(vaccineCode, riskCode, ((ServiceCodes.UtDosxFQ0N(1331071091 ^ 421796382 ^ 1450375687))), riskType);
             }
@@ -676,8 +676,8 @@ namespace VaccinationRegistry
         /// </summary>
         public string GetVaccineCartValue(Vaccino vaccino)
         {
-            MilleDbStorage milleDbStorage = new MilleDbStorage(this.form.i27jiJYaf0);
-            List<cart_virtual> valoreFromId = new CartVirtualAdapter(this.form.i27jiJYaf0).GetValoreFromId(milleDbStorage, ((ServiceCodes.UtDosxFQ0N(478830071 << 2 ^ 1915297704))), ((ServiceCodes.UtDosxFQ0N(871304247 ^ 871326897))), "", vaccino.Id, "");
+            MilleDbStorage milleDbStorage = new MilleDbStorage(this.form._connectionParams);
+            List<cart_virtual> valoreFromId = new CartVirtualAdapter(this.form._connectionParams).GetValoreFromId(milleDbStorage, ((ServiceCodes.UtDosxFQ0N(478830071 << 2 ^ 1915297704))), ((ServiceCodes.UtDosxFQ0N(871304247 ^ 871326897))), "", vaccino.Id, "");
             bool flag = valoreFromId.Count > 0;
             string result;
             if (flag)
@@ -715,7 +715,7 @@ namespace VaccinationRegistry
         {
             try
             {
-                this.ExtractAndShowData(new DateTime?(this.form.Fn4j8wIUSK.Value), new DateTime?(this.form.V9jjflgYj6.Value), true);
+                this.ExtractAndShowData(new DateTime?(this.form.dpDataDa.Value), new DateTime?(this.form.dpDataA.Value), true);
             }
             catch (Exception)
             {
@@ -786,7 +786,7 @@ namespace VaccinationRegistry
                                 empty4 = vaccino.Lotto;
                             }
                         }
-                        ipaziente = this.form.oyUjhBrd8C().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                        ipaziente = this.form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                         // The pregnancy month (character 0 of the cart value) is sent only for
                         // female patients. Otherwise it stays empty.
                         bool flag10 = ipaziente.Sesso == Eu.Teltaza.MilleCommons.Beans.Sesso.Femmina;
@@ -916,7 +916,7 @@ namespace VaccinationRegistry
         /// </summary>
         private void StoreImmunizationAttachment(ImmunizationView v, Vaccino vaccino, Tuple<string, string> gravNax, bool toDelete, string lotto)
         {
-            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form.i27jiJYaf0);
+            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.form._connectionParams);
             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(v.Paziente.IdMw.IdStr, ((ServiceCodes.UtDosxFQ0N(-1408363862 ^ -1408337218))), 0, TipoAllegato.VaccinazioneEseguita);
             JsonReference jsonReference = null;
             bool flag = allegatoByID != null;
@@ -1091,7 +1091,7 @@ namespace VaccinationRegistry
                 {
                     idMw = vaccino.IdMedico;
                 }
-                userFromId = ((IUserAdapter<IUser>)new UserAdapter(this.form.i27jiJYaf0)).GetUserFromId(idMw.IdStr);
+                userFromId = ((IUserAdapter<IUser>)new UserAdapter(this.form._connectionParams)).GetUserFromId(idMw.IdStr);
             }
             catch (Exception)
             {
@@ -1148,7 +1148,7 @@ namespace VaccinationRegistry
         /// </summary>
         private bool SetInformazioniVaccino(ImmunizationView v, Vaccino vaccino, string idVaccino, string info = "")
         {
-            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form.i27jiJYaf0);
+            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form._connectionParams);
             string motivo = (vaccino.MotivoVaccinazione.Count > 0) ? vaccino.MotivoVaccinazione[0].Split(new char[]
             {
                 '|'
@@ -1188,7 +1188,7 @@ namespace VaccinationRegistry
                     {
                         string text = ((ServiceCodes.UtDosxFQ0N(1804683191 ^ 1804666169)));
                         List<string> list = new List<string>();
-                        string text2 = ((ServiceCodes.UtDosxFQ0N(-977376048 ^ -977392882))) + this.user.Cognome + ((ServiceCodes.UtDosxFQ0N(unchecked(-(104718829)) ^ -104723289))) + this.user.Nome + ((ServiceCodes.UtDosxFQ0N(527565363 ^ 527583829))) + this.form.Fn4j8wIUSK.Value.ToShortDateString() + ((ServiceCodes.UtDosxFQ0N(-2019001731 ^ -2019020071))) + this.form.V9jjflgYj6.Value.ToShortDateString() + ((ServiceCodes.UtDosxFQ0N(-1408363862 ^ -1408345574))) + DateTime.Now.ToShortDateString() + ((ServiceCodes.UtDosxFQ0N(unchecked(-(884396379)) ^ -884382083)));
+                        string text2 = ((ServiceCodes.UtDosxFQ0N(-977376048 ^ -977392882))) + this.user.Cognome + ((ServiceCodes.UtDosxFQ0N(unchecked(-(104718829)) ^ -104723289))) + this.user.Nome + ((ServiceCodes.UtDosxFQ0N(527565363 ^ 527583829))) + this.form.dpDataDa.Value.ToShortDateString() + ((ServiceCodes.UtDosxFQ0N(-2019001731 ^ -2019020071))) + this.form.dpDataA.Value.ToShortDateString() + ((ServiceCodes.UtDosxFQ0N(-1408363862 ^ -1408345574))) + DateTime.Now.ToShortDateString() + ((ServiceCodes.UtDosxFQ0N(unchecked(-(884396379)) ^ -884382083)));
                         foreach (ImmunizationView immunizationView in this.immunizations)
                         {
                             string empty3;
@@ -1335,11 +1335,11 @@ namespace VaccinationRegistry
         /// </summary>
         public void GridCellClick(int columnIndex)
         {
-            bool flag = this.form.CcCjc9csX6.Columns[columnIndex].Name.ToLower() == ((ServiceCodes.UtDosxFQ0N(1262166478 >> 3 ^ 157755889)));
+            bool flag = this.form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == ((ServiceCodes.UtDosxFQ0N(1262166478 >> 3 ^ 157755889)));
             if (flag)
             {
-                int rowIndex = this.form.CcCjc9csX6.SelectedCells[0].RowIndex;
-                ImmunizationView immunizationView = (ImmunizationView)this.form.CcCjc9csX6.Rows[rowIndex].DataBoundItem;
+                int rowIndex = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunizationView = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 bool flag2 = !this.form.chkEstrai.Checked;
                 if (flag2)
                 {
@@ -1356,11 +1356,11 @@ namespace VaccinationRegistry
                     TopMostMessageBox.Show(((ServiceCodes.UtDosxFQ0N(647833541 ^ 647850523))) + immunizationView.NomeVaccino + ((ServiceCodes.UtDosxFQ0N(665105018 ^ 665107660))) + immunizationView.Dato.ToUpper() + ((ServiceCodes.UtDosxFQ0N(-988154510 >> 2 ^ -247041046))), ((ServiceCodes.UtDosxFQ0N(unchecked(-1947161776 + 1528206816) ^ -418967676))));
                 }
             }
-            bool flag3 = this.form.CcCjc9csX6.Columns[columnIndex].Name.ToLower() == ((ServiceCodes.UtDosxFQ0N(758347092 ^ 758332308))) && this.form.chkEstrai.Checked;
+            bool flag3 = this.form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == ((ServiceCodes.UtDosxFQ0N(758347092 ^ 758332308))) && this.form.chkEstrai.Checked;
             if (flag3)
             {
-                int rowIndex2 = this.form.CcCjc9csX6.SelectedCells[0].RowIndex;
-                ImmunizationView immunizationView2 = (ImmunizationView)this.form.CcCjc9csX6.Rows[rowIndex2].DataBoundItem;
+                int rowIndex2 = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunizationView2 = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex2].DataBoundItem;
                 // A row without a registry id has nothing to delete remotely, so no prompt is
                 // shown.
                 bool flag4 = string.IsNullOrEmpty(immunizationView2.Id);
@@ -1372,11 +1372,11 @@ namespace VaccinationRegistry
                         bool flag6 = this.DeleteVaccination(immunizationView2);
                         if (flag6)
                         {
-                            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form.i27jiJYaf0);
+                            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.form._connectionParams);
                             bool flag7 = immunizationView2.Paziente == null;
                             if (flag7)
                             {
-                                IPaziente paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form.i27jiJYaf0)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView2.CodiceFiscale);
+                                IPaziente paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form._connectionParams)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView2.CodiceFiscale);
                                 immunizationView2.Paziente = paziente;
                             }
                             bool flag8 = immunizationView2.Vaccino == null;
@@ -1414,11 +1414,11 @@ namespace VaccinationRegistry
                             }
                         }
                         // The view object was changed in place, so the grid is redrawn to show it.
-                        this.form.CcCjc9csX6.Refresh();
+                        this.form.dgvExtractedData.Refresh();
                     }
                 }
             }
-            bool flag11 = this.form.CcCjc9csX6.Columns[columnIndex].Name.ToLower() == ((ServiceCodes.UtDosxFQ0N(-922664903 ^ -922677501)));
+            bool flag11 = this.form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == ((ServiceCodes.UtDosxFQ0N(-922664903 ^ -922677501)));
             if (flag11)
             {
                 this.OpenPatientInMillewin();
@@ -1432,17 +1432,17 @@ namespace VaccinationRegistry
         /// </summary>
         private void ConfirmPatientSelection()
         {
-            int rowIndex = this.form.CcCjc9csX6.SelectedCells[0].RowIndex;
-            ImmunizationView immunizationView = (ImmunizationView)this.form.CcCjc9csX6.Rows[rowIndex].DataBoundItem;
+            int rowIndex = this.form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView immunizationView = (ImmunizationView)this.form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             bool flagNoPatient = immunizationView.Paziente == null;
             if (flagNoPatient)
             {
-                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form.i27jiJYaf0)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView.CodiceFiscale);
+                immunizationView.Paziente = ((IPatientAdapter<IPaziente>)new PazienteAdapter(this.form._connectionParams)).GetPatientFromCF(this.user.IdMw.IdStr, immunizationView.CodiceFiscale);
             }
             bool flag = TopMostMessageBox.Show(((ServiceCodes.UtDosxFQ0N(1130737533 ^ 1130733419))) + immunizationView.Paziente.Cognome + ((ServiceCodes.UtDosxFQ0N(-881183566 ^ -881187322))) + immunizationView.Paziente.Nome + ((ServiceCodes.UtDosxFQ0N(unchecked(878758615 + 470766753) ^ 1349529380))), ((ServiceCodes.UtDosxFQ0N(-881183566 ^ -881195824))), MessageBoxButtons.YesNo) == DialogResult.Yes;
             if (flag)
             {
-                this.form.BrHjgGCiWO = immunizationView.Paziente.IdMw;
+                this.form.idPatient = immunizationView.Paziente.IdMw;
                 this.form.radioButton2.Checked = true;
                 this.form.radioButton2.Text = immunizationView.Paziente.Cognome + ((ServiceCodes.UtDosxFQ0N(523723033 ^ 523727789))) + immunizationView.Paziente.Nome;
                 this.form.btnEstrai_Click(null, null);

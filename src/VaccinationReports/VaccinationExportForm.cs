@@ -30,79 +30,79 @@ namespace VaccinationReports
             cl1.DataPropertyName = "StatoImg";
             cl1.Name = "";
             cl1.Width = 50;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
             cl1.DataPropertyName = "Data";
             cl1.Name = "Data";
             cl1.Width = 70;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewLinkColumn();
             cl1.DataPropertyName = "Nome";
             cl1.Name = "Nome";
             cl1.Width = 160;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
             cl1.DataPropertyName = "CodiceFiscale";
             cl1.Name = "CodiceFiscale";
             cl1.Width = 120;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
             cl1.DataPropertyName = "Telefono";
             cl1.Name = "Telefono";
             cl1.Width = 120;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
             cl1.DataPropertyName = "Risultato";
             cl1.Name = "Risultato";
             cl1.Width = 120;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
             cl1.DataPropertyName = "Id";
             cl1.Name = "Identificativo";
             cl1.Width = 70;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewLinkColumn();
             cl1.DataPropertyName = "IdSecondario";
             cl1.Name = "Id Online";
             cl1.Width = 130;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewLinkColumn();
             cl1.DataPropertyName = "StatoDescrizione";
             cl1.Name = "Stato";
             cl1.Width = 130;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewImageColumn();
             cl1.DataPropertyName = "pdf";
             cl1.Name = "";
             cl1.Width = 50;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewCheckBoxColumn();
             cl1.DataPropertyName = "DaInviare";
             cl1.Name = "Invia";
             cl1.Width = 70;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             cl1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
             cl1.DefaultCellStyle.ForeColor = System.Drawing.Color.Red;
             cl1.DataPropertyName = "Errore";
             cl1.Name = "Errore";
             cl1.Width = 300;
-            ReportForm.ytZ3Tp8aWM.Columns.Add(cl1);
+            ReportForm.dgvExtractedData.Columns.Add(cl1);
 
             // The default range runs from the first day of the current month to now. For example,
             // on 17 March it starts on 1 March.
-            ReportForm.AO135lGs65.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            ReportForm.Hmv3MoKc2Q.Value = DateTime.Now;
+            ReportForm.dpDataDa.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            ReportForm.dpDataA.Value = DateTime.Now;
             ReportForm.Text = "Studies for Covid-19";
 
             ReportForm.chkInfluenza.Visible = false;
@@ -121,17 +121,17 @@ namespace VaccinationReports
                 DateTime dda = new DateTime(dataDa.Value.Year, dataDa.Value.Month, dataDa.Value.Day);
                 DateTime ddA = new DateTime(dataA.Value.Year, dataA.Value.Month, dataA.Value.Day);
 
-                sQLcajrX5D = new ExtractionRequest();
-                sQLcajrX5D.LwS2IgD0Ij(ReportForm.wLF3AilvYG, d8xcZVZyuG, dda, ddA);
+                dataExtractor = new ExtractionRequest();
+                dataExtractor.LoadData(ReportForm.idPatient, practitioner, dda, ddA);
 
-                LoadRecords(sQLcajrX5D);
+                LoadRecords(dataExtractor);
 
                 //Aggiunto 16/12/2020
                 //Per le righe cancellate in database devo cancellare da online se già non è stato fatto
-                using (var mw = new MilleBridge.MilleDbStorage(ReportForm.Mvf3uQRegg))
+                using (var mw = new MilleBridge.MilleDbStorage(ReportForm._connectionParams))
                 {
                     var factory = mw.ProviderFactory;
-                    using (var conn = ReportForm.CreateConnection(factory, ReportForm.Mvf3uQRegg))
+                    using (var conn = ReportForm.CreateConnection(factory, ReportForm._connectionParams))
                     {
                         using (var cmd = conn.CreateCommand())
                         {
@@ -140,7 +140,7 @@ namespace VaccinationReports
                             // patient id. Only the latest DATACARICO per IDUnive is kept. Quotes
                             // in the doctor id are doubled so they stay inside the SQL literal.
                             cmd.CommandText = @"select IDUnive, risultato from EXA_RICHIESTE a
-                                where IDMedico='" + d8xcZVZyuG.IdMw.IdStr?.Replace("'", "''") + @"' and
+                                where IDMedico='" + practitioner.IdMw.IdStr?.Replace("'", "''") + @"' and
                                 risultato in(select valore from PARAMETRIGEN where UPPER(PARAMETRO)='COVID-19_RISULTATO_POSITIVO')
                                 AND IDUnive in(select IDAna from EXA_PROTOCOLLI where Eta is not null)
                                 AND IDPaziente<>'' and
@@ -149,7 +149,7 @@ namespace VaccinationReports
                             {
                                 while (rdr.Read())
                                 {
-                                    var jvmGetById = a2dcQWxTnf(rdr[0].ToString());
+                                    var jvmGetById = GetJsonReference(rdr[0].ToString());
                                     // Only online entries flagged ToBeDeleted become rows. A
                                     // record with none adds nothing.
                                     var jsonElements = jvmGetById.Data.FindAll(d => d.ToBeDeleted);
@@ -163,14 +163,14 @@ namespace VaccinationReports
                                         // With no patient selected, every record qualifies;
                                         // otherwise only the selected patient's records are
                                         // listed.
-                                        if (string.IsNullOrEmpty(ReportForm.wLF3AilvYG?.IdStr) || ReportForm.wLF3AilvYG.IdStr == paz)
+                                        if (string.IsNullOrEmpty(ReportForm.idPatient?.IdStr) || ReportForm.idPatient.IdStr == paz)
                                         {
-                                            var pp = ReportForm.gGA3lgU6yO().GetPatientFromId(paz);
+                                            var pp = ReportForm.GetPatientAdapter().GetPatientFromId(paz);
                                             var element = new VaccinationRow()
                                             {
                                                 StatoImg = ReportForm.imageList1.Images[3],
                                                 Data = "",
-                                                Telefono = ReportBase.HMdcqcCAm4(jsonGeneric.CustomData),
+                                                Telefono = ReportBase.GetNumbers(jsonGeneric.CustomData),
                                                 Nome = pp.Cognome + " " + pp.Nome,
                                                 CodiceFiscale = pp.CodiceFiscale,
                                                 Risultato = jsonGeneric.CheckData,
@@ -180,12 +180,12 @@ namespace VaccinationReports
                                                 DaInviare = true
                                             };
 
-                                            element.QGj8CdKw4k(ReportForm.imageList1.Images[0xe]);
-                                            element.feu8QL9LwS(false);
+                                            element.SetElimina(ReportForm.imageList1.Images[0xe]);
+                                            element.SetInErrore(false);
                                             element.Errore = jsonGeneric.Error;
                                             element.Stato = enStati.Da_eliminare;
                                             element.Paziente = pp;
-                                            lPoctbdE6F.Add(element);
+                                            list.Add(element);
 
                                             // A 410 from the online service means the entry no
                                             // longer exists there. The row is therefore passed on
@@ -194,7 +194,7 @@ namespace VaccinationReports
                                             if (jsonGeneric?.Error != null && jsonGeneric?.Error?.StartsWith("410") == true)
                                             {
                                                 element.Errore = element.Errore + " L'elemento non esiste gia in Poliba";
-                                                Q2ocXOJaLM(element, null);
+                                                AggiornaListaTestRapidiPaziente(element, null);
                                             }
                                         }
                                     }
@@ -206,14 +206,14 @@ namespace VaccinationReports
             }
             else
             {
-                ReportForm.O543Ou6Bdr.Clear();
-                ReportForm.O543Ou6Bdr.ResumeBinding();
-                lPoctbdE6F.Clear();
-                ReportForm.ytZ3Tp8aWM.DataSource = ReportForm.O543Ou6Bdr;
+                ReportForm.source.Clear();
+                ReportForm.source.ResumeBinding();
+                list.Clear();
+                ReportForm.dgvExtractedData.DataSource = ReportForm.source;
 
                 // Dates are passed as yyyy-MM-dd, and the user's fiscal code is passed for both
                 // fiscal-code arguments.
-                foreach (var lItem in (List<Dictionary<string, string>>)pNJcd4UeWk.GetStudies(dataDa.Value.ToString("yyyy-MM-dd"), dataA.Value.ToString("yyyy-MM-dd"), d8xcZVZyuG.CodiceFiscale, d8xcZVZyuG.CodiceFiscale))
+                foreach (var lItem in (List<Dictionary<string, string>>)servizi.GetStudies(dataDa.Value.ToString("yyyy-MM-dd"), dataA.Value.ToString("yyyy-MM-dd"), practitioner.CodiceFiscale, practitioner.CodiceFiscale))
                 {
                     try
                     {
@@ -228,7 +228,7 @@ namespace VaccinationReports
                             Data = lItem["AccessionedTimeframeStart"],
                             Nome = lItem["PatientLastName"].Trim() + " " + lItem["PatientFirstName"].Trim(),
                             CodiceFiscale = lItem["FiscalCode"],
-                            Telefono = ReportBase.HMdcqcCAm4(lItem["ForwardingPhone"]),
+                            Telefono = ReportBase.GetNumbers(lItem["ForwardingPhone"]),
                             Risultato = lItem["CovidResult"],
                             Id = lItem["OrderRegionProvince"],
                             pdf = ReportForm.imageList1.Images[0x10],
@@ -236,13 +236,13 @@ namespace VaccinationReports
                             DaInviare = false
                         };
 
-                        element.QGj8CdKw4k(ReportForm.imageList1.Images[0xe]);
-                        element.feu8QL9LwS(salvato);
+                        element.SetElimina(ReportForm.imageList1.Images[0xe]);
+                        element.SetInErrore(salvato);
                         element.Errore = "";
                         element.Stato = enStati.Inviato;
-                        element.SYJ8vadCq3(null);
+                        element.SetObject(null);
                         element.Paziente = null;
-                        lPoctbdE6F.Add(element);
+                        list.Add(element);
                     }
                     catch (Exception ex)
                     {
@@ -250,15 +250,15 @@ namespace VaccinationReports
                 }
             }
 
-            // Sorted by u2c8nQdf7f descending, then rows to send first, then by name. The sort
+            // Sorted by GetInErrore descending, then rows to send first, then by name. The sort
             // builds a new list, so the binding source must be pointed at it afterwards.
-            lPoctbdE6F = lPoctbdE6F.OrderByDescending(ord => ord.u2c8nQdf7f()).ThenByDescending(ord => ord.DaInviare).ThenBy(ord => ord.Nome).ToList();
-            ReportForm.O543Ou6Bdr.DataSource = lPoctbdE6F;
+            list = list.OrderByDescending(ord => ord.GetInErrore()).ThenByDescending(ord => ord.DaInviare).ThenBy(ord => ord.Nome).ToList();
+            ReportForm.source.DataSource = list;
 
             // Send and print are enabled only when at least one row was loaded.
-            ReportForm.btnSend.Enabled = lPoctbdE6F.Count > 0;
-            ReportForm.lblTotali.Text = "Totali: " + lPoctbdE6F.Count().ToString();
-            ReportForm.btnStampa.Enabled = lPoctbdE6F.Count > 0;
+            ReportForm.btnSend.Enabled = list.Count > 0;
+            ReportForm.lblTotali.Text = "Totali: " + list.Count().ToString();
+            ReportForm.btnStampa.Enabled = list.Count > 0;
         }
 
         internal override void LoadRecords(RecordSource source)
@@ -267,12 +267,12 @@ namespace VaccinationReports
 
             // The binding source and the row list are emptied before refilling, so rows from a
             // previous extraction are not kept.
-            ReportForm.O543Ou6Bdr.Clear();
-            ReportForm.O543Ou6Bdr.ResumeBinding();
-            lPoctbdE6F.Clear();
-            ReportForm.ytZ3Tp8aWM.DataSource = ReportForm.O543Ou6Bdr;
+            ReportForm.source.Clear();
+            ReportForm.source.ResumeBinding();
+            list.Clear();
+            ReportForm.dgvExtractedData.DataSource = ReportForm.source;
 
-            foreach (var res in source.knX2RNuGNm())
+            foreach (var res in source.GetData())
             {
                 if (res is List<Beans.Accertamento>)
                 {
@@ -293,9 +293,9 @@ namespace VaccinationReports
                                     // i is reset to 0, so a pending row always uses image 0.
                                     i = 0;
 
-                                    pp = ReportForm.gGA3lgU6yO().GetPatientFromId(acc.IdPazienteMw.IdStr);
+                                    pp = ReportForm.GetPatientAdapter().GetPatientFromId(acc.IdPazienteMw.IdStr);
 
-                                    var jvmja = a2dcQWxTnf(acc.IdPazienteMw.IdStr);
+                                    var jvmja = GetJsonReference(acc.IdPazienteMw.IdStr);
                                     // When several online entries share this MwId, the last one is
                                     // used.
                                     var jnn = jvmja?.Data?.LastOrDefault(d => d.MwId == acc.Id);
@@ -309,7 +309,7 @@ namespace VaccinationReports
                                         Data = acc.DataRegistrazione.Value.ToString("dd/MM/yyyy"),
                                         Nome = pp.Cognome.Trim() + " - " + pp.Nome.Trim(),
                                         CodiceFiscale = pp.CodiceFiscale,
-                                        Telefono = stL == enStati.Inviato ? ReportBase.HMdcqcCAm4(jnn?.CustomData) : ReportBase.HMdcqcCAm4(pp.Telefono),
+                                        Telefono = stL == enStati.Inviato ? ReportBase.GetNumbers(jnn?.CustomData) : ReportBase.GetNumbers(pp.Telefono),
                                         Risultato = acc.CodiceMwRisultatoFuoriNorma == "3" ? "Positivo" : "Negativo",
                                         Id = jnn?.Id,
                                         IdSecondario = jnn?.IdCustom,
@@ -318,16 +318,16 @@ namespace VaccinationReports
                                         DaInviare = (string.IsNullOrEmpty(jnn?.Id) || string.IsNullOrEmpty(jnn?.IdCustom) || stL == enStati.Da_aggiornare) && (jnn?.Deleted == false || jnn == null)
                                     };
 
-                                    element.QGj8CdKw4k(ReportForm.imageList1.Images[0xe]);
-                                    element.feu8QL9LwS(tCtrl);
+                                    element.SetElimina(ReportForm.imageList1.Images[0xe]);
+                                    element.SetInErrore(tCtrl);
                                     // The online error is shown only when IdCustom is empty or
                                     // equals that specific value; otherwise the error column is
                                     // blank.
                                     element.Errore = string.IsNullOrEmpty(jnn?.IdCustom) || jnn?.IdCustom == "13451234" ? jnn?.Error : "";
                                     element.Stato = stL;
-                                    element.SYJ8vadCq3(acc);
+                                    element.SetObject(acc);
                                     element.Paziente = pp;
-                                    lPoctbdE6F.Add(element);
+                                    list.Add(element);
                                 }
                                 catch (Exception ex)
                                 {
@@ -355,15 +355,15 @@ namespace VaccinationReports
             // false.
             var Res = base.Send();
 
-            var AllRep = new MilleBridge.Adapter.AllegatiAdapter(ReportForm.Mvf3uQRegg);
+            var AllRep = new MilleBridge.Adapter.AllegatiAdapter(ReportForm._connectionParams);
 
             // Only rows already in Inviato state that are still flagged go through this path. Rows
             // with an IdSecondario are skipped below, so a row is not sent twice.
-            foreach (var o in lPoctbdE6F.FindAll(l => (l.Stato == enStati.Inviato && l.DaInviare)))
+            foreach (var o in list.FindAll(l => (l.Stato == enStati.Inviato && l.DaInviare)))
             {
                 if (string.IsNullOrEmpty(o.IdSecondario))
                 {
-                    var o1 = (Beans.Accertamento)o.vHA8eiEB9K();
+                    var o1 = (Beans.Accertamento)o.GetObject();
 
                     try
                     {
@@ -403,7 +403,7 @@ namespace VaccinationReports
                             if (c == "-")
                             {
                                 o.IdSecondario = "Da Eliminare";
-                                o.feu8QL9LwS(false);
+                                o.SetInErrore(false);
                                 o.Errore = "Risultati non trovati";
                             }
                             else
@@ -419,16 +419,16 @@ namespace VaccinationReports
                                 // For example, a code ending in "3" gives value 3. A non-digit
                                 // last character throws and is handled by the catch.
                                 var b = new IO.Swagger.Model.AntigeniciInput(
-                                         (IO.Swagger.Model.AntigeniciInput.AslOperatoreEnum)Convert.ToInt32(((Beans.IPdsUser)d8xcZVZyuG).CodiceAsl.Substring(((Beans.IPdsUser)d8xcZVZyuG).CodiceAsl.Length - 1)),
+                                         (IO.Swagger.Model.AntigeniciInput.AslOperatoreEnum)Convert.ToInt32(((Beans.IPdsUser)practitioner).CodiceAsl.Substring(((Beans.IPdsUser)practitioner).CodiceAsl.Length - 1)),
                                          null,
                                          o.Paziente.CodiceFiscale,
-                                         ((Beans.IPdsUser)d8xcZVZyuG).CodiceFiscale,
+                                         ((Beans.IPdsUser)practitioner).CodiceFiscale,
                                          null,
                                          o.Data,
                                          t.Replace("/", "-"),
                                          null,
                                          null,
-                                         ((Beans.IPdsUser)d8xcZVZyuG).CodiceFiscale,
+                                         ((Beans.IPdsUser)practitioner).CodiceFiscale,
                                          null,
                                          null,
                                          o.Id,
@@ -451,7 +451,7 @@ namespace VaccinationReports
                                 // The service's returned message is stored as the online id. Once
                                 // it is set, later sends skip this row.
                                 o.IdSecondario = Result.Message;
-                                o.feu8QL9LwS(false);
+                                o.SetInErrore(false);
                                 o.Errore = "";
                             }
                         }
@@ -470,13 +470,13 @@ namespace VaccinationReports
                         { o.Errore = "Record già esistente"; }
                         else
                         { o.Errore = "Errore Nell'invio"; }
-                        o.feu8QL9LwS(true);
+                        o.SetInErrore(true);
                         Res = false;
                     }
 
                     // Runs for every processed row, whether it succeeded, failed or was marked
                     // Eliminato.
-                    Q2ocXOJaLM(o, o1);
+                    AggiornaListaTestRapidiPaziente(o, o1);
                 }
             }
 
@@ -488,10 +488,10 @@ namespace VaccinationReports
         {
             try
             {
-                using (var mw = new MilleBridge.MilleDbStorage(ReportForm.Mvf3uQRegg))
+                using (var mw = new MilleBridge.MilleDbStorage(ReportForm._connectionParams))
                 {
                     var factory = mw.ProviderFactory;
-                    using (var conn = ReportForm.CreateConnection(factory, ReportForm.Mvf3uQRegg))
+                    using (var conn = ReportForm.CreateConnection(factory, ReportForm._connectionParams))
                     {
                         using (var cmd = conn.CreateCommand())
                         {

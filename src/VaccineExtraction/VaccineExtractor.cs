@@ -51,7 +51,7 @@ namespace VaccineExtraction
 		{
 			this.user = user;
 			this.form = form;
-			patientAdapter = new PazienteAdapter(this.form.GhCldx76Zj);
+			patientAdapter = new PazienteAdapter(this.form._connectionParams);
 			try
 			{
 				accessToken = GetAccessToken();
@@ -120,52 +120,52 @@ namespace VaccineExtraction
 			dataGridViewColumn.DataPropertyName = "nome";
 			dataGridViewColumn.Name = "NomeCognome";
 			dataGridViewColumn.Width = 240;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "nomeProgramma";
 			dataGridViewColumn.Name = "Programma";
 			dataGridViewColumn.Width = 120;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "nomeScreening";
 			dataGridViewColumn.Name = "Screening";
 			dataGridViewColumn.Width = 300;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "stato";
 			dataGridViewColumn.Name = "Stato";
 			dataGridViewColumn.Width = 120;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "dataCreazione";
 			dataGridViewColumn.Name = "Creazione";
 			dataGridViewColumn.Width = 120;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "dataSottoscrizione";
 			dataGridViewColumn.Name = "Attiva";
 			dataGridViewColumn.Width = 180;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "dataScadenza";
 			dataGridViewColumn.Name = "Fine";
 			dataGridViewColumn.Width = 180;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = "efferenza";
 			dataGridViewColumn.Name = "E";
 			dataGridViewColumn.Width = 40;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewImageColumn();
 			dataGridViewColumn.DataPropertyName = "pdfDownloadUrl";
 			dataGridViewColumn.Name = "ic1";
 			dataGridViewColumn.Width = 50;
-			form.h1yliQlVgd.Columns.Add(dataGridViewColumn);
-			form.h1yliQlVgd.CellDoubleClick += OnCellDoubleClick;
-			form.h1yliQlVgd.CellFormatting += OnCellFormatting;
+			form.dgvExtractedData.Columns.Add(dataGridViewColumn);
+			form.dgvExtractedData.CellDoubleClick += OnCellDoubleClick;
+			form.dgvExtractedData.CellFormatting += OnCellFormatting;
 			form.FormClosed += OnFormClosed;
-			form.GSylpbdxXO.Visible = false;
-			form.a4kl55C1OR.Visible = false;
+			form.dpDataDa.Visible = false;
+			form.dpDataA.Visible = false;
 			form.lDataDa.Visible = false;
 			form.lblAl.Visible = false;
 			form.lblVaccino.Visible = false;
@@ -176,8 +176,8 @@ namespace VaccineExtraction
 			form.chkCovid.Visible = false;
 			form.chkInfluenza.Visible = false;
 			form.chkPneumo.Visible = false;
-			form.h1yliQlVgd.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-			form.h1yliQlVgd.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+			form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+			form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
 			form.msgError = "Nessun programma di screening disponibile";
 			form.chkEstrai.Visible = false;
 			form.lblTotali.Text = "Totale screening: 0";
@@ -188,7 +188,7 @@ namespace VaccineExtraction
 
 		private void OnCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
 		{
-			if (form.h1yliQlVgd.Columns[e.ColumnIndex].Name == "ic1")
+			if (form.dgvExtractedData.Columns[e.ColumnIndex].Name == "ic1")
 			{
 				e.Value = form.imageList1.Images[12];
 			}
@@ -248,11 +248,11 @@ namespace VaccineExtraction
 
 		private void CheckPatientAssociation()
 		{
-			int rowIndex = form.h1yliQlVgd.SelectedCells[0].RowIndex;
-			ContactsView contactsView = (ContactsView)form.h1yliQlVgd.Rows[rowIndex].DataBoundItem;
+			int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+			ContactsView contactsView = (ContactsView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 			if (contactsView.Paziente == null)
 			{
-				IPaziente patientFromCF = new PazienteAdapter(form.GhCldx76Zj).GetPatientFromCF(user.IdMw.IdStr, contactsView.CodiceFiscale);
+				IPaziente patientFromCF = new PazienteAdapter(form._connectionParams).GetPatientFromCF(user.IdMw.IdStr, contactsView.CodiceFiscale);
 				contactsView.Paziente = patientFromCF;
 			}
 			if (string.IsNullOrWhiteSpace(contactsView.Paziente.IdMw.IdStr))
@@ -276,10 +276,10 @@ namespace VaccineExtraction
 
 		public void ExtractAndShowData(DateTime? fromDate, DateTime? toDate, bool reload = true)
 		{
-			form.FFyl24ferS.Clear();
-			form.FFyl24ferS.ResumeBinding();
+			form.source.Clear();
+			form.source.ResumeBinding();
 			schede.Clear();
-			form.h1yliQlVgd.DataSource = form.FFyl24ferS;
+			form.dgvExtractedData.DataSource = form.source;
 			string cf = ((IPdsUser)user).CodiceFiscale;
 			string codiceFiscale = cf;
 			string text = FetchSchedeJson(codiceFiscale);
@@ -289,9 +289,9 @@ namespace VaccineExtraction
 				{
 					NullValueHandling = NullValueHandling.Ignore
 				});
-				if (form.iOfl3cxhln != null)
+				if (form.idPatient != null)
 				{
-					IPaziente p = form.sd2lkD2vB5().GetPatientFromId(form.iOfl3cxhln.IdStr);
+					IPaziente p = form.GetPatientAdapter().GetPatientFromId(form.idPatient.IdStr);
 					schede = schede.FindAll((Scheda s) => s.idAssistito == p.CodiceFiscale);
 				}
 				foreach (Scheda item in schede)
@@ -307,7 +307,7 @@ namespace VaccineExtraction
 				}
 			}
 			schede = schede.OrderBy((Scheda ord) => ord.nome).ToList();
-			form.FFyl24ferS.DataSource = schede;
+			form.source.DataSource = schede;
 			form.btnSend.Enabled = schede.Count() > 0;
 			form.lblTotali.Text = "Totale screening: " + schede.Count();
 			form.btnStampa.Enabled = schede.Count() > 0;
@@ -368,16 +368,16 @@ namespace VaccineExtraction
 
 		public void GridCellClick(int columnIndex)
 		{
-			if (form.h1yliQlVgd.Columns[columnIndex].Name.ToLower() == "ic1")
+			if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == "ic1")
 			{
 				try
 				{
 					Cursor.Current = Cursors.WaitCursor;
-					bool flag = form.h1yliQlVgd.CurrentRow.Cells["Programma"].Value.ToString()
+					bool flag = form.dgvExtractedData.CurrentRow.Cells["Programma"].Value.ToString()
 						.Contains("Pneumococcica");
-					string text = form.h1yliQlVgd.CurrentRow.Cells["idGruppoVaccinale"].Value.ToString();
-					string text2 = form.h1yliQlVgd.CurrentRow.Cells["idProgramma"].Value.ToString();
-					byte[] array = RicevutaArruolamento(((IPdsUser)form.dBIlRvFATo).CodiceFiscale, text, "OPEN_WIPP_TEST", text2, flag);
+					string text = form.dgvExtractedData.CurrentRow.Cells["idGruppoVaccinale"].Value.ToString();
+					string text2 = form.dgvExtractedData.CurrentRow.Cells["idProgramma"].Value.ToString();
+					byte[] array = RicevutaArruolamento(((IPdsUser)form.practitioner).CodiceFiscale, text, "OPEN_WIPP_TEST", text2, flag);
 					string text3 = Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
 					File.WriteAllBytes(text3, array);
 					Process.Start(text3);
@@ -751,11 +751,11 @@ namespace VaccineExtraction
 
 		private void FilterBySelectedPatient()
 		{
-			int rowIndex = form.h1yliQlVgd.SelectedCells[0].RowIndex;
-			ContactsView contactsView = (ContactsView)form.h1yliQlVgd.Rows[rowIndex].DataBoundItem;
+			int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+			ContactsView contactsView = (ContactsView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
 			if (TopMostMessageBox.Show("Filtrare gli screening solo per il paziente " + contactsView.Nome + "?", form.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
 			{
-				form.iOfl3cxhln = new IdMwPatient(contactsView.PatientId);
+				form.idPatient = new IdMwPatient(contactsView.PatientId);
 				form.radioButton2.Checked = true;
 				form.radioButton2.Text = contactsView.Nome ?? "";
 				form.btnEstrai_Click(null, null);

@@ -92,7 +92,7 @@ namespace App.Patients {
                                 try {
 
                                     var paziente = new PatientRecord();
-                                    paziente.ymg4vlSqJo(new Beans.IdMwPatient(rdr[StringDecoder.SYvikylVfA(256615728 ^ 256613176)].ToString()));
+                                    paziente.SetIdMw(new Beans.IdMwPatient(rdr[StringDecoder.SYvikylVfA(256615728 ^ 256613176)].ToString()));
                                     paziente.Nome = rdr[StringDecoder.SYvikylVfA(1288099149 ^ 1288096897)].ToString();
                                     paziente.Cognome = rdr[StringDecoder.SYvikylVfA(-521417394 ^ 1507552355 ^ -1188021969)].ToString();
                                     paziente.CodiceFiscale = rdr[StringDecoder.SYvikylVfA(-1058738727 >> 5 ^ -33046662)].ToString();

@@ -23,7 +23,7 @@ namespace App.Vaccinations
       dynamic result = null;
       try
       {
-        result = ((dynamic)extractorInstance).tVFhtjREfxirQeE5If.DeterminaEsitoVaccinata(
+        result = ((dynamic)extractorInstance).Service.DeterminaEsitoVaccinata(
           view.Id,
           flag,
           secondValue,
@@ -58,7 +58,7 @@ namespace App.Vaccinations
       // Stato is read.
       if (result?.Esito != null && result.Esito.Stato == StringTable.StringDecoder.Resolve(638761080 ^ 638758594))
       {
-        IVaccinoAdapter<Beans.Vaccino> vaccinoAdapter = new VaccinoAdapter(extractorForm.ym53XN081Y);
+        IVaccinoAdapter<Beans.Vaccino> vaccinoAdapter = new VaccinoAdapter(extractorForm._connectionParams);
         // Only the first reason is used, and only the text before the first '|'; with no reasons
         // an empty string is sent.
         string motivo_ass = vaccine.MotivoVaccinazione.Count > 0

@@ -20,7 +20,7 @@ namespace Immunization.Extraction
     partial class ImmunizationExtractor : IExtractor
     {
         /// <summary>
-        /// Sends one vaccination to the registry. An accepted reply is handed to b8jgRB1aw9, whose
+        /// Sends one vaccination to the registry. An accepted reply is handed to SetInformazioniVaccino, whose
         /// result is returned. Any other outcome, including an exception, returns false with the
         /// row flagged in error and marked to be sent again.
         /// </summary>
@@ -50,7 +50,7 @@ namespace Immunization.Extraction
                 // Dashes are stripped from both dates, e.g. "2021-03-15" becomes "20210315".
                 // PregressoCovid "N" is sent as "0" and other values as they are. A null Luogo
                 // counts as 0. A null LottoScadenza is sent as the default DateTime.
-                response = dynamicContext.b2DTpS4QcW(a.Id, c?.Replace("-", ""), d?.Replace("-", ""), (b.PregressoCovid == "N" ? "0" : b.PregressoCovid), e, ((b.Luogo ?? 0) == Beans.LuogoEsecuzioneVaccino.ALTRA_REGIONE ? "false" : ""), VaccineCodeMapOne[b.SitoInoculo], VaccineCodeMapTwo[b.ViaDiSomministrazione], p, tamponeDate, ((Beans.Interface.IPazienteBase)l).CodiceFiscale, b.LottoScadenza ?? new System.DateTime(), codAmm, b.CodiceCodifa, extractorForm.username, extractorForm.password);
+                response = dynamicContext.ModificaVaccinazioneCore(a.Id, c?.Replace("-", ""), d?.Replace("-", ""), (b.PregressoCovid == "N" ? "0" : b.PregressoCovid), e, ((b.Luogo ?? 0) == Beans.LuogoEsecuzioneVaccino.ALTRA_REGIONE ? "false" : ""), VaccineCodeMapOne[b.SitoInoculo], VaccineCodeMapTwo[b.ViaDiSomministrazione], p, tamponeDate, ((Beans.Interface.IPazienteBase)l).CodiceFiscale, b.LottoScadenza ?? new System.DateTime(), codAmm, b.CodiceCodifa, extractorForm.username, extractorForm.password);
             }
             catch (Exception ev)
             {
@@ -61,7 +61,7 @@ namespace Immunization.Extraction
             // Only a non-empty reply without the validation marker counts as accepted.
             if (!string.IsNullOrEmpty(response) && !((string)response).Contains("Parametro Validazione non permesso"))
             {
-                return b8jgRB1aw9(a, b, response);
+                return SetInformazioniVaccino(a, b, response);
             }
             // The "MilleExtractor:" prefix is removed so the row shows only the registry's text.
             string err = ((string)response)?.Replace("MilleExtractor:", "");
@@ -82,10 +82,10 @@ namespace Immunization.Extraction
         /// </summary>
         public void GridCellClick(int a)
         {
-            if (extractorForm.d89QZ1hgC9.Columns[a].Name.ToLower() == "dettaglio")
+            if (extractorForm.dgvExtractedData.Columns[a].Name.ToLower() == "dettaglio")
             {
-                int b = extractorForm.d89QZ1hgC9.SelectedCells[0].RowIndex;
-                ImmunizationView c = (ImmunizationView)extractorForm.d89QZ1hgC9.Rows[b].DataBoundItem;
+                int b = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView c = (ImmunizationView)extractorForm.dgvExtractedData.Rows[b].DataBoundItem;
                 if (!extractorForm.chkEstrai.Checked)
                 {
                     TopMostMessageBox.Show("Vaccino: " + c.Vaccino.Nome + "\nCodice Vaccino: " + c.Vaccino.CodiceCodifa + "\nDose: " + c.Dato.ToUpper()
@@ -99,10 +99,10 @@ namespace Immunization.Extraction
             }
             // With chkEstrai checked, the detail box above is shown first and this confirmation
             // follows it.
-            if (extractorForm.d89QZ1hgC9.Columns[a].Name.ToLower() == "dettaglio" && extractorForm.chkEstrai.Checked)
+            if (extractorForm.dgvExtractedData.Columns[a].Name.ToLower() == "dettaglio" && extractorForm.chkEstrai.Checked)
             {
-                int c = extractorForm.d89QZ1hgC9.SelectedCells[0].RowIndex;
-                ImmunizationView immunization = (ImmunizationView)extractorForm.d89QZ1hgC9.Rows[c].DataBoundItem;
+                int c = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunization = (ImmunizationView)extractorForm.dgvExtractedData.Rows[c].DataBoundItem;
                 // Rows without an Id are ignored.
                 if (String.IsNullOrEmpty(immunization.Id))
                 {
@@ -116,10 +116,10 @@ namespace Immunization.Extraction
                     // succeeds. The grid is refreshed either way.
                     if (TryMarkEliminated(immunization))
                     {
-                        MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vz = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.EBdQ1ujq3U);
+                        MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vz = new MilleBridge.Adapter.VaccinoAdapter(extractorForm._connectionParams);
                         if (immunization.Paziente == null)
                         {
-                            Beans.IPaziente szu = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.EBdQ1ujq3U)).GetPatientFromCF(currentUser.IdMw.IdStr, immunization.CodiceFiscale);
+                            Beans.IPaziente szu = ((MilleBridge.Adapter.Interface.IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm._connectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, immunization.CodiceFiscale);
                             immunization.Paziente = szu;
                         }
                         if (immunization.Vaccino == null)
@@ -170,10 +170,10 @@ namespace Immunization.Extraction
                         {
                         }
                     }
-                    extractorForm.d89QZ1hgC9.Refresh();
+                    extractorForm.dgvExtractedData.Refresh();
                 }
             }
-            if (extractorForm.d89QZ1hgC9.Columns[a].Name.ToLower() == "cf")
+            if (extractorForm.dgvExtractedData.Columns[a].Name.ToLower() == "cf")
             {
                 OpenSelectedPatient();
             }
@@ -181,13 +181,13 @@ namespace Immunization.Extraction
 
         private void SelectPatientForExtraction()
         {
-            int a = extractorForm.d89QZ1hgC9.SelectedCells[0].RowIndex;
-            ImmunizationView b = (ImmunizationView)extractorForm.d89QZ1hgC9.Rows[a].DataBoundItem;
+            int a = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+            ImmunizationView b = (ImmunizationView)extractorForm.dgvExtractedData.Rows[a].DataBoundItem;
             if (TopMostMessageBox.Show("Vuoi estrarre le vaccinazioni del paziente " + ((Beans.Interface.IPazienteBase)b.Paziente).Cognome + " " + ((Beans.Interface.IPazienteBase)b.Paziente).Nome + "?",
                 "Conferma", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 // The patient id and radio button are set before the extraction is started.
-                extractorForm.sWyQ2Y7mcr = ((Beans.Interface.IPazienteBase)b.Paziente).IdMw;
+                extractorForm.idPatient = ((Beans.Interface.IPazienteBase)b.Paziente).IdMw;
                 extractorForm.radioButton2.Checked = true;
                 extractorForm.radioButton2.Text = ((Beans.Interface.IPazienteBase)b.Paziente).Cognome + " " + ((Beans.Interface.IPazienteBase)b.Paziente).Nome;
                 extractorForm.btnEstrai_Click(null, null);

@@ -32,7 +32,7 @@ namespace Immunization.Extraction
 
                 // A failed lookup leaves mw1 null, so the later mw1.IdMw access throws inside the
                 // insert try block and the row is marked as an error.
-                mw1 = ((MilleBridge.Adapter.Interface.IUserAdapter<Beans.IUser>)new MilleBridge.Adapter.UserAdapter(extractorForm.EBdQ1ujq3U)).GetUserFromId(mw.IdStr);
+                mw1 = ((MilleBridge.Adapter.Interface.IUserAdapter<Beans.IUser>)new MilleBridge.Adapter.UserAdapter(extractorForm._connectionParams)).GetUserFromId(mw.IdStr);
 
             }
 
@@ -109,7 +109,7 @@ namespace Immunization.Extraction
 
         private bool SetInformazioniVaccino(ImmunizationView v, Beans.Vaccino vaccino, string idVaccino)
         {
-            MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> adapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.EBdQ1ujq3U);
+            MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> adapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm._connectionParams);
             // Only the part before the first '|' of the first reason is stored; no reasons gives
             // an empty string.
             var motivazione = vaccino.MotivoVaccinazione.Count > 0 ? vaccino.MotivoVaccinazione[0].Split('|')[0] : "";

@@ -37,7 +37,7 @@ namespace Immunization.Extraction
                 {
                     string pageHeader=StringTable.StringDecoder.sSH5BmdGME(-510528081 ^ -626273262 ^ 993682227);
                     List<string> headers=new List<string>();
-                    string reportInfo=StringTable.StringDecoder.sSH5BmdGME(-1532300214 ^ -1532316780) + ((Beans.IPdsUser)currentUser).Cognome + StringTable.StringDecoder.sSH5BmdGME(1899132466 ^ 1899127942) + ((Beans.IPdsUser)currentUser).Nome + StringTable.StringDecoder.sSH5BmdGME(~1630092244 ^ -1630106547) + extractorForm.jKFQOidQr1.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(-870248848 ^ -870234412) + extractorForm.kkEQemRDRe.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(1899132466 ^ 1899118210) + System.DateTime.Now.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(1563656691 ^ 1563674923);
+                    string reportInfo=StringTable.StringDecoder.sSH5BmdGME(-1532300214 ^ -1532316780) + ((Beans.IPdsUser)currentUser).Cognome + StringTable.StringDecoder.sSH5BmdGME(1899132466 ^ 1899127942) + ((Beans.IPdsUser)currentUser).Nome + StringTable.StringDecoder.sSH5BmdGME(~1630092244 ^ -1630106547) + extractorForm.dpDataDa.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(-870248848 ^ -870234412) + extractorForm.dpDataA.Value.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(1899132466 ^ 1899118210) + System.DateTime.Now.ToShortDateString() + StringTable.StringDecoder.sSH5BmdGME(1563656691 ^ 1563674923);
                     string rows,footer;
                     foreach(MilleExtractor.ImmunizationView v in immunizations)
                     {

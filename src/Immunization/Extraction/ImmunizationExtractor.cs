@@ -97,75 +97,75 @@ namespace Immunization.Extraction
             c0.DataPropertyName = "imgAlert";
             c0.Name = "";
             c0.Width = 50;
-            extractorForm.d89QZ1hgC9.Columns.Add(c0);
+            extractorForm.dgvExtractedData.Columns.Add(c0);
 
             DataGridViewColumn c1 = new DataGridViewTextBoxColumn();
             c1.DataPropertyName = "ScadenzaVaccino";
             c1.Name = "Data esecuzione";
             c1.Width = 70;
-            extractorForm.d89QZ1hgC9.Columns.Add(c1);
+            extractorForm.dgvExtractedData.Columns.Add(c1);
 
             DataGridViewColumn c2 = new DataGridViewLinkColumn();
             c2.DataPropertyName = "Cognome";
             c2.Name = "Campagna";
             c2.Width = 160;
-            extractorForm.d89QZ1hgC9.Columns.Add(c2);
+            extractorForm.dgvExtractedData.Columns.Add(c2);
 
             DataGridViewColumn c3 = new DataGridViewTextBoxColumn();
             c3.DataPropertyName = "Vaccinazioni";
             c3.Name = "Tipo vaccino";
             c3.Width = 120;
-            extractorForm.d89QZ1hgC9.Columns.Add(c3);
+            extractorForm.dgvExtractedData.Columns.Add(c3);
 
             DataGridViewColumn c4 = new DataGridViewTextBoxColumn();
             c4.DataPropertyName = "Stato";
             c4.Name = "Dose";
             c4.Width = 430;
-            extractorForm.d89QZ1hgC9.Columns.Add(c4);
+            extractorForm.dgvExtractedData.Columns.Add(c4);
 
             DataGridViewColumn c5 = new DataGridViewTextBoxColumn();
             c5.DataPropertyName = "vaccinationID";
             c5.Name = "ID Vaccinazione";
             c5.Width = 200;
             c5.Visible = false;
-            extractorForm.d89QZ1hgC9.Columns.Add(c5);
+            extractorForm.dgvExtractedData.Columns.Add(c5);
 
             DataGridViewColumn c7 = new DataGridViewImageColumn();
             c7.DataPropertyName = "imgLoading";
             c7.Name = "Stato caricamento";
             c7.Width = 50;
-            extractorForm.d89QZ1hgC9.Columns.Add(c7);
+            extractorForm.dgvExtractedData.Columns.Add(c7);
 
             DataGridViewColumn c6 = new DataGridViewTextBoxColumn();
             c6.DataPropertyName = "Data aggiornamento";
             c6.Name = "Data aggiornamento";
             c6.Width = 70;
-            extractorForm.d89QZ1hgC9.Columns.Add(c6);
+            extractorForm.dgvExtractedData.Columns.Add(c6);
 
             DataGridViewColumn c8 = new DataGridViewLinkColumn();
             c8.DataPropertyName = "detail";
             c8.Name = "Dettaglio";
             c8.Width = 120;
-            extractorForm.d89QZ1hgC9.Columns.Add(c8);
+            extractorForm.dgvExtractedData.Columns.Add(c8);
 
             DataGridViewColumn c9 = new DataGridViewCheckBoxColumn();
             c9.DataPropertyName = "ToBeProcessed";
             c9.Name = "Processare";
             c9.Width = 70;
-            extractorForm.d89QZ1hgC9.Columns.Add(c9);
+            extractorForm.dgvExtractedData.Columns.Add(c9);
 
             DataGridViewColumn c10 = new DataGridViewTextBoxColumn();
             c10.DefaultCellStyle.ForeColor = Color.Red;
             c10.DataPropertyName = "Errore";
             c10.Name = "Errori";
             c10.Width = 450;
-            extractorForm.d89QZ1hgC9.Columns.Add(c10);
+            extractorForm.dgvExtractedData.Columns.Add(c10);
 
-            extractorForm.d89QZ1hgC9.CellDoubleClick += OnCellDoubleClick;
+            extractorForm.dgvExtractedData.CellDoubleClick += OnCellDoubleClick;
             extractorForm.FormClosed += OnFormClosed;
 
-            extractorForm.jKFQOidQr1.Value = GetDefaultStartDate();
-            extractorForm.kkEQemRDRe.Value = DateTime.Now;
+            extractorForm.dpDataDa.Value = GetDefaultStartDate();
+            extractorForm.dpDataA.Value = DateTime.Now;
             extractorForm.Text = "Generatore campagne antinfluenzali";
             extractorForm.chkZoster.Checked = false;
             extractorForm.chkCovid.Checked = false;
@@ -174,8 +174,8 @@ namespace Immunization.Extraction
             extractorForm.chkInfluenza.Visible = false;
             extractorForm.chkPneumo.Visible = false;
             extractorForm.lblVaccino.Visible = false;
-            extractorForm.d89QZ1hgC9.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            extractorForm.d89QZ1hgC9.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            extractorForm.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            extractorForm.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             // msgError is the text set for a close attempt during a run.
             extractorForm.msgError = "Esecuzione in corso della funzionalità..." + Environment.NewLine + Environment.NewLine + "Non chiudere la finestra fino al termine dell'esecuzione!";
 
@@ -258,8 +258,8 @@ namespace Immunization.Extraction
         {
             // The row comes from the first selected cell, not from the clicked cell, so this
             // expects at least one selected cell.
-            int currentRow = extractorForm.d89QZ1hgC9.SelectedCells[0].RowIndex;
-            var item = (ImmunizationView)extractorForm.d89QZ1hgC9.Rows[currentRow].DataBoundItem;
+            int currentRow = extractorForm.dgvExtractedData.SelectedCells[0].RowIndex;
+            var item = (ImmunizationView)extractorForm.dgvExtractedData.Rows[currentRow].DataBoundItem;
 
             Beans.IPaziente pazienteItem;
 
@@ -267,7 +267,7 @@ namespace Immunization.Extraction
             // item, so later double-clicks reuse it.
             if (item.Paziente == null)
             {
-                IPatientAdapter<Beans.IPaziente> adapter = new PazienteAdapter(extractorForm.EBdQ1ujq3U);
+                IPatientAdapter<Beans.IPaziente> adapter = new PazienteAdapter(extractorForm._connectionParams);
                 pazienteItem = adapter.GetPatientFromCF(currentUser.IdMw.IdStr, item.CodiceFiscale);
                 item.Paziente = pazienteItem;
             }

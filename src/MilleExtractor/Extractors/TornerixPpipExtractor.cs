@@ -78,48 +78,48 @@ namespace MilleExtractor.Extractors
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(~-1093559248 ^ 1093554477);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1254193921 ^ 1254187297);
             column.Width = 160;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(532287618 ^ 532300126);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-(1044571062)) ^ -1044558404);
             column.Width = 70;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1619992779 ^ 1620013785);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1330676502 ^ -1330696456);
             column.Width = 70;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1916903728 ^ 1916900318);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-816327910 ^ -816330420);
             column.Width = 120;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(1447851081 + -849585150) ^ 598245995);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(555888181 ^ 555908107);
             column.Width = 70;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(582221394 >> 5 ^ 18206124);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1402093563 ^ 1402105215);
             column.Width = 70;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1102524498 ^ 1102537470);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1448985912 << 5 ^ -877070932);
             column.Width = 250;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-160732181 - 372836951) ^ -533580974);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-649559067 ^ -649539293);
             column.Width = 70;
             column.Visible = true;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             column = new System.Windows.Forms.DataGridViewTextBoxColumn();
             column.DataPropertyName = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-(1554381865)) ^ -1554370431);
             column.Name = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1270543659 ^ 1270523897);
             column.Width = 500;
-            _form.XJ2KTNEe1A.Columns.Add(column);
+            _form.dgvExtractedData.Columns.Add(column);
             // Chooses the default period. Before the 5th of the month the previous month is used,
             // so services from the last days of a month can still be sent early in the next one.
             // For example, on 3 March the period is 1–28 February, or 1–29 February in a leap
@@ -148,8 +148,8 @@ namespace MilleExtractor.Extractors
                 dateTime = DateTime.Now;
                 year = dateTime.Year;
             }
-            _form.MHAKXouiTH.Value = new DateTime(year, _month, 1);
-            _form.d78KbOwPPX.Value = new DateTime(year, _month, DateTime.DaysInMonth(year, _month));
+            _form.dpDataDa.Value = new DateTime(year, _month, 1);
+            _form.dpDataA.Value = new DateTime(year, _month, DateTime.DaysInMonth(year, _month));
             _form.chkOnlyOnline.Visible = false;
             _form.lblVaccino.Visible = false;
             _form.Text = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(158713343 >> 2 ^ 39658109);
@@ -160,8 +160,8 @@ namespace MilleExtractor.Extractors
             _form.chkInfluenza.Visible = false;
             _form.chkPneumo.Visible = false;
             _form.flowLayoutPanel1.Visible = false;
-            _form.XJ2KTNEe1A.RowsDefaultCellStyle.WrapMode = System.Windows.Forms.DataGridViewTriState.True;
-            _form.XJ2KTNEe1A.AutoSizeRowsMode = System.Windows.Forms.DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            _form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = System.Windows.Forms.DataGridViewTriState.True;
+            _form.dgvExtractedData.AutoSizeRowsMode = System.Windows.Forms.DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             _form.msgError = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-(1044571062)) ^ -1044578236);
             // Hooked here so the connection is released when the user closes the window.
             _form.FormClosed += OnFormClosed;
@@ -188,13 +188,13 @@ namespace MilleExtractor.Extractors
             // A new retriever is created on every call, so an extraction never reuses results from
             // an earlier one.
             _retriever = new Rnfh87cJEHkHEK8AMwS.t2gHHNc8fuPJlcSy6rN();
-            _retriever.E4mCveSwtt(_form.NYgKUYYp7R, _user, dateFrom, dateTo);
+            _retriever.LoadData(_form.idPatient, _user, dateFrom, dateTo);
             LoadRows(_retriever);
             // Sorts by wBDlvs9lFD descending, then rows to send before the others, then by name.
             // The result is copied into a new list, so it must be bound to the data source
             // afterwards, as the next line does.
             _rows = Enumerable.ToList(Enumerable.ThenBy(Enumerable.ThenByDescending(Enumerable.OrderByDescending(_rows, ord => ord.wBDlvs9lFD()), ord => ord.DaInviare), ord => ord.Nome));
-            _form.TbZKkg97OC.DataSource = _rows;
+            _form.source.DataSource = _rows;
             // Send and print are enabled only when at least one row was found.
             _form.btnSend.Enabled = _rows.Count > 0;
             _form.lblTotali.Text = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-125053895 ^ -125075327) + _rows.Count().ToString();
@@ -224,13 +224,13 @@ namespace MilleExtractor.Extractors
         /// Rebuilds _rows from scratch. The binding source is cleared and resumed before the grid
         /// is rebound, so no old rows stay visible.
         /// </summary>
-        private void LoadRows(X0vVjjcNYCTqKDp0rgK.GZvNfacWFAuuIO5TZJP retriever)
+        private void LoadRows(X0vVjjcNYCTqKDp0rgK.IMillewinExtractor retriever)
         {
-            _form.TbZKkg97OC.Clear();
-            _form.TbZKkg97OC.ResumeBinding();
+            _form.source.Clear();
+            _form.source.ResumeBinding();
             _rows.Clear();
-            _form.XJ2KTNEe1A.DataSource = _form.TbZKkg97OC;
-            foreach (object item in retriever.COZCsdGAUW())
+            _form.dgvExtractedData.DataSource = _form.source;
+            foreach (object item in retriever.GetData())
             {
                 // Only items that are lists of PPIP are used. Anything else the retriever returns
                 // is ignored.
@@ -250,7 +250,7 @@ namespace MilleExtractor.Extractors
                     // message and no log entry, so it simply does not appear in the grid.
                     try
                     {
-                        patient = _form.qFtKcoOfjE().GetPatientFromId(((Beans.Visita)ppip).IdPaziente.IdStr);
+                        patient = _form.GetPatientAdapter().GetPatientFromId(((Beans.Visita)ppip).IdPaziente.IdStr);
                         h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK row = new h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK
                         {
                             Nome = ((Beans.Interface.IPazienteBase)patient).Cognome + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1848059706 ^ -1848063682) + ((Beans.Interface.IPazienteBase)patient).Nome
@@ -276,8 +276,8 @@ namespace MilleExtractor.Extractors
                         row.Nota = ((Beans.Visita)ppip).Nota;
                         row.Dettaglio = ppip.Stato;
                         // Keeps the source PPIP on the row. Send and BuildRequest read it back
-                        // through RYvlWyqRtm to get the ids needed to write the comment.
-                        row.S0blNyfx5v(ppip);
+                        // through GetPPIP to get the ids needed to write the comment.
+                        row.InserisciPPIP(ppip);
                         row.Paziente = patient;
                         // Every loaded row starts marked to send. BuildRequest only takes rows
                         // where DaInviare is true.
@@ -297,8 +297,8 @@ namespace MilleExtractor.Extractors
         public bool Send()
         {
             _form.msgError = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-1717758271 - -1522377448) ^ -195385945);
-            DateTime dateFrom = new DateTime(_form.MHAKXouiTH.Value.Year, _form.MHAKXouiTH.Value.Month, _form.MHAKXouiTH.Value.Day);
-            DateTime dateTo = new DateTime(_form.d78KbOwPPX.Value.Year, _form.d78KbOwPPX.Value.Month, _form.d78KbOwPPX.Value.Day);
+            DateTime dateFrom = new DateTime(_form.dpDataDa.Value.Year, _form.dpDataDa.Value.Month, _form.dpDataDa.Value.Day);
+            DateTime dateTo = new DateTime(_form.dpDataA.Value.Year, _form.dpDataA.Value.Month, _form.dpDataA.Value.Day);
             string message = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1586959100 ^ -1586972168) + Environment.NewLine + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-2073468657 ^ -2073479199);
             if (!ConfirmPeriod(dateFrom, dateTo, message))
             {
@@ -363,7 +363,7 @@ namespace MilleExtractor.Extractors
                 // the error file.
                 foreach (h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK item in _sentRows)
                 {
-                    ((IPpipPrescrAdapter<Beans.PPIP>)new PpipPrescrAdapter(_form.UNaK5SnlHx)).UpdateCommentoPPIP(((Beans.Interface.IPazienteBase)item.Paziente).IdMw, ((Beans.Visita)(Beans.PPIP)item.RYvlWyqRtm()).Id, comment);
+                    ((IPpipPrescrAdapter<Beans.PPIP>)new PpipPrescrAdapter(_form._connectionParams)).UpdateCommentoPPIP(((Beans.Interface.IPazienteBase)item.Paziente).IdMw, ((Beans.Visita)(Beans.PPIP)item.GetPPIP()).Id, comment);
                 }
             }
             catch (Exception ex2)
@@ -414,8 +414,8 @@ namespace MilleExtractor.Extractors
                 {
                     foreach (h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK item in _rows.FindAll(l => l.DaInviare))
                     {
-                        Beans.PPIP ppip = (Beans.PPIP)item.RYvlWyqRtm();
-                        ((IPpipPrescrAdapter<Beans.PPIP>)new PpipPrescrAdapter(_form.UNaK5SnlHx)).UpdateCommentoPPIP(((Beans.Visita)ppip).IdPaziente, ((Beans.Visita)ppip).Id, item.Dettaglio);
+                        Beans.PPIP ppip = (Beans.PPIP)item.GetPPIP();
+                        ((IPpipPrescrAdapter<Beans.PPIP>)new PpipPrescrAdapter(_form._connectionParams)).UpdateCommentoPPIP(((Beans.Visita)ppip).IdPaziente, ((Beans.Visita)ppip).Id, item.Dettaglio);
                     }
                     hasErrors = true;
                     return result;
@@ -449,13 +449,13 @@ namespace MilleExtractor.Extractors
                 foreach (h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK item2 in _rows.FindAll(l => l.DaInviare))
                 {
                     failed = false;
-                    Beans.PPIP ppip2 = (Beans.PPIP)item2.RYvlWyqRtm();
+                    Beans.PPIP ppip2 = (Beans.PPIP)item2.GetPPIP();
                     // Reuses the patient from the previous row while the patient id is the same,
                     // so consecutive rows of one patient need only one lookup. Rows are sorted by
                     // name, which keeps a patient's rows together in most cases.
                     if (currentPatient == null || (currentPatient != null && !((Beans.Interface.IPazienteBase)currentPatient).IdMw.Equals(((Beans.Visita)ppip2).IdPaziente)))
                     {
-                        currentPatient = _form.qFtKcoOfjE().GetPatientFromId(((Beans.Visita)ppip2).IdPaziente.IdStr);
+                        currentPatient = _form.GetPatientAdapter().GetPatientFromId(((Beans.Visita)ppip2).IdPaziente.IdStr);
                     }
                     detail = string.Empty;
                     try
@@ -490,8 +490,8 @@ namespace MilleExtractor.Extractors
                     }
                     if (failed)
                     {
-                        ppip2 = (Beans.PPIP)item2.RYvlWyqRtm();
-                        ((IPpipPrescrAdapter<Beans.PPIP>)new PpipPrescrAdapter(_form.UNaK5SnlHx)).UpdateCommentoPPIP(((Beans.Interface.IPazienteBase)currentPatient).IdMw, ((Beans.Visita)ppip2).Id, item2.Dettaglio);
+                        ppip2 = (Beans.PPIP)item2.GetPPIP();
+                        ((IPpipPrescrAdapter<Beans.PPIP>)new PpipPrescrAdapter(_form._connectionParams)).UpdateCommentoPPIP(((Beans.Interface.IPazienteBase)currentPatient).IdMw, ((Beans.Visita)ppip2).Id, item2.Dettaglio);
                         hasErrors = true;
                         continue;
                     }
@@ -528,7 +528,7 @@ namespace MilleExtractor.Extractors
                     {
                         Paziente = currentPatient
                     };
-                    sentRow.S0blNyfx5v(ppip2);
+                    sentRow.InserisciPPIP(ppip2);
                     _sentRows.Add(sentRow);
                 }
                 // The request is returned only if it holds at least one service.
@@ -678,7 +678,7 @@ namespace MilleExtractor.Extractors
                 {
                     string header = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1272793751 ^ 1272777541);
                     List<string> list = new List<string>();
-                    string doctorLine = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-346588734 ^ -346603808) + ((Beans.IPdsUser)_user).Cognome + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-(1043390187)) ^ -1043386131) + ((Beans.IPdsUser)_user).Nome + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(~271352918 ^ -271369213) + _form.MHAKXouiTH.Value.ToShortDateString() + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1950616776 ^ -1950632752) + _form.d78KbOwPPX.Value.ToShortDateString() + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-1812879401 + 1154811229) ^ -658052416) + DateTime.Now.ToShortDateString() + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1950616776 ^ -1950631132);
+                    string doctorLine = VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-346588734 ^ -346603808) + ((Beans.IPdsUser)_user).Cognome + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-(1043390187)) ^ -1043386131) + ((Beans.IPdsUser)_user).Nome + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(~271352918 ^ -271369213) + _form.dpDataDa.Value.ToShortDateString() + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1950616776 ^ -1950632752) + _form.dpDataA.Value.ToShortDateString() + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-1812879401 + 1154811229) ^ -658052416) + DateTime.Now.ToShortDateString() + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-1950616776 ^ -1950631132);
                     foreach (h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK item in _rows)
                     {
                         list.Add(VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(unchecked(-(1554381865)) ^ -1554363393) + item.Nome + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-8899612 ^ -8881192) + item.CodiceFiscale + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(957079957 ^ 450182304 ^ 601789705) + item.Prestazione + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(-539763248 >> 1 ^ -269900076) + item.DataEffettuazione + VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(635985169 ^ 635966787));
@@ -716,7 +716,7 @@ namespace MilleExtractor.Extractors
         /// </summary>
         public void GridCellClick(int columnIndex)
         {
-            if (_form.XJ2KTNEe1A.Columns[columnIndex].Name.ToLower() == VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1775680393 >> 5 ^ 55507874))
+            if (_form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == VJf8VZsfKqQGrZ4LL9p.Ebc3fMsrTAZdo8AqasX.CMLvlGr7RP(1775680393 >> 5 ^ 55507874))
             {
                 OpenSelectedPatient();
             }
@@ -726,14 +726,14 @@ namespace MilleExtractor.Extractors
         /// </summary>
         private void OpenSelectedPatient()
         {
-            int index = _form.XJ2KTNEe1A.SelectedCells[0].RowIndex;
-            h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK row = (h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK)_form.XJ2KTNEe1A.Rows[index].DataBoundItem;
+            int index = _form.dgvExtractedData.SelectedCells[0].RowIndex;
+            h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK row = (h2bacElZQvgSIJUVtFu.pfsqEmlyb7FaGT9lyNK)_form.dgvExtractedData.Rows[index].DataBoundItem;
             string patientId;
             // A row with no patient object is looked up by fiscal code and cached on the row, so
             // later clicks skip the lookup.
             if (row.Paziente == null)
             {
-                Beans.IPaziente paziente = ((IPatientAdapter<Beans.IPaziente>)new PazienteAdapter(_form.UNaK5SnlHx)).GetPatientFromCF(_user.IdMw.IdStr, row.CodiceFiscale);
+                Beans.IPaziente paziente = ((IPatientAdapter<Beans.IPaziente>)new PazienteAdapter(_form._connectionParams)).GetPatientFromCF(_user.IdMw.IdStr, row.CodiceFiscale);
                 row.Paziente = paziente;
             }
             patientId = ((Beans.Interface.IPazienteBase)row.Paziente).IdMw.IdStr;

@@ -73,7 +73,7 @@ namespace Vaccinations.Sync
         {
             this.user = user;
             this.form = form;
-            patientAdapter = new PazienteAdapter(form.aZ6uzFL2jy);
+            patientAdapter = new PazienteAdapter(form._connectionParams);
             try
             {
                 string tokenUrl = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(ResourceStrings.StringDecoder.wx7BoxyGE3(-1388003388 ^ -1388006538), ResourceStrings.StringDecoder.wx7BoxyGE3(1259644203 ^ -867766335 ^ -2024662504), ResourceStrings.StringDecoder.wx7BoxyGE3(~-703530415 ^ 703550622));
@@ -106,33 +106,33 @@ namespace Vaccinations.Sync
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(-1507175824 >> 2 ^ -376789252);
             column.Name = "";
             column.Width = 50;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(-1989069712 - 1704380653) ^ 601512217);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(142734147 ^ 142731931);
             column.Width = 160;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(-1399332103 ^ -1399336865);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(-(-288969201)) ^ 288967679);
             column.Width = 120;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(303787261 ^ 250361677 ^ 485952064);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(-1375754665 ^ -1375733847);
             column.Width = 200;
             column.ReadOnly = true;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(34022696 ^ 34043684);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(-(725839726)) ^ -725826914);
             column.HeaderText = ResourceStrings.StringDecoder.wx7BoxyGE3(-1429273706 ^ -1429253724);
             column.Width = 100;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(971083136 << 2 ^ -410622886);
@@ -140,47 +140,47 @@ namespace Vaccinations.Sync
             column.Width = 200;
             column.ReadOnly = true;
             column.Visible = true;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(-2076690148 ^ -2076677222);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(1499516543 - -1045931946) ^ -1749539665);
             column.HeaderText = ResourceStrings.StringDecoder.wx7BoxyGE3(-359487636 ^ -359467560);
             column.Width = 100;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(-359487636 ^ -359497550);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(1149114821 ^ -104103 ^ -1149216958);
             column.Width = 70;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(1918762821 ^ 1918752375);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(941622727 >> 4 ^ 58861934);
             column.Width = 120;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewCheckBoxColumn();
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(704511406 ^ -867640995 ^ -441116713);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(~-703530415 ^ 703542922);
             column.HeaderText = ResourceStrings.StringDecoder.wx7BoxyGE3(1899738615 ^ 1899726541);
             column.Width = 70;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DefaultCellStyle.ForeColor = Color.Red;
             column.DataPropertyName = ResourceStrings.StringDecoder.wx7BoxyGE3(695738775 ^ 695734981);
             column.Name = ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(1992482412 + -14286487) ^ 1978199175);
             column.Width = 450;
-            form.oPjJdM5VVm.Columns.Add(column);
+            form.dgvExtractedData.Columns.Add(column);
 
             // Handlers are attached here, so SetGUI must run only once per form or events fire
             // twice.
-            form.oPjJdM5VVm.CellDoubleClick += OnGridCellDoubleClick;
+            form.dgvExtractedData.CellDoubleClick += OnGridCellDoubleClick;
             form.FormClosed += OnFormClosed;
-            form.CuoJSxVWRG.Visible = false;
-            form.xoKJj3Cc7V.Visible = false;
+            form.dpDataDa.Visible = false;
+            form.dpDataA.Visible = false;
             form.lDataDa.Visible = false;
             form.lblAl.Visible = false;
             form.lblVaccino.Visible = false;
@@ -191,8 +191,8 @@ namespace Vaccinations.Sync
             form.chkCovid.Visible = false;
             form.chkInfluenza.Visible = false;
             form.chkPneumo.Visible = false;
-            form.oPjJdM5VVm.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            form.oPjJdM5VVm.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            form.dgvExtractedData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            form.dgvExtractedData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             form.msgError = ResourceStrings.StringDecoder.wx7BoxyGE3(627630868 ^ 627636434);
             form.chkOnlyOnline.Visible = false;
             form.lblTotali.Text = ResourceStrings.StringDecoder.wx7BoxyGE3(1593079527 ^ 1593058795);
@@ -255,12 +255,12 @@ namespace Vaccinations.Sync
                 DateTime dateFrom = new DateTime(from.Value.Year, from.Value.Month, from.Value.Day);
                 DateTime dateTo = new DateTime(to.Value.Year, to.Value.Month, to.Value.Day);
                 extraction = new ExtractionRequest();
-                extraction.QEnkhJdZps(form.zTFJLUExNh, user, dateFrom, dateTo);
+                extraction.LoadData(form.idPatient, user, dateFrom, dateTo);
                 LoadContacts(extraction);
-                using (MilleDbStorage storage = new MilleDbStorage(form.aZ6uzFL2jy))
+                using (MilleDbStorage storage = new MilleDbStorage(form._connectionParams))
                 {
                     DbProviderFactory factory = storage.ProviderFactory;
-                    using (DbConnection connection = form.CreateConnection(factory, form.aZ6uzFL2jy))
+                    using (DbConnection connection = form.CreateConnection(factory, form._connectionParams))
                     using (DbCommand command = connection.CreateCommand())
                     {
                         // Single quotes in the id are doubled so it stays inside the SQL string
@@ -271,7 +271,7 @@ namespace Vaccinations.Sync
                             while (reader.Read())
                             {
                                 JsonReference reference = null;
-                                IAllegatiAdapter<Allegato> attachments = new AllegatiAdapter(form.aZ6uzFL2jy);
+                                IAllegatiAdapter<Allegato> attachments = new AllegatiAdapter(form._connectionParams);
                                 Allegato attachment = attachments.GetAllegatoByID(reader[0].ToString(), ResourceStrings.StringDecoder.wx7BoxyGE3(-1584577649 ^ -1584590639), 0, TipoAllegato.Json);
                                 if (attachment != null)
                                 {
@@ -287,7 +287,7 @@ namespace Vaccinations.Sync
                                 // registry id become rows.
                                 foreach (JsonImmunization immunization in reference.Data.FindAll(i => i.ToBeDeleted && !string.IsNullOrEmpty(i.ImmunizationId)))
                                 {
-                                    IPaziente patient = form.itXu918kau().GetPatientFromId(reader[0].ToString());
+                                    IPaziente patient = form.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
                                     contacts.Add(new ContactsView
                                     {
                                         StatoImg = form.imageList1.Images[3],
@@ -310,10 +310,10 @@ namespace Vaccinations.Sync
             else
             {
                 // In online-only mode nothing is read from the database, and the grid is emptied.
-                form.XFNJhLXNFT.Clear();
-                form.XFNJhLXNFT.ResumeBinding();
+                form.source.Clear();
+                form.source.ResumeBinding();
                 contacts.Clear();
-                form.oPjJdM5VVm.DataSource = form.XFNJhLXNFT;
+                form.dgvExtractedData.DataSource = form.source;
             }
 
             // Rows in error come first, then rows to update, then rows to send, then the rest by
@@ -324,7 +324,7 @@ namespace Vaccinations.Sync
                 .ThenByDescending(c => c.DaInviare)
                 .ThenBy(c => c.Nome)
                 .ToList();
-            form.XFNJhLXNFT.DataSource = contacts;
+            form.source.DataSource = contacts;
             form.btnSend.Enabled = contacts.Count > 0;
             form.lblTotali.Text = string.Format(ResourceStrings.StringDecoder.wx7BoxyGE3(941622727 >> 4 ^ 58872620), contacts.Count.ToString(), contacts.Count(c => !string.IsNullOrEmpty(c.Id)), contacts.Count(c => string.IsNullOrEmpty(c.Id)));
             form.btnStampa.Enabled = contacts.Count > 0;
@@ -336,11 +336,11 @@ namespace Vaccinations.Sync
         /// </summary>
         private void LoadContacts(ExtractionBatch batch)
         {
-            form.XFNJhLXNFT.Clear();
-            form.XFNJhLXNFT.ResumeBinding();
+            form.source.Clear();
+            form.source.ResumeBinding();
             contacts.Clear();
-            form.oPjJdM5VVm.DataSource = form.XFNJhLXNFT;
-            foreach (object item in batch.Gn6ks4O9fO())
+            form.dgvExtractedData.DataSource = form.source;
+            foreach (object item in batch.GetData())
             {
                 // Only items that are lists of patient records are read; anything else in the
                 // batch is skipped.
@@ -363,8 +363,8 @@ namespace Vaccinations.Sync
                         }
                         bool inError = false;
                         JsonGenericReference reference = null;
-                        IAllegatiAdapter<Allegato> attachments = new AllegatiAdapter(form.aZ6uzFL2jy);
-                        Allegato attachment = attachments.GetAllegatoByID(record.spws8bvq3k().IdStr, ResourceStrings.StringDecoder.wx7BoxyGE3(-1584577649 ^ -1584590639), 0, TipoAllegato.Json);
+                        IAllegatiAdapter<Allegato> attachments = new AllegatiAdapter(form._connectionParams);
+                        Allegato attachment = attachments.GetAllegatoByID(record.GetIdMw().IdStr, ResourceStrings.StringDecoder.wx7BoxyGE3(-1584577649 ^ -1584590639), 0, TipoAllegato.Json);
                         if (attachment != null)
                         {
                             reference = JsonConvert.DeserializeObject<JsonGenericReference>(attachment.Testo, new JsonSerializerSettings { Error = (s, args) => args.ErrorContext.Handled = true });
@@ -432,12 +432,12 @@ namespace Vaccinations.Sync
                             Email = string.IsNullOrEmpty(email) ? ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(1619102948 + 717779690) ^ -1958106352) : email,
                             ProprietarioCellulare = mobileOwner,
                             ProprietarioEmail = emailOwner,
-                            Padre = record.CX5sjkPXy9(),
-                            Madre = record.qSJsEXPINJ(),
-                            Tutore = record.ckfsv9iO5Z(),
-                            Tutore2 = record.dV9syRRJTy(),
-                            CareGiver = record.z7xs3V4Mks(),
-                            PatientId = record.spws8bvq3k().IdEsa,
+                            Padre = record.GetFather(),
+                            Madre = record.GetMother(),
+                            Tutore = record.GetTutor(),
+                            Tutore2 = record.GetTutor2(),
+                            CareGiver = record.GetCareGiver(),
+                            PatientId = record.GetIdMw().IdEsa,
                             DataNascita = record.DataNascita
                         };
                         // The choice among relatives is made only for patients never sent. A
@@ -445,10 +445,10 @@ namespace Vaccinations.Sync
                         // any age.
                         if (string.IsNullOrEmpty(stored?.IdCustom))
                         {
-                            if ((GetAge(record.DataNascita) < 18 && (!string.IsNullOrEmpty(record.CX5sjkPXy9()?.IdEsa) || !string.IsNullOrEmpty(record.qSJsEXPINJ()?.IdEsa)))
-                                || !string.IsNullOrEmpty(record.ckfsv9iO5Z()?.IdEsa)
-                                || !string.IsNullOrEmpty(record.dV9syRRJTy()?.IdEsa)
-                                || !string.IsNullOrEmpty(record.z7xs3V4Mks()?.IdEsa))
+                            if ((GetAge(record.DataNascita) < 18 && (!string.IsNullOrEmpty(record.GetFather()?.IdEsa) || !string.IsNullOrEmpty(record.GetMother()?.IdEsa)))
+                                || !string.IsNullOrEmpty(record.GetTutor()?.IdEsa)
+                                || !string.IsNullOrEmpty(record.GetTutor2()?.IdEsa)
+                                || !string.IsNullOrEmpty(record.GetCareGiver()?.IdEsa))
                             {
                                 Dictionary<ContactAddressType, string> emailAddresses = new Dictionary<ContactAddressType, string>();
                                 emailAddresses.Add(ContactAddressType.Email, record.Email);
@@ -685,7 +685,7 @@ namespace Vaccinations.Sync
         private void SaveContactReference(ContactsView contact, string id, bool deleted)
         {
             JsonGenericReference reference = null;
-            IAllegatiAdapter<Allegato> attachments = new AllegatiAdapter(form.aZ6uzFL2jy);
+            IAllegatiAdapter<Allegato> attachments = new AllegatiAdapter(form._connectionParams);
             Allegato attachment = attachments.GetAllegatoByID(new IdMwPatient(contact.PatientId).IdStr, ResourceStrings.StringDecoder.wx7BoxyGE3(1899299564 ^ 1899319730), 0, TipoAllegato.Json);
             if (attachment != null)
             {
@@ -808,10 +808,10 @@ namespace Vaccinations.Sync
         /// </summary>
         public void GridCellClick(int columnIndex)
         {
-            if (form.oPjJdM5VVm.Columns[columnIndex].Name.ToLower() == ResourceStrings.StringDecoder.wx7BoxyGE3(1040343841 ^ 1040331473))
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == ResourceStrings.StringDecoder.wx7BoxyGE3(1040343841 ^ 1040331473))
             {
-                int rowIndex = form.oPjJdM5VVm.SelectedCells[0].RowIndex;
-                ContactsView contact = (ContactsView)form.oPjJdM5VVm.Rows[rowIndex].DataBoundItem;
+                int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ContactsView contact = (ContactsView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 string currentEmail = contact.Email == ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(1619102948 + 717779690) ^ -1958106352) ? "" : contact.Email;
                 Dictionary<ContactAddressType, string> addresses = new Dictionary<ContactAddressType, string>();
                 addresses.Add(ContactAddressType.Email, currentEmail);
@@ -826,26 +826,26 @@ namespace Vaccinations.Sync
                 string chosen = 0 <= selectedIndex && selectedIndex <= lastIndex ? candidates[selectedIndex].contactAddresses[ContactAddressType.Email] : selectedIndex >= 0 ? typedAddress : string.Empty;
                 if (!string.IsNullOrEmpty(chosen))
                 {
-                    form.oPjJdM5VVm.SelectedCells[0].Value = chosen;
+                    form.dgvExtractedData.SelectedCells[0].Value = chosen;
                     if (0 <= selectedIndex && selectedIndex <= lastIndex)
                     {
-                        form.oPjJdM5VVm.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(-1467671322 ^ -1467658518)].Value = candidates[selectedIndex].role;
+                        form.dgvExtractedData.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(-1467671322 ^ -1467658518)].Value = candidates[selectedIndex].role;
                     }
                     else
                     {
-                        form.oPjJdM5VVm.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(-1399332103 ^ -1399344907)].Value = ResourceStrings.StringDecoder.wx7BoxyGE3(52692221 ^ 52701781);
+                        form.dgvExtractedData.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(-1399332103 ^ -1399344907)].Value = ResourceStrings.StringDecoder.wx7BoxyGE3(52692221 ^ 52701781);
                     }
                     // Changing the address marks the row to send again.
                     if (currentEmail != chosen)
                     {
-                        form.oPjJdM5VVm.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(1235127617 ^ 1235140197)].Value = true;
+                        form.dgvExtractedData.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(1235127617 ^ 1235140197)].Value = true;
                     }
                 }
             }
-            if (form.oPjJdM5VVm.Columns[columnIndex].Name.ToLower() == ResourceStrings.StringDecoder.wx7BoxyGE3(217837956 ^ 217818078))
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == ResourceStrings.StringDecoder.wx7BoxyGE3(217837956 ^ 217818078))
             {
-                int rowIndex = form.oPjJdM5VVm.SelectedCells[0].RowIndex;
-                ContactsView contact = (ContactsView)form.oPjJdM5VVm.Rows[rowIndex].DataBoundItem;
+                int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ContactsView contact = (ContactsView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 string currentMobile = contact.Cellulare == ResourceStrings.StringDecoder.wx7BoxyGE3(unchecked(1499516543 - -1045931946) ^ -1749540105) ? "" : contact.Cellulare;
                 Dictionary<ContactAddressType, string> addresses = new Dictionary<ContactAddressType, string>();
                 addresses.Add(ContactAddressType.Mobile, currentMobile);
@@ -857,34 +857,34 @@ namespace Vaccinations.Sync
                 string chosen = 0 <= selectedIndex && selectedIndex <= lastIndex ? candidates[selectedIndex].contactAddresses[ContactAddressType.Mobile] : selectedIndex >= 0 ? typedAddress : string.Empty;
                 if (!string.IsNullOrEmpty(chosen))
                 {
-                    form.oPjJdM5VVm.SelectedCells[0].Value = chosen;
+                    form.dgvExtractedData.SelectedCells[0].Value = chosen;
                     if (0 <= selectedIndex && selectedIndex <= lastIndex)
                     {
-                        form.oPjJdM5VVm.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(945893926 ^ 945905824)].Value = candidates[selectedIndex].role;
+                        form.dgvExtractedData.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(945893926 ^ 945905824)].Value = candidates[selectedIndex].role;
                     }
                     else
                     {
-                        form.oPjJdM5VVm.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(235168721 ^ 920752482 ^ 954572853)].Value = ResourceStrings.StringDecoder.wx7BoxyGE3(-973329946 ^ -973338802);
+                        form.dgvExtractedData.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(235168721 ^ 920752482 ^ 954572853)].Value = ResourceStrings.StringDecoder.wx7BoxyGE3(-973329946 ^ -973338802);
                     }
                     if (currentMobile != chosen)
                     {
-                        form.oPjJdM5VVm.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(328896219 ^ 328908287)].Value = true;
+                        form.dgvExtractedData.Rows[rowIndex].Cells[ResourceStrings.StringDecoder.wx7BoxyGE3(328896219 ^ 328908287)].Value = true;
                     }
                 }
             }
             // Deletion is offered only in online-only mode, where grid rows are bound as
             // immunizations.
-            if (form.oPjJdM5VVm.Columns[columnIndex].Name.ToLower() == ResourceStrings.StringDecoder.wx7BoxyGE3(~-631974183 ^ 631989402) && form.chkOnlyOnline.Checked)
+            if (form.dgvExtractedData.Columns[columnIndex].Name.ToLower() == ResourceStrings.StringDecoder.wx7BoxyGE3(~-631974183 ^ 631989402) && form.chkOnlyOnline.Checked)
             {
-                int rowIndex = form.oPjJdM5VVm.SelectedCells[0].RowIndex;
-                ImmunizationView immunization = (ImmunizationView)form.oPjJdM5VVm.Rows[rowIndex].DataBoundItem;
+                int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+                ImmunizationView immunization = (ImmunizationView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
                 if (string.IsNullOrEmpty(immunization.Id))
                 {
                     return;
                 }
                 if (TopMostMessageBox.Show(ResourceStrings.StringDecoder.wx7BoxyGE3(-1856168161 >> 6 ^ -29022110) + immunization.Id + ResourceStrings.StringDecoder.wx7BoxyGE3(-1068025403 >> 3 ^ -133511072), ResourceStrings.StringDecoder.wx7BoxyGE3(142734147 ^ 142720329), MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    form.oPjJdM5VVm.Refresh();
+                    form.dgvExtractedData.Refresh();
                 }
             }
         }
@@ -1125,11 +1125,11 @@ namespace Vaccinations.Sync
         /// </summary>
         private void SelectPatient()
         {
-            int rowIndex = form.oPjJdM5VVm.SelectedCells[0].RowIndex;
-            ContactsView contact = (ContactsView)form.oPjJdM5VVm.Rows[rowIndex].DataBoundItem;
+            int rowIndex = form.dgvExtractedData.SelectedCells[0].RowIndex;
+            ContactsView contact = (ContactsView)form.dgvExtractedData.Rows[rowIndex].DataBoundItem;
             if (TopMostMessageBox.Show(ResourceStrings.StringDecoder.wx7BoxyGE3(1519710717 ^ 1519705839) + contact.Nome + ResourceStrings.StringDecoder.wx7BoxyGE3(1899299564 ^ 1899310516), ResourceStrings.StringDecoder.wx7BoxyGE3(-788881510 >> 1 ^ -394436461), MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
-                form.zTFJLUExNh = new IdMwPatient(contact.PatientId);
+                form.idPatient = new IdMwPatient(contact.PatientId);
                 form.radioButton2.Checked = true;
                 form.radioButton2.Text = contact.Nome ?? "";
                 form.btnEstrai_Click(null, null);
