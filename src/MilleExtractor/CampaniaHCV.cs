@@ -902,9 +902,9 @@ namespace MilleExtractor
             {
                 case "IM":
                     return new Tuple<string, string>("01", "Intramuscolare");
-                case "ID":
-                    return new Tuple<string, string>("03", "Sottocutanea");
                 case "SQ":
+                    return new Tuple<string, string>("03", "Sottocutanea");
+                case "ID":
                     return new Tuple<string, string>("02", "Intradermica");
                 case "PO":
                     return new Tuple<string, string>("04", "Orale");

@@ -706,9 +706,9 @@ namespace MilleExtractor
                         }
 
                         paziente = mainFrm.patientAdapter.GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-                        if (paziente.Sesso == Sesso.Maschio)
+                        if (paziente.Sesso == Sesso.F)
                         {
-                            // For male patients only, the first character of vaccine_ext is passed
+                            // For female patients only, the first character of vaccine_ext is passed
                             // on. InviaVaccino receives it as its gravidanza parameter, so for
                             // everyone else that argument is empty.
                             expDateVaccino = r;
@@ -1295,9 +1295,9 @@ namespace MilleExtractor
                 case "IM":
                     return new Tuple<string, string>("01", "Intramuscolare");
                 case "ID":
-                    return new Tuple<string, string>("03", "Intradermica");
+                    return new Tuple<string, string>("02", "Intradermica");
                 case "SQ":
-                    return new Tuple<string, string>("02", "Sottocutanea");
+                    return new Tuple<string, string>("03", "Sottocutanea");
                 case "PO":
                     return new Tuple<string, string>("04", "Orale");
                 case "NASINHL":

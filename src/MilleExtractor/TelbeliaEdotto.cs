@@ -1017,9 +1017,9 @@ namespace MilleExtractor
             {
                 case "IM"://Intramuscolare
                     return new Tuple<string, string>("01", "Intramuscolare");
-                case "ID"://Sottocutanea
+                case "SQ"://Sottocutanea
                     return new Tuple<string, string>("03", "Sottocutanea");
-                case "SQ"://Intradermica
+                case "ID"://Intradermica
                     return new Tuple<string, string>("02", "Intradermica");
                 case "PO"://Orale
                     return new Tuple<string, string>("04", "Orale");

@@ -50,9 +50,10 @@ namespace MilleExtractor
                 if (string.IsNullOrEmpty(im.Id)) return;
                 if (TopMostMessageBox.Show("Eliminare la vaccinazione con ID " + im.Id + "?", "Elimina vaccinazione", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    // The vaccination is deleted first, and its extra data is then written back
-                    // from the in-memory view, which still holds the full record.
-                    EliminaVaccino(im);
+                    // The vaccination is deleted first, and only once the registry has deleted it
+                    // is its extra data written back from the in-memory view, which still holds
+                    // the full record.
+                    if (EliminaVaccino(im))
                     try
                     {
                         IVaccinoAdapter<Vaccino> adaper = new VaccinoAdapter(mainFrm._connectionParams);
@@ -138,9 +139,9 @@ namespace MilleExtractor
                 case "IM":
                     return new Tuple<string, string>("01", "Intramuscolare");
                 case "ID":
-                    return new Tuple<string, string>("03", "Intradermica");
+                    return new Tuple<string, string>("02", "Intradermica");
                 case "SQ":
-                    return new Tuple<string, string>("02", "Sottocutanea");
+                    return new Tuple<string, string>("03", "Sottocutanea");
                 case "PO":
                     return new Tuple<string, string>("04", "Orale");
                 case "NASINHL":

@@ -285,10 +285,10 @@ namespace MilleExtractor
                         if (!string.IsNullOrEmpty(codiceMef))
                         {
                             // ValoreNormale is read as text with several lines. The campaign code
-                            // is the part of line 1 before the first "-". If there is no "-",
-                            // Substring throws and the row ends up in the catch block.
+                            // is the part of line 1 before the first "-". If there is no "-", it
+                            // stays empty and takes the default below.
                             var l = GetLine(codiceMef, 1);
-                            codcamp = l?.Substring(0, l.IndexOf("-"));
+                            codcamp = l.IndexOf("-") >= 0 ? l.Substring(0, l.IndexOf("-")) : "";
                             // Line 2 is split at the first space into date and time. For example,
                             // "2021-03-05 10:30" gives dataV "2021-03-05" and oraV "10:30". The
                             // date is later sent as "2021/03/05".

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Beans;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace MilleExtractor.Tests
@@ -44,6 +45,8 @@ namespace MilleExtractor.Tests
         [Fact]
         public void Opening_the_window_sends_the_vaccinations_and_resends_the_one_without_site_with_the_site_asked()
         {
+            // Sara Melis's vaccination has a pregnancy flag, as Marco Piras's (the first character of vaccine_ext).
+            FormHarness.Sql("INSERT INTO cart_virtual (codice, rowid, virtual_id, virtual_sub_id, item_id, valore) VALUES ('P402', 'V402', 'vaccino', 'vaccino_ext', 'V402', 'S')");
             using (var h = new FormHarness())
             {
                 int asked = 0;
@@ -58,6 +61,10 @@ namespace MilleExtractor.Tests
                 Assert.Equal(2L, FormHarness.Sql("SELECT count(*) FROM vaccini WHERE codice IN ('P401','P402') AND id_esterno LIKE 'JLV%'"));
                 Assert.Equal("RD", FormHarness.Sql("SELECT sito_inoculo FROM vaccini WHERE id = 'V402'"));
                 Assert.Contains("\"ImmunizationId\":\"JLV", (string)FormHarness.Sql("SELECT testo FROM cart_immagini WHERE codice = 'P402' AND rowid = 'vacsici'"));
+                // The flag goes to the registry for the woman only.
+                var gravidanza = JArray.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Jalvebex.FSE.registro.json")))
+                    .ToDictionary(v => (string)v["CodiceFiscalePaziente"], v => (string)v["Gravidanza"]);
+                Assert.Equal(("S", ""), (gravidanza["MLSSRA48S60B354C"], gravidanza["PRSMRC55L12B354T"]));
 
                 ListaRegistro(form, "P402");
                 var registro = FormHarness.Rows(form).Single();

@@ -62,7 +62,8 @@ namespace MilleExtractor.Tests
                 var rsv = Held().Single(v => v.codiceAic == "050603012");
                 Assert.Equal((true, "1", "12", "1"), (rsv.oscurato, rsv.gravidanza, rsv.condizioneRischio, rsv.territorio));
                 var pcv = Held().Single(v => v.codiceAic == "049938011");
-                Assert.Equal(("LL2023PNEUMO01", "2027-06-30", "05", "02"), (pcv.numeroLotto, pcv.dataScadenza, pcv.categoriaRischio, pcv.viaSomministrazione));
+                // A subcutaneous route (SQ) goes as the registry's code 03, an intradermal one (ID) as 02.
+                Assert.Equal(("LL2023PNEUMO01", "2027-06-30", "05", "03"), (pcv.numeroLotto, pcv.dataScadenza, pcv.categoriaRischio, pcv.viaSomministrazione));
 
                 form.btnEstrai_Click(null, null);
                 Assert.All(Views(form), v => Assert.Equal("Inviato", v.Stato));

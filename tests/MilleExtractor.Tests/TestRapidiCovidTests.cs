@@ -18,7 +18,8 @@ namespace MilleExtractor.Tests
         /// <summary>The demo's rapid tests as before any send: no covid19 entries or reports, credentials free, registries empty.</summary>
         public TestRapidiCovidTests()
         {
-            FormHarness.Sql("DELETE FROM cart_immagini WHERE codice LIKE 'TRP%'; UPDATE credenziali_servizi SET bloccata = false WHERE userid LIKE 'TRD%'");
+            FormHarness.Sql("DELETE FROM cart_immagini WHERE codice LIKE 'TRP%'; UPDATE credenziali_servizi SET bloccata = false WHERE userid LIKE 'TRD%'; " +
+                "DELETE FROM cart_accert WHERE id = 'TRA9'; DELETE FROM nos_002 WHERE codice = 'TRP6'; DELETE FROM pazienti WHERE codice = 'TRP6'");
             foreach (var f in new[] { "LazioCom.store.json", "LACN.store.json" })
                 File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f));
             lock (RegionalServices.Sinfonia.Ricevuti) RegionalServices.Sinfonia.Ricevuti.Clear();
@@ -138,6 +139,10 @@ namespace MilleExtractor.Tests
             long Tipologia(string codice) => Convert.ToInt64(FormHarness.Sql("SELECT oid FROM tbl_attributi WHERE tabella = 'tamponi_rapidi' AND valore = @v", ("v", codice)));
             // Another program has already given Sinfonia Anna De Luca's test.
             RegionalServices.Sinfonia.Ricevuti.Add(JObject.FromObject(new { cfAssistito = "DLCNNA88D45F839W", dataEsecuzioneTestSierologico = DateTime.Today.ToString("yyyy/MM/dd"), tipologiaTest = Tipologia("0000151") }));
+            // Lucia Russo's test names no campaign: its one line has no "-".
+            FormHarness.Sql("INSERT INTO pazienti (codice, nome, cognome, codice_fiscale, nascita, sesso, comune_nascita, telefono) VALUES ('TRP6', 'LUCIA', 'RUSSO', 'RSSLCU80A41F839X', '1980-01-01', 'F', 'NAPOLI', '081555999'); " +
+                "INSERT INTO nos_002 (codice, pa_medi, pa_tel, email, tel_cell) VALUES ('TRP6', 'TRD2', '081555999', NULL, '3395559999'); " +
+                "INSERT INTO cart_accert (id, codice, userid, codice_accertamento, data_registrazione, valore_normale, risultato_fuori_norma) VALUES ('TRA9', 'TRP6', 'TRD2', '7135', current_date + time '11:30', 'ASL NAPOLI 1', '2')");
             using (var h = new FormHarness())
             {
                 var form = h.Open("TRD2", "TestRapidiCovidCampaniaPlugin");
@@ -150,6 +155,8 @@ namespace MilleExtractor.Tests
                 Assert.Equal((string)ricevuto["protocollo"], Riga(form, "ROMANO GENNARO", "Prot. Sinfonia")["Inviato"]);
                 Assert.Equal((string)Registro("LACN").Single(t => (string)t["CfAssistito"] == "RMNGNR75C10F839Z")["Protocollo"], Riga(form, "ROMANO GENNARO", "Protocollo MEF")["Inviato"]);
                 Assert.Equal("Tampone inviato a Sinfonia da altro software", Riga(form, "DE LUCA ANNA", "Errore")["Inviato"]);
+                Assert.Equal("Non inviabile a Sinfonia", Riga(form, "RUSSO LUCIA", "Errore")["Inviato"]);
+                Assert.DoesNotContain(RegionalServices.Sinfonia.Ricevuti, t => (string)t["cfAssistito"] == "RSSLCU80A41F839X");
 
                 form.btnEstrai_Click(null, null);
                 Assert.Equal("Tampone inviato a Sinfonia da altro software", Riga(form, "DE LUCA ANNA", "Errore").Values.Single());
