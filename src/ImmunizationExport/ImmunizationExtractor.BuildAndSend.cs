@@ -407,7 +407,7 @@ namespace ImmunizationExport
                             text5 = DateTime.ParseExact(text5, StringResolver.sRMGQ1pKmy(-382918965 ^ -382918149), CultureInfo.InvariantCulture).ToString(StringResolver.sRMGQ1pKmy(-1520118454 ^ 1025101006 ^ -1736635672));
                         }
                         paziente = this.extractorForm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-                        if (paziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.M)
+                        if (paziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.F)
                         {
                             text3 = text6;
                             if (text3.Length >= 1)

@@ -480,7 +480,8 @@ namespace ImmunizationExtractor
                                 Stato = "Inviato",
                                 DaInviare = false,
                                 Elimina = this.form.imageList1.Images[14],
-                                InErrore = inError
+                                InErrore = inError,
+                                Paziente = patient
                             });
                         }
                         catch(Exception)
@@ -497,14 +498,14 @@ namespace ImmunizationExtractor
                                   select ord).ToList<ImmunizationView>();
             this.form.source.DataSource = this.immunizations;
             this.form.btnSend.Enabled = (this.immunizations.Count > 0);
-            // The "Da inviare" figure counts rows whose DaInviare is false, and the "Inviati"
-            // figure counts rows where it is true, so the two labels and the counts are crossed.
+            // The "Da inviare" figure counts rows whose DaInviare is true, and the "Inviati"
+            // figure counts the others.
             this.form.lblTotali.Text = string.Format("Tot {0} - Da inviare {1} - Inviati {2}", this.immunizations.Count().ToString(),
                 (from v in this.immunizations
-                 where !v.DaInviare
+                 where v.DaInviare
                  select v).Count<ImmunizationView>(),
                 (from v in this.immunizations
-                 where v.DaInviare
+                 where !v.DaInviare
                  select v).Count<ImmunizationView>());
             this.form.btnStampa.Enabled = (this.immunizations.Count > 0);
         }
@@ -893,9 +894,9 @@ namespace ImmunizationExtractor
                             }
                         }
                         paziente = this.form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-                        // The first character of the flow code is passed as sexCode only for male
+                        // The first character of the flow code is passed as sexCode only for female
                         // patients. For anyone else it stays empty.
-                        if(paziente.Sesso == Sesso.Maschile)
+                        if(paziente.Sesso == Sesso.Femminile)
                         {
                             sexCode = flowCode;
                             if(sexCode.Length >= 1)
@@ -909,14 +910,13 @@ namespace ImmunizationExtractor
                     bool siteDefaulted = false;
                     bool routeDefaulted = false;
                     // vaccino is only set when the row carries a Vaccino. A deletion row built
-                    // from an attachment has none, so this line throws and the row counts as
-                    // failed before DeleteImmunization runs.
-                    if(string.IsNullOrEmpty(vaccino.SitoInoculo))
+                    // from an attachment has none, and needs no site or route.
+                    if(vaccino != null && string.IsNullOrEmpty(vaccino.SitoInoculo))
                     {
                         siteDefaulted = true;
                         vaccino.SitoInoculo = this.defaultInjectionSite;
                     }
-                    if(string.IsNullOrEmpty(vaccino.ViaDiSomministrazione))
+                    if(vaccino != null && string.IsNullOrEmpty(vaccino.ViaDiSomministrazione))
                     {
                         routeDefaulted = true;
                         vaccino.ViaDiSomministrazione = this.defaultAdministrationRoute;
@@ -1084,8 +1084,10 @@ namespace ImmunizationExtractor
             {
             }
             // A vaccination with no stored entry yet gets a new one. Otherwise every entry with
-            // the same MwId is refreshed.
-            if(jsonReference.Data.FindAll((JsonImmunization d) => d.MwId == vaccino.Id).Count == 0)
+            // the same MwId is refreshed; a deletion row, which has no vaccination, refreshes the
+            // entry of its registry id.
+            Predicate<JsonImmunization> sameVaccination = d => vaccino == null ? d.ImmunizationId == immunizationView.Id : d.MwId == vaccino.Id;
+            if(jsonReference.Data.FindAll(sameVaccination).Count == 0)
             {
                 JsonImmunization item = new JsonImmunization
                 {
@@ -1115,7 +1117,7 @@ namespace ImmunizationExtractor
             }
             else
             {
-                foreach(JsonImmunization stored in jsonReference.Data.FindAll((JsonImmunization d) => d.MwId == vaccino.Id))
+                foreach(JsonImmunization stored in jsonReference.Data.FindAll(sameVaccination))
                 {
                     try
                     {

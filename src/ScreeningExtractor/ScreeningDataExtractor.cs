@@ -76,7 +76,7 @@ namespace ScreeningExtractor
 
         private string getToken()
         {
-            string endpoint = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("minsan_endpoint", "https://screening.example:443/edatest/api/provider/getToken", "");
+            string endpoint = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("minsan_endpoint_token", "https://screening.example:443/edatest/api/provider/getToken", "");
             if (string.IsNullOrEmpty(endpoint))
             {
                 endpoint = "https://screening.example:443/edatest/api/provider/getToken";

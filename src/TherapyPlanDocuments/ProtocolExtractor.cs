@@ -78,7 +78,7 @@ namespace TherapyPlanDocuments
                 as_id = idAsSostituito;
             }
 
-            string as_key = "<client-secret>";
+            string as_key = string.Empty;
             string as_keySostituito = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(Constants.PROPERTIES_SECTION, Constants.PROPERTIES_COSMO_KEY_AS_TEST_SOSTITUTO, "");
 
             if (!string.IsNullOrEmpty(as_keySostituito))
@@ -87,7 +87,7 @@ namespace TherapyPlanDocuments
             }
 
             RestSharp.RestClient client = new RestSharp.RestClient(endPointTest);
-            RestSharp.RestRequest request = new RestSharp.RestRequest() { Method = RestSharp.Method.Post };
+            RestSharp.RestRequest request = new RestSharp.RestRequest("oauth2/token") { Method = RestSharp.Method.Post };
             request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
             request.AddHeader("Accept-Encoding", "gzip, deflate, br");
             request.AddParameter("grant_type", as_id, true);
@@ -142,7 +142,7 @@ namespace TherapyPlanDocuments
             mainForm.dgvExtractedData.Columns.Add(col);
 
             col = new DataGridViewTextBoxColumn();
-            col.DataPropertyName = "classeDispositivo";
+            col.DataPropertyName = "FileName";
             col.Name = "FileName";
             col.Width = 250;
             mainForm.dgvExtractedData.Columns.Add(col);
@@ -232,8 +232,8 @@ namespace TherapyPlanDocuments
 
         private void OnGridCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            // Columns are matched by Name, not by bound property; the FileName column name is
-            // bound to classeDispositivo, and cells read as "FileName" elsewhere take that value.
+            // Columns are matched by Name, not by bound property; the FileName column is bound to
+            // FileName, and cells read as "FileName" elsewhere take that value.
             if (mainForm.dgvExtractedData.Columns[e.ColumnIndex].Name == "Img")
             {
                 // Every cell of the Img column shows the same image from index 12 of the form's
@@ -348,7 +348,7 @@ namespace TherapyPlanDocuments
                 endoPointTest = "https://services-test.example";
             }
             RestSharp.RestClient client = new RestSharp.RestClient(endoPointTest);
-            RestSharp.RestRequest request = new RestSharp.RestRequest() { Method = RestSharp.Method.Post };
+            RestSharp.RestRequest request = new RestSharp.RestRequest("fsr-vaccinazioni/vigore") { Method = RestSharp.Method.Post };
             request.AddHeader("Content-Type", "application/json");
             // A fresh token is requested for every call; if the token request fails,
             // GetAccessToken returns an empty string or null and the header is sent as a bare
@@ -374,7 +374,7 @@ namespace TherapyPlanDocuments
 
             // The path is appended directly to the base directory, so a configured value must
             // start with a path separator, like the default.
-            var certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificatedefault, "<certificate-password>");
+            var certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificatedefault, (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(Constants.PROPERTIES_SECTION, "certificate_password", ""));
             // The signature covers a compact re-serialization of the same anonymous object given
             // to AddJsonBody; if the body is built or formatted differently from this string, the
             // signature may no longer match the bytes actually sent.
@@ -518,7 +518,7 @@ namespace TherapyPlanDocuments
                 endoPointTest = "https://services-test.example";
             }
             RestSharp.RestClient client = new RestSharp.RestClient(endoPointTest);
-            RestSharp.RestRequest request = new RestSharp.RestRequest() { Method = RestSharp.Method.Post };
+            RestSharp.RestRequest request = new RestSharp.RestRequest("fsr-pat/documento/visibilita") { Method = RestSharp.Method.Post };
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "Bearer " + GetAccessToken());
             var requestBody = new
@@ -536,7 +536,7 @@ namespace TherapyPlanDocuments
                 certificatedefault = "\\LodPortaleMille\\certificate.pfx";
             }
 
-            var certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificatedefault, "<certificate-password>");
+            var certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificatedefault, (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(Constants.PROPERTIES_SECTION, "certificate_password", ""));
             // The exact JSON that is signed is kept in requestJson and also logged, so the logged
             // body and the signed body are the same string.
             string requestJson = JsonConvert.SerializeObject(requestBody, Formatting.None);
@@ -583,7 +583,7 @@ namespace TherapyPlanDocuments
                 endoPointTest = "https://services-test.example";
             }
             RestSharp.RestClient client = new RestSharp.RestClient(endoPointTest);
-            RestSharp.RestRequest request = new RestSharp.RestRequest() { Method = RestSharp.Method.Post };
+            RestSharp.RestRequest request = new RestSharp.RestRequest("fsr-pat/download") { Method = RestSharp.Method.Post };
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "Bearer " + GetAccessToken());
             var requestBody = new
@@ -600,7 +600,7 @@ namespace TherapyPlanDocuments
                 certificatedefault = "\\LodPortaleMille\\certificate.pfx";
             }
 
-            var certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificatedefault, "<certificate-password>");
+            var certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificatedefault, (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(Constants.PROPERTIES_SECTION, "certificate_password", ""));
             string requestJson = JsonConvert.SerializeObject(requestBody, Formatting.None);
             var bodyByte = SignWithCertificate(Encoding.UTF8.GetBytes(requestJson), certificate);
             request.AddHeader("X-JWS-Signature", Convert.ToBase64String(bodyByte));

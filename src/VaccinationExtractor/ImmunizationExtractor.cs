@@ -597,8 +597,8 @@ namespace VaccinationExtractor
             // back only after the loop finishes.
             isSending = true;
             // FindAll takes a snapshot, so rows that change state during the loop neither join nor
-            // leave this pass.
-            foreach (ImmunizationView item in immunizations.FindAll((ImmunizationView v) => v.DaInviare))
+            // leave this pass. Rows flagged for deletion have no local vaccination: not sent here.
+            foreach (ImmunizationView item in immunizations.FindAll((ImmunizationView v) => v.DaInviare && v.Vaccino != null))
             {
                 try
                 {
@@ -660,10 +660,10 @@ namespace VaccinationExtractor
                             }
                         }
                         iPaziente = form.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-                        // Only for male patients is the dose field filled, with the first
+                        // Only for female patients is the dose field filled, with the first
                         // character of the vaccine value trimmed. For everyone else it stays
                         // empty.
-                        if (iPaziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.Maschile)
+                        if (iPaziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.Femminile)
                         {
                             text = text4;
                             if (text.Length >= 1)

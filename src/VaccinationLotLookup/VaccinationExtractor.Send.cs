@@ -341,14 +341,15 @@ namespace VaccinationLotLookup
                     bool siteDefaulted = false;
                     bool routeDefaulted = false;
                     // Defaults are applied only for the duration of the send and reset afterwards,
-                    // so they are never written back into the vaccine.
-                    if (string.IsNullOrEmpty(vaccine.SitoInoculo))
+                    // so they are never written back into the vaccine. A view with no vaccine
+                    // attached, as one queued for deletion, needs none.
+                    if (vaccine != null && string.IsNullOrEmpty(vaccine.SitoInoculo))
                     {
                         siteDefaulted = true;
                         vaccine.SitoInoculo = defaultInjectionSite;
                     }
 
-                    if (string.IsNullOrEmpty(vaccine.ViaDiSomministrazione))
+                    if (vaccine != null && string.IsNullOrEmpty(vaccine.ViaDiSomministrazione))
                     {
                         routeDefaulted = true;
                         vaccine.ViaDiSomministrazione = defaultAdministrationRoute;

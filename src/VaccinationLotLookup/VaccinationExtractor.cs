@@ -76,7 +76,7 @@ namespace VaccinationLotLookup
                             {
                                 // The error handler here does not set Handled, so malformed JSON
                                 // can still throw. It is then caught by the per-record catch, and
-                                // the record is skipped.
+                                // the record is shown in error.
                                 r4 = JsonConvert.DeserializeObject<JsonReference>(allegato.Testo, new JsonSerializerSettings
                                 {
                                     Error = delegate (object sender, Newtonsoft.Json.Serialization.ErrorEventArgs args)
@@ -137,8 +137,20 @@ namespace VaccinationLotLookup
                                 Paziente = l
                             });
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            // A record that cannot be read is still shown, in error, rather than
+                            // left out of the grid without a word.
+                            immunizationViews.Add(new ImmunizationView
+                            {
+                                NomeVaccino = v.Nome,
+                                Stato = enStati.Da_inviare.ToString(),
+                                DaInviare = false,
+                                InErrore = true,
+                                Errore = ex.Message,
+                                StatoVaccino = enStati.Da_inviare,
+                                Vaccino = v
+                            });
                         }
                     }
                 }

@@ -376,12 +376,12 @@ namespace VaccinationReports
                             // ValoreNormale is read as two lines. Line 1 gives the code before its
                             // first "-". Line 2 gives the text before its first "-" and the date
                             // after it. For example, "10/30-20201216" gives t = "10/30" and dd =
-                            // "20201216". A line without "-" makes Substring throw, and the catch
-                            // below reports it as a send error.
+                            // "20201216". A missing line, or one without "-", leaves its part
+                            // empty, to take the default below.
                             string line = GetLine(vn, 1);
-                            c = line?.Substring(0, line.IndexOf("-"));
+                            c = line.IndexOf("-") >= 0 ? line.Substring(0, line.IndexOf("-")) : "";
                             string lss = GetLine(vn, 2);
-                            t = lss?.Substring(0, lss.IndexOf("-"));
+                            t = lss.IndexOf("-") >= 0 ? lss.Substring(0, lss.IndexOf("-")) : "";
                             dd = lss?.Substring(lss.IndexOf("-") + 1);
                         }
                         // Each missing piece falls back to a default: IgM for the code, the row

@@ -375,9 +375,10 @@ namespace VaccineExtraction
 					Cursor.Current = Cursors.WaitCursor;
 					bool flag = form.dgvExtractedData.CurrentRow.Cells["Programma"].Value.ToString()
 						.Contains("Pneumococcica");
-					string text = form.dgvExtractedData.CurrentRow.Cells["idGruppoVaccinale"].Value.ToString();
+					string text = form.dgvExtractedData.CurrentRow.Cells["idAssistito"].Value.ToString();
 					string text2 = form.dgvExtractedData.CurrentRow.Cells["idProgramma"].Value.ToString();
-					byte[] array = RicevutaArruolamento(((IPdsUser)form.practitioner).CodiceFiscale, text, "OPEN_WIPP_TEST", text2, flag);
+					string idScheda = form.dgvExtractedData.CurrentRow.Cells["idSchedaScreening"].Value.ToString();
+					byte[] array = RicevutaArruolamento(((IPdsUser)form.practitioner).CodiceFiscale, text, text2, idScheda, flag);
 					string text3 = Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
 					File.WriteAllBytes(text3, array);
 					Process.Start(text3);
@@ -441,7 +442,7 @@ namespace VaccineExtraction
 			{
 				text2 = "pugliaseinterno.pem";
 			}
-			X509Certificate2 cert = new X509Certificate2("MilleExtractor.MilleExtractor." + text2, "CERTIFICATE_PASSWORD");
+			X509Certificate2 cert = new X509Certificate2("MilleExtractor.MilleExtractor." + text2, (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("keystorepassword", "Region", ""));
 			byte[] o = SignWithCertificate(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body)), cert);
 			restRequest.AddHeader("X-Hmac-Signature", Convert.ToBase64String(o));
 			RestResponse restResponse = restClient.Execute(restRequest);

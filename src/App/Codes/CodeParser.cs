@@ -20,10 +20,10 @@ namespace App.Codes
                 {
                     case 7:
 
-                        // Switching on the last character narrows the search to a handful of
-                        // comparisons per bucket. A code added here must go under the case for its
-                        // own final character, because only that bucket is searched.
-                        switch (code[6])
+                        // The buckets do not follow any character of the codes they hold, so
+                        // each bucket is searched in turn until a code matches.
+                        foreach (char bucket in "1234567890")
+                        switch (bucket)
                         {
                             case '1':
                                 // String equality is ordinal and exact, so the hyphen and every
@@ -36,8 +36,7 @@ namespace App.Codes
                                     return ResultCode.Sistol7re;
                                 if (code == "10213-5")
                                     return ResultCode.Sistol8re;
-                                // Leaving a bucket without a match falls through to the null
-                                // return. The lookup never tries other buckets.
+                                // Leaving a bucket without a match goes on to the next one.
                                 break;
                             case '2':
                                 if (code == "10202-8")
@@ -87,8 +86,7 @@ namespace App.Codes
                                     return ResultCode.SistolGlobal6;
                                 if (code == "10528-4")
                                     return ResultCode.Sistol14re;
-                                // Codes from different numeric ranges can share a bucket, because
-                                // buckets are chosen by the final character alone.
+                                // Codes from different numeric ranges can share a bucket.
                                 if (code == "64467-0")
                                     return ResultCode.ApplicazioneAglislAdulti;
                                 break;

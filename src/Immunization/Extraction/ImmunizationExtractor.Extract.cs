@@ -167,7 +167,7 @@ namespace Immunization.Extraction
 
         /// <summary>
         /// Builds one row per Vaccino found in the search results. Items that are not
-        /// List&lt;Vaccino&gt; are ignored, and a vaccine whose processing throws gets no row.
+        /// List&lt;Vaccino&gt; are ignored, and a vaccine whose processing throws gets a row in error.
         /// </summary>
         private void PopulateViews(IPatientSearchService jvp)
         {
@@ -278,9 +278,20 @@ namespace Immunization.Extraction
                             });
                             cnt++;
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-
+                            // A vaccine that cannot be read is still shown, in error, rather than
+                            // left out of the grid without a word.
+                            immunizations.Add(new ImmunizationView
+                            {
+                                NomeVaccino = vac.Nome,
+                                Stato = enStati.Mancante.ToString(),
+                                DaInviare = false,
+                                InErrore = true,
+                                Errore = ex.Message,
+                                StatoVaccino = enStati.Mancante,
+                                Vaccino = vac
+                            });
                         }
                     }
                 }

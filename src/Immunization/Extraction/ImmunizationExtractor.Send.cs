@@ -220,7 +220,7 @@ namespace Immunization.Extraction
                     Vaccino vaccino = null;
                     string firstRisk = string.Empty;
                     string secondRisk = string.Empty;
-                    string maleCode = string.Empty;
+                    string femaleCode = string.Empty;
                     string vaccineCode = string.Empty;
                     string lotto = string.Empty;
                     string lottoScadenza = string.Empty;
@@ -264,12 +264,12 @@ namespace Immunization.Extraction
                             }
                         }
                         paziente = extractorForm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-                        if (paziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.MASCHIO)
+                        if (paziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.FEMMINA)
                         {
-                            maleCode = vaccineCode;
-                            if (maleCode.Length >= 1)
+                            femaleCode = vaccineCode;
+                            if (femaleCode.Length >= 1)
                             {
-                                maleCode = maleCode.Substring(0, 1).Trim();
+                                femaleCode = femaleCode.Substring(0, 1).Trim();
                             }
                         }
                     }
@@ -290,10 +290,10 @@ namespace Immunization.Extraction
                     switch (immunization.StatoVaccino)
                     {
                         case enStati.Da_inviare:
-                            sent = SendVaccination(immunization, vaccino, firstRisk, secondRisk, lotto, lottoScadenza, paziente, sendFlag, maleCode);
+                            sent = SendVaccination(immunization, vaccino, firstRisk, secondRisk, lotto, lottoScadenza, paziente, sendFlag, femaleCode);
                             break;
                         case enStati.Da_aggiornare:
-                            sent = UpdateVaccination(immunization, vaccino, firstRisk, secondRisk, lotto, lottoScadenza, paziente, sendFlag, maleCode);
+                            sent = UpdateVaccination(immunization, vaccino, firstRisk, secondRisk, lotto, lottoScadenza, paziente, sendFlag, femaleCode);
                             break;
                         case enStati.Da_eliminare:
                             sent = TryMarkEliminated(immunization);
