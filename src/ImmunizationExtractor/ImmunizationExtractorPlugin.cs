@@ -610,8 +610,27 @@ namespace ImmunizationExtractor
                                 Paziente = paziente
                             });
                         }
-                        catch(Exception)
+                        catch(Exception ex)
                         {
+                            // A vaccination that cannot be read (no execution date, or no patient
+                            // found) is still shown, in error and not to send, rather than left
+                            // out of the list without a word.
+                            this.immunizations.Add(new ImmunizationView
+                            {
+                                StatoImg = this.form.imageList1.Images[2],
+                                DataVaccino = vaccino.DataEsecuzione?.ToShortDateString(),
+                                Nome = paziente?.Cognome + " " + paziente?.Nome,
+                                CodiceFiscale = paziente?.CodiceFiscale,
+                                NomeVaccino = vaccino.Nome + " " + vaccino.Descrizione + "-" + vaccino.Lotto,
+                                Dato = string.Empty,
+                                Stato = enStati.Non_inviabile.ToString(),
+                                DaInviare = false,
+                                InErrore = true,
+                                Errore = ex.Message,
+                                StatoVaccino = enStati.Non_inviabile,
+                                Vaccino = vaccino,
+                                Paziente = paziente
+                            });
                         }
                     }
                 }
